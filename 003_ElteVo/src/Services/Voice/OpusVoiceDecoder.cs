@@ -44,7 +44,7 @@ public sealed class OpusVoiceDecoder : IDisposable
         {
             // FEC recovers the frame before this packet, so the decoder state must not yet have
             // advanced past the gap.
-            return _decoder.Decode(opus, outPcm.AsSpan(0, want), want, decodeFec: true);
+            return _decoder.Decode(opus, outPcm.AsSpan(0, want), want, decode_fec: true);
         }
         catch
         {
@@ -60,7 +60,7 @@ public sealed class OpusVoiceDecoder : IDisposable
         var want = Math.Min(outPcm.Length, frameSamples);
         try
         {
-            return _decoder.Decode(ReadOnlySpan<byte>.Empty, outPcm.AsSpan(0, want), want, decodeFec: false);
+            return _decoder.Decode(ReadOnlySpan<byte>.Empty, outPcm.AsSpan(0, want), want, decode_fec: false);
         }
         catch
         {
