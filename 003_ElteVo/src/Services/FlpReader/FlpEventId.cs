@@ -7,7 +7,7 @@ public static class FlpEventId
 {
     public const byte ChannelIsEnabled = 0x00;
     public const byte NoteOn = 0x02;
-    public const byte ChannelType = 0x05;
+    public const byte ChannelType = 0x15;
     public const byte ChannelMixerRoute = 0x07;
     public const byte LoopActive = 0x0B;
     public const byte ShowInfo = 0x0C;
@@ -24,9 +24,9 @@ public static class FlpEventId
     /// </summary>
     public const byte NewChannel = 0x40;
     public const byte NewPattern = 0x41;
-    public const byte LegacyTempo = 0x44;
+    public const byte LegacyTempo = 0x42;
     public const byte CurrentPatternNum = 0x45;
-    public const byte PatternColor = 0x47;
+    public const byte PatternColor = 0x96;
     public const byte PatternKey = 0x48;
     public const byte SwingMix = 0x4B;
     public const byte CurrentSlotNum = 0x4C;
@@ -37,26 +37,27 @@ public static class FlpEventId
     /// Ids from here up to 0xBF carry a four-byte little-endian payload.
     /// </summary>
     public const byte PluginColor = 0x80;
-    public const byte PluginIcon = 0x9C;
-    public const byte Tempo = 0x9D;
+    public const byte PluginIcon = 0x9B;
+    public const byte Tempo = 0x9C;
     public const byte ProjectTimePanel = 0xA1;
     public const byte ProjectStart = 0xA3;
 
     /// <summary>
     /// Ids from 0xC0 up carry a varint-prefixed byte payload.
     /// </summary>
-    public const byte ChannelName = 0xC1;
-    public const byte PatternName = 0xC2;
-    public const byte ProjectTitle = 0xC3;
-    public const byte ProjectComment = 0xC4;
+    public const byte ChannelName = 0xC0;
+    public const byte PatternName = 0xC1;
+    public const byte ProjectTitle = 0xC2;
+    public const byte ProjectComment = 0xC3;
+    public const byte SamplePath = 0xC4;
     public const byte PluginUrl = 0xC5;
     public const byte ProjectCommentRtf = 0xC6;
     public const byte ProjectVersion = 0xC7;
     public const byte RegName = 0xC8;
     public const byte PluginDefaultName = 0xC9;
     public const byte ProjectFilePath = 0xCA;
-    public const byte ProjectAuthor = 0xCB;
-    public const byte ProjectGenre = 0xCC;
+    public const byte ProjectAuthor = 0xCF;
+    public const byte ProjectGenre = 0xCE;
     public const byte PluginNew = 0xD1;
     public const byte ChannelDelay = 0xD2;
     public const byte PluginDelay = 0xD3;
@@ -66,9 +67,9 @@ public static class FlpEventId
     public const byte ChannelParameters = 0xDB;
     public const byte ChannelTracking = 0xDC;
     public const byte BasicChannelParams = 0xDF;
-    public const byte PluginParams = 0xE0;
+    public const byte PluginParams = 0xD5;
     public const byte AutomationData = 0xE2;
-    public const byte PatternNotes = 0xE3;
+    public const byte PatternNotes = 0xE0;
     public const byte PatternControllers = 0xE4;
     public const byte PluginParameters = 0xE6;
     public const byte NewPluginEvent = 0xEA;
@@ -124,6 +125,7 @@ public static class FlpEventId
         PatternName => "PatternName",
         ProjectTitle => "ProjectTitle",
         ProjectComment => "ProjectComment",
+        SamplePath => "SamplePath",
         PluginUrl => "PluginUrl",
         ProjectCommentRtf => "ProjectCommentRtf",
         ProjectVersion => "ProjectVersion",

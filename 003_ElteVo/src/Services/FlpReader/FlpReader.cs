@@ -140,11 +140,11 @@ public static class FlpReader
             case FlpEventId.ProjectTitle:
                 project.Title = ev.AsString();
                 break;
-            // The same id serves two roles: after a channel has started it is that channel's
-            // sample path, before it the project comment.
+            case FlpEventId.SamplePath when curChannel != null:
+                curChannel.SamplePath = ev.AsString();
+                break;
             case FlpEventId.ProjectComment:
-                if (curChannel != null) curChannel.SamplePath = ev.AsString();
-                else project.Comment = ev.AsString();
+                project.Comment = ev.AsString();
                 break;
             case FlpEventId.ProjectAuthor:
                 project.Author = ev.AsString();
@@ -185,12 +185,12 @@ public static class FlpReader
 
     private static IEnumerable<FlpNote> DecodeNotes(byte[] data)
     {
-        // Each note record is 32 bytes; a payload that is empty or not a multiple of 32 yields no
+        // Each note record is 24 bytes; a payload that is empty or not a multiple of 24 yields no
         // notes at all rather than a partial list.
-        if (data.Length == 0 || data.Length % 32 != 0) yield break;
-        for (var i = 0; i < data.Length; i += 32)
+        if (data.Length == 0 || data.Length % 24 != 0) yield break;
+        for (var i = 0; i < data.Length; i += 24)
         {
-            var s = new ReadOnlySpan<byte>(data, i, 32);
+            var s = new ReadOnlySpan<byte>(data, i, 24);
             yield return new FlpNote(
                 Position:           BinaryPrimitives.ReadUInt32LittleEndian(s.Slice(0, 4)),
                 Flags:              BinaryPrimitives.ReadUInt16LittleEndian(s.Slice(4, 2)),
