@@ -281,7 +281,7 @@ public partial class ProjectsView : UserControl
         root.PointerEntered += (_, _) => FadeName(name, Colors.White);
         root.PointerExited  += (_, _) => FadeName(name, TitleFgColor);
 
-        root.ContextMenu = BuildFlpContextMenu(item);
+        root.ContextMenu = BuildFlpContextMenu(item, root);
         return root;
     }
 
@@ -482,15 +482,15 @@ public partial class ProjectsView : UserControl
 
     // ── Context menus ─────────────────────────────────────────────────────
 
-    private ContextMenu BuildFlpContextMenu(FlpItem item)
+    private ContextMenu BuildFlpContextMenu(FlpItem item, Control anchor)
     {
         var menu = new ContextMenu();
         menu.Items.Add(MakeMenuItem("Open in your DAW", () => OpenWithShell(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Reveal in Explorer", () => RevealInExplorer(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Copy path", () => CopyText(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Copy filename", () => CopyText(item.FileName)));
-        menu.Items.Add(MakeMenuItem("Rename…", () => { }));
-        menu.Items.Add(MakeMenuItem("Delete", () => { }, danger: true));
+        menu.Items.Add(MakeMenuItem("Rename…", () => ShowRenamePrompt(item, anchor)));
+        menu.Items.Add(MakeMenuItem("Delete", () => ShowDeletePrompt(item, anchor), danger: true));
         return menu;
     }
 
@@ -501,6 +501,95 @@ public partial class ProjectsView : UserControl
         menu.Items.Add(MakeMenuItem("Copy path", () => CopyText(s.FullPath)));
         menu.Items.Add(MakeMenuItem("Copy filename", () => CopyText(s.FileName)));
         return menu;
+    }
+
+    // ── Rename / delete ───────────────────────────────────────────────────
+
+    private void ShowRenamePrompt(FlpItem item, Control anchor)
+    {
+        var box = new TextBox { Text = item.ProjectName, FontSize = 12 };
+        var error = PromptError();
+        var cancel = new Button { Content = "Cancel" };
+        var ok = new Button { Content = "Rename", Margin = new Thickness(8, 0, 0, 0) };
+        var flyout = BuildPrompt("Rename project", box, error, cancel, ok);
+        void Commit()
+        {
+            try { RenameProject(item.FullPath, box.Text ?? ""); flyout.Hide(); }
+            catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
+        }
+        ok.Click += (_, _) => Commit();
+        cancel.Click += (_, _) => flyout.Hide();
+        box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Commit(); } };
+        flyout.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
+        flyout.ShowAt(anchor);
+    }
+
+    private void ShowDeletePrompt(FlpItem item, Control anchor)
+    {
+        var text = new TextBlock
+        {
+            Text = $"{item.FileName} will be removed from disk.",
+            Foreground = B(MutedFgColor), FontSize = 11, TextWrapping = TextWrapping.Wrap
+        };
+        var error = PromptError();
+        var cancel = new Button { Content = "Cancel" };
+        var ok = new Button { Content = "Delete", Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A)), Margin = new Thickness(8, 0, 0, 0) };
+        var flyout = BuildPrompt("Delete project?", text, error, cancel, ok);
+        ok.Click += (_, _) =>
+        {
+            try { DeleteProject(item.FullPath); flyout.Hide(); }
+            catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
+        };
+        cancel.Click += (_, _) => flyout.Hide();
+        flyout.ShowAt(anchor);
+    }
+
+    private static TextBlock PromptError() => new()
+    {
+        Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A)),
+        FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0), IsVisible = false
+    };
+
+    private static Flyout BuildPrompt(string title, Control body, TextBlock error, Button cancel, Button ok) => new()
+    {
+        Placement = PlacementMode.BottomEdgeAlignedLeft,
+        Content = new StackPanel
+        {
+            Width = 260,
+            Children =
+            {
+                new TextBlock { Text = title, Foreground = B(TitleFgColor), FontSize = 13, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 0, 8) },
+                body,
+                error,
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+                    Margin = new Thickness(0, 10, 0, 0), Children = { cancel, ok }
+                }
+            }
+        }
+    };
+
+    /// <summary>
+    /// Renames the .flp in its own folder to the typed name (".flp" is added when missing) and
+    /// reloads the list. A blank name keeps the old one; an existing target throws.
+    /// </summary>
+    internal void RenameProject(string fullPath, string newName)
+    {
+        var name = newName.Trim();
+        if (name.Length == 0) return;
+        if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            throw new IOException("A file name can't contain \\ / : * ? \" < > |.");
+        if (!name.EndsWith(".flp", StringComparison.OrdinalIgnoreCase)) name += ".flp";
+        var target = Path.Combine(Path.GetDirectoryName(fullPath)!, name);
+        if (target != fullPath) File.Move(fullPath, target);
+        Reload();
+    }
+
+    internal void DeleteProject(string fullPath)
+    {
+        File.Delete(fullPath);
+        Reload();
     }
 
     private static MenuItem MakeMenuItem(string header, Action onClick, bool danger = false)
