@@ -1,0 +1,19 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(ElteVo.Tests.Projects.HeadlessTestApp))]
+
+namespace ElteVo.Tests.Projects;
+
+/// <summary>
+/// Minimal Avalonia app for headless UI tests. The Fluent theme gives templated controls such as
+/// ScrollViewer their content presenters, so views lay out and take pointer input.
+/// </summary>
+public class HeadlessTestApp : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
