@@ -26,7 +26,6 @@ public static class FlpEventId
     public const byte NewPattern = 0x41;
     public const byte LegacyTempo = 0x42;
     public const byte CurrentPatternNum = 0x45;
-    public const byte PatternColor = 0x96;
     public const byte PatternKey = 0x48;
     public const byte SwingMix = 0x4B;
     public const byte CurrentSlotNum = 0x4C;
@@ -38,6 +37,7 @@ public static class FlpEventId
     /// </summary>
     public const byte PluginColor = 0x80;
     public const byte PluginIcon = 0x9B;
+    public const byte PatternColor = 0x96;
     public const byte Tempo = 0x9C;
     public const byte ProjectTimePanel = 0xA1;
     public const byte ProjectStart = 0xA3;
