@@ -15,7 +15,25 @@ public static class SecureStore
 
     public static void WriteAllText(string path, string text)
     {
-        var plain = Encoding.UTF8.GetBytes(text);
+        var sealedBytes = Protect(Encoding.UTF8.GetBytes(text));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        File.WriteAllBytes(path, sealedBytes);
+    }
+
+    /// <summary>The decrypted text, or null when the file is missing or cannot be decrypted.</summary>
+    public static string? ReadAllText(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+            return Encoding.UTF8.GetString(Unprotect(File.ReadAllBytes(path)));
+        }
+        catch { return null; }
+    }
+
+    /// <summary>Bytes sealed for the current user, in the same format as the files.</summary>
+    public static byte[] Protect(byte[] plain)
+    {
         byte[] sealedBytes;
         if (OperatingSystem.IsWindows())
         {
@@ -29,27 +47,21 @@ public static class SecureStore
             using (var aes = new AesGcm(Key(), 16)) aes.Encrypt(nonce, plain, cipher, tag);
             sealedBytes = [.. nonce, .. tag, .. cipher];
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllBytes(path, [.. Magic, .. sealedBytes]);
+        return [.. Magic, .. sealedBytes];
     }
 
-    /// <summary>The decrypted text, or null when the file is missing or cannot be decrypted.</summary>
-    public static string? ReadAllText(string path)
+    /// <summary>The plain bytes of <see cref="Protect"/>'s output; throws CryptographicException when they cannot be opened.</summary>
+    public static byte[] Unprotect(byte[] data)
     {
-        try
-        {
-            if (!File.Exists(path)) return null;
-            var data = File.ReadAllBytes(path);
-            if (data.Length < Magic.Length || !data.AsSpan(0, Magic.Length).SequenceEqual(Magic)) return null;
-            var body = data.AsSpan(Magic.Length);
-            if (OperatingSystem.IsWindows())
-                return Encoding.UTF8.GetString(ProtectedData.Unprotect(body.ToArray(), Magic, DataProtectionScope.CurrentUser));
-            if (body.Length < 28) return null;
-            var plain = new byte[body.Length - 28];
-            using (var aes = new AesGcm(Key(), 16)) aes.Decrypt(body[..12], body[28..], body[12..28], plain);
-            return Encoding.UTF8.GetString(plain);
-        }
-        catch { return null; }
+        if (data.Length < Magic.Length || !data.AsSpan(0, Magic.Length).SequenceEqual(Magic))
+            throw new CryptographicException("Not a sealed SecureStore blob.");
+        var body = data.AsSpan(Magic.Length);
+        if (OperatingSystem.IsWindows())
+            return ProtectedData.Unprotect(body.ToArray(), Magic, DataProtectionScope.CurrentUser);
+        if (body.Length < 28) throw new CryptographicException("Sealed blob too short.");
+        var plain = new byte[body.Length - 28];
+        using (var aes = new AesGcm(Key(), 16)) aes.Decrypt(body[..12], body[28..], body[12..28], plain);
+        return plain;
     }
 
     private static byte[] Key()

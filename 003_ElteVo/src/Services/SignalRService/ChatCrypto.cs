@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using System.Diagnostics;
-using System.Management;
 using System.Runtime.InteropServices;
 using ArmDot.Client;
 using System.Collections.Concurrent;
@@ -136,6 +135,15 @@ namespace ElteVo.Services.SignalRService
             }
             ResetSessionCache();   // never reuse a session derived from the discarded (freshly-minted) key
             FendeNor.Engine.Diagnostics.AppLogger.Info("ChatCrypto", "Installed identity from cross-device backup; session caches cleared.");
+        }
+
+        /// <summary>
+        /// Enrollment: publishes our identity's public key (SPKI, base64) to the backend key directory,
+        /// so peers can build sessions with us. Call after sign-in.
+        /// </summary>
+        public static async Task<bool> PublishIdentityAsync()
+        {
+            return await Program.SignalRService.PublishIdentityKeyAsync(GetLocalPublicKeyB64());
         }
 
         /// <summary>
@@ -341,20 +349,25 @@ namespace ElteVo.Services.SignalRService
         private static readonly ConcurrentDictionary<string, byte[]> _sessionKeys = new(StringComparer.OrdinalIgnoreCase);
         private static readonly ConcurrentDictionary<string, string> _peerPubKeys = new(StringComparer.OrdinalIgnoreCase);
 
+        // Fetch peer's public key (cached for the session so we don't
+        // hammer the registry on every send/receive). Shared by the v1 path and the ratchet sessions.
+        internal static async Task<string?> GetPeerIdentityKeyB64Async(string peerUsername)
+        {
+            if (_peerPubKeys.TryGetValue(peerUsername, out var cached)) return cached;
+            var pubB64 = await Program.SignalRService.GetIdentityKeyAsync(peerUsername);
+            if (string.IsNullOrEmpty(pubB64)) return null;
+            _peerPubKeys[peerUsername] = pubB64;
+            return pubB64;
+        }
+
         private static async Task<byte[]?> GetOrDeriveSessionKeyAsync(string peerUsername)
         {
             EnsureIdentity();
 
             if (_sessionKeys.TryGetValue(peerUsername, out var cached)) return cached;
 
-            // Fetch peer's public key (cached for the session so we don't
-            // hammer the registry on every send/receive).
-            if (!_peerPubKeys.TryGetValue(peerUsername, out var pubB64))
-            {
-                pubB64 = await Program.SignalRService.GetIdentityKeyAsync(peerUsername);
-                if (string.IsNullOrEmpty(pubB64)) return null;
-                _peerPubKeys[peerUsername] = pubB64;
-            }
+            var pubB64 = await GetPeerIdentityKeyB64Async(peerUsername);
+            if (pubB64 == null) return null;
 
             byte[] raw;
             try
