@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ElteVo.Tests.Chat;
 
-/// <summary>Two users, each with an identity, a key directory entry and a ratchet folder of their own.</summary>
+/// <summary>Two users, each with an identity and a key directory entry, saving under one root as on one machine.</summary>
 public class RatchetSessionTests
 {
     private readonly Dictionary<string, string> _directory = new(StringComparer.OrdinalIgnoreCase);
@@ -19,7 +19,7 @@ public class RatchetSessionTests
     }
 
     private RatchetSessionStore Store(string user, byte[] identity) =>
-        new(user, identity, Path.Combine(_root, user),
+        new(user, identity, _root,
             peer => Task.FromResult(_directory.TryGetValue(peer, out var k) ? k : null));
 
     private static async Task<string> Send(RatchetSessionStore from, string to, string text)
@@ -121,7 +121,7 @@ public class RatchetSessionTests
         // Bob reinstalls: new identity, no saved state. Alice's saved session no longer matches his
         // published key, so after her restart both start a new session and his first message reads.
         var bobNewId = NewIdentity("bob");
-        bob = new RatchetSessionStore("bob", bobNewId, Path.Combine(_root, "bob-reinstalled"),
+        bob = new RatchetSessionStore("bob", bobNewId, Path.Combine(_root, "reinstalled"),
             peer => Task.FromResult(_directory.TryGetValue(peer, out var k) ? k : null));
         alice = Store("alice", aliceId);
         await AssertReads(alice, "bob", await Send(bob, "alice", "new device"), "new device");

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using ElteVo.Storage;
 
 namespace ElteVo.Services.SignalRService;
@@ -8,7 +6,7 @@ namespace ElteVo.Services.SignalRService;
 /// <summary>
 /// The v2 (Double Ratchet) sessions of the signed-in user, used by ChatCrypto. They are built from our
 /// identity (ChatCrypto's key) and the peer's published identity key (looked up through ChatCrypto,
-/// which keeps it for HasPeerIdentityKey), and saved per peer under AppPaths "e2e/ratchet/&lt;user&gt;".
+/// which keeps it for HasPeerIdentityKey), and saved per peer under AppPaths "e2e/ratchet".
 /// See RatchetSessionStore for the roles and the envelope.
 /// </summary>
 public static class RatchetSessionManager
@@ -48,9 +46,7 @@ public static class RatchetSessionManager
                 return _store;
             var identity = ChatCrypto.GetLocalPrivateKeyPkcs8();
             if (identity == null) return null;
-            var userDir = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(me.Trim().ToLowerInvariant())), 0, 16).ToLowerInvariant();
-            var folder = Path.Combine(AppPaths.Sub("e2e"), "ratchet", userDir);
-            _store = new RatchetSessionStore(me, identity, folder, ChatCrypto.GetPeerIdentityKeyB64Async);
+            _store = new RatchetSessionStore(me, identity, Path.Combine(AppPaths.Sub("e2e"), "ratchet"), ChatCrypto.GetPeerIdentityKeyB64Async);
             return _store;
         }
     }

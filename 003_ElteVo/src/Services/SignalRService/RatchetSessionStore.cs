@@ -21,7 +21,8 @@ namespace ElteVo.Services.SignalRService;
 /// key; so whichever side writes first, and even when both write before either has received, the
 /// other side decrypts.
 ///
-/// Each peer's state is saved after every step (SecureStore, one file per peer in the given folder)
+/// Each peer's state is saved after every step (SecureStore, one file per peer in a folder of the
+/// local user under the given root)
 /// with the two identity keys it was built from; a saved session whose keys no longer match (new
 /// identity on either side) is replaced by a new one.
 /// </summary>
@@ -51,7 +52,7 @@ internal sealed class RatchetSessionStore
     private readonly Dictionary<string, Entry> _sessions = new(StringComparer.Ordinal);
 
     /// <param name="peerIdentityKey">Looks up a peer's published identity key (SPKI, base64); null when unknown.</param>
-    public RatchetSessionStore(string localUsername, byte[] identityPkcs8, string folder, Func<string, Task<string?>> peerIdentityKey)
+    public RatchetSessionStore(string localUsername, byte[] identityPkcs8, string root, Func<string, Task<string?>> peerIdentityKey)
     {
         _localUser = Normalize(localUsername);
         _identityPkcs8 = identityPkcs8;
@@ -60,7 +61,7 @@ internal sealed class RatchetSessionStore
             id.ImportPkcs8PrivateKey(identityPkcs8, out _);
             _localKey = Convert.ToBase64String(id.ExportSubjectPublicKeyInfo());
         }
-        _folder = folder;
+        _folder = Path.Combine(root, HashName(_localUser));
         _peerIdentityKey = peerIdentityKey;
     }
 
@@ -209,8 +210,11 @@ internal sealed class RatchetSessionStore
         }
     }
 
-    private string PathFor(string key) =>
-        Path.Combine(_folder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)), 0, 16).ToLowerInvariant() + ".bin");
+    private string PathFor(string key) => Path.Combine(_folder, HashName(key) + ".bin");
+
+    // File-system-safe stand-in for a (normalized) username.
+    private static string HashName(string name) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name)), 0, 16).ToLowerInvariant();
 
     private SavedSession? Load(string key)
     {
