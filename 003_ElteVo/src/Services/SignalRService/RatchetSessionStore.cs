@@ -22,9 +22,8 @@ namespace ElteVo.Services.SignalRService;
 /// other side decrypts.
 ///
 /// Each peer's state is saved after every step (SecureStore, one file per peer in a folder of the
-/// local user under the given root)
-/// with the two identity keys it was built from; a saved session whose keys no longer match (new
-/// identity on either side) is replaced by a new one.
+/// local user under the given root) with the two identity keys it was built from; a saved session
+/// whose keys no longer match (new identity on either side) is replaced by a new one.
 /// </summary>
 internal sealed class RatchetSessionStore
 {
