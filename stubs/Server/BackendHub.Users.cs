@@ -65,7 +65,7 @@ public sealed partial class BackendHub
         bool wasOnline = _s.IsOnline(me);
         me.Status = status;
         if (wasOnline != _s.IsOnline(me)) _s.PushPresence(me, ob);
-        foreach (var f in me.Friends) ob.ToUser(f, "UserStatusChanged", me.Id, me.Username, status == 1 ? 1 : status);
+        ob.ToUser(me.Id, "UserStatusChanged", me.Id, me.Username, status);   // own devices only: "appear offline" stays private
         return true;
     });
 

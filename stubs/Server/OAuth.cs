@@ -18,16 +18,12 @@ public sealed partial class Store
     public readonly Dictionary<string, string> RefreshTokens = new();   // token -> user id
     public const int AccessTokenSeconds = 3600;
 
-    /// <summary>Resolves a bearer token to its user; null when unknown, expired or the user is banned.</summary>
+    /// <summary>Resolves a bearer token to its user; null when unknown or expired.</summary>
     public User? UserForToken(string? token)
     {
         if (string.IsNullOrEmpty(token)) return null;
         lock (Gate)
-        {
-            if (!AccessTokens.TryGetValue(token, out var t) || t.Expires < DateTime.UtcNow) return null;
-            var u = Users[t.UserId];
-            return u.BanReason == null ? u : null;
-        }
+            return AccessTokens.TryGetValue(token, out var t) && t.Expires >= DateTime.UtcNow ? Users[t.UserId] : null;
     }
 }
 
@@ -49,6 +45,9 @@ public sealed class StoreTokenHandler : AuthenticationHandler<AuthenticationSche
         if (string.IsNullOrEmpty(token)) return Task.FromResult(AuthenticateResult.NoResult());
         var u = _store.UserForToken(token);
         if (u == null) return Task.FromResult(AuthenticateResult.Fail("invalid token"));
+        // A banned user may still open the hub, where AuthenticateUserSecure answers with the ban reason
+        // and every other method refuses; REST routes refuse outright.
+        if (u.BanReason != null && !Request.Path.StartsWithSegments("/hub")) return Task.FromResult(AuthenticateResult.Fail(u.BanReason));
         var id = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, u.Id), new Claim(ClaimTypes.Name, u.Username) }, Scheme);
         return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(id), Scheme)));
     }

@@ -183,8 +183,6 @@ public sealed partial class Store
             var u = FindUser(username) ?? GetOrCreateUser(username);
             u.BanReason = string.IsNullOrWhiteSpace(reason) ? "Account banned." : reason;
             ob.ToUser(u.Id, "AccountBanned", u.BanReason);
-            foreach (var t in AccessTokens.Where(kv => kv.Value.UserId == u.Id).Select(kv => kv.Key).ToList()) AccessTokens.Remove(t);
-            foreach (var t in RefreshTokens.Where(kv => kv.Value == u.Id).Select(kv => kv.Key).ToList()) RefreshTokens.Remove(t);
             if (UserConns.TryGetValue(u.Id, out var conns))
                 foreach (var c in conns.ToList()) UnbindLocked(c, ob);
         }

@@ -45,7 +45,7 @@ public class StandInServerTests
     };
 
     /// <summary>Signs in, connects the hub and binds the connection like the client does.</summary>
-    private static async Task<(HubConnection Hub, string UserId)> SignInAsync(RunningServer srv, string username)
+    private static async Task<(HubConnection Hub, string UserId, string Token)> SignInAsync(RunningServer srv, string username)
     {
         using var http = Http();
         var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
@@ -60,7 +60,7 @@ public class StandInServerTests
         await hub.StartAsync();
         var auth = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", userId, username, "");
         Assert.True(auth.GetProperty("success").GetBoolean());
-        return (hub, userId);
+        return (hub, userId, token!);
     }
 
     [Fact]
@@ -93,7 +93,7 @@ public class StandInServerTests
     public async Task Licence_activation_is_always_refused()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, _) = await SignInAsync(srv, "bob");
+        var (hub, _, _) = await SignInAsync(srv, "bob");
         await using var _h = hub;
 
         var r = await hub.InvokeAsync<JsonElement>("ActivateLicense", "AAAA-BBBB-CCCC-DDDD");
@@ -108,7 +108,7 @@ public class StandInServerTests
     public async Task Stream_capability_is_clamped_for_free_and_passes_through_for_pro()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, _) = await SignInAsync(srv, "carol");
+        var (hub, _, _) = await SignInAsync(srv, "carol");
         await using var _h = hub;
         var sid = await hub.InvokeAsync<string>("CreateSoloSession");
 
@@ -129,8 +129,8 @@ public class StandInServerTests
     public async Task Stream_capability_is_refused_outside_the_session()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (host, _) = await SignInAsync(srv, "dave");
-        var (other, _) = await SignInAsync(srv, "erin");
+        var (host, _, _) = await SignInAsync(srv, "dave");
+        var (other, _, _) = await SignInAsync(srv, "erin");
         await using var _h = host;
         await using var _o = other;
         var sid = await host.InvokeAsync<string>("CreateSoloSession");
@@ -142,10 +142,10 @@ public class StandInServerTests
     }
 
     [Fact]
-    public async Task Ban_pushes_to_the_client_and_refuses_later_sign_in()
+    public async Task Ban_pushes_to_the_client_and_refuses_authentication_with_the_reason()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, _) = await SignInAsync(srv, "frank");
+        var (hub, userId, token) = await SignInAsync(srv, "frank");
         await using var _h = hub;
         var banned = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         hub.On<string>("AccountBanned", reason => banned.TrySetResult(reason));
@@ -153,6 +153,16 @@ public class StandInServerTests
         await srv.Store.Ban("frank", "Cheating in Beat Roulette");
 
         Assert.Equal("Cheating in Beat Roulette", await banned.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(await hub.InvokeAsync<bool>("SetUserStatus", 2));
+
+        // A reconnect (new connection, same token) is refused with the reason the client shows.
+        await using var again = new HubConnectionBuilder()
+            .WithUrl(srv.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token)).Build();
+        await again.StartAsync();
+        var auth = await again.InvokeAsync<JsonElement>("AuthenticateUserSecure", userId, "frank", "");
+        Assert.False(auth.GetProperty("success").GetBoolean());
+        Assert.Equal("Cheating in Beat Roulette", auth.GetProperty("message").GetString());
+
         using var http = Http();
         var resp = await http.PostAsync(srv.Url + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
         {
