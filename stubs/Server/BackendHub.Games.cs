@@ -98,7 +98,6 @@ public sealed partial class BackendHub
         l.Started = true;
         l.Players = l.Members.Select(m => _s.Users[m].Username).ToList();
         l.Journal.Clear();
-        l.Absent.Clear();
         l.LastPhaseAt = DateTime.UtcNow;
         ob.ToUsers(_s.LobbyAudience(l), "GameLobbyStarted", _s.StartInfo(l, resume: false));
         _s.PushLobbyList(l.GameType, ob);

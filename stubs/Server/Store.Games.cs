@@ -97,14 +97,14 @@ public sealed partial class Store
         PushLobbyList(l.GameType, ob);
     }
 
-    /// <summary>Last connection gone: leave an open lobby; in a running round keep the seat for the grace period.</summary>
+    /// <summary>Last connection gone: a spectator leaves; a player keeps the seat for the grace period.</summary>
     public void LobbyDisconnectLocked(User u, Outbox ob)
     {
         var l = LobbyOf(u.Id);
         if (l == null) return;
-        if (!l.Started || l.Spectators.Contains(u.Id)) { LobbyLeaveLocked(u, l, ob); return; }
+        if (l.Spectators.Contains(u.Id)) { LobbyLeaveLocked(u, l, ob); return; }
         l.Absent[u.Id] = DateTime.UtcNow;
-        LobbyNotice(l, "memberleft", u, ob);
+        if (l.Started) LobbyNotice(l, "memberleft", u, ob);
         var lobbyId = l.Id;
         _ = Task.Run(async () =>
         {
@@ -118,6 +118,16 @@ public sealed partial class Store
             }
             await ob2.SendAsync();
         });
+    }
+
+    /// <summary>Back within the grace period: the seat is taken again.</summary>
+    public void LobbyReconnectLocked(User u, Outbox ob)
+    {
+        foreach (var l in Lobbies.Values.Where(l => l.Absent.ContainsKey(u.Id)).ToList())
+        {
+            l.Absent.Remove(u.Id);
+            if (l.Started) LobbyNotice(l, "memberjoined", u, ob);
+        }
     }
 
     // ───────────── progression ─────────────

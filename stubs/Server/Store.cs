@@ -203,6 +203,7 @@ public sealed partial class Store
             foreach (var m in list)
                 if (m.ToUserId == u.Id && m.DeliveredAtUnixMs == null) m.DeliveredAtUnixMs = NowMs;
         if (!wasOnline && IsOnline(u)) PushPresence(u, ob);
+        LobbyReconnectLocked(u, ob);
     }
 
     /// <summary>Removes a connection; when it was the user's last one the user goes offline.</summary>
