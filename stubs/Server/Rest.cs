@@ -131,7 +131,9 @@ public static class RestRoutes
             StoredFile? f = null;
             lock (store.Gate)
                 if (store.ChatFiles.TryGetValue(owner, out var files)) files.TryGetValue(fileId, out f);
-            return f == null ? Results.NotFound() : Results.File(f.Data, "application/octet-stream", enableRangeProcessing: true);
+            if (f == null) return Results.NotFound();
+            var type = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider().TryGetContentType(f.Name, out var t) ? t : "application/octet-stream";
+            return Results.File(f.Data, type, enableRangeProcessing: true);
         });
 
         // ───── project share (ShareService) ─────
