@@ -90,7 +90,7 @@ internal static class ConnectionTestPopup
             try
             {
                 var ice = await ElteVo.Services.SignalRService.SignalRService.Instance.GetWebRtcIceServersAsync();
-                var result = await FendeNor.Engine.Network.NetworkDiagnostics.RunAsync(ice, "api.service.example");
+                var result = await FendeNor.Engine.Network.NetworkDiagnostics.RunAsync(ice, new Uri(ElteVo.Services.ServerConfig.BaseUrl).Host);
                 // The popup may have closed, or a newer run may have started, while the awaits
                 // were pending. Only the latest run still showing may touch the controls.
                 if (mine != token || !_open) return;

@@ -218,7 +218,7 @@ public sealed class FriendsRealtimeBridge : IDisposable
     /// friend list immediately so a status change/friend-request that landed
     /// during the disconnect window isn't missed.
     /// </summary>
-    private void OnReauthenticated(object? sender, EventArgs _)
+    private void OnReauthenticated(object? sender, EventArgs e)
     {
         // Both re-pulls start without being awaited, so they run concurrently. Their results and
         // exceptions stay with the discarded tasks.

@@ -25,7 +25,7 @@ namespace ElteVo.Utils
     public static partial class UpdateManager
     {
         // Server endpoint.
-        private const string UPDATE_SERVER_URL = "https://api.updates.example";
+        private static readonly string UPDATE_SERVER_URL = ElteVo.Services.ServerConfig.BaseUrl;
         private static readonly string ApplicationPath = Environment.ProcessPath
             ?? System.Reflection.Assembly.GetEntryAssembly()?.Location
             ?? "";

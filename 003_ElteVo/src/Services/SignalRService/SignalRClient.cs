@@ -113,6 +113,10 @@ namespace ElteVo.Services.SignalRService
         /// according to the name. Nothing in these types enforces that.
         /// </summary>
         public bool MutualAccept { get; set; }
+        /// <summary>
+        /// True when an outgoing request to that user already existed; nothing new was created.
+        /// </summary>
+        public bool AlreadyPending { get; set; }
         public string RequestId { get; set; }
         public string Message { get; set; }
         public string ToUserProfilePic { get; set; }
@@ -549,6 +553,10 @@ namespace ElteVo.Services.SignalRService
         /// </summary>
         [System.Text.Json.Serialization.JsonPropertyName("hearts")]
         public string[] Hearts { get; set; }
+
+        /// <summary>True once the server recorded a delivery time.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool Delivered => DeliveredAtUnixMs != null;
     }
 
     [VirtualizeCode]
