@@ -318,7 +318,8 @@ public sealed class SignalRService
         hub.On<string>("LinkupCancelled", reason => Raise(nameof(LinkupCancelled), () => LinkupCancelled?.Invoke(reason)));
     }
 
-    // Call helpers: a failed call is logged and answered with the given fallback.
+    // Call helpers: a failed call is logged and answered with the given fallback. A single array
+    // argument must be wrapped (new object?[] { arr }), or params would spread its items.
     private async Task<T> CallOr<T>(string method, T fallback, params object?[] args)
     {
         try { return await Hub.InvokeCoreAsync<T>(method, args).ConfigureAwait(false); }
@@ -452,7 +453,7 @@ public sealed class SignalRService
     public Task<bool> SetUserStatusAsync(int status) => CallOr("SetUserStatus", false, status);
 
     /// <summary>The own stored status; throws when the server can't be asked.</summary>
-    public Task<int> GetUserStatusAsync() => Hub.InvokeAsync<int>("GetUserStatus");
+    public async Task<int> GetUserStatusAsync() => await Hub.InvokeAsync<int>("GetUserStatus").ConfigureAwait(false);
 
     /// <summary>Listed producers online, nearest first; throws when the server can't be asked.</summary>
     public async Task<OnlineUsersResult> GetOnlineUsersAsync(int limit)
@@ -530,7 +531,7 @@ public sealed class SignalRService
         return env?.Urls;
     }
 
-    public Task<bool> SetGifFavoritesAsync(string[] urls) => CallOr("SetGifFavorites", false, urls);
+    public Task<bool> SetGifFavoritesAsync(string[] urls) => CallOr("SetGifFavorites", false, new object?[] { urls });
 
     // =====================================================================================
     // Cosmetics (an opaque JSON string per user)
@@ -538,7 +539,7 @@ public sealed class SignalRService
 
     public Task<string?> GetCosmeticsAsync() => CallOr<string?>("GetCosmetics", null);
     public Task<string?> GetCosmeticsForAsync(string username) => CallOr<string?>("GetCosmeticsFor", null, username);
-    public Task<Dictionary<string, string>?> GetCosmeticsBatchAsync(string[] usernames) => CallOr<Dictionary<string, string>?>("GetCosmeticsBatch", null, usernames);
+    public Task<Dictionary<string, string>?> GetCosmeticsBatchAsync(string[] usernames) => CallOr<Dictionary<string, string>?>("GetCosmeticsBatch", null, new object?[] { usernames });
     public Task<bool> SetCosmeticsAsync(string json) => CallOr("SetCosmetics", false, json);
 
     // =====================================================================================
