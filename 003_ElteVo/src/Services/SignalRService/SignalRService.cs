@@ -120,11 +120,11 @@ public sealed class SignalRService
     public async Task<bool> ConnectAsync()
     {
         var hub = EnsureConnection();
-        _stopping = false;
         try
         {
-            if (hub.State == HubConnectionState.Connected) return true;
-            // Connecting or Reconnecting left over from a previous login: start over.
+            if (hub.State == HubConnectionState.Connected && _authenticated) return true;
+            // A connection left over from a sign-in that failed carries that sign-in's token
+            // (the server binds the token at connect time): start over with the current one.
             if (hub.State != HubConnectionState.Disconnected)
                 await hub.StopAsync().ConfigureAwait(false);
             _stopping = false;
