@@ -12,7 +12,7 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ElteVo.Program;
+using static ElteVo.Program;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
