@@ -32,7 +32,7 @@ partial class Theme : Styles
         throw new KeyNotFoundException($"Static resource '{key}' not found.");
     }
 
-    private static Control BuildScrollBarContent(ScrollBar bar, INameScope scope)
+    internal static Control BuildScrollBarContent(ScrollBar bar, INameScope scope)
     {
         // The transparent brush, unlike no background, makes the whole bar area take pointer
         // input, so clicks between the parts still reach the track.
@@ -98,7 +98,7 @@ partial class Theme : Styles
         }.RegisterInNameScope(scope);
     }
 
-    private ControlTheme BuildRadioButtonTheme()
+    internal ControlTheme BuildRadioButtonTheme()
     {
         var theme = new ControlTheme(typeof(RadioButton));
 
@@ -149,24 +149,26 @@ partial class Theme : Styles
         };
         panel.Children.Add(marker);
 
-        marker.Children.Add(new Ellipse
+        var ring = new Ellipse
         {
             Name = "ring",
             Width = 20,
             Height = 20,
-            Stroke = new ImmutableSolidColorBrush(0xFF4D4D4D),
-            StrokeThickness = 1.5,
             Fill = new ImmutableSolidColorBrush(0x00FFFFFF)
-        }.RegisterInNameScope(scope));
+        }.RegisterInNameScope(scope);
+        // Template priority, so the :checked and :disabled ring rules of the theme can override
+        // these resting values (a local value would win over them).
+        ring.SetValue(Shape.StrokeProperty, new ImmutableSolidColorBrush(0xFF4D4D4D), BindingPriority.Template);
+        ring.SetValue(Shape.StrokeThicknessProperty, 1.5, BindingPriority.Template);
+        marker.Children.Add(ring);
 
-        marker.Children.Add(new Ellipse
+        var dot = new Ellipse
         {
             Name = "dot",
             Width = 12,
             Height = 12,
             Fill = new ImmutableSolidColorBrush(0xFFFFFFFF),
             RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative),
-            RenderTransform = TransformOperations.Parse("scale(0)"),
             Transitions = new Transitions
             {
                 new TransformOperationsTransition
@@ -175,7 +177,9 @@ partial class Theme : Styles
                     Duration = TimeSpan.FromMilliseconds(160)
                 }
             }
-        }.RegisterInNameScope(scope));
+        }.RegisterInNameScope(scope);
+        dot.SetValue(Visual.RenderTransformProperty, TransformOperations.Parse("scale(0)"), BindingPriority.Template);
+        marker.Children.Add(dot);
 
         var presenter = new ContentPresenter
         {

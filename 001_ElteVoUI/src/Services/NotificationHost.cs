@@ -56,7 +56,7 @@ internal static class NotificationHost
                 foreach (var b in toast.Buttons)
                 {
                     var label = b.Text;
-                    actions.Add(new ToastAction(label, () => toast.RaiseButtonClicked(label), closeToast: true, primary: IsPrimaryButton(label), accent: accent));
+                    actions.Add(new ToastAction(label, () => toast.RaiseButtonClicked(label), closesToast: true, isPrimary: IsPrimaryButton(label), accent: accent));
                 }
                 var autoClose = toast.AutoCloseSeconds > 0 ? (TimeSpan?)TimeSpan.FromSeconds(toast.AutoCloseSeconds) : null;
                 var item = Window().Show(

@@ -11,7 +11,7 @@ namespace ElteVo.UI.Services;
 
 /// <summary>
 /// Plays the notification sound on a thread-pool thread, never the UI
-/// thread: Windows — the bundled mp3 decoded by CSCore out a WASAPI device;
+/// thread: Windows — the bundled mp3 decoded by NAudio out a WASAPI device;
 /// macOS — /usr/bin/afplay on the same mp3. Both fail soft: any error is
 /// swallowed and produces silence. A 250ms cooldown keeps a burst of
 /// notifications from stacking into noise.
@@ -43,7 +43,7 @@ internal static class NotificationSound
 
             if (OperatingSystem.IsWindows())
             {
-                PlayViaCSCore(path);
+                PlayViaWasapi(path);
             }
             else if (OperatingSystem.IsMacOS())
             {
@@ -63,17 +63,17 @@ internal static class NotificationSound
         catch { }
     }
 
-    private static void PlayViaCSCore(string path)
+    private static void PlayViaWasapi(string path)
     {
         try
         {
             // WasapiOut.Play() is non-blocking, so the output and the
             // source are disposed when playback stops.
-            var source = CSCore.Codecs.CodecFactory.Instance.GetCodec(path);
-            var soundOut = new CSCore.SoundOut.WasapiOut();
-            soundOut.Initialize(source);
+            var source = new NAudio.Wave.AudioFileReader(path);
+            var soundOut = new NAudio.Wave.WasapiOut();
+            soundOut.Init(source);
             try { soundOut.Volume = 0.6f; } catch { }
-            soundOut.Stopped += (_, _) =>
+            soundOut.PlaybackStopped += (_, _) =>
             {
                 try { soundOut.Dispose(); } catch { }
                 try { source.Dispose(); } catch { }
@@ -82,14 +82,14 @@ internal static class NotificationSound
         }
         catch (Exception ex)
         {
-            try { AppLogger.Warn("NotificationSound", $"CSCore play failed: {ex.Message}"); } catch { }
+            try { AppLogger.Warn("NotificationSound", $"WASAPI play failed: {ex.Message}"); } catch { }
         }
     }
 
     /// <summary>
     /// Resolves a real filesystem path for the bundled sound: the asset is
     /// extracted once to notification.mp3 under the app data root and
-    /// reused, because both CSCore and afplay need a path, not an Avalonia
+    /// reused, because both NAudio and afplay need a path, not an Avalonia
     /// asset stream.
     /// </summary>
     private static string? EnsureSoundFile()

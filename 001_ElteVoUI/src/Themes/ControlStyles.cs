@@ -28,7 +28,7 @@ internal static partial class ControlStyles
 
     private static void BindToTemplate(AvaloniaObject target, AvaloniaProperty property, AvaloniaProperty source, BindingMode mode = BindingMode.Default)
     {
-        target.Bind(property, (IBinding)new TemplateBinding(source) { Mode = mode });
+        target.Bind(property, new TemplateBinding(source) { Mode = mode });
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ internal static partial class ControlStyles
         // Keeps the scrollbar at its full 8-pixel width instead of collapsing when idle.
         theme.Setters.Add(new Setter(ScrollBar.AllowAutoHideProperty, false));
         theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty,
-            new FuncControlTemplate<ScrollBar>((_, scope) => BuildScrollBarContent(owner, scope))));
+            new FuncControlTemplate<ScrollBar>((bar, scope) => Theme.BuildScrollBarContent(bar, scope))));
         return theme;
     }
 }
