@@ -28,6 +28,12 @@ namespace FenveMex
 		private static string _cachedHwid = null;
 		private static readonly object _hwidLock = new object();
 
+		/// <summary>
+		/// The raw components behind the cached HWID (CPU, MB, BIOS, HDD, MAC, GUID, UUID, WID), kept
+		/// for HardwareIdProvider.GetComponentTokens; null until HWID() has run or when it fell back.
+		/// </summary>
+		internal static IReadOnlyDictionary<string, string> Components { get; private set; }
+
 		public static string HWID()
 		{
 			// Return cached value if available (multi-component fingerprints are expensive)
@@ -86,6 +92,7 @@ namespace FenveMex
 				string windowsKey = GetWindowsProductId();
 				components["WID"] = windowsKey;
 
+				Components = components;
 				return CreateCompositeFingerprint(components);
 			}
 			catch (Exception)

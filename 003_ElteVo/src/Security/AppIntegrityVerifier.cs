@@ -17,7 +17,7 @@ namespace ElteVo.Security
     public static class AppIntegrityVerifier
     {
 
-        private static readonly string ServerUrl = "https://api.service.example";
+        private static string ServerUrl => ElteVo.Services.ServerConfig.BaseUrl;
 
         
         public static string ExpectedHash { get; set; } = ""; 

@@ -14,7 +14,7 @@ namespace ElteVo.Security
     [ObfuscateControlFlow]
     public static class CoreGuard
     {
-        private const string PublicKeyXmlB64 = "";
+        private const string PublicKeyXmlB64 = "PFJTQUtleVZhbHVlPjxNb2R1bHVzPnpsYTlmNjkxWElUNzZ1TzM3MktKZWF6b3JCc1ZmaVpuL1hnUU9NcHREL3BaWFF5U3Nrdi9ZaVJwTUEyLzhnek15blJSTWlNZVVYU0tuelRpNEYxUEhtQ2NUZG5oRUtPNWVMRFZFTnFaYlExMFh1WDIvQWtYUDl1NTRIc04rd2VtdVFZQUdMaHB5TEg3Y1lXUTl6cE82WGpKM3lqNkxDRHZHcytlYm5ZWU93ZHU3cElGRjV5ZW91bk5lR2dTeE5vWkZvUDJMd1dPRHNONzdTSndsaHVzdlJNaDY3VmVkTFJxZ0FqTHBLOUtraXVJUFRNUzNVQ2hCT0pab3NwenJFbkJQU3hDb0V1TlRuK3RYWXF0aW11Sm5PT3AyZExUSm9ZZjROR0V0bkQyNWNMWEF0aFEyb1drQmNzS3JkRTlGU3Z1bk5ieFQ4clVRSVMrNVUrYzFrek9kdz09PC9Nb2R1bHVzPjxFeHBvbmVudD5BUUFCPC9FeHBvbmVudD48L1JTQUtleVZhbHVlPg==";
 
         private static volatile bool _authorized;
         public static bool IsAuthorized => _authorized;

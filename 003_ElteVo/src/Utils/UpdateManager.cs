@@ -24,8 +24,9 @@ namespace ElteVo.Utils
     [HideStrings, ObfuscateNamespaces, ObfuscateControlFlow]
     public static partial class UpdateManager
     {
-        // Server endpoint.
-        private const string UPDATE_SERVER_URL = "https://api.updates.example";
+        // Server endpoint; ELTEVO_SERVER_URL points it at another backend.
+        private static string UPDATE_SERVER_URL =>
+            Environment.GetEnvironmentVariable("ELTEVO_SERVER_URL") is { Length: > 0 } ? ElteVo.Services.ServerConfig.BaseUrl : "https://api.updates.example";
         private static readonly string ApplicationPath = Environment.ProcessPath
             ?? System.Reflection.Assembly.GetEntryAssembly()?.Location
             ?? "";
@@ -296,6 +297,9 @@ namespace ElteVo.Utils
         {
             if (IsMac)
                 return await DownloadAndInstallMacPkgAsync(versionInfo, progress);
+            // The batch swap below needs cmd, taskkill, xcopy and runas.
+            if (!OperatingSystem.IsWindows())
+                return (false, "Automatic update install is only available on Windows and macOS.");
 
             try
             {
@@ -690,7 +694,7 @@ exit 0
         /// <summary>
         /// Robust version comparison.
         /// </summary>
-        private static int CompareVersions(string version1, string version2)
+        internal static int CompareVersions(string version1, string version2)
         {
             try
             {

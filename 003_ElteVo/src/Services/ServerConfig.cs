@@ -1,0 +1,1 @@
+namespace ElteVo.Services; public static class ServerConfig { public static string BaseUrl => (Environment.GetEnvironmentVariable("ELTEVO_SERVER_URL") is { Length: > 0 } v ? v : "https://api.service.example").TrimEnd('/'); }
