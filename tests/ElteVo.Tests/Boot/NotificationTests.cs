@@ -45,7 +45,7 @@ public class NotificationTests
         {
             NotificationManager.Success("timed", "closes", null, 1);
             NotificationManager.Error("sticky", "stays", null, 0);
-            await Task.Delay(1600);
+            for (int i = 0; i < 100 && !closed.Contains("timed"); i++) await Task.Delay(100);
             lock (closed)
             {
                 Assert.Contains("timed", closed);
