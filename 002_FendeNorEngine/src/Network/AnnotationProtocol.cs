@@ -122,7 +122,7 @@ public static class AnnotationProtocol
     }
 
     private static string ReadViewerId(byte[] buffer, int at)
-        => Encoding.ASCII.GetString(buffer, at, ViewerIdBytes).TrimEnd('\0');
+        => System.Text.Encoding.ASCII.GetString(buffer, at, ViewerIdBytes).TrimEnd('\0');
 
     public sealed record Stroke(
         string ViewerId, uint StrokeId, Tool Tool, Phase Phase, byte ColorIndex, (float X, float Y)[] Points);

@@ -1,0 +1,278 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using FendeNor.Engine.Diagnostics;
+using FendeNor.Engine.Encoding;
+
+namespace FendeNor.Engine.Services;
+
+/// <summary>Thrown when the screen cannot be captured on this machine (no display, no capture backend).</summary>
+public sealed class ScreenCaptureUnavailableException : InvalidOperationException
+{
+    public ScreenCaptureUnavailableException(string message) : base(message) { }
+}
+
+/// <summary>
+/// Captures the screen at a fixed rate and hands out BGRA frames of the requested output size
+/// through <see cref="FrameCaptured"/> (which <c>CaptureEncoderBridge</c> feeds to the encoder).
+/// Linux: grabs the X display (the DISPLAY variable) with XGetImage from libX11. Other systems
+/// have no capture backend in this engine and the constructor throws
+/// <see cref="ScreenCaptureUnavailableException"/>, as it does when no X display can be opened.
+/// </summary>
+public sealed class ScreenCaptureService : IDisposable
+{
+    private static readonly object CoverArtGate = new();
+    private static List<(byte[] Coverage, int Width, int Height)> _privacyCoverArt = new();
+
+    private readonly int _outWidth, _outHeight, _fps;
+    private readonly object _gate = new();
+    private IntPtr _display;
+    private ulong _root;
+    private (int X, int Y, int W, int H) _region;
+    private Thread? _thread;
+    private CancellationTokenSource? _cts;
+    private bool _disposed;
+
+    /// <summary>Raised on the capture thread for every frame; the frame is released after the handlers return.</summary>
+    public event Action<CapturedFrame>? FrameCaptured;
+
+    /// <summary>Stores the privacy cover-art bitmaps (coverage bytes, width, height) drawn over masked regions.</summary>
+    public static void SetPrivacyCoverArt(List<(byte[] Coverage, int Width, int Height)> art)
+    {
+        lock (CoverArtGate) _privacyCoverArt = art ?? new();
+    }
+
+    internal static IReadOnlyList<(byte[] Coverage, int Width, int Height)> PrivacyCoverArt
+    {
+        get { lock (CoverArtGate) return _privacyCoverArt; }
+    }
+
+    /// <param name="cursorMode">0 = no cursor. The X11 grab never contains the pointer, so other modes also give none.</param>
+    /// <param name="monitorIndex">X screen number; out of range means the default screen.</param>
+    public ScreenCaptureService(int captureWidth, int captureHeight, int fps, int cursorMode, int monitorIndex)
+    {
+        if (captureWidth <= 0 || captureHeight <= 0) throw new ArgumentOutOfRangeException(nameof(captureWidth));
+        _outWidth = captureWidth;
+        _outHeight = captureHeight;
+        _fps = Math.Clamp(fps, 1, 240);
+
+        if (!OperatingSystem.IsLinux())
+            throw new ScreenCaptureUnavailableException("Screen capture has no backend for this OS in this engine.");
+
+        try { _display = X11.XOpenDisplay(null); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            throw new ScreenCaptureUnavailableException("libX11 is not installed: " + ex.Message);
+        }
+        if (_display == IntPtr.Zero)
+            throw new ScreenCaptureUnavailableException(
+                $"No X display to capture (DISPLAY='{Environment.GetEnvironmentVariable("DISPLAY") ?? ""}').");
+
+        X11.EnsureErrorHandler();
+        int screens = X11.XScreenCount(_display);
+        int screen = monitorIndex >= 0 && monitorIndex < screens ? monitorIndex : X11.XDefaultScreen(_display);
+        _root = X11.XRootWindow(_display, screen);
+        _region = (0, 0, X11.XDisplayWidth(_display, screen), X11.XDisplayHeight(_display, screen));
+        AppLogger.Info("ScreenCapture",
+            $"X11 capture: screen {screen} {_region.W}x{_region.H} → {_outWidth}x{_outHeight}@{_fps}fps.");
+    }
+
+    public ScreenCaptureService(int width, int height, int fps)
+        : this(width, height, fps, cursorMode: 0, monitorIndex: 0) { }
+
+    /// <summary>The captured screen area in screen pixels.</summary>
+    public (int X, int Y, int W, int H) Region
+    {
+        get { lock (_gate) return _region; }
+    }
+
+    public int OutputWidth => _outWidth;
+    public int OutputHeight => _outHeight;
+    public long FramesCaptured => Interlocked.Read(ref _framesCaptured);
+    private long _framesCaptured;
+
+    public void Start(CancellationToken ct)
+    {
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (_thread != null) return;
+            _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var token = _cts.Token;
+            _thread = new Thread(() => CaptureLoop(token)) { IsBackground = true, Name = "ScreenCapture" };
+            _thread.Start();
+        }
+    }
+
+    private void CaptureLoop(CancellationToken ct)
+    {
+        var interval = TimeSpan.FromSeconds(1.0 / _fps);
+        var clock = Stopwatch.StartNew();
+        var next = TimeSpan.Zero;
+        int failures = 0;
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                var frame = Grab();
+                if (frame != null)
+                {
+                    failures = 0;
+                    Interlocked.Increment(ref _framesCaptured);
+                    try { FrameCaptured?.Invoke(frame); }
+                    catch (Exception ex) { AppLogger.Trace("[ScreenCapture] frame handler threw: " + ex.Message); }
+                    finally { frame.Dispose(); }
+                }
+                else if (++failures % 60 == 1)
+                {
+                    AppLogger.Warn("ScreenCapture", $"XGetImage failed ({failures} in a row): {X11.LastError}");
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("ScreenCapture", "Capture loop error: " + ex.Message);
+            }
+
+            next += interval;
+            var wait = next - clock.Elapsed;
+            if (wait > TimeSpan.Zero)
+            {
+                if (ct.WaitHandle.WaitOne(wait)) break;
+            }
+            else if (wait < -interval * 4)
+            {
+                // Far behind (slow grab): skip the missed ticks instead of bursting.
+                next = clock.Elapsed;
+            }
+        }
+    }
+
+    private CapturedFrame? Grab()
+    {
+        var (rx, ry, rw, rh) = Region;
+        IntPtr img = X11.XGetImage(_display, _root, rx, ry, (uint)rw, (uint)rh, X11.AllPlanes, X11.ZPixmap);
+        if (img == IntPtr.Zero) return null;
+        try
+        {
+            var xi = Marshal.PtrToStructure<X11.XImage>(img);
+            if (xi.bits_per_pixel != 32 || xi.byte_order != 0)
+                throw new ScreenCaptureUnavailableException(
+                    $"Unsupported X visual: {xi.bits_per_pixel} bits a pixel, byte order {xi.byte_order}.");
+
+            int stride = _outWidth * 4;
+            var bgra = new byte[stride * _outHeight];
+            var row = new byte[xi.bytes_per_line];
+            var xMap = new int[_outWidth];
+            for (int x = 0; x < _outWidth; x++) xMap[x] = (int)((long)x * xi.width / _outWidth) * 4;
+            int lastSrcY = -1;
+            for (int y = 0; y < _outHeight; y++)
+            {
+                int sy = (int)((long)y * xi.height / _outHeight);
+                if (sy != lastSrcY)
+                {
+                    Marshal.Copy(xi.data + sy * xi.bytes_per_line, row, 0, xi.bytes_per_line);
+                    lastSrcY = sy;
+                }
+                int o = y * stride;
+                for (int x = 0; x < _outWidth; x++, o += 4)
+                {
+                    int s = xMap[x];
+                    bgra[o] = row[s];
+                    bgra[o + 1] = row[s + 1];
+                    bgra[o + 2] = row[s + 2];
+                    bgra[o + 3] = 255;
+                }
+            }
+            return new CapturedFrame(_outWidth, _outHeight, stride, bgra, bgra.Length, Stopwatch.GetTimestamp());
+        }
+        finally
+        {
+            X11.XDestroyImage(img);
+        }
+    }
+
+    public void Dispose()
+    {
+        Thread? t;
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            t = _thread;
+            try { _cts?.Cancel(); } catch { }
+        }
+        if (t != null && t != Thread.CurrentThread) t.Join(2000);
+        _cts?.Dispose();
+        if (_display != IntPtr.Zero)
+        {
+            try { X11.XCloseDisplay(_display); } catch { }
+            _display = IntPtr.Zero;
+        }
+        FrameCaptured = null;
+    }
+
+    /// <summary>The few libX11 calls the grab needs.</summary>
+    private static class X11
+    {
+        private const string Lib = "libX11.so.6";
+        public const int ZPixmap = 2;
+        public const ulong AllPlanes = ~0UL;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct XImage
+        {
+            public int width, height, xoffset, format;
+            public IntPtr data;
+            public int byte_order, bitmap_unit, bitmap_bit_order, bitmap_pad, depth, bytes_per_line, bits_per_pixel;
+            public nuint red_mask, green_mask, blue_mask;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct XErrorEvent
+        {
+            public int type;
+            public IntPtr display;
+            public nuint resourceid;
+            public nuint serial;
+            public byte error_code, request_code, minor_code;
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate int XErrorHandler(IntPtr display, IntPtr errorEvent);
+
+        private static XErrorHandler? _handler;   // kept alive: libX11 calls through it
+        private static readonly object HandlerGate = new();
+
+        public static volatile string LastError = "";
+
+        /// <summary>
+        /// Xlib's default error handler ends the process; this one records the error instead, so a
+        /// failed grab (for example a screen resize mid-call) just returns no image.
+        /// </summary>
+        public static void EnsureErrorHandler()
+        {
+            lock (HandlerGate)
+            {
+                if (_handler != null) return;
+                _handler = (_, ev) =>
+                {
+                    var e = Marshal.PtrToStructure<XErrorEvent>(ev);
+                    LastError = $"X error {e.error_code} (request {e.request_code}.{e.minor_code})";
+                    return 0;
+                };
+                XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_handler));
+            }
+        }
+
+        [DllImport(Lib)] public static extern IntPtr XOpenDisplay(string? name);
+        [DllImport(Lib)] public static extern int XCloseDisplay(IntPtr display);
+        [DllImport(Lib)] public static extern int XScreenCount(IntPtr display);
+        [DllImport(Lib)] public static extern int XDefaultScreen(IntPtr display);
+        [DllImport(Lib)] public static extern ulong XRootWindow(IntPtr display, int screen);
+        [DllImport(Lib)] public static extern int XDisplayWidth(IntPtr display, int screen);
+        [DllImport(Lib)] public static extern int XDisplayHeight(IntPtr display, int screen);
+        [DllImport(Lib)] public static extern IntPtr XGetImage(IntPtr display, ulong drawable, int x, int y,
+            uint width, uint height, ulong planeMask, int format);
+        [DllImport(Lib)] public static extern int XDestroyImage(IntPtr image);
+        [DllImport(Lib)] private static extern IntPtr XSetErrorHandler(IntPtr handler);
+    }
+}
