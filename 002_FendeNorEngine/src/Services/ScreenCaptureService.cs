@@ -23,7 +23,7 @@ public sealed class ScreenCaptureService : IDisposable
     private static readonly object CoverArtGate = new();
     private static List<(byte[] Coverage, int Width, int Height)> _privacyCoverArt = new();
 
-    private readonly int _outWidth, _outHeight, _fps;
+    private int _outWidth, _outHeight, _fps;
     private readonly object _gate = new();
     private IntPtr _display;
     private ulong _root;
@@ -85,8 +85,25 @@ public sealed class ScreenCaptureService : IDisposable
         get { lock (_gate) return _region; }
     }
 
-    public int OutputWidth => _outWidth;
-    public int OutputHeight => _outHeight;
+    public int OutputWidth { get { lock (_gate) return _outWidth; } }
+    public int OutputHeight { get { lock (_gate) return _outHeight; } }
+    public int Fps { get { lock (_gate) return _fps; } }
+
+    /// <summary>Time the latest grab took, in ms (-1 before the first frame).</summary>
+    public int LastGrabMs { get; private set; } = -1;
+
+    /// <summary>Changes the size of the frames handed out, from the next frame on.</summary>
+    public void SetOutputSize(int width, int height)
+    {
+        if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width));
+        lock (_gate) { _outWidth = width; _outHeight = height; }
+    }
+
+    /// <summary>Changes the capture rate, from the next tick on.</summary>
+    public void SetFps(int fps)
+    {
+        lock (_gate) _fps = Math.Clamp(fps, 1, 240);
+    }
     public long FramesCaptured => Interlocked.Read(ref _framesCaptured);
     private long _framesCaptured;
 
@@ -105,7 +122,6 @@ public sealed class ScreenCaptureService : IDisposable
 
     private void CaptureLoop(CancellationToken ct)
     {
-        var interval = TimeSpan.FromSeconds(1.0 / _fps);
         var clock = Stopwatch.StartNew();
         var next = TimeSpan.Zero;
         int failures = 0;
@@ -113,7 +129,9 @@ public sealed class ScreenCaptureService : IDisposable
         {
             try
             {
+                long t0 = Stopwatch.GetTimestamp();
                 var frame = Grab();
+                LastGrabMs = (int)Stopwatch.GetElapsedTime(t0).TotalMilliseconds;
                 if (frame != null)
                 {
                     failures = 0;
@@ -132,6 +150,7 @@ public sealed class ScreenCaptureService : IDisposable
                 AppLogger.Warn("ScreenCapture", "Capture loop error: " + ex.Message);
             }
 
+            var interval = TimeSpan.FromSeconds(1.0 / Fps);
             next += interval;
             var wait = next - clock.Elapsed;
             if (wait > TimeSpan.Zero)
@@ -149,6 +168,8 @@ public sealed class ScreenCaptureService : IDisposable
     private CapturedFrame? Grab()
     {
         var (rx, ry, rw, rh) = Region;
+        int outW, outH;
+        lock (_gate) { outW = _outWidth; outH = _outHeight; }
         IntPtr img = X11.XGetImage(_display, _root, rx, ry, (uint)rw, (uint)rh, X11.AllPlanes, X11.ZPixmap);
         if (img == IntPtr.Zero) return null;
         try
@@ -158,22 +179,22 @@ public sealed class ScreenCaptureService : IDisposable
                 throw new ScreenCaptureUnavailableException(
                     $"Unsupported X visual: {xi.bits_per_pixel} bits a pixel, byte order {xi.byte_order}.");
 
-            int stride = _outWidth * 4;
-            var bgra = new byte[stride * _outHeight];
+            int stride = outW * 4;
+            var bgra = new byte[stride * outH];
             var row = new byte[xi.bytes_per_line];
-            var xMap = new int[_outWidth];
-            for (int x = 0; x < _outWidth; x++) xMap[x] = (int)((long)x * xi.width / _outWidth) * 4;
+            var xMap = new int[outW];
+            for (int x = 0; x < outW; x++) xMap[x] = (int)((long)x * xi.width / outW) * 4;
             int lastSrcY = -1;
-            for (int y = 0; y < _outHeight; y++)
+            for (int y = 0; y < outH; y++)
             {
-                int sy = (int)((long)y * xi.height / _outHeight);
+                int sy = (int)((long)y * xi.height / outH);
                 if (sy != lastSrcY)
                 {
                     Marshal.Copy(xi.data + sy * xi.bytes_per_line, row, 0, xi.bytes_per_line);
                     lastSrcY = sy;
                 }
                 int o = y * stride;
-                for (int x = 0; x < _outWidth; x++, o += 4)
+                for (int x = 0; x < outW; x++, o += 4)
                 {
                     int s = xMap[x];
                     bgra[o] = row[s];
@@ -182,7 +203,7 @@ public sealed class ScreenCaptureService : IDisposable
                     bgra[o + 3] = 255;
                 }
             }
-            return new CapturedFrame(_outWidth, _outHeight, stride, bgra, bgra.Length, Stopwatch.GetTimestamp());
+            return new CapturedFrame(outW, outH, stride, bgra, bgra.Length, Stopwatch.GetTimestamp());
         }
         finally
         {

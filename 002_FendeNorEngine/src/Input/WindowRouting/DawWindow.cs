@@ -27,6 +27,12 @@ public sealed class DawWindow
     /// <summary>Window title as the OS reports it.</summary>
     public string Title { get; init; } = "";
 
+    /// <summary>Window rectangle in screen pixels.</summary>
+    public int Left { get; init; }
+    public int Top { get; init; }
+    public int Width { get; init; }
+    public int Height { get; init; }
+
     /// <summary>Title when there is one, else the kind's name.</summary>
     public string DisplayName() => string.IsNullOrWhiteSpace(Title) ? Kind.ToString() : Title.Trim();
 }

@@ -1,0 +1,108 @@
+using System.Buffers.Binary;
+
+namespace FendeNor.Engine.Network;
+
+/// <summary>
+/// Message-channel payloads between viewer and host (first byte = type; little-endian integers).
+/// Annotation (78, 79) and file-transfer (80-82) packets share the channel with their own layouts.
+/// </summary>
+internal static class StreamMessages
+{
+    // viewer → host
+    public const byte ViewerHello = 1;        // flags (bit 0 = no video), utf8 username
+    public const byte Voice = 2;              // frameMs, seq, u16 len, opus, u16 len, previous opus
+    public const byte CursorColor = 3;        // colour index
+    public const byte ControllerLayout = 4;   // utf8 json
+    public const byte IntraRefresh = 5;       // 0/1
+    public const byte PointerMove = 10;       // f32 nx, f32 ny
+    public const byte PointerButton = 11;     // button, down, f32 nx, f32 ny
+    public const byte PointerWheel = 12;      // i16 delta, f32 nx, f32 ny
+    public const byte Key = 13;               // u16 key code, down
+    public const byte Midi = 14;              // status, data1, data2
+    // host → viewer
+    public const byte HostStats = 30;         // i16 capture ms, i16 encode ms, i16 buffer ms
+    public const byte CursorColorRoster = 31; // u16 mask of taken colours
+    public const byte CursorColorAssigned = 32; // colour index given to this viewer
+
+    public static byte[] Text(byte type, string text)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
+        var m = new byte[1 + bytes.Length];
+        m[0] = type;
+        bytes.CopyTo(m, 1);
+        return m;
+    }
+
+    public static string ReadText(byte[] m) => System.Text.Encoding.UTF8.GetString(m, 1, m.Length - 1);
+
+    public static byte[] BuildVoice(byte[] opus, int frameMs, byte seq, byte[]? previous)
+    {
+        previous ??= Array.Empty<byte>();
+        var m = new byte[3 + 2 + opus.Length + 2 + previous.Length];
+        m[0] = Voice;
+        m[1] = (byte)Math.Clamp(frameMs, 0, 255);
+        m[2] = seq;
+        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(3), (ushort)opus.Length);
+        opus.CopyTo(m, 5);
+        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(5 + opus.Length), (ushort)previous.Length);
+        previous.CopyTo(m, 7 + opus.Length);
+        return m;
+    }
+
+    public static bool TryReadVoice(byte[] m, out byte[] opus, out int frameMs, out byte seq, out byte[]? previous)
+    {
+        opus = Array.Empty<byte>(); frameMs = 0; seq = 0; previous = null;
+        if (m.Length < 7 || m[0] != Voice) return false;
+        int len = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(3));
+        if (m.Length < 7 + len) return false;
+        int prevLen = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(5 + len));
+        if (m.Length < 7 + len + prevLen) return false;
+        frameMs = m[1];
+        seq = m[2];
+        opus = m.AsSpan(5, len).ToArray();
+        previous = prevLen > 0 ? m.AsSpan(7 + len, prevLen).ToArray() : null;
+        return true;
+    }
+
+    public static byte[] BuildPointer(byte type, float nx, float ny, byte a = 0, byte b = 0, short delta = 0)
+    {
+        switch (type)
+        {
+            case PointerMove:
+            {
+                var m = new byte[9];
+                m[0] = type;
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(1), nx);
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(5), ny);
+                return m;
+            }
+            case PointerButton:
+            {
+                var m = new byte[11];
+                m[0] = type; m[1] = a; m[2] = b;
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(3), nx);
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(7), ny);
+                return m;
+            }
+            default:
+            {
+                var m = new byte[11];
+                m[0] = PointerWheel;
+                BinaryPrimitives.WriteInt16LittleEndian(m.AsSpan(1), delta);
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(3), nx);
+                BinaryPrimitives.WriteSingleLittleEndian(m.AsSpan(7), ny);
+                return m;
+            }
+        }
+    }
+
+    public static byte[] BuildHostStats(int captureMs, int encodeMs, int bufferMs)
+    {
+        var m = new byte[7];
+        m[0] = HostStats;
+        BinaryPrimitives.WriteInt16LittleEndian(m.AsSpan(1), (short)Math.Clamp(captureMs, -1, short.MaxValue));
+        BinaryPrimitives.WriteInt16LittleEndian(m.AsSpan(3), (short)Math.Clamp(encodeMs, -1, short.MaxValue));
+        BinaryPrimitives.WriteInt16LittleEndian(m.AsSpan(5), (short)Math.Clamp(bufferMs, -1, short.MaxValue));
+        return m;
+    }
+}
