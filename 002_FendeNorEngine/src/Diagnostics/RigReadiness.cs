@@ -78,7 +78,7 @@ public static class RigReadiness
             Level = Tier.Fair,
             Gpu = gpu,
             Encoder = "Software (raw video)",
-            Detail = "No hardware video encoder: " + (EncoderSettings.HardwareUnavailableReason ?? "none found")
+            Detail = "No hardware video encoder: " + (EncoderSettings.HardwareUnavailableReason ?? "none found").TrimEnd('.')
                      + ". Streams use uncompressed video, which needs a fast connection.",
             FixableInSettings = false,
         };
