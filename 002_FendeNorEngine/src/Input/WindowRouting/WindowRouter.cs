@@ -26,8 +26,8 @@ public sealed class WindowRouter
     public RoutedInput Route(string viewerId, float nx, float ny)
     {
         var (rx, ry, rw, rh) = _captureRegion();
-        int sx = rx + (int)Math.Round(Math.Clamp(nx, 0f, 1f) * Math.Max(0, rw - 1));
-        int sy = ry + (int)Math.Round(Math.Clamp(ny, 0f, 1f) * Math.Max(0, rh - 1));
+        int sx = rx + Math.Min(Math.Max(0, rw - 1), (int)(Math.Clamp(nx, 0f, 1f) * rw));
+        int sy = ry + Math.Min(Math.Max(0, rh - 1), (int)(Math.Clamp(ny, 0f, 1f) * rh));
 
         if (!Map.ConcurrentInput && !TakeTurn(viewerId))
             return new RoutedInput { Action = RouteAction.Drop, Decision = RouteDecision.OwnedByOther, ScreenX = sx, ScreenY = sy };
