@@ -146,6 +146,17 @@ public sealed class FLStudioHostService : IDisposable
 
     public (int X, int Y, int W, int H) GetCaptureRegion() => _capture.Region;
 
+    private PublicWatchServer? _publicWatch;
+
+    /// <summary>Feeds the browser watch link from this host's capture (null detaches it).</summary>
+    public void AttachPublicWatch(PublicWatchServer? server)
+    {
+        if (ReferenceEquals(_publicWatch, server)) return;
+        _publicWatch?.AttachSource(null);
+        _publicWatch = server;
+        server?.AttachSource(_capture);
+    }
+
     public void SetHostUsername(string username) => _hostUsername = username ?? "";
 
     public void RegisterViewerUsername(string viewerId, string username)
@@ -396,6 +407,7 @@ public sealed class FLStudioHostService : IDisposable
         if (_disposed) return;
         _disposed = true;
         try { _cts.Cancel(); } catch { }
+        try { _publicWatch?.AttachSource(null); } catch { }
         try { _capture.Dispose(); } catch { }
         try { _encoder.Dispose(); } catch { }
         try { InputService?.Dispose(); } catch { }
