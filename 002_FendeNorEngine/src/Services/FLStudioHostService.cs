@@ -17,7 +17,7 @@ namespace FendeNor.Engine.Services;
 /// </summary>
 public sealed class FLStudioHostService : IDisposable
 {
-    private const int CursorPaletteSize = 16;
+    private static readonly int CursorPaletteSize = OwnershipOutlineBuilder.PaletteSize;
 
     private readonly StreamingTier _tier;
     private readonly ScreenCaptureService _capture;
