@@ -128,14 +128,28 @@ public sealed class PublicWatchServer : IDisposable
         long now = Environment.TickCount64;
         if (now - Interlocked.Read(ref _lastCopyTicks) < FrameInterval.TotalMilliseconds) return;
         Interlocked.Exchange(ref _lastCopyTicks, now);
-        var png = PngWriter.EncodeBgra(frame.Data, frame.Width, frame.Height, frame.Stride);
-        lock (_frameGate)
+        if (Interlocked.Exchange(ref _encoding, 1) == 1) return;
+        // Each capture allocates its own pixel array, so it stays valid after the frame is released;
+        // the PNG is made off the capture thread.
+        var (data, w, h, stride) = (frame.Data, frame.Width, frame.Height, frame.Stride);
+        _ = Task.Run(() =>
         {
-            _latestPng = png;
-            _latestFrameNo++;
-            Monitor.PulseAll(_frameGate);
-        }
+            try
+            {
+                var png = PngWriter.EncodeBgra(data, w, h, stride);
+                lock (_frameGate)
+                {
+                    _latestPng = png;
+                    _latestFrameNo++;
+                    Monitor.PulseAll(_frameGate);
+                }
+            }
+            catch (Exception ex) { AppLogger.Trace("[PublicWatch] frame encode failed: " + ex.Message); }
+            finally { Interlocked.Exchange(ref _encoding, 0); }
+        });
     }
+
+    private int _encoding;
 
     private async Task AcceptLoopAsync(TcpListener listener, CancellationToken ct)
     {
