@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using FendeNor.Engine.Input.WindowRouting;
+using FendeNor.Engine.Interop;
 
 namespace FendeNor.Engine.Input;
 
@@ -36,6 +37,7 @@ internal sealed class X11Desktop : IDisposable
                 error = "the X server has no XTest extension";
                 return null;
             }
+            X11ErrorTrap.Register(d);
             return new X11Desktop(d);
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
@@ -154,7 +156,12 @@ internal sealed class X11Desktop : IDisposable
 
     public void Dispose()
     {
-        if (_display != IntPtr.Zero) { XCloseDisplay(_display); _display = IntPtr.Zero; }
+        if (_display != IntPtr.Zero)
+        {
+            X11ErrorTrap.Unregister(_display);
+            XCloseDisplay(_display);
+            _display = IntPtr.Zero;
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using FendeNor.Engine.Diagnostics;
 using FendeNor.Engine.Encoding;
+using FendeNor.Engine.Interop;
 
 namespace FendeNor.Engine.Services;
 
@@ -67,7 +68,7 @@ public sealed class ScreenCaptureService : IDisposable
             throw new ScreenCaptureUnavailableException(
                 $"No X display to capture (DISPLAY='{Environment.GetEnvironmentVariable("DISPLAY") ?? ""}').");
 
-        X11.EnsureErrorHandler();
+        X11ErrorTrap.Register(_display);
         int screens = X11.XScreenCount(_display);
         int screen = monitorIndex >= 0 && monitorIndex < screens ? monitorIndex : X11.XDefaultScreen(_display);
         _root = X11.XRootWindow(_display, screen);
@@ -142,7 +143,7 @@ public sealed class ScreenCaptureService : IDisposable
                 }
                 else if (++failures % 60 == 1)
                 {
-                    AppLogger.Warn("ScreenCapture", $"XGetImage failed ({failures} in a row): {X11.LastError}");
+                    AppLogger.Warn("ScreenCapture", $"XGetImage failed ({failures} in a row): {X11ErrorTrap.LastError}");
                 }
             }
             catch (Exception ex)
@@ -225,6 +226,7 @@ public sealed class ScreenCaptureService : IDisposable
         _cts?.Dispose();
         if (_display != IntPtr.Zero)
         {
+            X11ErrorTrap.Unregister(_display);
             try { X11.XCloseDisplay(_display); } catch { }
             _display = IntPtr.Zero;
         }
@@ -247,43 +249,6 @@ public sealed class ScreenCaptureService : IDisposable
             public nuint red_mask, green_mask, blue_mask;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        private struct XErrorEvent
-        {
-            public int type;
-            public IntPtr display;
-            public nuint resourceid;
-            public nuint serial;
-            public byte error_code, request_code, minor_code;
-        }
-
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate int XErrorHandler(IntPtr display, IntPtr errorEvent);
-
-        private static XErrorHandler? _handler;   // kept alive: libX11 calls through it
-        private static readonly object HandlerGate = new();
-
-        public static volatile string LastError = "";
-
-        /// <summary>
-        /// Xlib's default error handler ends the process; this one records the error instead, so a
-        /// failed grab (for example a screen resize mid-call) just returns no image.
-        /// </summary>
-        public static void EnsureErrorHandler()
-        {
-            lock (HandlerGate)
-            {
-                if (_handler != null) return;
-                _handler = (_, ev) =>
-                {
-                    var e = Marshal.PtrToStructure<XErrorEvent>(ev);
-                    LastError = $"X error {e.error_code} (request {e.request_code}.{e.minor_code})";
-                    return 0;
-                };
-                XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_handler));
-            }
-        }
-
         [DllImport(Lib)] public static extern IntPtr XOpenDisplay(string? name);
         [DllImport(Lib)] public static extern int XCloseDisplay(IntPtr display);
         [DllImport(Lib)] public static extern int XScreenCount(IntPtr display);
@@ -294,6 +259,5 @@ public sealed class ScreenCaptureService : IDisposable
         [DllImport(Lib)] public static extern IntPtr XGetImage(IntPtr display, ulong drawable, int x, int y,
             uint width, uint height, ulong planeMask, int format);
         [DllImport(Lib)] public static extern int XDestroyImage(IntPtr image);
-        [DllImport(Lib)] private static extern IntPtr XSetErrorHandler(IntPtr handler);
     }
 }
