@@ -23,6 +23,8 @@ internal static class StreamMessages
     public const byte HostStats = 30;         // i16 capture ms, i16 encode ms, i16 buffer ms
     public const byte CursorColorRoster = 31; // u16 mask of taken colours
     public const byte CursorColorAssigned = 32; // colour index given to this viewer
+    public const byte DawState = 33;          // 1 = a DAW window is open on the host
+    public const byte HostCooldown = 34;      // u16 ms viewer input stays paused (host is using the mouse)
 
     public static byte[] Text(byte type, string text)
     {

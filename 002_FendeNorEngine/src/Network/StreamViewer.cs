@@ -53,6 +53,10 @@ public sealed class StreamViewer : IDisposable
     public event Action<byte[]>? UdpHintReady;
     /// <summary>ACK of a file sent with <see cref="SendAudioFile"/>: transfer id, status, message.</summary>
     public event Action<int, FileTransferProtocol.AckStatus, string>? AudioFileAckReceived;
+    /// <summary>Whether a DAW window is open on the host (false: show "the host's DAW is not open").</summary>
+    public event Action<bool>? HostDawOpenChanged;
+    /// <summary>The host took the mouse back: viewer input is paused for this many ms.</summary>
+    public event Action<int>? HostCooldownStarted;
     /// <summary>Another viewer's annotation stroke, relayed by the host.</summary>
     public event Action<AnnotationProtocol.Stroke>? AnnotationStrokeReceived;
     /// <summary>Another viewer switched annotation mode (viewer id, on).</summary>
@@ -185,6 +189,12 @@ public sealed class StreamViewer : IDisposable
                     break;
                 case StreamMessages.CursorColorRoster when m.Length >= 3:
                     CursorColorRosterReceived?.Invoke(BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)));
+                    break;
+                case StreamMessages.DawState when m.Length >= 2:
+                    HostDawOpenChanged?.Invoke(m[1] != 0);
+                    break;
+                case StreamMessages.HostCooldown when m.Length >= 3:
+                    HostCooldownStarted?.Invoke(BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)));
                     break;
                 case StreamMessages.CursorColorAssigned when m.Length >= 2:
                     CursorColorAssigned?.Invoke(m[1]);

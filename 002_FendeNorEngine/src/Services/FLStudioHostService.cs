@@ -50,7 +50,23 @@ public sealed class FLStudioHostService : IDisposable
         Broadcaster.ViewerMessageReceived += OnViewerMessage;
         AudioFileDrop.DropCompleted += OnDropCompleted;
         InputService = new RemoteInputService(() => GetCaptureRegion());
-        InputService.DawWindowsChanged += w => DawWindowsChanged?.Invoke(w);
+        InputService.DawWindowsChanged += w =>
+        {
+            bool open = w.Count > 0;
+            if (open != _dawOpen)
+            {
+                _dawOpen = open;
+                Broadcaster.Broadcast(new[] { StreamMessages.DawState, (byte)(open ? 1 : 0) });
+            }
+            DawWindowsChanged?.Invoke(w);
+        };
+        InputService.HostCooldownStarted += d =>
+        {
+            var m = new byte[3];
+            m[0] = StreamMessages.HostCooldown;
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(1), (ushort)Math.Min(ushort.MaxValue, d.TotalMilliseconds));
+            Broadcaster.Broadcast(m);
+        };
         InputService.ColorForViewer = id => _cursorColors.TryGetValue(id, out var c) ? c : (byte)0;
         InputService.NameForViewer = id => _usernames.TryGetValue(id, out var n) ? n : id;
     }
@@ -105,6 +121,8 @@ public sealed class FLStudioHostService : IDisposable
     }
 
     private int _outW, _outH;
+    /// <summary>Whether a DAW window is open; null until the window poll has run (no poll = unknown, nothing is sent).</summary>
+    private bool? _dawOpen;
 
     public StreamBroadcaster Broadcaster { get; }
     public RemoteInputService? InputService { get; }
@@ -280,6 +298,7 @@ public sealed class FLStudioHostService : IDisposable
     private void OnViewerLinked(string viewerId)
     {
         AssignColor(viewerId, null);
+        if (_dawOpen is { } open) Broadcaster.SendTo(viewerId, new[] { StreamMessages.DawState, (byte)(open ? 1 : 0) });
         StatusChanged?.Invoke($"{NameOf(viewerId)} is watching.");
         ViewerConnected?.Invoke(viewerId);
     }

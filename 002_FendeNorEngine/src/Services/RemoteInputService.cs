@@ -103,6 +103,8 @@ public sealed class RemoteInputService : IDisposable
     public event Action<string>? MultiCursorDeactivated;
     public event Action<string, int, FlMultiCursorService.CursorShape?>? ViewerCursorShapeChanged;
     internal event Action<List<DawWindow>>? DawWindowsChanged;
+    /// <summary>The host's own input started a cooldown (raised on the input thread).</summary>
+    internal event Action<TimeSpan>? HostCooldownStarted;
     /// <summary>Raised for each viewer event that passed every check and was performed.</summary>
     internal event Action<string, RemoteInputEvent, RoutedInput>? InputInjected;
 
@@ -201,7 +203,7 @@ public sealed class RemoteInputService : IDisposable
         (int X, int Y) injectedAt = (-1, -1);
         (int X, int Y, uint Mask)? lastHost = null;
         long nextWindowPoll = 0;
-        List<DawWindow> lastWindows = new();
+        List<DawWindow>? lastWindows = null;
         string titleNeedle = (DawTargetSettings.ActiveProfile ?? DawProfiles.FlStudio).TitleContains;
 
         while (!ct.IsCancellationRequested)
@@ -212,7 +214,7 @@ public sealed class RemoteInputService : IDisposable
                 {
                     nextWindowPoll = Environment.TickCount64 + (long)WindowPoll.TotalMilliseconds;
                     var windows = desktop.ListWindows(titleNeedle);
-                    if (!SameWindows(windows, lastWindows))
+                    if (lastWindows == null || !SameWindows(windows, lastWindows))
                     {
                         lastWindows = windows;
                         WindowRouter.Map.SetWindows(windows);
@@ -224,7 +226,11 @@ public sealed class RemoteInputService : IDisposable
                 {
                     var p = desktop.QueryPointer();
                     if (lastHost is { } prev && IsHostActivity(prev, p, injectedAt, desktop, heldKeys))
+                    {
+                        bool wasActive = HostCooldownActive;
                         Interlocked.Exchange(ref _cooldownUntilTicks, Environment.TickCount64 + (long)HostCooldown.TotalMilliseconds);
+                        if (!wasActive) HostCooldownStarted?.Invoke(HostCooldown);
+                    }
                     lastHost = p;
                 }
 
