@@ -25,6 +25,7 @@ internal static class StreamMessages
     public const byte CursorColorAssigned = 32; // colour index given to this viewer
     public const byte DawState = 33;          // 1 = a DAW window is open on the host
     public const byte HostCooldown = 34;      // u16 ms viewer input stays paused (host is using the mouse)
+    public const byte SpeakerVoice = 35;      // u8 id length, utf8 speaker id, frameMs, seq, u16 len, opus
 
     public static byte[] Text(byte type, string text)
     {
@@ -63,6 +64,38 @@ internal static class StreamMessages
         seq = m[2];
         opus = m.AsSpan(5, len).ToArray();
         previous = prevLen > 0 ? m.AsSpan(7 + len, prevLen).ToArray() : null;
+        return true;
+    }
+
+    public static byte[] BuildSpeakerVoice(string speakerId, byte[] opus, int frameMs, byte seq)
+    {
+        var id = System.Text.Encoding.UTF8.GetBytes(speakerId ?? "");
+        if (id.Length > 255) id = id[..255];
+        var m = new byte[2 + id.Length + 4 + opus.Length];
+        m[0] = SpeakerVoice;
+        m[1] = (byte)id.Length;
+        id.CopyTo(m, 2);
+        int at = 2 + id.Length;
+        m[at] = (byte)Math.Clamp(frameMs, 0, 255);
+        m[at + 1] = seq;
+        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(at + 2), (ushort)opus.Length);
+        opus.CopyTo(m, at + 4);
+        return m;
+    }
+
+    public static bool TryReadSpeakerVoice(byte[] m, out string speakerId, out byte[] opus, out int frameMs, out byte seq)
+    {
+        speakerId = ""; opus = Array.Empty<byte>(); frameMs = 0; seq = 0;
+        if (m.Length < 2 || m[0] != SpeakerVoice) return false;
+        int idLen = m[1];
+        int at = 2 + idLen;
+        if (m.Length < at + 4) return false;
+        int len = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(at + 2));
+        if (m.Length < at + 4 + len) return false;
+        speakerId = System.Text.Encoding.UTF8.GetString(m, 2, idLen);
+        frameMs = m[at];
+        seq = m[at + 1];
+        opus = m.AsSpan(at + 4, len).ToArray();
         return true;
     }
 

@@ -57,6 +57,8 @@ public sealed class StreamViewer : IDisposable
     public event Action<bool>? HostDawOpenChanged;
     /// <summary>The host took the mouse back: viewer input is paused for this many ms.</summary>
     public event Action<int>? HostCooldownStarted;
+    /// <summary>Voice from the host or another viewer: speaker id, Opus packet, frame ms, sequence.</summary>
+    public event Action<string, byte[], int, byte>? VoiceReceived;
     /// <summary>Another viewer's annotation stroke, relayed by the host.</summary>
     public event Action<AnnotationProtocol.Stroke>? AnnotationStrokeReceived;
     /// <summary>Another viewer switched annotation mode (viewer id, on).</summary>
@@ -189,6 +191,10 @@ public sealed class StreamViewer : IDisposable
                     break;
                 case StreamMessages.CursorColorRoster when m.Length >= 3:
                     CursorColorRosterReceived?.Invoke(BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)));
+                    break;
+                case StreamMessages.SpeakerVoice:
+                    if (StreamMessages.TryReadSpeakerVoice(m, out var speaker, out var packet, out var ms, out var vseq))
+                        VoiceReceived?.Invoke(speaker, packet, ms, vseq);
                     break;
                 case StreamMessages.DawState when m.Length >= 2:
                     HostDawOpenChanged?.Invoke(m[1] != 0);

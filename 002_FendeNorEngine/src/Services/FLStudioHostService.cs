@@ -277,6 +277,13 @@ public sealed class FLStudioHostService : IDisposable
         StreamDiagnostics.AudioReason = _audioEnabled ? "Host audio capture is not available in this build." : null;
     }
 
+    /// <summary>Sends the host's own voice (one Opus packet) to every viewer, tagged with <paramref name="speakerId"/>.</summary>
+    public void BroadcastVoice(string speakerId, byte[] opus, int frameMs, byte seq)
+    {
+        if (opus == null || opus.Length == 0) return;
+        Broadcaster.Broadcast(StreamMessages.BuildSpeakerVoice(speakerId, opus, frameMs, seq));
+    }
+
     public void ConfigureRemoteMidi(bool enabled, string? outputDevice)
     {
         _remoteMidiEnabled = enabled;
@@ -324,7 +331,11 @@ public sealed class FLStudioHostService : IDisposable
                 break;
             case StreamMessages.Voice:
                 if (StreamMessages.TryReadVoice(m, out var opus, out var frameMs, out var seq, out var prev))
+                {
                     ViewerVoiceReceived?.Invoke(viewerId, opus, frameMs, seq, prev);
+                    // Everyone else in the session hears this viewer too.
+                    Broadcaster.Broadcast(StreamMessages.BuildSpeakerVoice(viewerId, opus, frameMs, seq), viewerId);
+                }
                 break;
             case StreamMessages.CursorColor when m.Length >= 2:
                 AssignColor(viewerId, m[1]);
