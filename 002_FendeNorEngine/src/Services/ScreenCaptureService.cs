@@ -105,6 +105,7 @@ public sealed class ScreenCaptureService : IDisposable
     {
         lock (_gate) _fps = Math.Clamp(fps, 1, 240);
     }
+
     public long FramesCaptured => Interlocked.Read(ref _framesCaptured);
     private long _framesCaptured;
 
@@ -148,7 +149,7 @@ public sealed class ScreenCaptureService : IDisposable
             }
             catch (Exception ex)
             {
-                AppLogger.Warn("ScreenCapture", "Capture loop error: " + ex.Message);
+                if (++failures % 60 == 1) AppLogger.Warn("ScreenCapture", $"Capture failed ({failures} in a row): {ex.Message}");
             }
 
             var interval = TimeSpan.FromSeconds(1.0 / Fps);
