@@ -19,7 +19,8 @@ public static class AnnotationProtocol
     internal const int MaxPointsPerPacket = 64;
 
     public enum Phase : byte { Begin = 0, Move = 1, End = 2 }
-    public enum Tool  : byte { Pen = 0, LaserLine = 1, LaserDot = 2, Eraser = 3 }
+    /// <summary>Wire values 0..3. Pencil and Laser are the toolbar's names for Pen and LaserLine.</summary>
+    public enum Tool  : byte { Pen = 0, LaserLine = 1, LaserDot = 2, Eraser = 3, Pencil = Pen, Laser = LaserLine }
 
     internal static byte[] BuildStrokePacket(
         string viewerId, uint strokeId, Tool tool, Phase phase, byte colorIndex,
@@ -122,7 +123,7 @@ public static class AnnotationProtocol
     }
 
     private static string ReadViewerId(byte[] buffer, int at)
-        => Encoding.ASCII.GetString(buffer, at, ViewerIdBytes).TrimEnd('\0');
+        => System.Text.Encoding.ASCII.GetString(buffer, at, ViewerIdBytes).TrimEnd('\0');
 
     public sealed record Stroke(
         string ViewerId, uint StrokeId, Tool Tool, Phase Phase, byte ColorIndex, (float X, float Y)[] Points);
