@@ -1001,7 +1001,7 @@ public partial class OverlayShellWindow : Window
     }
 
     [HideStrings]
-    private sealed class WpfElasticEaseOut : Easing
+    internal sealed class WpfElasticEaseOut : Easing
     {
         public override double Ease(double progress)
         {

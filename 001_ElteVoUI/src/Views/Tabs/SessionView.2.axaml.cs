@@ -402,7 +402,7 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
             var resolved = ElteVo.UI.Controls.Avatars.Resolve(
                 newP.Username, PostRefresh);
             bool photoSet = ElteVo.UI.Controls.Avatars.FillEllipse(
-                bgEllipse, newP.ColorHex, resolved.PhotoUrl);
+                bgEllipse, newP.ColorHex, resolved.Pfp);
             initial.IsVisible = !photoSet;
             // The initial is shown only when no photo was set; an empty name falls back to "?".
             initial.Text = photoSet
@@ -413,13 +413,13 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
             ElteVo.UI.Controls.Avatars.ApplyFrameOverlay(
                 slotCard,
                 newP.IsCurrentUser ? null : newP.Username,
-                avatarDiameter: 50,
-                onPhotoLoaded: PostRefresh);
+                size: 50,
+                onResolved: PostRefresh);
             ElteVo.UI.Controls.Avatars.ApplyEffectOverlay(
                 slotCard,
                 newP.IsCurrentUser ? null : newP.Username,
-                avatarDiameter: 50,
-                onPhotoLoaded: PostRefresh);
+                size: 50,
+                onResolved: PostRefresh);
 
             nameLabel.Text = newP.Name;
             MutedBadge(i).IsVisible = IsParticipantMuted(newP);

@@ -36,10 +36,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using ChatMessage = ElteVo.Core.Engine.ChatMessage;
-using ClipboardContentFormat = global::Avalonia.Input.Platform.ClipboardContentFormat;
-using Clipboard = global::Avalonia.Input.Platform.Clipboard;
 using Program = ElteVo.Program;
+using WpfElasticEaseOut = ElteVo.UI.Views.OverlayShellWindow.WpfElasticEaseOut;
 
 namespace ElteVo.UI.Views.Tabs;
 

@@ -107,7 +107,7 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
         Avalonia.Threading.Dispatcher.UIThread.Post(UpdateFlPluginStatusUi);
     }
 
-    internal static Avalonia.Controls.Border CreateTabUnderline(double w, string hex, double x, double y)
+    internal static Avalonia.Controls.Border MakeLine(double w, string hex, double x, double y)
     {
         return new Avalonia.Controls.Border
         {

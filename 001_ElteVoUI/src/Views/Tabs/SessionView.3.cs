@@ -23,10 +23,10 @@ public partial class SessionView
     /// </summary>
     private void BuildVoiceInputTab()
     {
-        var voice = Services.Voice.VoiceManager.Instance;
+        var voice = ElteVo.Services.Voice.VoiceManager.Instance;
         VoiceInputPanel.Children.Clear();
 
-        var unlocked = Services.Voice.VoiceManager.VoiceEffectsUnlocked;
+        var unlocked = ElteVo.Services.Voice.VoiceManager.VoiceEffectsUnlocked;
 
         // The voice changer is a Pro feature. It stays visible on Free (so the feature is
         // discoverable and the control doesn't vanish), just locked, with only "none"
@@ -37,7 +37,7 @@ public partial class SessionView
             : "Pro feature. Everyone in the session hears the effect you pick."));
 
         _fxCombo = new ComboBox { Height = 36, HorizontalAlignment = HorizontalAlignment.Stretch };
-        foreach (var fx in Services.Voice.VoiceEffects.Catalog)
+        foreach (var fx in ElteVo.Services.Voice.VoiceEffects.Catalog)
         {
             _fxCombo.Items.Add(new ComboBoxItem
             {
@@ -139,7 +139,7 @@ public partial class SessionView
     private void SyncFxCombo()
     {
         if (_fxCombo == null) return;
-        var id = Services.Voice.VoiceManager.Instance.VoiceEffectId;
+        var id = ElteVo.Services.Voice.VoiceManager.Instance.VoiceEffectId;
         foreach (var item in _fxCombo.Items)
         {
             if (item is ComboBoxItem cbi && cbi.Tag as string == id)
@@ -209,7 +209,7 @@ public partial class SessionView
     /// </summary>
     private void ApplyVoiceButtonState()
     {
-        var voice = Services.Voice.VoiceManager.Instance;
+        var voice = ElteVo.Services.Voice.VoiceManager.Instance;
         var deafened = voice.Deafened;
         // Deafened implies muted even if the mic is enabled, so the slash and the local ring
         // follow deafen as well as mute.

@@ -39,10 +39,6 @@ namespace ElteVo.UI.Views.Tabs
 
         private bool _streamSettingsOpen;
         private bool _suppressToggleEvents;
-        private EventHandler _pluginInstancesHandler;
-        private readonly string[] _linkSlotUserIds = new string[4];
-        private readonly string[] _linkSlotUserNames = { "Slot 1", "Slot 2", "Slot 3", "Slot 4" };
-        private bool _suppressLinkEvents;
         private FriendsManager _fm;
         private bool _watchStreamLive;
         private bool _inMultiSession;
