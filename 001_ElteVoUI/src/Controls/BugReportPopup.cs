@@ -17,8 +17,8 @@ namespace ElteVo.UI.Controls
     internal static class BugReportPopup
     {
         /// <summary>
-        /// Guards against opening a second report dialog; it is cleared only by Cancel and by a
-        /// successful send.
+        /// Guards against opening a second report dialog; it is cleared by Cancel, a backdrop click
+        /// and a successful send.
         /// </summary>
         private static bool _open;
 
@@ -27,14 +27,14 @@ namespace ElteVo.UI.Controls
             if (_open)
                 return;
 
-            var modal = SettingsModal.Open(440, null);
+            var modal = SettingsModal.Open(440, () => { _open = false; return true; });
             // When no modal opens, the flag stays false and nothing is built.
             if (modal == null)
                 return;
 
             _open = true;
-            var body = modal.Value.body;
-            Action close = modal.Value.close;
+            var body = modal.Value.Body;
+            Action close = modal.Value.Close;
 
             body.Children.Add(SettingsModal.Heading("Send a bug report"));
             body.Children.Add(SettingsModal.SubText(

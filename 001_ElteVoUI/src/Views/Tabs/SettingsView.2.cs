@@ -332,7 +332,7 @@ public partial class SettingsView : UserControl
                 AccountRankHost.Children.Clear();
                 AccountRankHost.Children.Add(ProfileCard.BuildProgressionFor(data, u.Username, color));
                 AccountBadgeRow.Children.Clear();
-                var row = ProfileBadges.TryBuildMany(data.DisplayBadges, size: 15, spacing: 5, maxShown: 3);
+                var row = ProfileBadges.TryBuildMany(data.DisplayBadges, size: 15, gap: 5, max: 3);
                 if (row is not null) AccountBadgeRow.Children.Add(row);
             }
             catch { }
@@ -360,7 +360,7 @@ public partial class SettingsView : UserControl
             : "?").ToUpperInvariant();
 
         // Passing this method as the callback redraws the card once the remote image has loaded.
-        var (_, accentColor, picUrl) = Avatars.Resolve(u.Username, onImageLoaded: RefreshAccountCard);
+        var (_, accentColor, picUrl) = Avatars.Resolve(u.Username, onResolved: RefreshAccountCard);
         var imgLoaded = Avatars.FillEllipse(UserAvatar, accentColor, string.IsNullOrEmpty(u.ProfilePic) ? picUrl : u.ProfilePic);
         UserAvatarInitialText.IsVisible = !imgLoaded;
         Avatars.ApplyFrameOverlay(AvatarFrameHost, null, 50);
