@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using ElteVo.Services.SignalRService;
 using ElteVo.UI.Controls;
 using ElteVo.Services.Voice;
-using ElteVo.UI.Models;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views;
 using System;

@@ -15,12 +15,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ArmDot.Client;
 using ElteVo.UI.Controls;
-using ElteVo.UI.Models;
 
 namespace ElteVo.UI.Views.Tabs
 {
-    [HideStrings]
-    [ObfuscateControlFlow]
     public partial class SettingsView : UserControl
     {
         public SettingsView()
