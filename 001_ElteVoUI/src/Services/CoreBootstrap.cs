@@ -219,6 +219,10 @@ internal static class CoreBootstrap
             return false;
         }
 
+        // Publish this device's chat identity key so friends can open encrypted sessions with us.
+        try { await ChatCrypto.PublishIdentityAsync(); }
+        catch (Exception ex) { AppLogger.Trace("[Bootstrap] Chat identity publish failed: " + ex.Message); }
+
         try
         {
             SecurityManager.CheckLocalBanAfterLogin();

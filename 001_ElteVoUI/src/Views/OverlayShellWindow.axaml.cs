@@ -95,6 +95,7 @@ public partial class OverlayShellWindow : Window
         // Login is the initial visible layer already at normal opacity — no entrance animation here.
         // Animations only run in response to user interaction (login click, sidebar click).
         AuthLayer.IsVisible = true;
+        WireShell();
         UiLog.Add("UI shell started");
     }
 
@@ -454,9 +455,47 @@ public partial class OverlayShellWindow : Window
     /// </summary>
     private void LicensePopupCard_Pressed(object? sender, PointerPressedEventArgs e) => e.Handled = true;
     private void LicensePopupCancel_Click(object? sender, RoutedEventArgs e) => CloseLicensePopup();
-    private void LicensePopupActivate_Click(object? sender, RoutedEventArgs e)
+    private async void LicensePopupActivate_Click(object? sender, RoutedEventArgs e)
     {
-        CloseLicensePopup();
+        // The key goes to the server's licence check; the client unlocks nothing itself. Pro
+        // only shows once the server's user data says so.
+        var key = (LicensePopupInput.Text ?? "").Trim();
+        LicensePopupActivateButton.IsEnabled = false;
+        try
+        {
+            var (ok, message) = await global::ElteVo.Services.SignalRService.SignalRService.Instance.ActivateLicenseAsync(key);
+            if (!ok)
+            {
+                NotificationManager.Error("Licence not activated",
+                    string.IsNullOrWhiteSpace(message) ? "The licence key was refused." : message, null, 5);
+                return;
+            }
+
+            CloseLicensePopup();
+            await RefreshEntitlementAsync();
+            NotificationManager.Success("Licence activated",
+                string.IsNullOrWhiteSpace(message) ? "Your licence is active." : message, null, 3);
+        }
+        finally
+        {
+            LicensePopupActivateButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>Re-reads the subscription fields from the server after an activation.</summary>
+    private static async Task RefreshEntitlementAsync()
+    {
+        var cu = ElteVo.Program.CurrentUser;
+        if (cu == null) return;
+        try
+        {
+            var data = await global::ElteVo.Services.SignalRService.SignalRService.Instance.GetUserDataAsync(cu.Id);
+            if (data == null || ElteVo.Program.CurrentUser != cu) return;
+            cu.SubscriptionTier = data.SubscriptionTier;
+            cu.SubscriptionExpiresAt = data.SubscriptionExpiresAt;
+            cu.SubscriptionStartedAt = data.SubscriptionStartedAt;
+        }
+        catch (Exception ex) { UiLog.Add("Entitlement refresh failed: " + ex.Message); }
     }
 
     /// <summary>Builds every lazily-created tab and realizes the shared popups in an invisible,
@@ -853,7 +892,7 @@ public partial class OverlayShellWindow : Window
         _macResizeEdge = edge;
         // The start pointer is kept in screen coordinates because a west or north resize moves the
         // window itself. Window-relative positions would shift under the pointer as the drag runs.
-        _macResizeStartPointer = PointToScreen(e.GetPosition(this));
+        _macResizeStartPointer = this.PointToScreen(e.GetPosition(this));
         _macResizeStartPos = Position;
         _macResizeStartW = Bounds.Width;
         _macResizeStartH = Bounds.Height;
@@ -867,7 +906,7 @@ public partial class OverlayShellWindow : Window
         if (_macResizeEdge is not { } edge)
             return;
 
-        var currentScreen = PointToScreen(e.GetPosition(this));
+        var currentScreen = this.PointToScreen(e.GetPosition(this));
         var dx = currentScreen.X - _macResizeStartPointer.X;
         var dy = currentScreen.Y - _macResizeStartPointer.Y;
 

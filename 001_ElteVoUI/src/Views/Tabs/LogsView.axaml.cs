@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using ElteVo.UI.Diagnostics;
 using FendeNor.Engine.Encoding;
@@ -125,8 +126,8 @@ public partial class LogsView : UserControl {
 
     private void EmojiPicker_Click(object? sender, RoutedEventArgs e) {
         Controls.EmojiPicker.Toggle(EmojiPickerButton,
-            onEmoji: em => DevTestStatus.Text = "Emoji picked: " + em,
-            onGif: url => DevTestStatus.Text = "GIF picked: " + url);
+            insertEmoji: em => DevTestStatus.Text = "Emoji picked: " + em,
+            sendGif: url => DevTestStatus.Text = "GIF picked: " + url);
     }
 
     private void QuickChat_Click(object? sender, RoutedEventArgs e) {
