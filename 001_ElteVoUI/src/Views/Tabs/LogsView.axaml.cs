@@ -212,6 +212,6 @@ public partial class LogsView : UserControl {
                     "This is an info toast from the developer tab.", null, 3);
                 break;
         }
-        DevTestStatus.Text = "Raised a '" + kind + "' notification - check the bottom-right toast.";
+        DevTestStatus.Text = "Raised a '" + kind + "' notification - check the top-left toast.";
     }
 }
