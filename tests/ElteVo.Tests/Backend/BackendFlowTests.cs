@@ -15,9 +15,13 @@ namespace ElteVo.Tests.Backend;
 public sealed class BackendFixture : IAsyncLifetime
 {
     public RunningServer Srv { get; private set; } = null!;
+    private string? _url;
+    private Func<string, bool> _browser = null!;
 
     public async Task InitializeAsync()
     {
+        _url = Environment.GetEnvironmentVariable("ELTEVO_SERVER_URL");
+        _browser = OAuthClient.OpenBrowser;
         Srv = await StandInServer.StartAsync();
         Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", Srv.Url);
     }
@@ -26,6 +30,9 @@ public sealed class BackendFixture : IAsyncLifetime
     {
         await SignalRService.Instance.DisconnectAsync();
         await Srv.DisposeAsync();
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", _url);
+        OAuthClient.OpenBrowser = _browser;
+        Program.CurrentUser = null;
     }
 }
 
