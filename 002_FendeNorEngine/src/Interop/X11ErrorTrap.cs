@@ -8,7 +8,7 @@ namespace FendeNor.Engine.Interop;
 /// connections are recorded and ignored; errors on other connections (the UI toolkit's) go to the
 /// handler that was installed before, when there was one.
 /// </summary>
-internal static class X11ErrorTrap
+internal static unsafe class X11ErrorTrap
 {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int XErrorHandler(IntPtr display, IntPtr errorEvent);
@@ -26,7 +26,7 @@ internal static class X11ErrorTrap
     private static readonly object Gate = new();
     private static readonly HashSet<IntPtr> Owned = new();
     private static XErrorHandler? _handler;      // kept alive: libX11 calls through it
-    private static XErrorHandler? _previous;
+    private static IntPtr _previous;            // may be another runtime's handler: called as a raw pointer
     private static volatile string _lastError = "";
 
     public static string LastError => _lastError;
@@ -39,7 +39,7 @@ internal static class X11ErrorTrap
             if (_handler != null) return;
             _handler = OnError;
             var prev = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_handler));
-            if (prev != IntPtr.Zero) _previous = Marshal.GetDelegateForFunctionPointer<XErrorHandler>(prev);
+            _previous = prev;
         }
     }
 
@@ -52,7 +52,7 @@ internal static class X11ErrorTrap
     {
         bool mine;
         lock (Gate) mine = Owned.Contains(display);
-        if (!mine && _previous != null) return _previous(display, ev);
+        if (!mine && _previous != IntPtr.Zero) return ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, int>)_previous)(display, ev);
         var e = Marshal.PtrToStructure<XErrorEvent>(ev);
         _lastError = $"X error {e.error_code} (request {e.request_code}.{e.minor_code})";
         return 0;
