@@ -247,6 +247,19 @@ namespace ElteVo.UI.Services
         public static bool IsWindowBlocked(string viewerId, string windowId) =>
             CurrentHostService?.InputService?.WindowRouter.Map.IsExcluded(viewerId, windowId) ?? false;
 
+        // The stream-settings picker's names for the same Don't Touch state.
+        public static bool ViewerWindowBlocked(string viewerId, string windowId) => IsWindowBlocked(viewerId, windowId);
+
+        public static void BlockViewerFromWindow(string viewerId, string windowId)
+        {
+            if (!IsWindowBlocked(viewerId, windowId)) ToggleWindowBlock(viewerId, windowId);
+        }
+
+        public static void UnblockViewerFromWindow(string viewerId, string windowId)
+        {
+            if (IsWindowBlocked(viewerId, windowId)) ToggleWindowBlock(viewerId, windowId);
+        }
+
         /// <summary>Count of controllable viewers who have this window on their Don't Touch list,
         /// for the row's tally.</summary>
         public static int BlockedCountForWindow(string windowId)

@@ -277,6 +277,9 @@ public sealed class FLStudioHostService : IDisposable
         StreamDiagnostics.AudioReason = _audioEnabled ? "Host audio capture is not available in this build." : null;
     }
 
+    /// <summary>Viewers muted for the whole session by the host: their voice is neither raised nor relayed.</summary>
+    public Func<string, bool>? IsViewerVoiceMuted { get; set; }
+
     /// <summary>Sends the host's own voice (one Opus packet) to every viewer, tagged with <paramref name="speakerId"/>.</summary>
     public void BroadcastVoice(string speakerId, byte[] opus, int frameMs, byte seq)
     {
@@ -330,6 +333,7 @@ public sealed class FLStudioHostService : IDisposable
                 RegisterViewerUsername(viewerId, System.Text.Encoding.UTF8.GetString(m, 2, m.Length - 2));
                 break;
             case StreamMessages.Voice:
+                if (IsViewerVoiceMuted?.Invoke(viewerId) == true) break;
                 if (StreamMessages.TryReadVoice(m, out var opus, out var frameMs, out var seq, out var prev))
                 {
                     ViewerVoiceReceived?.Invoke(viewerId, opus, frameMs, seq, prev);

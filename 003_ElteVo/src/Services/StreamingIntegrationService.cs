@@ -26,6 +26,11 @@ public sealed class StreamingIntegrationService : IDisposable
     private readonly StreamingTier _tier;
     private readonly StreamQuality? _streamQuality;
     private readonly StreamFps? _streamFps;
+    // Viewer only: a voice/cursor link that asks the host for no video (the background voice link).
+    private readonly bool _viewerCursorOnly;
+    // Hub handlers of this instance; disposed one by one so the other services sharing the
+    // connection keep theirs (HubConnection.Remove(name) would drop every handler of that name).
+    private readonly List<IDisposable> _hubSubscriptions = new();
     private string? _streamCapabilityToken;
     private DateTime _streamCapabilityExpiresAt;
     private CancellationTokenSource? _capabilityRefreshCts;
@@ -117,10 +122,11 @@ public sealed class StreamingIntegrationService : IDisposable
         string userId,
         string username,
         bool isHost,
-        StreamingTier tier,
+        StreamingTier streamingTier,
         string hostUserId = "",
-        StreamQuality? quality = null,
-        StreamFps? fps = null)
+        StreamQuality? sharedQuality = null,
+        StreamFps? sharedFps = null,
+        bool viewerCursorOnly = false)
     {
         _hubConnection = hubConnection ?? throw new ArgumentNullException(nameof(hubConnection));
         _sessionId = sessionId ?? throw new ArgumentNullException(nameof(sessionId));
@@ -128,9 +134,10 @@ public sealed class StreamingIntegrationService : IDisposable
         // A null username becomes empty, and the host then skips SetHostUsername.
         _username = username ?? "";
         _isHost = isHost;
-        _tier = tier;
-        _streamQuality = quality;
-        _streamFps = fps;
+        _tier = streamingTier;
+        _streamQuality = sharedQuality;
+        _streamFps = sharedFps;
+        _viewerCursorOnly = viewerCursorOnly && !isHost;
         // An empty hostUserId falls back to this user only in host mode. A viewer without one
         // stays empty, and UDP hints are then not sent.
         _hostUserId = !string.IsNullOrEmpty(hostUserId) ? hostUserId : (isHost ? userId : "");
@@ -146,31 +153,31 @@ public sealed class StreamingIntegrationService : IDisposable
     private void SubscribeToSignalREvents()
     {
         // WebRTC signaling events
-        _hubConnection.On<string, string>("WebRtcOffer", (senderUserId, sdp) =>
+        _hubSubscriptions.Add(_hubConnection.On<string, string>("WebRtcOffer", (senderUserId, sdp) =>
         {
             OnWebRtcOfferReceived(senderUserId, sdp);
-        });
+        }));
 
-        _hubConnection.On<string, string>("WebRtcAnswer", (senderUserId, sdp) =>
+        _hubSubscriptions.Add(_hubConnection.On<string, string>("WebRtcAnswer", (senderUserId, sdp) =>
         {
             OnWebRtcAnswerReceived(senderUserId, sdp);
-        });
+        }));
 
-        _hubConnection.On<string, string>("WebRtcIceCandidate", (senderUserId, candidateJson) =>
+        _hubSubscriptions.Add(_hubConnection.On<string, string>("WebRtcIceCandidate", (senderUserId, candidateJson) =>
         {
             OnWebRtcIceCandidateReceived(senderUserId, candidateJson);
-        });
+        }));
 
         // Legacy events (for backwards compat)
-        _hubConnection.On<string, string, string>("WebRtcOfferRequested", OnWebRtcOfferRequested);
-        _hubConnection.On<string, string>("UdpRendezvous", OnUdpRendezvousReceived);
-        _hubConnection.On<string, string>("UdpHint", OnUdpHintReceived);
-        _hubConnection.On<string, string, int, string, int, string>("P2PPeerInfo",
-            (peerId, pubIp, pubPort, privIp, privPort, user) => OnP2PPeerInfoReceived(peerId, pubIp, pubPort, privIp, privPort, user));
+        _hubSubscriptions.Add(_hubConnection.On<string, string, string>("WebRtcOfferRequested", OnWebRtcOfferRequested));
+        _hubSubscriptions.Add(_hubConnection.On<string, string>("UdpRendezvous", OnUdpRendezvousReceived));
+        _hubSubscriptions.Add(_hubConnection.On<string, string>("UdpHint", OnUdpHintReceived));
+        _hubSubscriptions.Add(_hubConnection.On<string, string, int, string, int, string>("P2PPeerInfo",
+            (peerId, pubIp, pubPort, privIp, privPort, user) => OnP2PPeerInfoReceived(peerId, pubIp, pubPort, privIp, privPort, user)));
         // Host-ready notification: a viewer that never received the original
         // WebRtcOfferRequested re-sends the offer request when the server tells
         // us the host is actually streaming.
-        _hubConnection.On<string>("HostStreamReady", (hostId) => OnHostStreamReady(hostId));
+        _hubSubscriptions.Add(_hubConnection.On<string>("HostStreamReady", (hostId) => OnHostStreamReady(hostId)));
 
         AppLogger.Trace("[StreamingIntegration] Subscribed to WebRTC + legacy SignalR events");
     }
@@ -180,14 +187,9 @@ public sealed class StreamingIntegrationService : IDisposable
         // Unbind the hub-reconnect handler so the now-stale service doesn't react
         // to the next reconnect.
         try { _hubConnection.Reconnected -= OnHubReconnectedAsync; } catch { /* ignore */ }
-        try { _hubConnection.Remove("WebRtcOffer"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("WebRtcAnswer"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("WebRtcIceCandidate"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("WebRtcOfferRequested"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("UdpRendezvous"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("UdpHint"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("P2PPeerInfo"); } catch { /* ignore */ }
-        try { _hubConnection.Remove("HostStreamReady"); } catch { /* ignore */ }
+        foreach (var subscription in _hubSubscriptions)
+            try { subscription.Dispose(); } catch { /* ignore */ }
+        _hubSubscriptions.Clear();
     }
 
     /// <summary>
@@ -679,7 +681,7 @@ public sealed class StreamingIntegrationService : IDisposable
             // before ConnectAsync runs.
             WireViewerUdpSignaling(_viewerService);
 
-            await _viewerService.ConnectAsync(_cts.Token).ConfigureAwait(false);
+            await _viewerService.ConnectAsync(false, _viewerCursorOnly, _cts.Token).ConfigureAwait(false);
 
             if (!_disposed)
                 ViewerReady?.Invoke(_viewerService);
@@ -1166,7 +1168,7 @@ public sealed class StreamingIntegrationService : IDisposable
                 viewerService.StatusChanged += s => StatusChanged?.Invoke(s);
                 // The service is connected before it is published or wired, so a failure here
                 // leaves _viewerService at null for the next attempt's cleanup.
-                await viewerService.ConnectAsync(_cts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                await viewerService.ConnectAsync(false, _viewerCursorOnly, _cts?.Token ?? CancellationToken.None).ConfigureAwait(false);
                 // The service is published only after ConnectAsync succeeds. A rendezvous arriving
                 // meanwhile goes to the buffer, and the next line drains it.
                 _viewerService = viewerService;
@@ -1265,7 +1267,7 @@ public sealed class StreamingIntegrationService : IDisposable
             udpOnlyService.StatusChanged += s => StatusChanged?.Invoke(s);
             WireViewerUdpSignaling(udpOnlyService);
 
-            await udpOnlyService.ConnectAsync(true, false, _cts.Token).ConfigureAwait(false);
+            await udpOnlyService.ConnectAsync(true, _viewerCursorOnly, _cts.Token).ConfigureAwait(false);
 
             // Polls every 250 ms for up to UdpOnlyActivationTimeoutSeconds (12 s), about 48
             // checks. Any nonzero video byte count counts as success.

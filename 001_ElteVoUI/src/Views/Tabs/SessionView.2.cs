@@ -538,6 +538,6 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
         if (!tabChanged)
             return;
         Visual pane = idx == 0 ? StreamTabPane : VoiceTabPane;
-        ElteVo.UI.Controls.Tx.SwipeIn(pane, dir);
+        ElteVo.UI.Controls.Tx.SwipeIn(pane, (int)dir);
     }
 }

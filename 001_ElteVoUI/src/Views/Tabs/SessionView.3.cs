@@ -78,7 +78,7 @@ public partial class SessionView
             if (e.Property != Slider.ValueProperty) return;
             gainValue.Text = $"{gain.Value:F0}%";
             // The percentage is converted back to a multiplier, for example 75 becomes 0.75.
-            voice.SetInputGain(gain.Value / 100.0);
+            voice.SetInputGain((float)(gain.Value / 100.0));
         };
         VoiceInputPanel.Children.Add(gain);
         VoiceInputPanel.Children.Add(gainValue);

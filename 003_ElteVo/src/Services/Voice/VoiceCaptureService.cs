@@ -255,6 +255,11 @@ public sealed class VoiceCaptureService : IDisposable
 
     public void SetCompressor(bool enabled) => _compressor = enabled;
 
+    private volatile float _gainReductionDb;
+
+    /// <summary>How far the compressor pulled the last captured frame down, in dB (positive).</summary>
+    public float CompressorGainReductionDb => _gainReductionDb;
+
     // Compressor: envelope follower with fast attack / slow release driving a
     // 3:1 downward compressor above ~-18 dBFS, followed by fixed make-up gain.
     private const float KCompThreshold = 0.126f;
@@ -704,6 +709,7 @@ public sealed class VoiceCaptureService : IDisposable
         // Apply input gain + compressor + soft clip, and compute peak/rms.
         float peak = 0f;
         float sumSq = 0f;
+        float minCompGain = 1f;
         for (int i = 0; i < sampleCount; i++)
         {
             float s = pcm[i] * _gain;   // apply input gain
@@ -716,6 +722,7 @@ public sealed class VoiceCaptureService : IDisposable
                 // Gain = (env/threshold)^(-2/3), so output above threshold rises at one third of
                 // the input rate, e.g. env 4× threshold gives gain about 0.40.
                 float compGain = _compEnv > KCompThreshold ? MathF.Pow(_compEnv / KCompThreshold, KCompSlope) : 1f;
+                if (compGain < minCompGain) minCompGain = compGain;
                 s *= compGain * KCompMakeup;
             }
             float sign = s < 0 ? -1 : 1;
@@ -736,6 +743,8 @@ public sealed class VoiceCaptureService : IDisposable
             sumSq += s * s;
         }
         var rms = MathF.Sqrt(sumSq / sampleCount);
+        // Deepest reduction of this frame, before make-up gain (0 when the compressor is off).
+        _gainReductionDb = _compressor ? -20f * MathF.Log10(minCompGain) : 0f;
 
         // Soft noise gate. Runs BEFORE the VAD/level/emit decisions so the
         // speaking indicator and the peers both agree on whether this is

@@ -7,8 +7,10 @@ using FendeNor.Engine.Services;
 namespace ElteVo.Services.Voice;
 
 /// <summary>
-/// Top-level orchestrator. Owns the lifecycle of capture + encode + send (host→viewers)
-/// and receive + decode + push (viewer→host) flows.
+/// Top-level orchestrator. Owns the lifecycle of capture + encode + send (viewer→host over the
+/// viewer link, host→viewers through the broadcaster) and receive + decode + push flows (into the
+/// plug-in bridge slot and the local speakers). Also keeps the user's voice state: mic, deafen,
+/// per-user mutes (for me / for everyone), the voice changer (Pro) and the mic self-test.
 ///
 /// Slot mapping:
 ///   slot ∈ [0..3] ⇒ instanceId = SlotToInstance[slot]
@@ -45,6 +47,121 @@ public sealed class VoiceManager
 
     /// <summary>Per-slot speaking state (for UI dots).</summary>
     public event Action<int, bool>? SlotSpeakingChanged;
+    /// <summary>Speaking state per user id (the local user included), raised when it changes.</summary>
+    public event Action<string, bool>? UserSpeakingChanged;
+    public event Action<bool>? MicEnabledChanged;
+    public event Action<bool>? DeafenedChanged;
+    public event Action<string>? VoiceEffectChanged;
+    /// <summary>A user's mute (for me or for everyone) changed; the argument is the user id.</summary>
+    public event Action<string>? UserMuteChanged;
+
+    /// <summary>Signed-in user's id: the speaker id of this client's own voice.</summary>
+    public string LocalUserId { get; set; } = "";
+
+    public bool MicEnabled => _settings.MicEnabled;
+
+    private volatile bool _deafened;
+    /// <summary>Deafened: nobody is played on this machine's speakers, and the mic is not sent.</summary>
+    public bool Deafened
+    {
+        get => _deafened;
+        set
+        {
+            if (_deafened == value) return;
+            _deafened = value;
+            if (value) RaiseLocalSpeaking(false);
+            try { DeafenedChanged?.Invoke(value); } catch { }
+        }
+    }
+
+    /// <summary>The voice changer is a Pro feature; Free users only get "none".</summary>
+    public static bool VoiceEffectsUnlocked =>
+        global::ElteVo.Program.CurrentUser?.HasActiveProSubscription() == true;
+
+    /// <summary>
+    /// The voice changer effect applied to the outgoing mic. Without Pro it reads "none" and a
+    /// pick of anything else is refused; unknown ids are refused as well.
+    /// </summary>
+    public string VoiceEffectId
+    {
+        get => VoiceEffectsUnlocked && VoiceEffects.IsKnown(_settings.VoiceEffectId) ? _settings.VoiceEffectId : VoiceEffects.NoneId;
+        set
+        {
+            if (!VoiceEffects.IsKnown(value)) return;
+            if (value != VoiceEffects.NoneId && !VoiceEffectsUnlocked) return;
+            if (value == VoiceEffectId && value == _settings.VoiceEffectId) return;
+            _settings.VoiceEffectId = value;
+            _settings.Save();
+            try { VoiceEffectChanged?.Invoke(value); } catch { }
+        }
+    }
+
+    private readonly VoiceEffects.State _effectState = new();
+
+    private volatile bool _selfTest;
+    /// <summary>
+    /// Mic self-test: the mic runs (even while muted) and is played back to this user with the
+    /// effect applied; nothing is sent to anyone while it runs.
+    /// </summary>
+    public bool SelfTestActive
+    {
+        get => _selfTest;
+        set
+        {
+            if (_selfTest == value) return;
+            _selfTest = value;
+            _capture.SetEnabled(value || _settings.MicEnabled);
+            UpdateLocalMonitor();
+        }
+    }
+
+    /// <summary>How far the mic compressor is pulling the voice down right now, in dB.</summary>
+    public float CompressorGainReductionDb => _capture.CompressorGainReductionDb;
+
+    // Per-user mutes. "For me": not played or bridged here. "For everyone" (host only): the host
+    // neither plays nor relays that user's voice to the others.
+    private readonly ConcurrentDictionary<string, byte> _mutedLocally = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, byte> _sessionMuted = new(StringComparer.Ordinal);
+
+    public bool IsUserMutedLocally(string userId) => !string.IsNullOrEmpty(userId) && _mutedLocally.ContainsKey(userId);
+    public bool IsUserSessionMuted(string userId) => !string.IsNullOrEmpty(userId) && _sessionMuted.ContainsKey(userId);
+
+    public void SetUserMutedLocally(string userId, bool muted)
+    {
+        if (string.IsNullOrEmpty(userId) || userId == LocalUserId) return;
+        bool changed = muted ? _mutedLocally.TryAdd(userId, 0) : _mutedLocally.TryRemove(userId, out _);
+        if (!changed) return;
+        if (muted) RaiseUserSpeaking(userId, false);
+        try { UserMuteChanged?.Invoke(userId); } catch { }
+    }
+
+    /// <summary>Host only: mutes a participant for the whole session. Ignored while not hosting.</summary>
+    public void SetUserSessionMuted(string userId, bool muted)
+    {
+        if (string.IsNullOrEmpty(userId) || userId == LocalUserId || _hostService == null) return;
+        bool changed = muted ? _sessionMuted.TryAdd(userId, 0) : _sessionMuted.TryRemove(userId, out _);
+        if (!changed) return;
+        if (muted) RaiseUserSpeaking(userId, false);
+        try { UserMuteChanged?.Invoke(userId); } catch { }
+    }
+
+    // Last speaking state per user, so the event fires on changes only.
+    private readonly ConcurrentDictionary<string, bool> _speaking = new(StringComparer.Ordinal);
+
+    private void RaiseUserSpeaking(string userId, bool speaking)
+    {
+        if (string.IsNullOrEmpty(userId)) return;
+        bool was = _speaking.TryGetValue(userId, out var w) && w;
+        if (was == speaking) return;
+        _speaking[userId] = speaking;
+        try { UserSpeakingChanged?.Invoke(userId, speaking); } catch { }
+    }
+
+    private void RaiseLocalSpeaking(bool speaking)
+    {
+        try { SlotSpeakingChanged?.Invoke(SelfSlotIndex, speaking); } catch { }
+        RaiseUserSpeaking(LocalUserId, speaking);
+    }
     /// <summary>Local mic input level for VU meter (0..1 peak).</summary>
     public event Action<float>? LocalLevelChanged;
 
@@ -67,8 +184,12 @@ public sealed class VoiceManager
     }
 
     private volatile StreamViewer? _viewerTransport;
-    private FLStudioHostService? _hostService;
+    private volatile FLStudioHostService? _hostService;
     private int _frameMs = 20;
+    private byte _hostVoiceSeq;
+
+    // Speakers: one output per remote speaker (the system mixes them).
+    private readonly ConcurrentDictionary<string, VoiceOutputService> _playback = new(StringComparer.Ordinal);
 
     /// <summary>
     /// When true, captured mic frames are also pushed out through LocalMonitor
@@ -82,12 +203,17 @@ public sealed class VoiceManager
         {
             if (_selfMonitor == value) return;
             _selfMonitor = value;
-            // The monitor is started or stopped with the saved output device, so turning it on
-            // uses the device chosen last.
-            try { LocalMonitor.SetEnabled(value, Settings.OutputDeviceName); }
-            catch { }
+            UpdateLocalMonitor();
             try { SelfMonitorChanged?.Invoke(this, value); } catch { }
         }
+    }
+
+    private void UpdateLocalMonitor()
+    {
+        // The monitor is started or stopped with the saved output device, so turning it on
+        // uses the device chosen last.
+        try { LocalMonitor.SetEnabled(_selfMonitor || _selfTest, Settings.OutputDeviceName); }
+        catch { }
     }
 
     public event EventHandler<bool>? SelfMonitorChanged;
@@ -143,29 +269,41 @@ public sealed class VoiceManager
                     return;
                 }
                 if (pcm == null) continue;
-                // Frames still queued when the mic is off are thrown away here rather than sent.
-                if (!_settings.MicEnabled) continue;
+                bool selfTest = _selfTest;
+                // Frames still queued when the mic is off (or the user is deafened) are thrown
+                // away here rather than sent; the self-test still hears them.
+                if (!selfTest && (!_settings.MicEnabled || _deafened)) continue;
                 // Respect PTT wiring: if PTT is set, only move frames while the
                 // capture source is actually gated open.
                 if (_settings.PushToTalk && !_capture.IsRunning) continue;
+
+                var effect = VoiceEffectId;
+                if (effect != VoiceEffects.NoneId)
+                {
+                    try { VoiceEffects.Apply(effect, _effectState, pcm, pcm.Length); }
+                    catch { }
+                }
+
+                if (_selfMonitor || selfTest)
+                {
+                    try { LocalMonitor.Push(pcm, pcm.Length); }
+                    catch { }
+                }
+                // Nobody else hears the self-test.
+                if (selfTest) continue;
 
                 // The bridge receives the local mic on slot 0's instance before any network send,
                 // so this still happens when no viewer transport is bound.
                 var iid = GetSlotInstance(SelfSlotIndex);
                 try
                 {
-                    PluginBridgeServer.Instance.SendAudio(iid!, pcm.AsSpan(), 48000, 1, pcm.Length);
+                    PluginBridgeServer.Instance.SendAudio(iid, pcm.AsSpan(), 48000, 1, pcm.Length);
                 }
                 catch { }
 
-                if (_selfMonitor)
-                {
-                    try { LocalMonitor.Push(pcm, pcm.Length); }
-                    catch { }
-                }
-
                 var viewer = _viewerTransport;
-                if (viewer == null) continue;
+                var host = _hostService;
+                if (viewer == null && host == null) continue;
                 try
                 {
                     var packet = _encoder.EncodeAlloc(pcm.AsSpan());
@@ -174,7 +312,9 @@ public sealed class VoiceManager
                     if (packet.Length == 0) continue;
                     // The send is not awaited so a slow network write never holds up the next
                     // frame; faults in the returned task go unobserved here.
-                    _ = viewer.SendVoiceAsync(packet, _frameMs);
+                    if (viewer != null) _ = viewer.SendVoiceAsync(packet, _frameMs);
+                    // Hosting: everyone watching hears the host.
+                    host?.BroadcastVoice(LocalUserId, packet, _frameMs, _hostVoiceSeq++);
                 }
                 catch { }
             }
@@ -188,11 +328,9 @@ public sealed class VoiceManager
     public VoiceManager()
     {
         _capture.FrameCaptured += OnLocalFrameCaptured;
+        // A muted or deafened user is never shown speaking.
         _capture.SpeakingChanged += speaking =>
-        {
-            try { SlotSpeakingChanged?.Invoke(SelfSlotIndex, speaking); }
-            catch { }
-        };
+            RaiseLocalSpeaking(speaking && _settings.MicEnabled && !_deafened && !_selfTest);
         _capture.LevelChanged += lv =>
         {
             try { LocalLevelChanged?.Invoke(lv); }
@@ -203,25 +341,52 @@ public sealed class VoiceManager
         StartSenderThread();
     }
 
-    public void BindViewerTransport(StreamViewer viewer)
+    /// <summary>
+    /// Binds the viewer link (full viewer or background voice link) that carries this user's mic
+    /// to the host and everyone else's voice back; null unbinds it.
+    /// </summary>
+    public void BindViewerTransport(StreamViewer? viewer)
     {
+        var old = _viewerTransport;
+        if (ReferenceEquals(old, viewer)) return;
+        if (old != null)
+        {
+            try { old.VoiceReceived -= OnSpeakerVoiceReceived; }
+            catch { }
+        }
         _viewerTransport = viewer;
+        if (viewer != null)
+            viewer.VoiceReceived += OnSpeakerVoiceReceived;
     }
 
-    public void BindHostService(FLStudioHostService host)
+    public void BindHostService(FLStudioHostService? host)
     {
+        if (ReferenceEquals(_hostService, host)) return;
         // Unsubscribing the old host first stops packets from being decoded twice after a rebind.
         if (_hostService != null)
         {
             try { _hostService.ViewerVoiceReceived -= OnViewerVoiceReceived; }
             catch { }
+            try { _hostService.IsViewerVoiceMuted = null; }
+            catch { }
         }
         _hostService = host;
         if (host != null)
+        {
             host.ViewerVoiceReceived += OnViewerVoiceReceived;
+            // Session-wide mutes are enforced where all voice passes: the host's relay.
+            host.IsViewerVoiceMuted = IsUserSessionMuted;
+        }
+        else if (!_sessionMuted.IsEmpty)
+        {
+            var ids = _sessionMuted.Keys.ToList();
+            _sessionMuted.Clear();
+            foreach (var id in ids)
+                try { UserMuteChanged?.Invoke(id); } catch { }
+        }
     }
 
-    public void SetSlotInstance(int slotIndex, string instanceId)
+    public void SetSlotInstance(int slotIndex, string? instanceId)
     {
         // Only slots 0 to 3 are valid; other indexes are ignored without error.
         if (slotIndex < 0 || slotIndex > 3) return;
@@ -251,9 +416,15 @@ public sealed class VoiceManager
 
     public void SetMicEnabled(bool enabled)
     {
-        _capture.SetEnabled(enabled);
+        bool changed = _settings.MicEnabled != enabled;
+        _capture.SetEnabled(enabled || _selfTest);
         _settings.MicEnabled = enabled;
         _settings.Save();
+        if (!enabled) RaiseLocalSpeaking(false);
+        if (changed)
+        {
+            try { MicEnabledChanged?.Invoke(enabled); } catch { }
+        }
         // Drain any queued frames so we don't ship a burst of stale audio
         // the instant the user flips back the mic on.
         if (!enabled)
@@ -331,6 +502,11 @@ public sealed class VoiceManager
         _settings.Save();
         try { LocalMonitor.SetDevice(name); }
         catch { }
+        foreach (var output in _playback.Values)
+        {
+            try { output.SetDevice(name); }
+            catch { }
+        }
         try { OutputDeviceChanged?.Invoke(name); } catch { }
     }
 
@@ -350,6 +526,8 @@ public sealed class VoiceManager
             _capture.SetFrameDurationMs(Settings.QualityFrameMs);
             _encoder.Bitrate = Settings.QualityBitrateKbps * 1000;
             _frameMs = Settings.QualityFrameMs;
+            // A mic saved as on starts capturing at sign-in.
+            _capture.SetEnabled(Settings.MicEnabled || _selfTest);
         }
         catch (Exception ex)
         {
@@ -382,20 +560,30 @@ public sealed class VoiceManager
 
     /// <summary>
     /// Inbound voice handler — invoked by the host service for each viewer
-    /// voice packet. Decodes participant audio and feeds it straight to the
-    /// plugin bridge.
+    /// voice packet. Decodes participant audio and feeds it to the plugin
+    /// bridge slot and the host's speakers.
     /// </summary>
     private void OnViewerVoiceReceived(string viewerId, byte[] opus, int frameMs, byte seq, byte[]? prevOpus)
+        => ReceiveVoice(viewerId, opus, frameMs, seq, prevOpus);
+
+    /// <summary>Viewer side: the host's voice, or another viewer's relayed by the host.</summary>
+    private void OnSpeakerVoiceReceived(string speakerId, byte[] opus, int frameMs, byte seq)
+        => ReceiveVoice(speakerId, opus, frameMs, seq, null);
+
+    private void ReceiveVoice(string speakerId, byte[] opus, int frameMs, byte seq, byte[]? prevOpus)
     {
-        // Packets from a viewer with no slot in the current user map are ignored, so no decoder or
-        // receive state is created for them.
-        if (!_userIdToSlot.TryGetValue(viewerId, out var slot)) return;
-        var rx = _rxState.GetOrAdd(viewerId, _ => new VoiceRxState());
+        if (string.IsNullOrEmpty(speakerId) || opus == null || opus.Length == 0) return;
+        if (speakerId == LocalUserId) return;
+        // Muted users are not decoded at all: not heard, not bridged, not shown speaking.
+        if (IsUserMutedLocally(speakerId) || IsUserSessionMuted(speakerId)) return;
+        // A speaker with no slot in the current user map is still heard; only the bridge needs a slot.
+        int slot = _userIdToSlot.TryGetValue(speakerId, out var s) ? s : -1;
+        var rx = _rxState.GetOrAdd(speakerId, _ => new VoiceRxState());
         // Locking on the per-viewer state serialises decode for one viewer, so the sequence check
         // and the decoder state always move together; different viewers decode in parallel.
         lock (rx)
         {
-            OnViewerVoiceReceivedLocked(viewerId, slot, rx, opus, frameMs, seq, prevOpus);
+            OnViewerVoiceReceivedLocked(speakerId, slot, rx, opus, frameMs, seq, prevOpus);
         }
     }
 
@@ -413,7 +601,7 @@ public sealed class VoiceManager
         }
 
         int frameSamples = 48000 * Math.Max(frameMs, 1) / 1000;
-        var iid = GetSlotInstance(slot);
+        var iid = slot >= 0 ? GetSlotInstance(slot) : null;
 
         // Sequence-gap concealment: number of frames missing between the last
         // accepted packet and this one.
@@ -448,7 +636,7 @@ public sealed class VoiceManager
                     samples = decoder.Decode(prevOpus, fec);
                 if (samples <= 0) samples = decoder.DecodeFec(opus, lostSamples, fec);
                 if (samples <= 0) samples = decoder.DecodePlc(lostSamples, fec);
-                if (samples > 0) ForwardDecodedAudio(iid!, slot, fec, samples);
+                if (samples > 0) ForwardDecodedAudio(viewerId, iid, fec, samples);
             }
             catch { }
             finally { System.Buffers.ArrayPool<float>.Shared.Return(fec); }
@@ -473,7 +661,7 @@ public sealed class VoiceManager
                         samples = decoder.Decode(prevOpus, plc);
                     }
                     if (samples <= 0) samples = decoder.DecodePlc(frameSamples, plc);
-                    if (samples > 0) ForwardDecodedAudio(iid!, slot, plc, samples);
+                    if (samples > 0) ForwardDecodedAudio(viewerId, iid, plc, samples);
                 }
             }
             catch { }
@@ -486,7 +674,7 @@ public sealed class VoiceManager
             int n = decoder.Decode(opus, frameBuf);
             if (n > 0)
             {
-                ForwardDecodedAudio(iid!, slot, frameBuf, n);
+                ForwardDecodedAudio(viewerId, iid, frameBuf, n);
                 float peak = 0f;
                 for (int i = 0; i < n; i++)
                 {
@@ -497,7 +685,11 @@ public sealed class VoiceManager
                     peak += s * s;
                 }
                 bool speaking = MathF.Sqrt(peak / n) > 0.012f;
-                try { SlotSpeakingChanged?.Invoke(slot, speaking); } catch { }
+                if (slot >= 0)
+                {
+                    try { SlotSpeakingChanged?.Invoke(slot, speaking); } catch { }
+                }
+                RaiseUserSpeaking(viewerId, speaking);
             }
         }
         catch { }
@@ -513,15 +705,30 @@ public sealed class VoiceManager
 
     /// <summary>
     /// Push one decoded participant frame through the bridge pipe so it appears
-    /// as a native FL input bus.
+    /// as a native FL input bus, and to the speakers unless deafened.
     /// </summary>
-    private void ForwardDecodedAudio(string instanceId, int slot, float[] pcm, int sampleCount)
+    private void ForwardDecodedAudio(string speakerId, string? instanceId, float[] pcm, int sampleCount)
     {
+        if (!string.IsNullOrEmpty(instanceId))
+        {
+            try
+            {
+                PluginBridgeServer.Instance.SendAudio(
+                    instanceId, new ReadOnlySpan<float>(pcm, 0, sampleCount),
+                    48000, 1, sampleCount);
+            }
+            catch { }
+        }
+        if (_deafened) return;
         try
         {
-            PluginBridgeServer.Instance.SendAudio(
-                instanceId, new ReadOnlySpan<float>(pcm, 0, sampleCount),
-                48000, 1, sampleCount);
+            var output = _playback.GetOrAdd(speakerId, _ =>
+            {
+                var o = new VoiceOutputService();
+                o.SetEnabled(true, Settings.OutputDeviceName);
+                return o;
+            });
+            output.Push(pcm, sampleCount);
         }
         catch { }
     }

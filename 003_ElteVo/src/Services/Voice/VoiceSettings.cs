@@ -29,6 +29,8 @@ public sealed class VoiceSettings
     public bool Compressor { get; set; } = true;
     /// <summary>Output device for voice playback / self-monitor (friendly name). Null = system default.</summary>
     public string? OutputDeviceName { get; set; }
+    /// <summary>Voice changer effect (<see cref="VoiceEffects.Catalog"/> id). Used only while the user is Pro.</summary>
+    public string VoiceEffectId { get; set; } = VoiceEffects.NoneId;
 
     public static string ConfigPath => AppPaths.Combine("voice-settings.json");
 
