@@ -1,0 +1,91 @@
+using ElteVo.Services;
+using ElteVo.Services.SignalRService;
+using FendeNor.Engine.Models;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace ElteVo.Tests.Session;
+
+[Collection(SignedInCollection.Name)]
+public class StreamAuthorisationTests
+{
+    private readonly SignedInFixture _f;
+    public StreamAuthorisationTests(SignedInFixture f) => _f = f;
+
+    [Fact]
+    public async Task Stream_settings_are_clamped_to_the_tier_by_the_server()
+    {
+        await _f.SignInAppAsync("tierfree");
+        var svc = SignalRService.Instance;
+
+        // Outside a live session there is nothing to approve.
+        Assert.Equal(-1, (await svc.RequestStreamQualityForTierAsync(2, 3)).quality);
+
+        Assert.False(string.IsNullOrEmpty(await svc.CreateSoloSessionAsync()));
+        Assert.Equal((0, 0, false), await svc.RequestStreamQualityForTierAsync(2, 3));
+
+        _f.Server.Store.SetPro("tierfree", true);
+        Assert.Equal((2, 1, true), await svc.RequestStreamQualityForTierAsync(2, 1));
+        await svc.LeaveCollaborationSessionAsync();
+    }
+
+    [Fact]
+    public async Task A_refused_capability_stops_the_host_stream_before_it_starts()
+    {
+        var (other, _) = await _f.OtherUserAsync("sessionowner");
+        await using var _o = other;
+        var foreignSession = await other.InvokeAsync<string>("CreateSoloSession");
+        var me = await _f.SignInAppAsync("outsider");
+
+        var sis = new StreamingIntegrationService(SignalRService.Instance.GetHubConnection()!, foreignSession, me, "outsider",
+            isHost: true, streamingTier: StreamingTier.Basic, hostUserId: me,
+            sharedQuality: StreamQuality.QHD, sharedFps: StreamFps.Fps120);
+        var errors = new List<string>();
+        bool started = false;
+        sis.ErrorOccurred += errors.Add;
+        sis.StreamStarted += () => started = true;
+
+        await sis.InitializeAsHostAsync();
+
+        Assert.Equal(new[] { "Could not authorize stream with the server." }, errors);
+        Assert.Null(sis.HostService);
+        Assert.False(started);
+        sis.Dispose();
+    }
+
+    [Fact]
+    public async Task Kicking_a_viewer_revokes_its_stream_and_takes_it_off_the_host_roster()
+    {
+        var (host, hostId) = await _f.OtherUserAsync("kickhost");
+        var (guest, guestId) = await _f.OtherUserAsync("kickguest");
+        var (stayer, stayerId) = await _f.OtherUserAsync("kickstayer");
+        await using var _h = host;
+        await using var _g = guest;
+        await using var _s = stayer;
+        var sid = await host.InvokeAsync<string>("CreateSoloSession");
+        Assert.True(await guest.InvokeAsync<bool>("JoinRoom", sid));
+        Assert.True(await stayer.InvokeAsync<bool>("JoinRoom", sid));
+
+        using var hostAuth = new StreamAuthHandler(host, sid, hostId, isHost: true);
+        using var guestAuth = new StreamAuthHandler(guest, sid, guestId, isHost: false);
+        using var stayerAuth = new StreamAuthHandler(stayer, sid, stayerId, isHost: false);
+        var revoked = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var stayerRevoked = false;
+        guestAuth.Revoked += r => revoked.TrySetResult(r);
+        stayerAuth.Revoked += _ => stayerRevoked = true;
+        await hostAuth.InitializeAsync();
+        await guestAuth.InitializeAsync();
+        await stayerAuth.InitializeAsync();
+        Assert.True(hostAuth.IsAuthorized(guestId));
+        var rosterChanged = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        hostAuth.RosterChanged += () => rosterChanged.TrySetResult();
+
+        Assert.True(await host.InvokeAsync<bool>("KickFromSession", sid, guestId));
+
+        Assert.Equal("kicked_by_host", await revoked.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await rosterChanged.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(hostAuth.IsAuthorized(guestId));
+        Assert.True(hostAuth.IsAuthorized(stayerId));
+        Assert.False(stayerRevoked);
+    }
+}
