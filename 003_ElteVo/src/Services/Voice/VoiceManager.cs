@@ -310,11 +310,14 @@ public sealed class VoiceManager
                     // An empty packet means nothing to send for this frame; it is skipped, not
                     // sent as an empty payload.
                     if (packet.Length == 0) continue;
+                    // The label is the frame's real length (capture may still run at its own
+                    // default size before the persisted preset is applied).
+                    int frameMs = pcm.Length * 1000 / 48000;
                     // The send is not awaited so a slow network write never holds up the next
                     // frame; faults in the returned task go unobserved here.
-                    if (viewer != null) _ = viewer.SendVoiceAsync(packet, _frameMs);
+                    if (viewer != null) _ = viewer.SendVoiceAsync(packet, frameMs);
                     // Hosting: everyone watching hears the host.
-                    host?.BroadcastVoice(LocalUserId, packet, _frameMs, _hostVoiceSeq++);
+                    host?.BroadcastVoice(LocalUserId, packet, frameMs, _hostVoiceSeq++);
                 }
                 catch { }
             }
