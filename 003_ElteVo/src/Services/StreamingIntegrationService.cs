@@ -85,6 +85,8 @@ public sealed class StreamingIntegrationService : IDisposable
     private readonly ConcurrentDictionary<string, (string ViewerUsername, string SessionId)> _pendingOfferRequests = new();
     private readonly SemaphoreSlim _iceServersGate = new(1, 1);
     private TaskCompletionSource<bool> _viewerConnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    // Set when the server revoked this viewer: no reconnect is started after that.
+    private volatile bool _viewerRevoked;
 
     public event Action<string>? StatusChanged;
     public event Action<string>? ErrorOccurred;
@@ -782,6 +784,7 @@ public sealed class StreamingIntegrationService : IDisposable
     private void OnViewerAuthRevoked(string reason)
     {
         AppLogger.Warn("StreamingIntegration", $"Viewer stream auth revoked: {reason}. Disconnecting.");
+        _viewerRevoked = true;
         try
         {
             var msg = reason switch
@@ -800,7 +803,9 @@ public sealed class StreamingIntegrationService : IDisposable
         catch { }
 
         // The transport and service are disposed and nulled, but no reconnect is started, so a
-        // revoked viewer stays disconnected.
+        // revoked viewer stays disconnected (the silent dispose keeps its Disconnected handler,
+        // which would start one, from running).
+        try { _viewerTransport?.MarkSilentDispose(); } catch { }
         try { _viewerTransport?.Dispose(); } catch { }
 
         _viewerTransport = null;
@@ -827,7 +832,7 @@ public sealed class StreamingIntegrationService : IDisposable
     {
         if (_disposed)
             return;
-        if (_isHost)
+        if (_isHost || _viewerRevoked)
             return;
         // Only one reconnect loop runs at a time. Calls while it is active are ignored.
         if (_viewerReconnectTask != null && !_viewerReconnectTask.IsCompleted)
@@ -914,7 +919,7 @@ public sealed class StreamingIntegrationService : IDisposable
     {
         int[] delaysMs = { 200, 500, 1000, 2000, 5000 };
 
-        while (!_disposed)
+        while (!_disposed && !_viewerRevoked)
         {
             var attempt = Interlocked.Increment(ref _viewerReconnectAttempt);
             // Attempt numbers start at 1, so attempt 1 waits 200 ms, attempt 5 waits 5000 ms, and
