@@ -23,9 +23,9 @@ internal sealed class AnnotateToolbar : Border
     private readonly Border _laserGroup;
 
     public AnnotationProtocol.Tool Current { get; private set; } =
-        AnnotationProtocol.Tool.Laser;
+        AnnotationProtocol.Tool.LaserLine;
 
-    private AnnotationProtocol.Tool _laserKind = AnnotationProtocol.Tool.Laser;
+    private AnnotationProtocol.Tool _laserKind = AnnotationProtocol.Tool.LaserLine;
 
 
     // Icon paths in a 24-unit viewBox.
@@ -47,14 +47,14 @@ internal sealed class AnnotateToolbar : Border
     public AnnotateToolbar()
     {
         var main = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        main.Children.Add(Tool(AnnotationProtocol.Tool.Pencil, PencilIcon, "Draw"));
-        main.Children.Add(Tool(AnnotationProtocol.Tool.Laser, LaserIcon, "Laser pointer"));
+        main.Children.Add(Tool(AnnotationProtocol.Tool.Pen, PencilIcon, "Draw"));
+        main.Children.Add(Tool(AnnotationProtocol.Tool.LaserLine, LaserIcon, "Laser pointer"));
         main.Children.Add(Tool(AnnotationProtocol.Tool.Eraser, EraserIcon, "Eraser"));
 
         // The laser's variants sit to the right of its own icon, behind a separator;
         // Pencil and Eraser have none.
         var laserKinds = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        laserKinds.Children.Add(Laser(AnnotationProtocol.Tool.Laser, TrailIcon, "Trail"));
+        laserKinds.Children.Add(Laser(AnnotationProtocol.Tool.LaserLine, TrailIcon, "Trail"));
         laserKinds.Children.Add(Laser(AnnotationProtocol.Tool.LaserDot, DotIcon, "Dot"));
         _laserGroup = new Border
         {
@@ -88,7 +88,7 @@ internal sealed class AnnotateToolbar : Border
         Current = tool;
         // The laser kind is remembered here as well, so selecting a kind from outside the toolbar
         // is also what the Laser icon reopens later.
-        if (tool is AnnotationProtocol.Tool.Laser or AnnotationProtocol.Tool.LaserDot) _laserKind = tool;
+        if (tool is AnnotationProtocol.Tool.LaserLine or AnnotationProtocol.Tool.LaserDot) _laserKind = tool;
         Refresh();
         // A handler that throws is swallowed, so the selection and highlight stay applied even if
         // a subscriber fails.
@@ -104,7 +104,7 @@ internal sealed class AnnotateToolbar : Border
             // Only a left-button release selects; other buttons are ignored.
             if (e.InitialPressMouseButton != MouseButton.Left) return;
             // Whichever Laser kind was last chosen, or Trail.
-            Select(tool == AnnotationProtocol.Tool.Laser
+            Select(tool == AnnotationProtocol.Tool.LaserLine
                 ? _laserKind
                 : tool);
         };
@@ -150,9 +150,9 @@ internal sealed class AnnotateToolbar : Border
     private void Refresh()
     {
         // LaserDot is not in _tools, so the Laser icon must count both laser values as on.
-        bool laserOn = Current is AnnotationProtocol.Tool.Laser or AnnotationProtocol.Tool.LaserDot;
+        bool laserOn = Current is AnnotationProtocol.Tool.LaserLine or AnnotationProtocol.Tool.LaserDot;
         foreach (var (tool, b) in _tools)
-            Paint(b, tool == AnnotationProtocol.Tool.Laser ? laserOn : Current == tool);
+            Paint(b, tool == AnnotationProtocol.Tool.LaserLine ? laserOn : Current == tool);
         foreach (var (kind, b) in _lasers)
             Paint(b, laserOn && _laserKind == kind);
         // The kinds panel shows only while a laser tool is current and hides for Pencil and

@@ -143,7 +143,7 @@ internal sealed class AnnotationCanvas : Control
                 {
                     var stroke = FindOrCreate(incoming);
 
-                    if (stroke.Tool == AnnotationProtocol.Tool.Laser)
+                    if (stroke.Tool == AnnotationProtocol.Tool.LaserDot)
                     {
                         // Ephemeral: a fresh refresh replaces the whole (single-point
                         // or tiny-trail) shape, so it never accumulates.
@@ -155,9 +155,9 @@ internal sealed class AnnotationCanvas : Control
                         stroke.Points.Add(new Point(pt.X, pt.Y));
                     }
 
-                    // Only the Laser tool is cut down to its newest point. Pointer strokes also
+                    // Only the LaserDot tool is cut down to its newest point. LaserLine strokes also
                     // count as IsLaser but keep their whole trail, so they can be drawn as a line.
-                    if (stroke.Tool == AnnotationProtocol.Tool.Laser && stroke.Points.Count > 1)
+                    if (stroke.Tool == AnnotationProtocol.Tool.LaserDot && stroke.Points.Count > 1)
                     {
                         // Keep the laser bounded too: only the newest point survives.
                         stroke.Points.RemoveRange(0, stroke.Points.Count - 1);
@@ -178,7 +178,7 @@ internal sealed class AnnotationCanvas : Control
                         }
                     }
 
-                    // This covers both Laser and Pointer, because IsLaser includes both. Any
+                    // This covers both LaserDot and LaserLine, because IsLaser includes both. Any
                     // stroke that fades needs the tick, even one that is still live.
                     needsClock = stroke.IsLaser;
                     TrimToCap();
@@ -281,7 +281,7 @@ internal sealed class AnnotationCanvas : Control
         // just part of it.
         _strokes.RemoveAll(s =>
         {
-            // Only Pen strokes can be erased. Laser and Pointer marks disappear on their own fade.
+            // Only Pen strokes can be erased. LaserDot and LaserLine marks disappear on their own fade.
             if (s.Tool != AnnotationProtocol.Tool.Pen)
             {
                 return false;
@@ -449,13 +449,13 @@ internal sealed class AnnotationCanvas : Control
         {
             switch (s.Tool)
             {
-                case AnnotationProtocol.Tool.Laser:
+                case AnnotationProtocol.Tool.LaserDot:
                     // A laser stroke holds at most one point, so it is drawn as a dot at that
                     // point.
                     DrawLaserDot(ctx, Scale(pts[^1], rect), alpha);
                     break;
 
-                case AnnotationProtocol.Tool.Pointer:
+                case AnnotationProtocol.Tool.LaserLine:
                     DrawLaserLine(ctx, pts, rect, alpha);
                     break;
 
@@ -576,6 +576,6 @@ internal sealed class AnnotationCanvas : Control
 
         public double ReleasedAtMs; // 0 while live
 
-        public bool IsLaser => Tool is AnnotationProtocol.Tool.Laser or AnnotationProtocol.Tool.Pointer;
+        public bool IsLaser => Tool is AnnotationProtocol.Tool.LaserDot or AnnotationProtocol.Tool.LaserLine;
     }
 }

@@ -3,7 +3,7 @@ using System.Threading;
 
 using ArmDot.Client;
 
-using CSCore;
+using NAudio.Wave;
 
 namespace ElteVo.UI.Media;
 
@@ -12,7 +12,7 @@ namespace ElteVo.UI.Media;
 // 讀取端資料不足時會補靜音、把最後一段漸出，然後重新緩衝到 resume 量才再播。
 [HideStrings]
 [ObfuscateControlFlow]
-public sealed class SmoothedAudioSource : IWaveSource
+public sealed class SmoothedAudioSource : IWaveProvider, IDisposable
 {
     private readonly WaveFormat _format;
     private readonly int _maxBytes, _targetBytes, _resumeBytes;

@@ -19,8 +19,8 @@ public static class AnnotationProtocol
     internal const int MaxPointsPerPacket = 64;
 
     public enum Phase : byte { Begin = 0, Move = 1, End = 2 }
-    /// <summary>Wire values 0..3. Pencil and Laser are the toolbar's names for Pen and LaserLine.</summary>
-    public enum Tool  : byte { Pen = 0, LaserLine = 1, LaserDot = 2, Eraser = 3, Pencil = Pen, Laser = LaserLine }
+    /// <summary>Wire values 0..3: pen, laser trail, laser dot, eraser.</summary>
+    public enum Tool  : byte { Pen = 0, LaserLine = 1, LaserDot = 2, Eraser = 3 }
 
     internal static byte[] BuildStrokePacket(
         string viewerId, uint strokeId, Tool tool, Phase phase, byte colorIndex,
