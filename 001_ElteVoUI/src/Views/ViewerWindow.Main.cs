@@ -210,6 +210,7 @@ namespace ElteVo.UI.Views
             viewer.HostCooldownStarted += OnHostCooldown;
             viewer.AnnotationStrokeReceived += OnRemoteStroke;
             viewer.AnnotationModeReceived += OnRemoteAnnotationMode;
+            viewer.ChatReceived += OnHostChat;
             if (_irRecoveryEnabled) { try { service.SetIntraRefreshPreference(true); } catch { } }
         }
 
@@ -574,6 +575,10 @@ namespace ElteVo.UI.Views
             Canvas.SetTop(_cooldownBar, p.Y + 19);
         }
 
+        /// <summary>A quick-chat line from the host's session chat.</summary>
+        private void OnHostChat(string from, string text)
+            => Dispatcher.UIThread.Post(() => { try { NotificationManager.Info(from, text, null, 6); } catch { } });
+
         private void OnServiceDisconnected()
             => Dispatcher.UIThread.Post(() => { SetStatus("Reconnecting…"); ShowLoading("Reconnecting..."); });
 
@@ -873,6 +878,7 @@ namespace ElteVo.UI.Views
                 v.HostCooldownStarted -= OnHostCooldown;
                 v.AnnotationStrokeReceived -= OnRemoteStroke;
                 v.AnnotationModeReceived -= OnRemoteAnnotationMode;
+                v.ChatReceived -= OnHostChat;
             }
             _viewerService = null;
             _viewer = null;

@@ -112,6 +112,9 @@ public sealed class StreamBroadcaster : IDisposable
             if (viewerId != exceptViewerId) SendTo(viewerId, message);
     }
 
+    /// <summary>Sends one session quick-chat line to every linked viewer.</summary>
+    public void BroadcastChat(string from, string text) => Broadcast(StreamMessages.BuildChat(from, text));
+
     /// <summary>Closes one viewer's link (kick / left the session).</summary>
     internal void DropViewer(string viewerId)
     {

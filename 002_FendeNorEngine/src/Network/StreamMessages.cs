@@ -26,6 +26,7 @@ internal static class StreamMessages
     public const byte DawState = 33;          // 1 = a DAW window is open on the host
     public const byte HostCooldown = 34;      // u16 ms viewer input stays paused (host is using the mouse)
     public const byte SpeakerVoice = 35;      // u8 id length, utf8 speaker id, frameMs, seq, u16 len, opus
+    public const byte Chat = 36;              // u8 name length, utf8 sender name, utf8 text (session quick chat)
 
     public static byte[] Text(byte type, string text)
     {
@@ -96,6 +97,28 @@ internal static class StreamMessages
         frameMs = m[at];
         seq = m[at + 1];
         opus = m.AsSpan(at + 4, len).ToArray();
+        return true;
+    }
+
+    public static byte[] BuildChat(string from, string text)
+    {
+        var name = System.Text.Encoding.UTF8.GetBytes(from ?? "");
+        if (name.Length > 255) name = name[..255];
+        var body = System.Text.Encoding.UTF8.GetBytes(text ?? "");
+        var m = new byte[2 + name.Length + body.Length];
+        m[0] = Chat;
+        m[1] = (byte)name.Length;
+        name.CopyTo(m, 2);
+        body.CopyTo(m, 2 + name.Length);
+        return m;
+    }
+
+    public static bool TryReadChat(byte[] m, out string from, out string text)
+    {
+        from = ""; text = "";
+        if (m.Length < 2 || m[0] != Chat || m.Length < 2 + m[1]) return false;
+        from = System.Text.Encoding.UTF8.GetString(m, 2, m[1]);
+        text = System.Text.Encoding.UTF8.GetString(m, 2 + m[1], m.Length - 2 - m[1]);
         return true;
     }
 

@@ -63,6 +63,8 @@ public sealed class StreamViewer : IDisposable
     public event Action<AnnotationProtocol.Stroke>? AnnotationStrokeReceived;
     /// <summary>Another viewer switched annotation mode (viewer id, on).</summary>
     public event Action<string, bool>? AnnotationModeReceived;
+    /// <summary>A session quick-chat line from the host: sender name, text.</summary>
+    public event Action<string, string>? ChatReceived;
     /// <summary>Other host messages (for the service layer).</summary>
     internal event Action<byte[]>? HostMessageReceived;
 
@@ -204,6 +206,9 @@ public sealed class StreamViewer : IDisposable
                     break;
                 case StreamMessages.CursorColorAssigned when m.Length >= 2:
                     CursorColorAssigned?.Invoke(m[1]);
+                    break;
+                case StreamMessages.Chat:
+                    if (StreamMessages.TryReadChat(m, out var from, out var chat)) ChatReceived?.Invoke(from, chat);
                     break;
                 case AnnotationProtocol.StrokePacket:
                     if (AnnotationProtocol.TryReadStroke(m, m.Length, out var stroke)) AnnotationStrokeReceived?.Invoke(stroke);

@@ -136,6 +136,11 @@ public sealed class RemoteInputService : IDisposable
     public void SetInputBlocked(bool blocked) => InputBlocked = blocked;
     public void SetHostMousePriorityEnabled(bool enabled) => HostMousePriorityEnabled = enabled;
     public void SetHostCooldownTrigger(HostCooldownTrigger trigger) => CooldownTrigger = trigger;
+
+    private volatile HashSet<string> _controlAllowlist = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Usernames allowed to control the mouse and keys; empty = every viewer may.</summary>
+    public void SetMouseControlAllowlist(IEnumerable<string> usernames)
+        => _controlAllowlist = new HashSet<string>(usernames ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
     public void SetTouchModeEnabled(bool enabled) => TouchModeEnabled = enabled;
 
     public void SetPreviewOutline(string windowId, byte? colorIndex)
@@ -178,6 +183,8 @@ public sealed class RemoteInputService : IDisposable
     internal RoutedInput? Decide(string viewerId, RemoteInputEvent e, (float X, float Y) lastPointer)
     {
         if (InputBlocked || (HostMousePriorityEnabled && HostCooldownActive)) return null;
+        var allowed = _controlAllowlist;
+        if (allowed.Count > 0 && !allowed.Contains(NameForViewer?.Invoke(viewerId) ?? viewerId)) return null;
         var (nx, ny) = e.HasPosition ? (e.NormX, e.NormY) : lastPointer;
         var route = WindowRouter.Route(viewerId, nx, ny);
         return route.Inject ? route : null;
