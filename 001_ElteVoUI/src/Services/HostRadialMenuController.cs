@@ -33,6 +33,8 @@ internal static partial class HostRadialMenuController
     private static bool _privacy = true;
 
     internal static bool IsInstalled => _host != null;
+    /// <summary>The menu on screen, if any.</summary>
+    internal static HostRadialMenuWindow? OpenWindow => _window;
 
     /// <summary>Arms the trigger for the host service <paramref name="host"/> returns. Any thread.</summary>
     internal static void Install(Func<FLStudioHostService?> host)

@@ -27,8 +27,8 @@ internal static class SessionChat
         else Dispatcher.UIThread.Post(w.Close);
     }
 
-    /// <summary>True while a host link is attached (lines can reach viewers).</summary>
-    public static bool IsAttached => _broadcaster != null;
+    /// <summary>The quick-chat window on screen, if any.</summary>
+    internal static MinecraftChatWindow? OpenWindow => _window;
 
     /// <summary>Sends one line to every viewer as the signed-in user; false when not hosting.</summary>
     public static bool Send(string text)
