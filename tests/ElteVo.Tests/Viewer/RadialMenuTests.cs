@@ -84,6 +84,7 @@ public class RadialMenuTests
             OverlaySettings.SetBool("BlockInputEnabled", false);
             OverlaySettings.SetBool("ShareAudioEnabled", true);
             OverlaySettings.SetString("MouseControlAllowlist", "");
+            OverlaySettings.SetString("RadialMenuBinding", "key:45");
         }
     }
 
