@@ -13,6 +13,29 @@ namespace ElteVo.UI.Views
     {
         private readonly TextBlock _text;
 
+        // Borderless, topmost, transparent and kept off the taskbar; the window takes the size of
+        // its large bold time text, which is also the drag handle.
+        public RouletteFloatingTimer()
+        {
+            WindowDecorations = WindowDecorations.None;
+            TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
+            Background = Brushes.Transparent;
+            Topmost = true;
+            ShowInTaskbar = false;
+            CanResize = false;
+            ShowActivated = false;
+            SizeToContent = SizeToContent.WidthAndHeight;
+            _text = new TextBlock
+            {
+                FontSize = 34,
+                FontWeight = FontWeight.Bold,
+                Margin = new Thickness(16, 4, 16, 6),
+                Cursor = new Cursor(StandardCursorType.SizeAll),
+            };
+            _text.PointerPressed += OnTextPointerPressed;
+            Content = _text;
+        }
+
         public void SetTime(string text, bool red, bool show)
         {
             _text.Text       = text;

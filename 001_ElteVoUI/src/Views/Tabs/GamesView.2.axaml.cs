@@ -19,7 +19,6 @@ using FendeNor.Engine;
 
 namespace ElteVo.UI.Views.Tabs;
 
-[HideStrings][ObfuscateControlFlow]
 public partial class GamesView : UserControl, ITabOverlayPrewarm
 {
     private sealed class RrPodiumCell

@@ -10,7 +10,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using ElteVo.Services.SignalRService;
 using ElteVo.Utils;
-using ElteVo.UI.Views.Overlays;
 
 namespace ElteVo.UI.Views.Tabs;
 
@@ -337,7 +336,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
     if (_activeLobby == null || !string.Equals(info.Id, _activeLobby.Id, StringComparison.Ordinal)) return;
     Dispatcher.UIThread.Post(() =>
     {
-      StartRoundCountdown(TimeSpan.FromSeconds(info.CountdownSeconds));
+      BeginRoundFromStartInfo(info);
     });
   }
 

@@ -6,10 +6,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ElteVo.UI.Views.Tabs;
-using ElteVo.Core;
 using ElteVo.UI.Services;
 using System;
 using System.IO;
+using Path = System.IO.Path;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,11 +18,6 @@ using System.Net.Http;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading.Channels;
-using CSCore;
-using CSCore.SoundOut;
-using CSCore.Codecs.WAV;
-using CSCore.Codecs.MP3;
-using SkiaSharp;
 
 namespace ElteVo.UI.Views.Tabs;
 
@@ -312,7 +307,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         // phases would be sent to the lobby again.
         if (broadcast && !_rrReplaying && RrIsLeader() && !string.IsNullOrEmpty(_rrLobbyId))
         {
-            SendRoundMessage("phase", new { phase = (int)phase, seconds = _rrSecondsLeft, beatMinutes = _rrBeatMinutes });
+            SendRoundMessage("phase", new { phase = (int)phase, secs = _rrSecondsLeft, beat = _rrBeatMinutes });
             if (phase == RrPhase.Vote) BroadcastVoteBeat();
         }
     }
@@ -356,7 +351,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
     private void BroadcastVoteBeat()
     {
         if (_rrReplaying || !RrIsLeader() || string.IsNullOrEmpty(_rrLobbyId)) return;
-        SendRoundMessage("votebeat", new { index = _rrVoteIndex, seconds = _rrSecondsLeft, order = _rrVoteOrder });
+        SendRoundMessage("votebeat", new { index = _rrVoteIndex, secs = _rrSecondsLeft, order = _rrVoteOrder });
     }
 
     private void EnsureRrTimer()
@@ -510,7 +505,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         if (_rrPhase == RrPhase.Upload) BuildRoulettePhaseUI();
         UpdateCountdownText();
         if (broadcast && !_rrReplaying && RrIsLeader() && !string.IsNullOrEmpty(_rrLobbyId))
-            SendRoundMessage("grace", new { seconds = _rrSecondsLeft });
+            SendRoundMessage("grace", new { secs = _rrSecondsLeft });
     }
 
     // Leader heartbeat that keeps the other players in step.
@@ -533,6 +528,6 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         // The heartbeat carries the full phase state, so a follower that missed packets can catch
         // up. seq increases per message so the receiver can drop out-of-order heartbeats. The vote
         // order is sent only during Vote.
-        SendRoundMessage("sync", new { seq = ++_rrSyncSeqOut, phase = (int)_rrPhase, seconds = _rrSecondsLeft, beatMinutes = _rrBeatMinutes, graceStarted = _rrUploadGraceStarted, voteIndex = _rrVoteIndex, order = _rrPhase == RrPhase.Vote ? _rrVoteOrder : null });
+        SendRoundMessage("sync", new { seq = ++_rrSyncSeqOut, phase = (int)_rrPhase, secs = _rrSecondsLeft, beat = _rrBeatMinutes, grace = _rrUploadGraceStarted, vi = _rrVoteIndex, order = _rrPhase == RrPhase.Vote ? _rrVoteOrder : null });
     }
 }

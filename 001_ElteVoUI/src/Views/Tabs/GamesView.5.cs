@@ -184,7 +184,7 @@ namespace ElteVo.UI.Views.Tabs
             // Votes are always recorded locally; they are sent to the round only while a lobby is
             // joined.
             if (!string.IsNullOrEmpty(_rrLobbyId))
-                SendRoundMessage("beatvote", new { from = me, author, value = dir });
+                SendRoundMessage("beatvote", new { from = me, author, dir });
             if (dir > 0) RouletteSfx.PlayOneShot("Upvoted.wav", 0.8);
             else if (dir < 0) RouletteSfx.PlayOneShot("Downvoted.wav", 0.8);
             // Rebuilds the phase so the vote buttons are replaced by the voted confirmation.
@@ -313,7 +313,7 @@ namespace ElteVo.UI.Views.Tabs
         /// Ranks 1 and 2 have their own colours; every other rank, including values outside 1 to 3,
         /// falls back to the third tier.
         /// </summary>
-        private static (Color top, Color mid, Color bot, Color rim) RrTier(int rank) => rank switch
+        private static (Color Top, Color Glow, Color Bot, Color Num) RrTier(int rank) => rank switch
         {
             1 => (Color.FromRgb(255, 206, 84),  Color.FromRgb(243, 203, 85),  Color.FromRgb(155, 116, 28),  Color.FromRgb(42, 32, 2)),
             2 => (Color.FromRgb(218, 223, 230), Color.FromRgb(222, 227, 234), Color.FromRgb(139, 146, 156), Color.FromRgb(34, 38, 43)),

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ElteVo.UI.Assets;
 using ElteVo.Services;
 using ElteVo.Services.SignalRService;
 using ElteVo.UI.Controls;
@@ -451,6 +450,10 @@ public partial class GamesView
 
         var (leftCannon, leftSlide) = RrMakeCannon(true);
         var (rightCannon, rightSlide) = RrMakeCannon(false);
+        Canvas.SetLeft(leftCannon, 2); Canvas.SetTop(leftCannon, h - 56);
+        Canvas.SetLeft(rightCannon, w - 48); Canvas.SetTop(rightCannon, h - 56);
+        fx.Children.Add(leftCannon);
+        fx.Children.Add(rightCannon);
 
         RrTween(380, p =>
         {

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Avalonia.Platform.Storage;
 using ElteVo.UI.Controls;
 using ElteVo.Services.SignalRService;
 using ElteVo.UI.Services;
@@ -462,8 +463,8 @@ namespace ElteVo.UI.Views.Tabs
                         SendRoundMessage("sound", new
                         {
                             slot,
-                            uploader,
-                            id = result.FileId,
+                            owner = uploader,
+                            fileId = result.FileId,
                             name = Path.GetFileName(localPath),
                             size = result.Size
                         });

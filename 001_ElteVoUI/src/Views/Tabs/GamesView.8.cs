@@ -4,9 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ElteVo.Core.Audio;
-using ElteVo.Core.FLStudio;
 using ElteVo.UI.Services;
 using FendeNor.Engine.Diagnostics;
 using ElteVo;
@@ -280,7 +279,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
                 if (!string.IsNullOrEmpty(me)) _rrBeatRefs[me] = (ownerId, up.FileId, Path.GetFileName(localPath));
                 // With no lobby id the reference is kept locally but no "beat" message is sent.
                 if (!string.IsNullOrEmpty(_rrLobbyId))
-                    SendRoundMessage("beat", new { nick = me, owner = ownerId, id = up.FileId, name = Path.GetFileName(localPath), size = up.Size });
+                    SendRoundMessage("beat", new { nick = me, owner = ownerId, fileId = up.FileId, name = Path.GetFileName(localPath), size = up.Size });
             }
             else AppLogger.Trace("[Roulette] beat upload failed: " + (up?.Error ?? "no result"));
         }

@@ -43,12 +43,12 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
 
     /// <summary>
     /// The overlay is only wanted for a player, not a spectator, while the round view is really on
-    /// screen. In the Sample phase that means sounds are still waiting to upload and _rrUpIndex is
+    /// screen. In the Upload phase that means sounds are still waiting to upload and _rrUpIndex is
     /// inside _rrMySounds. In the Render phase it means no beat has gone in yet.
     /// </summary>
     private bool RrWantsDropOverlay =>
         _rrActive && !_rrIsSpectator && RouletteRoundView.IsVisible && IsEffectivelyVisible &&
-        ((_rrPhase == RrPhase.Sample && !_rrUpAllDone && _rrMySounds.Count > 0 && _rrUpIndex < _rrMySounds.Count) ||
+        ((_rrPhase == RrPhase.Upload && !_rrUpAllDone && _rrMySounds.Count > 0 && _rrUpIndex < _rrMySounds.Count) ||
          (_rrPhase == RrPhase.Render && !_rrSubmitted));
 
     /// <summary>Just the grey download glyph (done = sage check). No tinted circle, no border, no backing.</summary>
@@ -204,6 +204,11 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         RouletteCover.Opacity = 0.92;
     }
 
+#if GAMESVIEW_V1_LOBBY_HANDLERS
+    // Earlier version of the two lobby-browser handlers, kept out of the build: GamesView.2.cs
+    // holds the copies the lobby browser fits (Back leaves the room or closes the browser; Play
+    // opens the browser). This Back only tears down a round, which RouletteLeaveButton already
+    // does, and this Play asks to start a lobby before any lobby is open.
     private void LobbyBackButton_Click(object? sender, RoutedEventArgs e)
     {
         // During a round, Back runs the full teardown, which already ends in ExitLobbyShell.
@@ -219,6 +224,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
     {
         StartLobbyAsync();
     }
+#endif
 
     private void RouletteReadyButton_Click(object? sender, RoutedEventArgs e)
     {

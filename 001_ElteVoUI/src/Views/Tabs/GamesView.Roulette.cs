@@ -35,7 +35,7 @@ public partial class GamesView
             return;
         }
         BuildPlayersStrip();
-        if (_rrPhase == RrPhase.Intro || _rrPhase == RrPhase.Render)
+        if (_rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Render)
             BuildRoulettePhaseUI();     // refresh uploads-complete / submitted-final counts
         // With one fewer player, the remaining ones may now all be uploaded or submitted, so the
         // all-in checks run again.
@@ -56,7 +56,7 @@ public partial class GamesView
         if (!_rrPlayers.Any(p => string.Equals(p, username, StringComparison.OrdinalIgnoreCase)))
             _rrPlayers.Add(username);
         BuildPlayersStrip();
-        if (_rrPhase == RrPhase.Intro || _rrPhase == RrPhase.Render)
+        if (_rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Render)
             BuildRoulettePhaseUI();
     }
 
@@ -84,10 +84,10 @@ public partial class GamesView
         // RrApplySyncState.
         SendRoundMessage("syncto", new
         {
-            to = username,
+            target = username,
             phase = (int)_rrPhase,
-            secondsLeft = _rrSecondsLeft,
-            beatMinutes = _rrBeatMinutes,
+            secs = _rrSecondsLeft,
+            beat = _rrBeatMinutes,
             uploaded = _rrUploadedPlayers.ToArray(),
             submitted = _rrSubmittedPlayers.ToArray(),
             kit = _rrKitRefs.Select(kv => new { slot = kv.Key, owner = kv.Value.owner, fileId = kv.Value.fileId, name = kv.Value.name }).ToArray(),
@@ -214,10 +214,10 @@ public partial class GamesView
         }
         finally { _rrReplaying = false; RouletteSfx.Suppressed = false; }
 
-        // The upload window counts as open only in Intro before either the upload timer or the
-        // grace period has started. That window is not time-boxed, so elapsed age must not be
+        // The upload window counts as open only in Upload while neither the upload timer nor the
+        // grace period runs. That window is not time-boxed, so elapsed age must not be
         // subtracted from it.
-        bool uploadWindowOpen = _rrPhase == RrPhase.Intro && !_rrUploadTimer && !_rrUploadGraceStarted;
+        bool uploadWindowOpen = _rrPhase == RrPhase.Upload && !_rrUploadTimer && !_rrUploadGraceStarted;
         // Phase age arrives in ms and is rounded to whole seconds, and a negative age is treated
         // as zero. Example: 2499ms rounds to 2s and 2500ms to 3s.
         int ageSec = (int)Math.Round(Math.Max(0, phaseAgeMs) / 1000.0);
@@ -235,7 +235,7 @@ public partial class GamesView
             if (_rrSubmittedPlayers.Contains(me)) { _rrUploaded = true; _rrSubmitted = true; }
             // Our own upload is already done but the room doesn't count it yet — count it,
             // and tell the room.
-            if (_rrPhase == RrPhase.Intro && _rrUpAllDone && !_rrUploadedPlayers.Contains(me))
+            if (_rrPhase == RrPhase.Upload && _rrUpAllDone && !_rrUploadedPlayers.Contains(me))
             {
                 _rrUploadedPlayers.Add(me);
                 if (!string.IsNullOrEmpty(_rrLobbyId)) SendRoundMessage("uploaded", new { username = me });
@@ -273,7 +273,7 @@ public partial class GamesView
         // after that.
         if (!_rrActive) return;
 
-        bool uploadWindowOpen = _rrPhase == RrPhase.Intro && !_rrUploadTimer && !_rrUploadGraceStarted;
+        bool uploadWindowOpen = _rrPhase == RrPhase.Upload && !_rrUploadTimer && !_rrUploadGraceStarted;
         if (_rrPhase == RrPhase.Results || uploadWindowOpen) return;   // ended (all in) / window runs first
         // A positive countdown means the timer tick will end the phase, so the leader steps in
         // only once time is already at zero.

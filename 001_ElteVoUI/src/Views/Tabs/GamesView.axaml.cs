@@ -14,11 +14,8 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using ElteVo.Core.Helpers;
 using ElteVo.UI;
-using ElteVo.UI.EventHandling;
 using ElteVo.UI.ViewModels;
-using ElteVo.UI.ViewModels.Games;
 
 namespace ElteVo.UI.Views.Tabs;
 

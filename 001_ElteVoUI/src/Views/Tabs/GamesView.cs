@@ -115,8 +115,8 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
 
     private readonly Dictionary<string, string> _rrKitFiles;
     private readonly List<string> _rrKitOrder;
-    private readonly Dictionary<string, (string Name, string? File, string? Dead)> _rrKitRefs;
-    private readonly Dictionary<string, (string Name, string? File, string? Dead)> _rrBeatRefs;
+    private readonly Dictionary<string, (string owner, string fileId, string name)> _rrKitRefs;
+    private readonly Dictionary<string, (string owner, string fileId, string name)> _rrBeatRefs;
     private bool _rrTickStarted;
     private bool _rrRiserStarted;
     private bool _rrResultsSoundPlayed;
@@ -141,14 +141,14 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
 
     /// <summary>
     /// The dock stays open when the lobby browser list is showing with no lobby entered, or when
-    /// this user plays (not spectates) in a round that is in the Drop or Render phase. Spectators
+    /// this user plays (not spectates) in a round that is in the Upload or Render phase. Spectators
     /// and every other phase release it.
     /// </summary>
     internal bool HoldsDockOpen =>
         // Only the browser list itself counts: a lobby the user is sitting in no longer holds the dock open.
         (_gameLobbyBrowserOpen && _activeLobby == null)
-        // A player (not a spectator) in a running round keeps the dock open during the drop and render phases.
-        || (_rrActive && !_rrIsSpectator && (_rrPhase == RrPhase.Drop || _rrPhase == RrPhase.Render));
+        // A player (not a spectator) in a running round keeps the dock open during the upload and render phases.
+        || (_rrActive && !_rrIsSpectator && (_rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Render));
 
     private static SolidColorBrush RrBrush(byte r, byte g, byte b) => new(Color.FromRgb(r, g, b));
 
@@ -185,8 +185,8 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         _rrUploadedPlayers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _rrKitFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         _rrKitOrder = new List<string>();
-        _rrKitRefs = new Dictionary<string, (string, string?, string?)>(StringComparer.OrdinalIgnoreCase);
-        _rrBeatRefs = new Dictionary<string, (string, string?, string?)>(StringComparer.OrdinalIgnoreCase);
+        _rrKitRefs = new Dictionary<string, (string, string, string)>(StringComparer.OrdinalIgnoreCase);
+        _rrBeatRefs = new Dictionary<string, (string, string, string)>(StringComparer.OrdinalIgnoreCase);
         _rrAudioTimers = new List<DispatcherTimer>();
 
         // The fields above must be set before InitializeComponent, because handlers wired below
