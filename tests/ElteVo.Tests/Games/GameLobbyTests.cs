@@ -1,0 +1,155 @@
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ElteVo.Services.SignalRService;
+using ElteVo.StandIn;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace ElteVo.Tests.Games;
+
+/// <summary>
+/// Tests that drive the process-wide SignalRService and ELTEVO_SERVER_URL run alone, one after another.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class GamesHubCollection
+{
+    public const string Name = "Games hub (SignalRService singleton)";
+}
+
+/// <summary>Sign-in through the stand-in's OAuth pages, for the app's SignalRService or a raw hub connection.</summary>
+internal static class GamesHub
+{
+    private const string Redirect = "http://127.0.0.1:1/callback";
+
+    public static async Task<(string Id, string Token)> TokenAsync(string baseUrl, string username)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var auth = await http.PostAsync(baseUrl + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
+            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
+        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
+        var tok = await http.PostAsync(baseUrl + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
+            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
+        }));
+        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
+        return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
+    }
+
+    /// <summary>A second user: a plain hub connection, since SignalRService is one per process.</summary>
+    public static async Task<(HubConnection Hub, string Id, string Token)> RawAsync(string baseUrl, string username)
+    {
+        var (id, token) = await TokenAsync(baseUrl, username);
+        var hub = new HubConnectionBuilder()
+            .WithUrl(baseUrl + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
+            .Build();
+        await hub.StartAsync();
+        var ok = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
+        Assert.True(ok.GetProperty("success").GetBoolean());
+        return (hub, id, token);
+    }
+
+    /// <summary>Signs the app in as <paramref name="username"/>: Program.CurrentUser, then SignalRService connect + bind.</summary>
+    public static async Task<string> SignInAppAsync(string serverUrl, string username, string? hubUrl = null)
+    {
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", hubUrl ?? serverUrl);
+        var svc = SignalRService.Instance;
+        await svc.DisconnectAsync();
+        // The singleton builds its HubConnection on first use with the URL of that moment; a test
+        // server has its own port, so the connection is built again for it.
+        typeof(SignalRService).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(svc, null);
+        var (id, token) = await TokenAsync(serverUrl, username);
+        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
+        Assert.True(await svc.ConnectAsync());
+        Assert.True(await svc.AuthenticateUserSecureAsync(id, username, ""));
+        return id;
+    }
+
+    public static async Task SignOutAppAsync()
+    {
+        await SignalRService.Instance.DisconnectAsync();
+        ElteVo.Program.CurrentUser = null;
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", null);
+    }
+
+    public static async Task<T> Within<T>(Task<T> task, int ms = 5000)
+    {
+        if (await Task.WhenAny(task, Task.Delay(ms)) != task) throw new TimeoutException("no answer in " + ms + " ms");
+        return await task;
+    }
+}
+
+[Collection(GamesHubCollection.Name)]
+public class GameLobbyTests
+{
+    [Fact]
+    public async Task Browse_create_join_spectate_and_start_needs_two_players()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        var svc = SignalRService.Instance;
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        var bobLists = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        bob.On<JsonElement>("GameLobbyListChanged", l => { if (l.GetArrayLength() > 0) bobLists.TrySetResult(l); });
+        var twoMembers = new TaskCompletionSource<GameLobbyState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var started = new TaskCompletionSource<GameLobbyStartedInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<GameLobbyState> onState = s => { if (s.Members.Count == 2) twoMembers.TrySetResult(s); };
+        Action<GameLobbyStartedInfo> onStarted = i => started.TrySetResult(i);
+        svc.GameLobbyStateChanged += onState;
+        svc.GameLobbyStarted += onStarted;
+        try
+        {
+            // Bob browses the (empty) list; Alice creates a lobby and it shows up in Bob's list.
+            var empty = await bob.InvokeAsync<JsonElement>("SubscribeGameLobbies", "roulette");
+            Assert.Equal(0, empty.GetArrayLength());
+            var created = await svc.CreateGameLobbyAsync("roulette", "alice's game", 4, 12, "808,Kick,Snare", false, false, true, true);
+            Assert.True(created?.Success);
+            var lobby = created!.Lobby!;
+            Assert.Equal("alice", lobby.HostUsername);
+            var listed = (await GamesHub.Within(bobLists.Task))[0];
+            Assert.Equal(lobby.Id, listed.GetProperty("id").GetString());
+            Assert.Equal(4, listed.GetProperty("maxPlayers").GetInt32());
+
+            // Alone the host cannot start.
+            Assert.False(await svc.StartGameLobbyAsync(lobby.Id));
+
+            var join = await bob.InvokeAsync<JsonElement>("JoinGameLobby", lobby.Id);
+            Assert.True(join.GetProperty("success").GetBoolean());
+            var state = await GamesHub.Within(twoMembers.Task);
+            Assert.Equal(new[] { "alice", "bob" }, state.Members.Select(m => m.Username));
+
+            // Carol watches; a player cannot also spectate.
+            var spec = await carol.InvokeAsync<JsonElement>("SpectateGameLobby", lobby.Id);
+            Assert.True(spec.GetProperty("success").GetBoolean());
+            Assert.False(spec.GetProperty("started").GetBoolean());
+            Assert.Equal("already_playing", (await svc.SpectateGameLobbyAsync(lobby.Id))?.Reason);
+
+            Assert.True(await svc.StartGameLobbyAsync(lobby.Id));
+            var info = await GamesHub.Within(started.Task);
+            Assert.Equal(new[] { "alice", "bob" }, info.Players);
+            Assert.Equal(new[] { "carol" }, info.Spectators);
+            Assert.Equal(new[] { "808", "Kick", "Snare" }, info.Sounds);
+            Assert.Equal(12, info.RoundMinutes);
+            Assert.True(info.AnonVoting);
+            Assert.False(info.Resume);
+        }
+        finally
+        {
+            svc.GameLobbyStateChanged -= onState;
+            svc.GameLobbyStarted -= onStarted;
+            await bob.DisposeAsync();
+            await carol.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
+}
