@@ -1,0 +1,235 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using ElteVo.StandIn;
+using ElteVo.Storage;
+using ElteVo.UI.Views.Tabs;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace ElteVo.Tests.Games;
+
+[Collection(GamesHubCollection.Name)]
+public class RouletteRoundTests
+{
+    private static readonly HeadlessUnitTestSession Session =
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(RouletteRoundTests).Assembly);
+
+    private sealed record Msg(string Kind, string From, JsonElement Payload);
+
+    /// <summary>
+    /// Loopback TCP relay in front of the stand-in, so a test can cut the app's connection the way
+    /// a network drop does (reset, no close handshake) while the server keeps running.
+    /// </summary>
+    private sealed class DropRelay : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly List<TcpClient> _open = new();
+        private readonly Uri _target;
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public DropRelay(string targetUrl)
+        {
+            _target = new Uri(targetUrl);
+            _listener.Start();
+            _ = AcceptLoop();
+        }
+
+        private async Task AcceptLoop()
+        {
+            while (true)
+            {
+                TcpClient inbound;
+                try { inbound = await _listener.AcceptTcpClientAsync(); } catch { return; }
+                var outbound = new TcpClient();
+                await outbound.ConnectAsync(_target.Host, _target.Port);
+                lock (_open) { _open.Add(inbound); _open.Add(outbound); }
+                _ = Pump(inbound, outbound);
+                _ = Pump(outbound, inbound);
+            }
+        }
+
+        private static async Task Pump(TcpClient from, TcpClient to)
+        {
+            try { await from.GetStream().CopyToAsync(to.GetStream()); } catch { }
+            try { to.Client.Shutdown(SocketShutdown.Send); } catch { }
+        }
+
+        public void CutAll()
+        {
+            lock (_open)
+            {
+                foreach (var c in _open)
+                {
+                    try { c.Client.LingerState = new LingerOption(true, 0); c.Close(); } catch { }
+                }
+                _open.Clear();
+            }
+        }
+
+        public void Dispose() { _listener.Stop(); CutAll(); }
+    }
+
+    private static byte[] Wav()
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8.ToArray()); w.Write(36 + 800); w.Write("WAVEfmt "u8.ToArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8.ToArray()); w.Write(800); w.Write(new byte[800]);
+        return ms.ToArray();
+    }
+
+    private static async Task Until(Func<bool> cond, int ms, string what)
+    {
+        for (var waited = 0; !cond(); waited += 25)
+        {
+            if (waited > ms) throw new TimeoutException("waited " + ms + " ms for " + what);
+            await Task.Delay(25);
+        }
+    }
+
+    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static IEnumerable<T> All<T>(Control root) where T : class => root.GetLogicalDescendants().OfType<T>();
+
+    private static Button? ButtonIn(Control root, string text) =>
+        All<Button>(root).FirstOrDefault(b => b.Content as string == text);
+
+    [Fact]
+    public async Task Host_runs_intro_and_upload_shares_the_kit_and_resumes_after_a_drop()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        using var relay = new DropRelay(srv.Url);
+        var aliceId = await GamesHub.SignInAppAsync(srv.Url, "alice", hubUrl: relay.Url);
+        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var seen = new ConcurrentQueue<Msg>();
+        bob.On<JsonElement>("GameLobbyMessage", m => seen.Enqueue(new Msg(
+            m.GetProperty("kind").GetString()!, m.GetProperty("fromUsername").GetString()!,
+            JsonDocument.Parse(m.GetProperty("payload").GetString()!).RootElement.Clone())));
+        Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
+        var sounds = Path.Combine(TestEnv.DataHome, "roulette-sounds");
+        Directory.CreateDirectory(sounds);
+
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                var view = new GamesView();
+                var window = new Window { Width = 560, Height = 900, Content = view };
+                window.Show();
+                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                var countdown = view.FindControl<TextBlock>("RouletteCountdown")!;
+
+                // Browse, then create a lobby with the form's defaults (untimed upload; 808, Kick,
+                // Hihat, Snare, Keys).
+                Click(view.FindControl<Button>("StartRouletteButton")!);
+                await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
+                Click(view.FindControl<Button>("CreateGameButton")!);
+                Click(view.FindControl<Button>("CreateGameConfirmButton")!);
+                await Until(() => ButtonIn(lobbyList, "Start game") != null, 5000, "the lobby room");
+                Assert.False(ButtonIn(lobbyList, "Start game")!.IsEnabled);
+
+                var listed = await bob.InvokeAsync<JsonElement>("SubscribeGameLobbies", "roulette");
+                var lobbyId = listed[0].GetProperty("id").GetString()!;
+                Assert.True((await bob.InvokeAsync<JsonElement>("JoinGameLobby", lobbyId)).GetProperty("success").GetBoolean());
+                await Until(() => ButtonIn(lobbyList, "Start game")?.IsEnabled == true, 5000, "a second player");
+                Click(ButtonIn(lobbyList, "Start game")!);
+
+                // The start reaches the round engine: intro with its 10 s clock, then the upload.
+                await Until(() => phaseSub.Text == "Get ready", 5000, "the intro");
+                Assert.Equal("0:10", countdown.Text);
+                await Until(() => phaseSub.Text == "Upload your sounds", 15000, "the upload phase");
+                Assert.False(countdown.IsVisible);   // untimed upload
+
+                // Bob shares his Snare; Alice's view fetches it into the lobby's kit folder.
+                using (var http = new HttpClient())
+                {
+                    var form = new MultipartFormDataContent { { new ByteArrayContent(Wav()), "file", "snare.wav" } };
+                    var req = new HttpRequestMessage(HttpMethod.Post, srv.Url + "/api/chatfiles") { Content = form };
+                    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bobToken);
+                    var up = JsonDocument.Parse(await (await http.SendAsync(req)).Content.ReadAsStringAsync()).RootElement;
+                    var fileId = up.GetProperty("fileId").GetString()!;
+                    await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "sound",
+                        JsonSerializer.Serialize(new { slot = "Snare", owner = bobId, fileId, name = "snare.wav" }));
+                    var kitFile = Path.Combine(AppPaths.Root, "GameKit", lobbyId, "Snare_" + fileId + ".wav");
+                    await Until(() => File.Exists(kitFile), 5000, "Bob's kit sound on disk");
+                }
+
+                // Alice (player 0) uploads her three kit sounds: 808, Hihat, Keys.
+                foreach (var slot in new[] { "808", "Hihat", "Keys" })
+                {
+                    var file = Path.Combine(sounds, slot + ".wav");
+                    File.WriteAllBytes(file, Wav());
+                    await Until(() => All<TextBlock>(phaseHost).Any(t => t.Text == slot), 5000, "the " + slot + " card");
+                    Assert.True(view.TryHandleRouletteUploadDrop(new[] { file }));
+                    await Until(() => (ButtonIn(phaseHost, "Next") ?? ButtonIn(phaseHost, "Finish"))?.IsEnabled == true, 5000, slot + " upload");
+                    Click((ButtonIn(phaseHost, "Next") ?? ButtonIn(phaseHost, "Finish"))!);
+                    await Until(() => From("sound").Any(m => m.Payload.GetProperty("slot").GetString() == slot), 5000, slot + " shared");
+                }
+                await Until(() => All<TextBlock>(phaseHost).Any(t => t.Text == "Your sounds are in"), 5000, "the waiting card");
+                await Until(() => From("uploaded").Length > 0, 5000, "uploaded message");
+
+                // The network drops mid-upload phase; the app reconnects, rejoins and replays the journal.
+                phaseSub.Text = "(before the drop)";
+                relay.CutAll();
+                await Until(() => phaseSub.Text != "(before the drop)", 15000, "the resume");
+                Assert.Equal("Upload your sounds", phaseSub.Text);
+                Assert.False(countdown.IsVisible);
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "Your sounds are in");
+
+                // Bob's sounds are in too: the host opens the 15 s grace for everyone.
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "uploaded", "{}");
+                await Until(() => From("grace").Length > 0, 5000, "grace message");
+                Assert.True(countdown.IsVisible);
+
+                // A late joiner asks for the state; the leader answers with a targeted catch-up.
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "resync", "{\"spec\":false}");
+                await Until(() => From("syncto").Length > 0, 5000, "catch-up");
+                await Until(() => From("sync").Length > 0, 7000, "heartbeat");
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+
+            // What the host's view sent carries the keys its receivers read.
+            var phases = From("phase").Select(m => m.Payload).ToList();
+            Assert.Equal(5, phases[0].GetProperty("phase").GetInt32());          // Intro
+            Assert.Equal(10, phases[0].GetProperty("secs").GetInt32());
+            Assert.Equal(15, phases[0].GetProperty("beat").GetInt32());
+            Assert.Equal(0, phases[1].GetProperty("phase").GetInt32());          // Upload
+            foreach (var s in From("sound").Select(m => m.Payload))
+            {
+                Assert.Equal(aliceId, s.GetProperty("owner").GetString());
+                Assert.False(string.IsNullOrEmpty(s.GetProperty("fileId").GetString()));
+                Assert.EndsWith(".wav", s.GetProperty("name").GetString());
+            }
+            Assert.Equal(15, From("grace")[0].Payload.GetProperty("secs").GetInt32());
+            var to = From("syncto")[0].Payload;
+            Assert.Equal("bob", to.GetProperty("target").GetString());
+            Assert.Equal(0, to.GetProperty("phase").GetInt32());
+            Assert.True(to.GetProperty("secs").GetInt32() > 0);
+            Assert.Equal(15, to.GetProperty("beat").GetInt32());
+            Assert.Equal(new[] { "808", "Hihat", "Keys", "Snare" },
+                to.GetProperty("kit").EnumerateArray().Select(k => k.GetProperty("slot").GetString()).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.All(to.GetProperty("kit").EnumerateArray(), k => Assert.False(string.IsNullOrEmpty(k.GetProperty("fileId").GetString())));
+            var beat = From("sync")[0].Payload;
+            foreach (var key in new[] { "seq", "phase", "secs", "beat", "grace", "vi" })
+                Assert.True(beat.TryGetProperty(key, out _), "sync lacks " + key);
+        }
+        finally
+        {
+            await bob.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
+}
