@@ -6,6 +6,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia;
 using Avalonia.LogicalTree;
 using ElteVo.StandIn;
 using ElteVo.Storage;
@@ -86,6 +87,28 @@ public class RouletteRoundTests
         return ms.ToArray();
     }
 
+    /// <summary>A chat-file upload as another user's client makes it; returns the file id.</summary>
+    private static async Task<string> UploadAsync(string serverUrl, string token, string name)
+    {
+        using var http = new HttpClient();
+        var req = new HttpRequestMessage(HttpMethod.Post, serverUrl + "/api/chatfiles")
+        {
+            Content = new MultipartFormDataContent { { new ByteArrayContent(Wav()), "file", name } },
+        };
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var up = JsonDocument.Parse(await (await http.SendAsync(req)).Content.ReadAsStringAsync()).RootElement;
+        return up.GetProperty("fileId").GetString()!;
+    }
+
+    private static ConcurrentQueue<Msg> Record(HubConnection hub)
+    {
+        var seen = new ConcurrentQueue<Msg>();
+        hub.On<JsonElement>("GameLobbyMessage", m => seen.Enqueue(new Msg(
+            m.GetProperty("kind").GetString()!, m.GetProperty("fromUsername").GetString()!,
+            JsonDocument.Parse(m.GetProperty("payload").GetString()!).RootElement.Clone())));
+        return seen;
+    }
+
     private static async Task Until(Func<bool> cond, int ms, string what)
     {
         for (var waited = 0; !cond(); waited += 25)
@@ -102,6 +125,31 @@ public class RouletteRoundTests
     private static Button? ButtonIn(Control root, string text) =>
         All<Button>(root).FirstOrDefault(b => b.Content as string == text);
 
+    /// <summary>
+    /// Alice's view browses, creates a lobby with the form's defaults (untimed upload; 808, Kick,
+    /// Hihat, Snare, Keys; 15 min), Bob joins and Alice starts it once two players are in.
+    /// </summary>
+    private static async Task<(GamesView View, Window Window, string LobbyId)> StartHostedRoundAsync(HubConnection bob)
+    {
+        var view = new GamesView();
+        var window = new Window { Width = 560, Height = 900, Content = view };
+        window.Show();
+        var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+        Click(view.FindControl<Button>("StartRouletteButton")!);
+        await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
+        Click(view.FindControl<Button>("CreateGameButton")!);
+        Click(view.FindControl<Button>("CreateGameConfirmButton")!);
+        await Until(() => ButtonIn(lobbyList, "Start game") != null, 5000, "the lobby room");
+        Assert.False(ButtonIn(lobbyList, "Start game")!.IsEnabled);
+
+        var listed = await bob.InvokeAsync<JsonElement>("SubscribeGameLobbies", "roulette");
+        var lobbyId = listed[0].GetProperty("id").GetString()!;
+        Assert.True((await bob.InvokeAsync<JsonElement>("JoinGameLobby", lobbyId)).GetProperty("success").GetBoolean());
+        await Until(() => ButtonIn(lobbyList, "Start game")?.IsEnabled == true, 5000, "a second player");
+        Click(ButtonIn(lobbyList, "Start game")!);
+        return (view, window, lobbyId);
+    }
+
     [Fact]
     public async Task Host_runs_intro_and_upload_shares_the_kit_and_resumes_after_a_drop()
     {
@@ -109,10 +157,7 @@ public class RouletteRoundTests
         using var relay = new DropRelay(srv.Url);
         var aliceId = await GamesHub.SignInAppAsync(srv.Url, "alice", hubUrl: relay.Url);
         var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
-        var seen = new ConcurrentQueue<Msg>();
-        bob.On<JsonElement>("GameLobbyMessage", m => seen.Enqueue(new Msg(
-            m.GetProperty("kind").GetString()!, m.GetProperty("fromUsername").GetString()!,
-            JsonDocument.Parse(m.GetProperty("payload").GetString()!).RootElement.Clone())));
+        var seen = Record(bob);
         Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
         var sounds = Path.Combine(TestEnv.DataHome, "roulette-sounds");
         Directory.CreateDirectory(sounds);
@@ -121,28 +166,10 @@ public class RouletteRoundTests
         {
             await Session.Dispatch(async () =>
             {
-                var view = new GamesView();
-                var window = new Window { Width = 560, Height = 900, Content = view };
-                window.Show();
-                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var (view, window, lobbyId) = await StartHostedRoundAsync(bob);
                 var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
                 var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
                 var countdown = view.FindControl<TextBlock>("RouletteCountdown")!;
-
-                // Browse, then create a lobby with the form's defaults (untimed upload; 808, Kick,
-                // Hihat, Snare, Keys).
-                Click(view.FindControl<Button>("StartRouletteButton")!);
-                await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
-                Click(view.FindControl<Button>("CreateGameButton")!);
-                Click(view.FindControl<Button>("CreateGameConfirmButton")!);
-                await Until(() => ButtonIn(lobbyList, "Start game") != null, 5000, "the lobby room");
-                Assert.False(ButtonIn(lobbyList, "Start game")!.IsEnabled);
-
-                var listed = await bob.InvokeAsync<JsonElement>("SubscribeGameLobbies", "roulette");
-                var lobbyId = listed[0].GetProperty("id").GetString()!;
-                Assert.True((await bob.InvokeAsync<JsonElement>("JoinGameLobby", lobbyId)).GetProperty("success").GetBoolean());
-                await Until(() => ButtonIn(lobbyList, "Start game")?.IsEnabled == true, 5000, "a second player");
-                Click(ButtonIn(lobbyList, "Start game")!);
 
                 // The start reaches the round engine: intro with its 10 s clock, then the upload.
                 await Until(() => phaseSub.Text == "Get ready", 5000, "the intro");
@@ -151,18 +178,11 @@ public class RouletteRoundTests
                 Assert.False(countdown.IsVisible);   // untimed upload
 
                 // Bob shares his Snare; Alice's view fetches it into the lobby's kit folder.
-                using (var http = new HttpClient())
-                {
-                    var form = new MultipartFormDataContent { { new ByteArrayContent(Wav()), "file", "snare.wav" } };
-                    var req = new HttpRequestMessage(HttpMethod.Post, srv.Url + "/api/chatfiles") { Content = form };
-                    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bobToken);
-                    var up = JsonDocument.Parse(await (await http.SendAsync(req)).Content.ReadAsStringAsync()).RootElement;
-                    var fileId = up.GetProperty("fileId").GetString()!;
-                    await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "sound",
-                        JsonSerializer.Serialize(new { slot = "Snare", owner = bobId, fileId, name = "snare.wav" }));
-                    var kitFile = Path.Combine(AppPaths.Root, "GameKit", lobbyId, "Snare_" + fileId + ".wav");
-                    await Until(() => File.Exists(kitFile), 5000, "Bob's kit sound on disk");
-                }
+                var fileId = await UploadAsync(srv.Url, bobToken, "snare.wav");
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "sound",
+                    JsonSerializer.Serialize(new { slot = "Snare", owner = bobId, fileId, name = "snare.wav" }));
+                var kitFile = Path.Combine(AppPaths.Root, "GameKit", lobbyId, "Snare_" + fileId + ".wav");
+                await Until(() => File.Exists(kitFile), 5000, "Bob's kit sound on disk");
 
                 // Alice (player 0) uploads her three kit sounds: 808, Hihat, Keys.
                 foreach (var slot in new[] { "808", "Hihat", "Keys" })
@@ -225,6 +245,92 @@ public class RouletteRoundTests
             var beat = From("sync")[0].Payload;
             foreach (var key in new[] { "seq", "phase", "secs", "beat", "grace", "vi" })
                 Assert.True(beat.TryGetProperty(key, out _), "sync lacks " + key);
+        }
+        finally
+        {
+            await bob.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Host_submits_a_beat_votes_and_sends_the_results_that_bring_progression()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        var aliceId = await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var seen = Record(bob);
+        Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
+        var progression = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        bob.On<JsonElement>("RoundProgression", p => progression.TrySetResult(p));
+        var beats = Path.Combine(TestEnv.DataHome, "roulette-beats");
+        Directory.CreateDirectory(beats);
+
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                var (view, window, lobbyId) = await StartHostedRoundAsync(bob);
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                await Until(() => phaseSub.Text == "Get ready", 5000, "the intro");
+
+                // A phase message moves everyone on; here straight to the bounce.
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":2,\"secs\":120,\"beat\":15}");
+                await Until(() => phaseSub.Text == "Bounce & drop your beat", 5000, "the render phase");
+                var mine = Path.Combine(beats, "alice-beat.wav");
+                File.WriteAllBytes(mine, Wav());
+                Assert.True(view.TryHandleRouletteUploadDrop(new[] { mine }));
+                Click(ButtonIn(phaseHost, "Submit")!);
+                await Until(() => From("beat").Length > 0, 5000, "Alice's beat message");
+
+                // Bob's beat arrives: it is fetched, and with every beat in the host moves to the vote.
+                var fileId = await UploadAsync(srv.Url, bobToken, "bob-beat.wav");
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "beat",
+                    JsonSerializer.Serialize(new { owner = bobId, fileId, name = "bob-beat.wav" }));
+                await Until(() => phaseSub.Text == "Vote for the best beat", 5000, "the vote");
+                await Until(() => From("votebeat").Length > 0, 5000, "the vote cursor");
+                Assert.True(File.Exists(Path.Combine(AppPaths.Root, "GameBeats", lobbyId, "bob_" + fileId + ".wav")));
+
+                // On Bob's beat Alice upvotes; Bob downvotes Alice's.
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "votebeat", "{\"index\":1,\"secs\":30,\"order\":[\"alice\",\"bob\"]}");
+                await Until(() => All<TextBlock>(phaseHost).Any(t => t.Text == "Upvote"), 5000, "the vote buttons");
+                var upvote = All<TextBlock>(phaseHost).First(t => t.Text == "Upvote");
+                window.UpdateLayout();
+                var at = upvote.TranslatePoint(new Avalonia.Point(4, 4), window)!.Value;
+                window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+                window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+                await Until(() => From("beatvote").Length > 0, 5000, "Alice's vote");
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "You upvoted this beat");
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "beatvote", "{\"author\":\"alice\",\"dir\":-1}");
+
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":4,\"secs\":0,\"beat\":15}");
+                await Until(() => phaseSub.Text == "Results", 5000, "the results");
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "+1 pts");
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "-1 pts");
+                // The podium's confetti cannons fire a little after the winner lands.
+                await Until(() => All<Avalonia.Controls.Shapes.Rectangle>(phaseHost).Count() > 40, 5000, "confetti");
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+
+            var beat = From("beat")[0].Payload;
+            Assert.Equal(aliceId, beat.GetProperty("owner").GetString());
+            Assert.False(string.IsNullOrEmpty(beat.GetProperty("fileId").GetString()));
+            var cursor = From("votebeat")[0].Payload;
+            Assert.Equal(0, cursor.GetProperty("index").GetInt32());
+            Assert.Equal(30, cursor.GetProperty("secs").GetInt32());
+            Assert.Equal(new[] { "alice", "bob" }, cursor.GetProperty("order").EnumerateArray().Select(e => e.GetString()));
+            var vote = From("beatvote")[0].Payload;
+            Assert.Equal("bob", vote.GetProperty("author").GetString());
+            Assert.Equal(1, vote.GetProperty("dir").GetInt32());
+
+            // The host's results come back as progression for both players, Bob first.
+            var results = (await GamesHub.Within(progression.Task)).GetProperty("results").EnumerateArray().ToList();
+            Assert.Equal(new[] { "bob", "alice" }, results.Select(r => r.GetProperty("username").GetString()));
+            Assert.All(results, r => Assert.True(r.GetProperty("xpGained").GetInt32() > 0));
         }
         finally
         {
