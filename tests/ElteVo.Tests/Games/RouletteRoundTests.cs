@@ -338,4 +338,58 @@ public class RouletteRoundTests
             await GamesHub.SignOutAppAsync();
         }
     }
+
+    [Fact]
+    public async Task A_running_lobby_in_the_list_can_be_watched_and_the_spectator_follows_the_phases()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                var view = new GamesView();
+                var window = new Window { Width = 560, Height = 900, Content = view };
+                window.Show();
+                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                Click(view.FindControl<Button>("StartRouletteButton")!);
+                await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
+
+                // Bob's lobby appears in the open list with Join and Watch.
+                var created = await bob.InvokeAsync<JsonElement>("CreateGameLobby", "roulette", "bob's game", 4, 10, "Kick,Snare", false, true, false, true);
+                var lobbyId = created.GetProperty("lobby").GetProperty("id").GetString()!;
+                await Until(() => ButtonIn(lobbyList, "Join") != null, 5000, "Bob's lobby in the list");
+                Assert.Contains(All<TextBlock>(lobbyList), t => t.Text == "bob's game");
+                Assert.NotNull(ButtonIn(lobbyList, "Watch"));
+
+                // Once it runs, the row only offers Watch; watching enters the round as a spectator.
+                await carol.InvokeAsync<JsonElement>("JoinGameLobby", lobbyId);
+                Assert.True(await bob.InvokeAsync<bool>("StartGameLobby", lobbyId));
+                await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.EndsWith("in round")), 5000, "the running lobby");
+                Assert.Null(ButtonIn(lobbyList, "Join"));
+                Click(ButtonIn(lobbyList, "Watch")!);
+                await Until(() => view.FindControl<Grid>("RouletteRoundView")!.IsVisible, 5000, "the round view");
+
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":0,\"secs\":60,\"beat\":10}");
+                await Until(() => phaseSub.Text == "Upload your sounds", 5000, "the upload phase");
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "SPECTATING");
+                Assert.Contains(All<TextBlock>(phaseHost), t => t.Text == "Players are picking their sounds");
+                Assert.False(view.TryHandleRouletteUploadDrop(new[] { "x.wav" }));
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            await bob.DisposeAsync();
+            await carol.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
 }
