@@ -115,10 +115,12 @@ public sealed partial class BackendHub
         if (!_s.Lobbies.TryGetValue(lobbyId ?? "", out var l) || !_s.LobbyAudience(l).Contains(me.Id) || string.IsNullOrEmpty(kind)) return;
         if (payloadJson is { Length: > 256 * 1024 }) return;
         var payload = payloadJson ?? "{}";
-        if (l.Started)
+        // Heartbeats (sync, syncto) stay out of the journal and every clock-setting message restarts
+        // the age: a resuming client replays the journal and takes PhaseAgeMs off the last clock it set.
+        if (l.Started && kind is not ("sync" or "syncto"))
         {
             l.Journal.Add(new GameLobbyRoundEventDto(kind, me.Username, payload));
-            if (kind == "phase") l.LastPhaseAt = DateTime.UtcNow;
+            if (kind is "phase" or "grace" or "votebeat") l.LastPhaseAt = DateTime.UtcNow;
         }
         ob.ToUsers(_s.LobbyAudience(l), "GameLobbyMessage", new GameLobbyMessageDto(l.Id, kind, me.Username, payload));
     });
