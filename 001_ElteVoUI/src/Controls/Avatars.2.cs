@@ -14,17 +14,17 @@ namespace ElteVo.UI.Controls
         /// <summary>Preset gradients offered in the Cosmetics store, keyed by name.</summary>
         public static LinearGradientBrush? GradientByName(string name) => (name ?? "").ToLowerInvariant() switch
         {
-            "rainbow" => Gradient((0, 0, 1, 0),
+            "rainbow" => LinearBrush((0, 0, 1, 0),
                 (237, 74, 74, 0.0), (255, 200, 55, 0.33), (68, 183, 127, 0.66), (59, 130, 246, 1.0)),
-            "fire"    => Gradient((0, 1, 0, 0),
+            "fire"    => LinearBrush((0, 1, 0, 0),
                 (237, 74, 26, 0.0), (255, 200, 55, 0.55), (255, 245, 200, 1.0)),
-            "ocean"   => Gradient((0, 0, 1, 1),
+            "ocean"   => LinearBrush((0, 0, 1, 1),
                 (6, 182, 212, 0.0), (59, 130, 246, 0.5), (30, 58, 138, 1.0)),
-            "sunset"  => Gradient((0, 0, 1, 1),
+            "sunset"  => LinearBrush((0, 0, 1, 1),
                 (249, 115, 22, 0.0), (236, 72, 153, 0.5), (124, 58, 237, 1.0)),
-            "galaxy"  => Gradient((0, 0, 1, 1),
+            "galaxy"  => LinearBrush((0, 0, 1, 1),
                 (30, 58, 138, 0.0), (124, 58, 237, 0.55), (236, 72, 153, 1.0)),
-            "aurora"  => Gradient((0, 0, 1, 1),
+            "aurora"  => LinearBrush((0, 0, 1, 1),
                 (34, 197, 94, 0.0), (6, 182, 212, 0.5), (168, 85, 247, 1.0)),
             _ => null,
         };
@@ -103,7 +103,8 @@ namespace ElteVo.UI.Controls
                 if (reversed) p = 1.0 - p;
                 // Clamped so the easing and track sampling only ever see 0..1.
                 p = Math.Max(0.0, Math.Min(1.0, p));
-                double eased = easing.Ease(p);
+                // A null easing runs the frames linearly.
+                double eased = easing?.Ease(p) ?? p;
 
                 foreach (var kvp in tracks)
                 {

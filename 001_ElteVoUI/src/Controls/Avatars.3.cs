@@ -376,7 +376,7 @@ public static partial class Avatars
                     // falling effects from the rising ones, going by the effect names. Each call
                     // passes the particle count, the duration in milliseconds and a factory that
                     // builds one particle from a base size.
-                    AddDriftField(grid, size, 14, +1, 2600, accel: true, randomSpin: true, hearts: false, child: bs =>
+                    AddDriftField(grid, size, 14, +1, 2600, spin: true, sway: true, fadeInOut: false, makeSprite: bs =>
                     {
                         var r = new Avalonia.Controls.Shapes.Rectangle
                         {
@@ -391,20 +391,20 @@ public static partial class Avatars
                     });
                     break;
                 case "hearts":
-                    AddDriftField(grid, size, 10, -1, 3200, accel: false, randomSpin: true, hearts: true, child: bs =>
+                    AddDriftField(grid, size, 10, -1, 3200, spin: false, sway: true, fadeInOut: true, makeSprite: bs =>
                     {
                         var col = PickPink();
                         return MakeHeart(bs, new SolidColorBrush(col));
                     });
                     break;
                 case "bubbles":
-                    AddDriftField(grid, size, 11, -1, 3400, accel: false, randomSpin: true, hearts: true, child: bs =>
+                    AddDriftField(grid, size, 11, -1, 3400, spin: false, sway: true, fadeInOut: true, makeSprite: bs =>
                     {
                         return MakeBubble(bs);
                     });
                     break;
                 case "snow":
-                    AddDriftField(grid, size, 15, +1, 3800, accel: false, randomSpin: true, hearts: false, child: bs =>
+                    AddDriftField(grid, size, 15, +1, 3800, spin: false, sway: true, fadeInOut: false, makeSprite: bs =>
                     {
                         var r = new Avalonia.Controls.Shapes.Ellipse
                         {
@@ -417,7 +417,7 @@ public static partial class Avatars
                     });
                     break;
                 case "embers":
-                    AddDriftField(grid, size, 12, -1, 2400, accel: false, randomSpin: true, hearts: true, child: bs =>
+                    AddDriftField(grid, size, 12, -1, 2400, spin: false, sway: true, fadeInOut: true, makeSprite: bs =>
                     {
                         var col = PickEmber();
                         var ball = new Avalonia.Controls.Shapes.Ellipse
@@ -525,7 +525,7 @@ public static partial class Avatars
                     break;
 
                 case "zzz":
-                    AddDriftField(grid, size, 7, -1, 3600, accel: false, randomSpin: true, hearts: true, child: bs =>
+                    AddDriftField(grid, size, 7, -1, 3600, spin: false, sway: true, fadeInOut: true, makeSprite: bs =>
                     {
                         var tb = new Avalonia.Controls.TextBlock
                         {
@@ -599,8 +599,8 @@ public static partial class Avatars
                 case "googly":
                     // The eyes sit at ±13% of size, and they have different periods and opposite
                     // directions. The two eyes therefore never move in lockstep.
-                    AddGooglyEye(grid, size, x: -size * 0.13, dur: 3.1, reverse: false);
-                    AddGooglyEye(grid, size, x: +size * 0.13, dur: 4.3, reverse: true);
+                    AddGooglyEye(grid, size, offsetX: -size * 0.13, seconds: 3.1, reverse: false);
+                    AddGooglyEye(grid, size, offsetX: +size * 0.13, seconds: 4.3, reverse: true);
                     break;
                 case "catears":
                     AddCatEars(grid, size);
@@ -609,12 +609,12 @@ public static partial class Avatars
                     // This recursive call reuses the halo case, and a failure there is swallowed
                     // inside the call. The wings below are still added even if the halo fails.
                     AddPfpEffect(grid, "halo", size);
-                    AddWing(grid, size, isLeft: true, isDark: false);
-                    AddWing(grid, size, isLeft: false, isDark: false);
+                    AddWing(grid, size, left: true, dark: false);
+                    AddWing(grid, size, left: false, dark: false);
                     break;
                 case "darkwings":
-                    AddWing(grid, size, isLeft: true, isDark: true);
-                    AddWing(grid, size, isLeft: false, isDark: true);
+                    AddWing(grid, size, left: true, dark: true);
+                    AddWing(grid, size, left: false, dark: true);
                     break;
                 case "roses":
                     AddRoses(grid, size);
@@ -718,7 +718,7 @@ public static partial class Avatars
 
                 // ── Drifting field children for the rest of the effect library ──
                 case "petals":
-                    AddDriftField(grid, size, 12, +1, 3400, accel: true, randomSpin: true, hearts: false, child: bs =>
+                    AddDriftField(grid, size, 12, +1, 3400, spin: true, sway: true, fadeInOut: false, makeSprite: bs =>
                     {
                         var pe = new Avalonia.Controls.Shapes.Ellipse
                         {

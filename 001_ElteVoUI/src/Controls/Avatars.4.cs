@@ -296,8 +296,8 @@ public static partial class Avatars
             new SineEaseInOut(),
             PlaybackDirection.Alternate,
             TimeSpan.Zero,
-            Frame(0, new Styling.Setter(Visual.RenderTransformProperty, Ops($"translate({-size * 0.03}px)"))),
-            Frame(1, new Styling.Setter(Visual.RenderTransformProperty, Ops($"translate({size * 0.03}px)"))));
+            Frame(0, new Avalonia.Styling.Setter(Visual.RenderTransformProperty, Ops($"translate({-size * 0.03}px)"))),
+            Frame(1, new Avalonia.Styling.Setter(Visual.RenderTransformProperty, Ops($"translate({size * 0.03}px)"))));
 
         // Matches the cloud's centered horizontal placement so drop lanes line up under it. The
         // cloud's own sway is not tracked.
@@ -352,9 +352,10 @@ public static partial class Avatars
     // Each ear twitches on its own; the right one runs offset from the left.
     private static void AddCatEars(Grid grid, double size)
     {
-        TwitchCatEar(grid, size, MakeCatEar(grid, size, true), true, 0);
+        var scope = new CatEarScope { size = size, grid = grid };
+        AddEar(MakeCatEar(true, ref scope), true, 0, ref scope);
         // A 1400 ms offset keeps the two ears from twitching in step.
-        TwitchCatEar(grid, size, MakeCatEar(grid, size, false), false, 1400);
+        AddEar(MakeCatEar(false, ref scope), false, 1400, ref scope);
     }
 
     // ---- wings: flapping ----
@@ -439,7 +440,7 @@ public static partial class Avatars
             new SineEaseInOut(),
             PlaybackDirection.Alternate,
             TimeSpan.Zero,
-            Frame(0, new Styling.Setter(Visual.RenderTransformProperty, Ops($"rotate({-flapAngle * mirror}deg)"))),
-            Frame(1, new Styling.Setter(Visual.RenderTransformProperty, Ops($"rotate({flapAngle * mirror}deg)"))));
+            Frame(0, new Avalonia.Styling.Setter(Visual.RenderTransformProperty, Ops($"rotate({-flapAngle * mirror}deg)"))),
+            Frame(1, new Avalonia.Styling.Setter(Visual.RenderTransformProperty, Ops($"rotate({flapAngle * mirror}deg)"))));
     }
 }

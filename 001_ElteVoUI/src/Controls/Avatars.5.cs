@@ -176,10 +176,10 @@ public static partial class Avatars
             var auraDef = AnimFor(aura, grid, period, delay: d);
             auraDef.FillMode = FillMode.Backward;
             // Aura fades in by 30%, holds till 50% and is gone by 75% of the cycle.
-            auraDef.Children.Add(Frame(0.00, new Setter(Visual.OpacityProperty, 0.0), new Setter(Visual.ScaleXProperty, 0.2), new Setter(Visual.ScaleYProperty, 0.12)));
-            auraDef.Children.Add(Frame(0.30, new Setter(Visual.OpacityProperty, 0.45), new Setter(Visual.ScaleXProperty, 0.31), new Setter(Visual.ScaleYProperty, 0.19)));
-            auraDef.Children.Add(Frame(0.50, new Setter(Visual.OpacityProperty, 0.45), new Setter(Visual.ScaleXProperty, 0.35), new Setter(Visual.ScaleYProperty, 0.21)));
-            auraDef.Children.Add(Frame(0.75, new Setter(Visual.OpacityProperty, 0.00), new Setter(Visual.ScaleXProperty, 0.2), new Setter(Visual.ScaleYProperty, 0.12)));
+            auraDef.Children.Add(Frame(0.00, new Setter(Visual.OpacityProperty, 0.0), new Setter(Visual.RenderTransformProperty, Ops($"scale(0.2, 0.12)"))));
+            auraDef.Children.Add(Frame(0.30, new Setter(Visual.OpacityProperty, 0.45), new Setter(Visual.RenderTransformProperty, Ops($"scale(0.31, 0.19)"))));
+            auraDef.Children.Add(Frame(0.50, new Setter(Visual.OpacityProperty, 0.45), new Setter(Visual.RenderTransformProperty, Ops($"scale(0.35, 0.21)"))));
+            auraDef.Children.Add(Frame(0.75, new Setter(Visual.OpacityProperty, 0.00), new Setter(Visual.RenderTransformProperty, Ops($"scale(0.2, 0.12)"))));
             auraDef.Children.Add(Frame(1.00, new Setter(Visual.OpacityProperty, 0.0)));
             aura.Opacity = 0;
         }

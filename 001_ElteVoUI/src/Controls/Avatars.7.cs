@@ -179,14 +179,14 @@ public static partial class Avatars
             // the two would fight over coolT and warmT.
             idle.Stop();
             // Light up: brighter foil, specular spot revealed.
-            dhz(clip, 1.0, hoverTransition, new SineEaseOut());
-            dhz(specLayer, 0.75, hoverTransition, new SineEaseOut());
+            FadeTo(clip, 1.0, hoverTransition, new SineEaseOut());
+            FadeTo(specLayer, 0.75, hoverTransition, new SineEaseOut());
         };
         hover.PointerExited += (_, _) =>
         {
             hovering = false;
-            dhz(clip, 0.45, leaveTransition, new SineEaseIn());
-            dhz(specLayer, 0, 260, new SineEaseIn());
+            FadeTo(clip, 0.45, leaveTransition, new SineEaseIn());
+            FadeTo(specLayer, 0, 260, new SineEaseIn());
             // Restarting the idle timer resumes drifting from the stopwatch's time, so the layers
             // jump away from the last pointer offsets.
             idle.Start();
@@ -461,10 +461,10 @@ public static partial class Avatars
     private static readonly ConcurrentDictionary<long, byte> _warmInFlight = new();
 
     /// <summary>
-    /// Per-peer cosmetics / profile cache (profile picture and banner),
+    /// Per-peer profile cache (avatar colour and profile picture),
     /// keyed case-insensitively by username.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, (string Pfp, string Banner)> _peerCache =
+    private static readonly ConcurrentDictionary<string, (string color, string pfpBase64)> _peerCache =
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>

@@ -247,8 +247,8 @@ namespace ElteVo.UI.Views.Tabs
                 string.IsNullOrEmpty(entry.ProfilePic) ? chosenPfp : entry.ProfilePic,
                 entry.Username,
                 40,
-                showStatus: true,
-                onRefresh: ScheduleRefreshRender);
+                animatedEffects: true,
+                onResolved: ScheduleRefreshRender);
 
             // Entries come from a single list endpoint, so open the card from the data we
             // already have.
