@@ -12,7 +12,12 @@ namespace ElteVo.Tests.Projects;
 /// </summary>
 public class HeadlessTestApp : Application
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        // The app's own theme: its resources (Accent, CardBg) and classes (panelCard, smallIcon...).
+        Styles.Add(new ElteVo.UI.Themes.FlcTheme());
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());

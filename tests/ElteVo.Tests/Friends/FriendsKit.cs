@@ -1,0 +1,142 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ElteVo.Managers;
+using ElteVo.StandIn;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+using SignalRService = ElteVo.Services.SignalRService.SignalRService;
+
+namespace ElteVo.Tests.Friends;
+
+/// <summary>
+/// SignalRService is one per process and builds its hub connection once, with the server address
+/// of its first connect: every test that signs in through it must share this one stand-in server
+/// and run one at a time.
+/// </summary>
+[CollectionDefinition("SignalRService")]
+public sealed class SignalRServiceCollection : ICollectionFixture<SharedServer> { }
+
+public sealed class SharedServer : IAsyncLifetime
+{
+    public RunningServer Server { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Server = await StandInServer.StartAsync();
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", Server.Url);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await SignalRService.Instance.DisconnectAsync();
+        await Server.DisposeAsync();
+    }
+}
+
+/// <summary>Sign-in helpers: the program's own client (SignalRService + FriendsManager + bridge) and raw second users.</summary>
+internal static class FriendsKit
+{
+    private const string Redirect = "http://127.0.0.1:1/callback";
+
+    /// <summary>A name no earlier test used on the shared server.</summary>
+    public static string Name(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N")[..6];
+
+    /// <summary>OAuth stand-in sign-in (PKCE code grant): the user's id and access token.</summary>
+    public static async Task<(string Id, string Token)> TokenAsync(RunningServer srv, string username)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var auth = await http.PostAsync(srv.Url + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
+            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
+        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
+        var tok = await http.PostAsync(srv.Url + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
+            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
+        }));
+        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
+        return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
+    }
+
+    /// <summary>
+    /// Signs the program in as <paramref name="username"/> the way the bootstrap does: CurrentUser,
+    /// connect, authenticate, a FriendsManager with its bridge wired, then the friends snapshot.
+    /// </summary>
+    public static async Task<Client> SignInClientAsync(RunningServer srv, string username)
+    {
+        var (id, token) = await TokenAsync(srv, username);
+        await SignalRService.Instance.DisconnectAsync();
+        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
+        Assert.True(await SignalRService.Instance.ConnectAsync());
+        Assert.True(await SignalRService.Instance.AuthenticateUserSecureAsync(id, username, ""));
+        var fm = new FriendsManager();
+        ElteVo.Program.FriendsManager = fm;
+        var bridge = new FriendsRealtimeBridge(fm);
+        bridge.Wire();
+        await fm.LoadFriendsDataAsync();
+        return new Client(username, fm, bridge);
+    }
+
+    /// <summary>Another user on a raw hub connection (the client is a singleton, so the other side is raw).</summary>
+    public static async Task<HubConnection> SignInRawAsync(RunningServer srv, string username)
+    {
+        var (id, token) = await TokenAsync(srv, username);
+        var hub = new HubConnectionBuilder()
+            .WithUrl(srv.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
+            .Build();
+        await hub.StartAsync();
+        var auth = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
+        Assert.True(auth.GetProperty("success").GetBoolean());
+        return hub;
+    }
+
+    /// <summary>Makes the client's user and a raw user friends (raw sends, client accepts through the manager).</summary>
+    public static async Task BefriendAsync(Client me, HubConnection other)
+    {
+        var sent = await other.InvokeAsync<JsonElement>("SendFriendRequest", me.Username);
+        var id = sent.GetProperty("requestId").GetString()!;
+        await Until(() => me.Friends.FriendRequests.Any(r => r.Id == id));
+        Assert.True(await me.Friends.AcceptFriendRequestAsync(id));
+        await me.Friends.LoadFriendsDataAsync();
+    }
+
+    public static async Task Until(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("Condition not met in time.");
+            await Task.Delay(20);
+        }
+    }
+
+    public sealed class Client : IAsyncDisposable
+    {
+        public string Username { get; }
+        public FriendsManager Friends { get; }
+        public FriendsRealtimeBridge Bridge { get; }
+
+        public Client(string username, FriendsManager fm, FriendsRealtimeBridge bridge)
+        {
+            Username = username;
+            Friends = fm;
+            Bridge = bridge;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Bridge.Dispose();
+            await SignalRService.Instance.DisconnectAsync();
+            ElteVo.Program.FriendsManager = null;
+            ElteVo.Program.CurrentUser = null;
+        }
+    }
+}
