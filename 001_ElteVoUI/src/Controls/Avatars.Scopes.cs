@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Threading;
+using System.Linq;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
@@ -49,32 +49,16 @@ public static partial class Avatars
     /// <summary>
     /// A keyframe animation of <paramref name="target"/> repeating every <paramref name="period"/>
     /// after <paramref name="delay"/>. The caller adds the key frames to the returned animation;
-    /// it runs while <paramref name="anchor"/> is on the visual tree and stops when it leaves.
+    /// they are played by <see cref="RunForever(Control, Control, TimeSpan, Avalonia.Animation.Easings.Easing, PlaybackDirection, TimeSpan, KeyFrame[])"/>
+    /// while <paramref name="anchor"/> is on the visual tree (Avalonia's own animator has no
+    /// interpolation for RenderTransform values).
     /// </summary>
     private static Animation AnimFor(Control target, Control anchor, TimeSpan period, TimeSpan delay)
     {
-        var anim = new Animation
-        {
-            Duration = period,
-            Delay = delay,
-            IterationCount = IterationCount.Infinite,
-        };
-        CancellationTokenSource? run = null;
-        void Start()
-        {
-            if (run != null) return;
-            run = new CancellationTokenSource();
-            _ = anim.RunAsync(target, run.Token);
-        }
-        void Stop()
-        {
-            run?.Cancel();
-            run = null;
-        }
-        anchor.AttachedToVisualTree += (_, _) => Start();
-        anchor.DetachedFromVisualTree += (_, _) => Stop();
-        // Posted so the caller has added its key frames before the animation starts.
-        if (anchor.IsLoaded || TopLevel.GetTopLevel(anchor) != null) Dispatcher.UIThread.Post(Start);
+        var anim = new Animation { Duration = period, Delay = delay, IterationCount = IterationCount.Infinite };
+        // Posted so the caller has added its key frames first.
+        Dispatcher.UIThread.Post(() =>
+            RunForever(target, anchor, period, anim.Easing, PlaybackDirection.Normal, delay, anim.Children.ToArray()));
         return anim;
     }
 

@@ -170,9 +170,6 @@ namespace ElteVo.UI.Views.Tabs
 
             ShowAddStatus(ok ? $"Friend request sent to {name}." : $"Couldn't send a friend request to {name}.", !ok);
             if (ok) AddFriendBox.Text = "";
-            // A mutual request makes the two friends at once and adds no outgoing row, so the
-            // list is reloaded to show the new friend.
-            if (ok) _ = _fm.LoadFriendsDataAsync();
         }
 
         private void ShowAddStatus(string text, bool error)
