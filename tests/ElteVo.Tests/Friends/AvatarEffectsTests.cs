@@ -30,7 +30,9 @@ public class AvatarEffectsTests
                 counts[item.Id] = grid.Children.Count;
                 grids[item.Id] = grid;
             }
-            await Task.Delay(500);
+            // Wait (bounded) for the effect timers to tick; other headless tests share this thread.
+            bool Ticked(string id) => grids[id].Children[0].RenderTransform is Avalonia.Media.Transformation.TransformOperations;
+            for (var i = 0; i < 100 && !(Ticked("fx-pulse") && Ticked("fx-sweat")); i++) await Task.Delay(50);
             // Pulse runs its key frames with no easing; sweat adds them after AnimFor returns.
             // Either way a tick replaces the layer's transform with the sampled scale/translate.
             var pulseTransform = grids["fx-pulse"].Children[0].RenderTransform;
