@@ -229,14 +229,6 @@ public partial class ChatView : UserControl
         HideDropScrim();
     }
 
-    private void FocusComposer()
-    {
-        // Focus failures are swallowed so that a composer that cannot take focus never interrupts
-        // the caller.
-        try { ComposerBox.Focus(NavigationMethod.Unspecified, KeyModifiers.None); }
-        catch { }
-    }
-
     // Formats a duration in milliseconds as m:ss; negative values count as zero.
     internal static string FormatDuration(int ms)
     {

@@ -18,7 +18,7 @@ namespace ElteVo.UI.Views.Tabs
 {
     public partial class ChatView : UserControl
     {
-        private sealed partial class hd
+        private sealed partial class PeerColorMenu
         {
             /// <summary>
             /// Builds one appearance-menu row. Pro users get hover feedback and the action;
@@ -118,7 +118,7 @@ namespace ElteVo.UI.Views.Tabs
 
             internal void PickMyBubbleColor()
             {
-                bek.ShowColorGridPicker(ApplyMyBubbleColor);
+                view.ShowColorGridPicker(ApplyMyBubbleColor);
             }
 
             internal void ApplyMyBubbleColor(Color picked)
@@ -130,12 +130,12 @@ namespace ElteVo.UI.Views.Tabs
                                 ov.MyBubble = ChatView.ToHexColor(picked);
                             }
                 );
-                bek.RebuildMessagesPanel();
+                view.RebuildMessagesPanel();
             }
 
             internal void PickTheirBubbleColor()
             {
-                bek.ShowColorGridPicker(ApplyTheirBubbleColor);
+                view.ShowColorGridPicker(ApplyTheirBubbleColor);
             }
 
             internal void ApplyTheirBubbleColor(Color picked)
@@ -147,12 +147,12 @@ namespace ElteVo.UI.Views.Tabs
                                 ov.TheirBubble = ChatView.ToHexColor(picked);
                             }
                 );
-                bek.RebuildMessagesPanel();
+                view.RebuildMessagesPanel();
             }
 
             internal void PickBackgroundColor()
             {
-                bek.ShowColorGridPicker(ApplyBackgroundColor);
+                view.ShowColorGridPicker(ApplyBackgroundColor);
             }
 
             internal void ApplyBackgroundColor(Color picked)
@@ -167,12 +167,12 @@ namespace ElteVo.UI.Views.Tabs
                                 ov.BackgroundImage = null;
                             }
                 );
-                bek.ApplyChatBackgroundOverride();
+                view.ApplyChatBackgroundOverride();
             }
 
             internal void PickBackgroundImage()
             {
-                bek.PickImageThen(ApplyBackgroundImage);
+                view.PickImageThen(ApplyBackgroundImage);
             }
 
             internal void ApplyBackgroundImage(string path)
@@ -184,20 +184,20 @@ namespace ElteVo.UI.Views.Tabs
                                 ov.BackgroundImage = path;
                             }
                 );
-                bek.ApplyChatBackgroundOverride();
+                view.ApplyChatBackgroundOverride();
             }
 
             internal void PickMyBubblePattern()
             {
-                bek.PickImageThen(ApplyMyBubblePattern);
+                view.PickImageThen(ApplyMyBubblePattern);
             }
 
             internal void ApplyMyBubblePattern(string path)
             {
                 // Patterns go through SetBubblePattern instead of SetOverride; true marks the
                 // pattern as the user's own bubble, not the partner's.
-                bek.SetBubblePattern(peer, true, path);
-                bek.RebuildMessagesPanel();
+                view.SetBubblePattern(peer, true, path);
+                view.RebuildMessagesPanel();
             }
 
             internal void ResetAppearance()
@@ -212,10 +212,10 @@ namespace ElteVo.UI.Views.Tabs
                 // Saving happens after the lock is released, and the two refreshes after saving,
                 // so the panel and background redraw from the state just persisted.
                 SaveChatAppearance();
-                bek.RebuildMessagesPanel();
+                view.RebuildMessagesPanel();
                 // Both refreshes are needed: bubble colours and patterns live in the message
                 // panel, while the background colour or image is applied separately.
-                bek.ApplyChatBackgroundOverride();
+                view.ApplyChatBackgroundOverride();
             }
         }
 
@@ -229,7 +229,7 @@ namespace ElteVo.UI.Views.Tabs
 
             public Action onClick;
 
-            public hd owner;
+            public PeerColorMenu owner;
 
             public MenuRowState()
             {
@@ -260,7 +260,7 @@ namespace ElteVo.UI.Views.Tabs
 
         /// <summary>
         /// Each setter class keeps the picked value for one kind of override and applies it the
-        /// same way as the matching inline delegate in hd.
+        /// same way as the matching inline delegate in PeerColorMenu.
         /// </summary>
         private sealed class MyBubbleColorSetter
         {
@@ -425,7 +425,7 @@ namespace ElteVo.UI.Views.Tabs
             }
         }
 
-        private async void ChatInviteButton_Click(object? sender, RoutedEventArgs e)
+        private async void ChatInvite_Click(object? sender, RoutedEventArgs e)
         {
             var s = ElteVo.Program.FriendsManager;
             // Returns silently when there is no friends manager or no chat partner; an empty name

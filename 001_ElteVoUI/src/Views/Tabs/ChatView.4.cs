@@ -34,6 +34,7 @@ namespace ElteVo.UI.Views.Tabs
             public string? ReplyToFrom;
             public string? ReplySnippet;
             public bool Hearted;
+            public bool Delivered;
         }
 
         private sealed class PendingAttachment

@@ -24,7 +24,7 @@ public partial class ChatView : UserControl
     /// </summary>
     private sealed partial class InviteCardState
     {
-        internal async void OnAcceptReleased(object? _, PointerReleasedEventArgs e)
+        internal async void OnAcceptReleased(object? sender, PointerReleasedEventArgs e)
         {
             if (e.InitialPressMouseButton != Avalonia.Input.MouseButton.Left) return;
             e.Handled = true; // don't let the click also select/copy the bubble text

@@ -15,8 +15,6 @@ using Avalonia.Media.Transformation;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ArmDot.Client;
-using ElteVo.Core.Models;
-using ElteVo.Core.Security;
 using ElteVo.Services;
 
 namespace ElteVo.UI.Views.Tabs

@@ -497,6 +497,7 @@ namespace ElteVo.UI.Views.Tabs
                 // Snapshot the attachments that aren't already sending once,
                 // then hand them off.
                 var snapshot = _pendingAttachments.Where(pa => !pa.Sending).ToArray();
+                foreach (var pa in snapshot) _ = SendPendingAttachmentAsync(pa);
                 if (typed.Length == 0) { ClearPendingAttachments(); return; }
                 ClearPendingAttachments();
             }
@@ -597,13 +598,13 @@ namespace ElteVo.UI.Views.Tabs
                 var lastIdxPanel = MessagesPanel.Children.Count - 1;
                 MessagesPanel.Children.RemoveAt(lastIdxPanel);
                 MessagesPanel.Children.Insert(lastIdxPanel,
-                    BuildBubble(prev, isLast: false,
-                        bottomMargin: prevRunStart ? 5 : BubbleSpacingBetweenRun));
+                    BuildBubble(prev, false,
+                        prevRunStart ? 5 : BubbleSpacingBetweenRun));
             }
             // The newest bubble is always marked last. It gets the tight 5 margin only when it
             // continues a run.
-            MessagesPanel.Children.Add(BuildBubble(last, isLast: true,
-                bottomMargin: sameSenderRun ? 5 : BubbleSpacingBetweenRun));
+            MessagesPanel.Children.Add(BuildBubble(last, true,
+                sameSenderRun ? 5 : BubbleSpacingBetweenRun));
             // Records how many messages the panel now reflects. The next call only appends a block
             // when this equals the new message's index. Any other value forces a full rebuild.
             _panelMessageCount = _messages.Count;

@@ -408,33 +408,20 @@ namespace ElteVo.UI.Views.Tabs
                                     Id = it.Msg.MessageId,
                                     Text = it.Text,
                                     Mine = mine,
-                                    SentAt = DateTime.UtcNow,
-                                    Delivered = it.Msg.Delivered
+                                    SentAt = DateTimeOffset.FromUnixTimeMilliseconds(it.Msg.SentAtUnixMs).UtcDateTime,
+                                    Delivered = it.Msg.DeliveredAtUnixMs != null,
+                                    Hearted = it.Msg.Hearts?.Length > 0
                                 };
-                                convo.Insert(0, msg);
+                                // Chunks arrive newest first, each in order: the chunk goes in
+                                // front of the newer ones already shown, keeping its own order.
+                                convo.Insert(inserted.Count, msg);
                                 inserted.Add(msg);
                             }
                             if (inserted.Count > 0 && ReferenceEquals(convo, _messages))
                             {
-                                // MessagesPanel.Tag holds the count of history messages shown. A
-                                // missing or zero count means the panel still needs a full build.
-                                bool panelEmpty = !int.TryParse(MessagesPanel.Tag?.ToString(), out int n) || n == 0;
-                                // A full rebuild is used for the first chunk or an empty panel.
-                                // Later chunks are added as bubbles instead of rebuilding.
-                                if (firstChunk || panelEmpty)
-                                    RebuildMessagesPanel(persist: false);
-                                else
-                                {
-                                    ClearFreshTail();
-                                    foreach (Msg m in inserted)
-                                    {
-                                        Control c = BuildBubble(m, grouped: false, fresh: false);
-                                        _freshTail.Add(c);
-                                        // Inserting at Count - 1 keeps the panel's final child
-                                        // last.
-                                        MessagesPanel.Children.Insert(MessagesPanel.Children.Count - 1, c);
-                                    }
-                                }
+                                // Each chunk holds older messages than the one before, so it
+                                // lands above them: the panel is rebuilt from the buffer.
+                                RebuildMessagesPanel();
                                 // For example, a Tag of 20 plus 20 inserted gives 40.
                                 MessagesPanel.Tag = (MessagesPanel.Tag is int old ? old : 0) + inserted.Count;
                                 SmoothScroll.ScrollToEnd(MessagesScroll);

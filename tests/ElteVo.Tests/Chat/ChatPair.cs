@@ -1,0 +1,133 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ElteVo.Services.SignalRService;
+using ElteVo.StandIn;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace ElteVo.Tests.Chat;
+
+/// <summary>
+/// Two friends on the in-process stand-in server: Bob signed in through the program's own
+/// SignalRService and ChatCrypto (the one signed-in user of this process), Alice as a plain hub
+/// client with her own identity and ratchet store.
+/// </summary>
+internal sealed class ChatPair : IAsyncDisposable
+{
+    private const string Redirect = "http://127.0.0.1:1/callback";
+
+    /// <summary>
+    /// One stand-in for every pair of the run: SignalRService.Instance builds its hub connection,
+    /// and with it the server address, once per process.
+    /// </summary>
+    private static readonly Lazy<Task<RunningServer>> SharedServer = new(() => StandInServer.StartAsync());
+
+    public RunningServer Server { get; private set; } = null!;
+    public string Alice { get; }
+    public string Bob { get; }
+    public HubConnection AliceHub { get; private set; } = null!;
+    public RatchetSessionStore AliceStore { get; private set; } = null!;
+    /// <summary>Chat pushes Bob's SignalRService raised, by message id.</summary>
+    public ConcurrentDictionary<string, TaskCompletionSource<ChatMessageData>> BobGot { get; } = new();
+    public ConcurrentDictionary<string, TaskCompletionSource<ChatMessageData>> AliceGot { get; } = new();
+
+    private string? _oldUrl;
+    private ECDiffieHellman? _aliceKey;
+
+    private ChatPair()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..8];
+        Alice = "alice" + tag;
+        Bob = "bob" + tag;
+    }
+
+    public static TaskCompletionSource<ChatMessageData> Slot(ConcurrentDictionary<string, TaskCompletionSource<ChatMessageData>> map, string id)
+        => map.GetOrAdd(id, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
+
+    private void OnBobMessage(object? sender, ChatMessageReceivedEventArgs e) => Slot(BobGot, e.Message.MessageId).TrySetResult(e.Message);
+
+    public static async Task<ChatPair> StartAsync()
+    {
+        var p = new ChatPair();
+        p.Server = await SharedServer.Value;
+        p._oldUrl = Environment.GetEnvironmentVariable("ELTEVO_SERVER_URL");
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", p.Server.Url);
+        var svc = SignalRService.Instance;
+        svc.ChatMessageReceived += p.OnBobMessage;
+
+        var (bobToken, bobId) = await TokenAsync(p.Server.Url, p.Bob);
+        ElteVo.Program.CurrentUser = new CurrentUserData { Id = bobId, Username = p.Bob, Token = bobToken };
+        Assert.True(await svc.ConnectAsync());
+        Assert.True(await svc.AuthenticateUserSecureAsync(bobId, p.Bob, ""));
+        Assert.True(await ChatCrypto.PublishIdentityAsync());
+
+        var (aliceToken, aliceId) = await TokenAsync(p.Server.Url, p.Alice);
+        p.AliceHub = new HubConnectionBuilder()
+            .WithUrl(p.Server.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(aliceToken)).Build();
+        p.AliceHub.On<ChatMessageData>("ChatMessageReceived", m => Slot(p.AliceGot, m.MessageId).TrySetResult(m));
+        await p.AliceHub.StartAsync();
+        Assert.True((await p.AliceHub.InvokeAsync<JsonElement>("AuthenticateUserSecure", aliceId, p.Alice, "")).GetProperty("success").GetBoolean());
+        p._aliceKey = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        Assert.True(await p.AliceHub.InvokeAsync<bool>("PublishIdentityKey", Convert.ToBase64String(p._aliceKey.ExportSubjectPublicKeyInfo())));
+        var hub = p.AliceHub;
+        p.AliceStore = new RatchetSessionStore(p.Alice, p._aliceKey.ExportPkcs8PrivateKey(),
+            Path.Combine(TestEnv.DataHome, "chat-" + p.Alice), peer => hub.InvokeAsync<string?>("GetIdentityKey", peer));
+
+        // Friends by mutual request.
+        await p.AliceHub.InvokeAsync<JsonElement>("SendFriendRequest", p.Bob);
+        Assert.True((await svc.SendFriendRequestAsync(p.Alice)).success);
+        return p;
+    }
+
+    /// <summary>Alice encrypts for Bob and sends; returns the message id.</summary>
+    public async Task<string> AliceSends(string text)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var body = await AliceStore.EncryptAsync(Bob, text);
+        Assert.StartsWith("{\"v\":2", body);
+        Assert.True(await AliceHub.InvokeAsync<bool>("SendChatMessage", Bob, body, id));
+        return id;
+    }
+
+    public static async Task<T> Within<T>(Task<T> t)
+    {
+        Assert.Same(t, await Task.WhenAny(t, Task.Delay(TimeSpan.FromSeconds(10))));
+        return await t;
+    }
+
+    private static async Task<(string Token, string UserId)> TokenAsync(string baseUrl, string username)
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var auth = await http.PostAsync(baseUrl + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
+            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
+        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
+        var tok = await http.PostAsync(baseUrl + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
+            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
+        }));
+        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
+        return (body.GetProperty("access_token").GetString()!, body.GetProperty("user").GetProperty("id").GetString()!);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        var svc = SignalRService.Instance;
+        svc.ChatMessageReceived -= OnBobMessage;
+        await svc.DisconnectAsync();
+        ElteVo.Program.CurrentUser = null;
+        RatchetSessionManager.ResetCache();
+        if (AliceHub != null) await AliceHub.DisposeAsync();
+        _aliceKey?.Dispose();
+        Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", _oldUrl);
+    }
+}
