@@ -131,3 +131,11 @@ internal sealed class ChatPair : IAsyncDisposable
         Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", _oldUrl);
     }
 }
+
+/// <summary>
+/// Tests that sign in through the one SignalRService.Instance (and the headless chat views that
+/// listen to it) run one at a time, and not beside other collections: a UI test's per-test app
+/// reset must not meet another test's dispatcher work.
+/// </summary>
+[CollectionDefinition("SignalRService.Instance", DisableParallelization = true)]
+public class SignalRServiceCollection { }

@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -6,6 +10,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ElteVo.Services.SignalRService;
 using ElteVo.UI.Views.Tabs;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
 namespace ElteVo.Tests.Chat;
@@ -38,7 +44,7 @@ public class ChatViewTests
     }
 
     [Fact]
-    public async Task Friend_message_shows_decrypted_my_reply_shows_once_despite_the_echo_and_history_restores_both()
+    public async Task Friend_message_shows_decrypted_my_reply_shows_once_despite_the_echo_hidden_chat_notifies_unless_muted_and_history_restores_all()
     {
         await using var pair = await ChatPair.StartAsync();
         await Session.Dispatch(async () =>
@@ -53,8 +59,10 @@ public class ChatViewTests
 
             view.FindControl<TextBox>("ComposerBox")!.Text = "hi alice";
             view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => !pair.AliceGot.IsEmpty, "Bob's reply at Alice");
-            var reply = await pair.AliceGot.Values.First().Task;
+            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
+                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
+            await Until(() => FromBob() != null, "Bob's reply at Alice");
+            var reply = FromBob()!;
             Assert.Equal("hi alice", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
             // The server pushes the reply back to Bob as well; the view drops that echo.
             await ChatPair.Within(ChatPair.Slot(pair.BobGot, reply.MessageId).Task);
@@ -62,13 +70,112 @@ public class ChatViewTests
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(new[] { "hello bob", "hi alice" }, Bubbles(view));
 
+            // Hidden chat: a new message raises "Message from …", unless the conversation is muted.
+            var toasts = new List<string>();
+            Action<ElteVo.UI.NotificationToastForm> onToast = t => toasts.Add(t.Title + ": " + t.Description);
+            ElteVo.Utils.NotificationManager.NotificationRaised += onToast;
+            try
+            {
+                view.IsVisible = false;
+                await pair.AliceSends("still there?");
+                await Until(() => toasts.Count > 0, "the notification");
+                Assert.Equal(new[] { "Message from " + pair.Alice + ": still there?" }, toasts);
+                ElteVo.UI.Services.ChatMute.Toggle(pair.Alice);
+                var muted = await pair.AliceSends("muted now");
+                await ChatPair.Within(ChatPair.Slot(pair.BobGot, muted).Task);
+                await Task.Delay(200);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Single(toasts);
+                view.IsVisible = true;
+            }
+            finally { ElteVo.Utils.NotificationManager.NotificationRaised -= onToast; }
+
             // A fresh view (as after the next sign-in) loads the stored history.
             var again = new ChatView();
             window.Content = again;
             again.SetPartner(pair.Alice, "#3B82F6", "Online");
-            await Until(() => Bubbles(again).Count == 2, "history");
-            Assert.Equal(new[] { "hello bob", "hi alice" }, Bubbles(again));
+            await Until(() => Bubbles(again).Count == 4, "history");
+            Assert.Equal(new[] { "hello bob", "hi alice", "still there?", "muted now" }, Bubbles(again));
+            again.UnsubscribeHub();
             window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Chat_appearance_is_pro_only_a_free_user_gets_the_pro_notice_and_nothing_changes()
+    {
+        ElteVo.Program.CurrentUser = new CurrentUserData { Id = "u1", Username = "me", SubscriptionTier = 0 };
+        var raised = new List<string>();
+        Action<ElteVo.UI.NotificationToastForm> onToast = t => raised.Add(t.Title);
+        ElteVo.Utils.NotificationManager.NotificationRaised += onToast;
+        try
+        {
+            await Session.Dispatch(() =>
+            {
+                var view = new ChatView();
+                var window = new Window { Width = 480, Height = 700, Content = view };
+                window.Show();
+                view.SetPartner("friend" + Guid.NewGuid().ToString("N")[..6], "#3B82F6", "Online");
+                var before = view.Background;
+
+                // Right-click on the chat header opens the appearance menu.
+                window.MouseDown(new Point(240, 26), MouseButton.Right);
+                window.MouseUp(new Point(240, 26), MouseButton.Right);
+                Dispatcher.UIThread.RunJobs();
+                var row = window.GetVisualDescendants().OfType<TextBlock>()
+                    .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
+                    .First(t => t.Text == "Background colour");
+                var rowBorder = (Border)row.Parent!;
+                Assert.True(rowBorder.Opacity < 1);
+                rowBorder.RaiseEvent(new PointerReleasedEventArgs(rowBorder, new Pointer(1, PointerType.Mouse, true), window,
+                    new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
+                    KeyModifiers.None, MouseButton.Left));
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.Contains("Pro feature", raised);
+                Assert.Same(before, view.Background);
+                view.UnsubscribeHub();
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            ElteVo.Utils.NotificationManager.NotificationRaised -= onToast;
+            ElteVo.Program.CurrentUser = null;
+        }
+    }
+
+    [Fact]
+    public async Task Invite_card_from_a_friend_joins_their_session_on_accept()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        var accepted = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pair.AliceHub.On<JsonElement>("CollaborationInviteAccepted", a => accepted.TrySetResult(a));
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+
+            // Alice invites from her chat: the hub invite, then the card body (what PostInviteCardToChat sends).
+            Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendCollaborationInvite", pair.Bob, "Collaboration", "Join my session", 1920, 1080));
+            Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, Guid.NewGuid().ToString("N")));
+            TextBlock? join = null;
+            await Until(() => (join = view.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Join")) != null, "the invite card");
+
+            var button = (Border)join!.Parent!;
+            button.RaiseEvent(new PointerReleasedEventArgs(button, new Pointer(2, PointerType.Mouse, true), window,
+                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
+                KeyModifiers.None, MouseButton.Left));
+            var a = await ChatPair.Within(accepted.Task);
+            Assert.Equal(pair.Bob, a.GetProperty("acceptedByUsername").GetString());
+            await Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Joined"), "the joined row");
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
         }, CancellationToken.None);
     }
 }

@@ -118,11 +118,16 @@ public partial class ChatView : UserControl
         });
 
         var members = ElteVo.Program.FriendsManager?.SessionParticipants;
-        bool joined = !string.IsNullOrEmpty(sessionId) && string.Equals(_joinedSessionId, sessionId, StringComparison.OrdinalIgnoreCase);
+        // A card posted right after its invite carries no session id (the invite push comes first):
+        // then the joined session counts when its members, if known, include the inviter.
+        bool joined = _joinedSessionId.Length > 0 &&
+            (string.Equals(_joinedSessionId, sessionId, StringComparison.OrdinalIgnoreCase)
+             || (string.IsNullOrEmpty(sessionId) && !mine
+                 && (members == null || members.Any(p => string.Equals(p.Username, inviter, StringComparison.OrdinalIgnoreCase)))));
         bool partnerInSession = members != null && members.Any(p => string.Equals(p.Username, _partnerName, StringComparison.OrdinalIgnoreCase));
-        if ((joined || (mine && partnerInSession)) && members != null && members.Count > 0)
+        if (joined || (mine && partnerInSession))
         {
-            stack.Children.Add(BuildSessionJoinedActionRow(members));
+            stack.Children.Add(BuildSessionJoinedActionRow(members ?? Array.Empty<ElteVo.Models.SessionParticipant>()));
         }
         else if (mine)
         {

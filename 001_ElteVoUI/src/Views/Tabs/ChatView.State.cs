@@ -140,7 +140,7 @@ public partial class ChatView : UserControl
         LoadChatAppearance();
     }
 
-    private void UnsubscribeHub()
+    internal void UnsubscribeHub()
     {
         var hub = SignalRService.Instance;
         hub.ChatMessageReceived -= OnChatMessageReceived;
