@@ -20,7 +20,9 @@ namespace ElteVo.Tests.Chat;
 [Collection("SignalRService.Instance")]
 public class ChatViewTests
 {
-    private static readonly HeadlessUnitTestSession Session =
+    // Looked up when a test runs (this collection runs alone), not in a static initializer that
+    // may run beside another class starting the same session.
+    private static HeadlessUnitTestSession Session =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ChatViewTests).Assembly);
 
     /// <summary>The text of each message bubble on screen, top to bottom.</summary>
