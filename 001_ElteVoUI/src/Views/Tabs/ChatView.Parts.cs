@@ -276,7 +276,7 @@ public partial class ChatView : UserControl
                 bmp = await Task.Run(() =>
                 {
                     using var fs = File.OpenRead(path);
-                    return Bitmap.DecodeToWidth(fs, 600, BitmapInterpolationMode.HighQuality);
+                    return DecodeCapped(fs);
                 });
                 _chatImageCache[path] = bmp;
             }
@@ -287,6 +287,16 @@ public partial class ChatView : UserControl
             if (bmp != null) img.Source = bmp;
             reveal(bmp != null);
         });
+    }
+
+    /// <summary>Decodes an image, scaled down to 600 px wide when it is wider (never up).</summary>
+    private static Bitmap DecodeCapped(Stream s)
+    {
+        var full = new Bitmap(s);
+        if (full.PixelSize.Width <= 600 || !s.CanSeek) return full;
+        full.Dispose();
+        s.Position = 0;
+        return Bitmap.DecodeToWidth(s, 600, BitmapInterpolationMode.HighQuality);
     }
 
     /// <summary>A message that is only an image link: true with the link.</summary>
@@ -330,7 +340,7 @@ public partial class ChatView : UserControl
             {
                 var bytes = await _urlImageHttp.GetByteArrayAsync(url).ConfigureAwait(false);
                 using var ms = new MemoryStream(bytes);
-                bmp = Bitmap.DecodeToWidth(ms, 600, BitmapInterpolationMode.HighQuality);
+                bmp = DecodeCapped(ms);
                 _urlImageCache[url] = bmp;
             }
             catch (Exception ex) { UiLog.Add("Chat link image failed: " + ex.Message); }
