@@ -1,0 +1,183 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ElteVo.Services.SignalRService;
+using ElteVo.UI.Views.Tabs;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace ElteVo.Tests.Chat;
+
+/// <summary>The chat job through ChatView as the program joins it, against the stand-in server.</summary>
+[Collection("SignalRService.Instance")]
+public class ChatViewTests
+{
+    // Looked up when a test runs (this collection runs alone), not in a static initializer that
+    // may run beside another class starting the same session.
+    private static HeadlessUnitTestSession Session =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ChatViewTests).Assembly);
+
+    /// <summary>The text of each message bubble on screen, top to bottom.</summary>
+    private static List<string> Bubbles(ChatView view) =>
+        view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>()
+            .Where(p => p.Tag is string t && t.StartsWith("msg:"))
+            .Select(p => string.Concat(p.GetLogicalDescendants().OfType<TextBlock>()
+                .Select(tb => tb.Inlines is { Count: > 0 } inl ? string.Concat(inl.OfType<Run>().Select(r => r.Text)) : tb.Text)
+                .Where(s => !string.IsNullOrEmpty(s)).Take(1)))
+            .ToList();
+
+    private static async Task Until(Func<bool> done, string what)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            await Task.Delay(50);
+        }
+        Assert.Fail("Timed out waiting for " + what);
+    }
+
+    [Fact]
+    public async Task Friend_message_shows_decrypted_my_reply_shows_once_despite_the_echo_hidden_chat_notifies_unless_muted_and_history_restores_all()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+
+            await pair.AliceSends("hello bob");
+            await Until(() => Bubbles(view).Contains("hello bob"), "Alice's message in Bob's chat");
+
+            view.FindControl<TextBox>("ComposerBox")!.Text = "hi alice";
+            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
+                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
+            await Until(() => FromBob() != null, "Bob's reply at Alice");
+            var reply = FromBob()!;
+            Assert.Equal("hi alice", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
+            // The server pushes the reply back to Bob as well; the view drops that echo.
+            await ChatPair.Within(ChatPair.Slot(pair.BobGot, reply.MessageId).Task);
+            await Task.Delay(200);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(new[] { "hello bob", "hi alice" }, Bubbles(view));
+
+            // Hidden chat: a new message raises "Message from …", unless the conversation is muted.
+            var toasts = new List<string>();
+            Action<ElteVo.UI.NotificationToastForm> onToast = t => toasts.Add(t.Title + ": " + t.Description);
+            ElteVo.Utils.NotificationManager.NotificationRaised += onToast;
+            try
+            {
+                view.IsVisible = false;
+                await pair.AliceSends("still there?");
+                await Until(() => toasts.Count > 0, "the notification");
+                Assert.Equal(new[] { "Message from " + pair.Alice + ": still there?" }, toasts);
+                ElteVo.UI.Services.ChatMute.Toggle(pair.Alice);
+                var muted = await pair.AliceSends("muted now");
+                await ChatPair.Within(ChatPair.Slot(pair.BobGot, muted).Task);
+                await Task.Delay(200);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Single(toasts);
+                view.IsVisible = true;
+            }
+            finally { ElteVo.Utils.NotificationManager.NotificationRaised -= onToast; }
+
+            // A fresh view (as after the next sign-in) loads the stored history.
+            var again = new ChatView();
+            window.Content = again;
+            again.SetPartner(pair.Alice, "#3B82F6", "Online");
+            await Until(() => Bubbles(again).Count == 4, "history");
+            Assert.Equal(new[] { "hello bob", "hi alice", "still there?", "muted now" }, Bubbles(again));
+            again.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Chat_appearance_is_pro_only_a_free_user_gets_the_pro_notice_and_nothing_changes()
+    {
+        ElteVo.Program.CurrentUser = new CurrentUserData { Id = "u1", Username = "me", SubscriptionTier = 0 };
+        var raised = new List<string>();
+        Action<ElteVo.UI.NotificationToastForm> onToast = t => raised.Add(t.Title);
+        ElteVo.Utils.NotificationManager.NotificationRaised += onToast;
+        try
+        {
+            await Session.Dispatch(() =>
+            {
+                var view = new ChatView();
+                var window = new Window { Width = 480, Height = 700, Content = view };
+                window.Show();
+                view.SetPartner("friend" + Guid.NewGuid().ToString("N")[..6], "#3B82F6", "Online");
+                var before = view.Background;
+
+                // Right-click on the chat header opens the appearance menu.
+                window.MouseDown(new Point(240, 26), MouseButton.Right);
+                window.MouseUp(new Point(240, 26), MouseButton.Right);
+                Dispatcher.UIThread.RunJobs();
+                var row = window.GetVisualDescendants().OfType<TextBlock>()
+                    .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
+                    .First(t => t.Text == "Background colour");
+                var rowBorder = (Border)row.Parent!;
+                Assert.True(rowBorder.Opacity < 1);
+                rowBorder.RaiseEvent(new PointerReleasedEventArgs(rowBorder, new Pointer(1, PointerType.Mouse, true), window,
+                    new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
+                    KeyModifiers.None, MouseButton.Left));
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.Contains("Pro feature", raised);
+                Assert.Same(before, view.Background);
+                view.UnsubscribeHub();
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            ElteVo.Utils.NotificationManager.NotificationRaised -= onToast;
+            ElteVo.Program.CurrentUser = null;
+        }
+    }
+
+    [Fact]
+    public async Task Invite_card_from_a_friend_joins_their_session_on_accept()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        var accepted = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pair.AliceHub.On<JsonElement>("CollaborationInviteAccepted", a => accepted.TrySetResult(a));
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+
+            // Alice invites from her chat: the hub invite, then the card body (what PostInviteCardToChat sends).
+            Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendCollaborationInvite", pair.Bob, "Collaboration", "Join my session", 1920, 1080));
+            Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, Guid.NewGuid().ToString("N")));
+            TextBlock? join = null;
+            await Until(() => (join = view.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Join")) != null, "the invite card");
+
+            var button = (Border)join!.Parent!;
+            button.RaiseEvent(new PointerReleasedEventArgs(button, new Pointer(2, PointerType.Mouse, true), window,
+                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
+                KeyModifiers.None, MouseButton.Left));
+            var a = await ChatPair.Within(accepted.Task);
+            Assert.Equal(pair.Bob, a.GetProperty("acceptedByUsername").GetString());
+            await Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Joined"), "the joined row");
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+}
