@@ -1,3 +1,6 @@
+// The app-wide SignalRService, Program.CurrentUser and ELTEVO_SERVER_URL are process state: test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElteVo.Tests;
 
 /// <summary>Points the per-user app data folder at a fresh temporary folder for the whole test run.</summary>

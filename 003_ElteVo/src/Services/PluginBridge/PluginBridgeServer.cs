@@ -17,11 +17,12 @@ namespace ElteVo.Services.PluginBridge;
 ///   plug-in → app  1 Hello  utf8 "instanceId\ndisplayName"
 ///   app → plug-in  2 Audio  u32 sample rate, u16 channels, u32 samples per channel, float32 interleaved samples
 ///   app → plug-in  3 Midi   u8 status, u8 data1, u8 data2
+///   app → plug-in  4 Layout utf8 JSON of the MIDI controller layout a user plays
 /// </summary>
 public sealed class PluginBridgeServer : IDisposable
 {
     public const string PipeName = "ElteVoBridge";
-    public const byte MsgHello = 1, MsgAudio = 2, MsgMidi = 3;
+    public const byte MsgHello = 1, MsgAudio = 2, MsgMidi = 3, MsgLayout = 4;
     private const int MaxHelloBytes = 4096;
 
     private static readonly Lazy<PluginBridgeServer> _instance = new(() =>
@@ -199,12 +200,28 @@ public sealed class PluginBridgeServer : IDisposable
 
     private void SendMidiToAll(byte status, byte data1, byte data2)
     {
+        foreach (var id in _instances.Keys) SendMidi(id, status, data1, data2);
+    }
+
+    /// <summary>Sends one MIDI message to one plug-in instance; an unknown or empty id sends nothing.</summary>
+    public void SendMidi(string? instanceId, byte status, byte data1, byte data2)
+    {
+        if (string.IsNullOrEmpty(instanceId) || !_instances.TryGetValue(instanceId, out var inst)) return;
+        var m = Frame(MsgMidi, 3, out int o);
+        m[o] = status;
+        m[o + 1] = data1;
+        m[o + 2] = data2;
+        inst.Outbox.Writer.TryWrite(m);
+    }
+
+    /// <summary>Tells every connected instance the controller layout (JSON) a user plays.</summary>
+    public void SendControllerLayout(string json)
+    {
+        var body = System.Text.Encoding.UTF8.GetBytes(json ?? "");
         foreach (var inst in _instances.Values)
         {
-            var m = Frame(MsgMidi, 3, out int o);
-            m[o] = status;
-            m[o + 1] = data1;
-            m[o + 2] = data2;
+            var m = Frame(MsgLayout, body.Length, out int o);
+            body.CopyTo(m, o);
             inst.Outbox.Writer.TryWrite(m);
         }
     }

@@ -28,6 +28,7 @@ public sealed class SignalRService
 
     private readonly object _gate = new();
     private HubConnection? _connection;
+    private string? _connectionUrl;
     private volatile bool _authenticated;
     /// <summary>Set by DisconnectAsync so the reconnect policy gives up.</summary>
     private volatile bool _stopping;
@@ -193,9 +194,12 @@ public sealed class SignalRService
     {
         lock (_gate)
         {
-            if (_connection != null) return _connection;
+            // A connection follows the configured backend: a new address gets a new connection.
+            var url = ServerConfig.BaseUrl + "/hub";
+            if (_connection != null && _connectionUrl == url) return _connection;
+            if (_connection != null) _ = _connection.DisposeAsync().AsTask();
             var hub = new HubConnectionBuilder()
-                .WithUrl(ServerConfig.BaseUrl + "/hub", o =>
+                .WithUrl(url, o =>
                 {
                     // Read on every (re)connect, so a refreshed token is picked up.
                     o.AccessTokenProvider = () => Task.FromResult(ElteVo.Program.CurrentUser?.Token);
@@ -207,6 +211,7 @@ public sealed class SignalRService
             hub.Closed += OnClosed;
             RegisterPushes(hub);
             _connection = hub;
+            _connectionUrl = url;
             return hub;
         }
     }
