@@ -84,24 +84,7 @@ public class BackendFlowTests : IClassFixture<BackendFixture>
     /// <summary>A second user on a raw hub connection (the service is a singleton).</summary>
     private async Task<(HubConnection Hub, string Id)> RawUserAsync(string username)
     {
-        using var http = NoRedirect();
-        var verifier = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        const string redirect = "http://127.0.0.1:1/cb";
-        var auth = await http.PostAsync(_srv.Url + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = redirect, ["state"] = "s",
-            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
-        }));
-        var code = System.Web.HttpUtility.ParseQueryString(auth.Headers.Location!.Query)["code"]!;
-        var tok = await http.PostAsync(_srv.Url + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = redirect,
-            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
-        }));
-        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
-        var token = body.GetProperty("access_token").GetString();
-        var id = body.GetProperty("user").GetProperty("id").GetString()!;
+        var (id, token) = await StandInSignIn.TokenAsync(_srv.Url, username);
         var hub = new HubConnectionBuilder().WithUrl(_srv.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
         await hub.StartAsync();
         var ok = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");

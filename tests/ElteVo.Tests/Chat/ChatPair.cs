@@ -17,7 +17,6 @@ namespace ElteVo.Tests.Chat;
 /// </summary>
 internal sealed class ChatPair : IAsyncDisposable
 {
-    private const string Redirect = "http://127.0.0.1:1/callback";
 
     /// <summary>
     /// One stand-in for every pair of the run: SignalRService.Instance builds its hub connection,
@@ -100,23 +99,8 @@ internal sealed class ChatPair : IAsyncDisposable
 
     private static async Task<(string Token, string UserId)> TokenAsync(string baseUrl, string username)
     {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var auth = await http.PostAsync(baseUrl + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
-            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
-        }));
-        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
-        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
-        var tok = await http.PostAsync(baseUrl + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
-            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
-        }));
-        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
-        return (body.GetProperty("access_token").GetString()!, body.GetProperty("user").GetProperty("id").GetString()!);
+        var (id, token) = await StandInSignIn.TokenAsync(baseUrl, username);
+        return (token, id);
     }
 
     public async ValueTask DisposeAsync()

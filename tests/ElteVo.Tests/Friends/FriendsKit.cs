@@ -38,33 +38,13 @@ public sealed class SharedServer : IAsyncLifetime
 /// <summary>Sign-in helpers: the program's own client (SignalRService + FriendsManager + bridge) and raw second users.</summary>
 internal static class FriendsKit
 {
-    private const string Redirect = "http://127.0.0.1:1/callback";
 
     /// <summary>A name no earlier test used on the shared server.</summary>
     public static string Name(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N")[..6];
 
     /// <summary>OAuth stand-in sign-in (PKCE code grant): the user's id and access token.</summary>
-    public static async Task<(string Id, string Token)> TokenAsync(RunningServer srv, string username)
-    {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var auth = await http.PostAsync(srv.Url + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
-            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
-        }));
-        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
-        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
-        var tok = await http.PostAsync(srv.Url + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
-            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
-        }));
-        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
-        return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
-    }
+    public static Task<(string Id, string Token)> TokenAsync(RunningServer srv, string username)
+        => StandInSignIn.TokenAsync(srv.Url, username);
 
     /// <summary>
     /// Signs the program in as <paramref name="username"/> the way the bootstrap does: CurrentUser,

@@ -22,28 +22,9 @@ public sealed class GamesHubCollection
 /// <summary>Sign-in through the stand-in's OAuth pages, for the app's SignalRService or a raw hub connection.</summary>
 internal static class GamesHub
 {
-    private const string Redirect = "http://127.0.0.1:1/callback";
 
-    public static async Task<(string Id, string Token)> TokenAsync(string baseUrl, string username)
-    {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var auth = await http.PostAsync(baseUrl + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
-            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
-        }));
-        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
-        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
-        var tok = await http.PostAsync(baseUrl + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
-            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
-        }));
-        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
-        return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
-    }
+    public static Task<(string Id, string Token)> TokenAsync(string baseUrl, string username)
+        => StandInSignIn.TokenAsync(baseUrl, username);
 
     /// <summary>A second user: a plain hub connection, since SignalRService is one per process.</summary>
     public static async Task<(HubConnection Hub, string Id, string Token)> RawAsync(string baseUrl, string username)

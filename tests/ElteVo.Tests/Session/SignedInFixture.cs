@@ -22,7 +22,6 @@ public sealed class SignedInCollection : ICollectionFixture<SignedInFixture>
 
 public sealed class SignedInFixture : IAsyncLifetime
 {
-    private const string Redirect = "http://127.0.0.1:1/callback";
 
     public RunningServer Server { get; private set; } = null!;
 
@@ -39,26 +38,8 @@ public sealed class SignedInFixture : IAsyncLifetime
     }
 
     /// <summary>OAuth sign-in against the stand-in: (user id, access token).</summary>
-    public async Task<(string Id, string Token)> TokenFor(string username)
-    {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var auth = await http.PostAsync(Server.Url + "/oauth/authorize", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "eltevo-desktop", ["response_type"] = "code", ["redirect_uri"] = Redirect, ["state"] = "s",
-            ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["username"] = username,
-        }));
-        Assert.Equal(HttpStatusCode.Redirect, auth.StatusCode);
-        var code = auth.Headers.Location!.ToString().Split("code=")[1].Split('&')[0];
-        var tok = await http.PostAsync(Server.Url + "/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["redirect_uri"] = Redirect,
-            ["code_verifier"] = verifier, ["client_id"] = "eltevo-desktop",
-        }));
-        var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
-        return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
-    }
+    public Task<(string Id, string Token)> TokenFor(string username)
+        => StandInSignIn.TokenAsync(Server.Url, username);
 
     /// <summary>Signs <paramref name="username"/> in through the app's own client (Program.CurrentUser + SignalRService).</summary>
     public async Task<string> SignInAppAsync(string username)
