@@ -494,7 +494,9 @@ namespace ElteVo.UI.Views.Tabs
                 {
                     // A notification is shown when this conversation is not on screen, or when the
                     // dock menu is collapsed, unless the peer is muted.
-                    bool chatOpen = ReferenceEquals(convo, _messages) && IsEffectivelyVisible;
+                    // A chat on a tab that is not mounted has no top level and is not on screen,
+                    // although a detached control still reports IsEffectivelyVisible.
+                    bool chatOpen = ReferenceEquals(convo, _messages) && IsEffectivelyVisible && TopLevel.GetTopLevel(this) != null;
                     var owner = TopLevel.GetTopLevel(this) as OverlayShellWindow;
                     bool collapsed = owner?.DockMenuCollapsed ?? false;
                     if ((!chatOpen || collapsed) && !ChatMute.IsMuted(peer))
