@@ -48,6 +48,13 @@ public static class ProfileCard
             e.Handled = true;
             ShowUser(host, u.Id, u.Display, u.ColorHex, u.IsOwn);
         };
+        // A Button takes its own pointer release as its Click, so a button host opens on Click.
+        if (host is Button button)
+            button.Click += (_, _) =>
+            {
+                try { var u = user(); if (!string.IsNullOrWhiteSpace(u.Id)) ShowUser(host, u.Id, u.Display, u.ColorHex, u.IsOwn); }
+                catch { }
+            };
     }
 
     /// <summary>Shows the card for <paramref name="id"/> (id or username) next to <paramref name="anchor"/>.</summary>
@@ -225,7 +232,6 @@ public static class ProfileCard
         catch { tint = new SolidColorBrush(Color.Parse("#7289DA")); }
 
         string rank = string.IsNullOrWhiteSpace(d.Rank) ? "Unranked" : d.Rank;
-        if (!string.IsNullOrWhiteSpace(d.Rank) && d.RankDivision > 0) rank += " " + d.RankDivision;
         var rankLine = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         rankLine.Children.Add(new TextBlock { Text = rank, FontSize = 12.5, FontWeight = FontWeight.SemiBold, Foreground = NameBrush });
         var elo = new TextBlock { Text = $"{d.Elo} elo", FontSize = 11, Foreground = MutedBrush, VerticalAlignment = VerticalAlignment.Center };

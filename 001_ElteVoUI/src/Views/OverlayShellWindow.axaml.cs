@@ -85,8 +85,7 @@ public partial class OverlayShellWindow : Window
                 // is what caused the "login screen flashes a moment then disappears" bug.
                 if (!_authBusy)
                 {
-                    try { await CoreBootstrap.LogoutAsync(); } catch { }
-                    try { await ShowLoginPanelAsync(msg); } catch { }
+                    try { await PerformLogoutAsync(msg); } catch { }
                 }
             });
         // Cleared on close so the detector no longer calls into this window.
@@ -1013,7 +1012,7 @@ public partial class OverlayShellWindow : Window
     // SettingsView so we don't need to capture a control reference here.
     private void OnLogoutRequested() => _ = PerformLogoutAsync();
 
-    private async Task PerformLogoutAsync()
+    private async Task PerformLogoutAsync(string? error = null)
     {
         // A failed logout is logged, but the UI still resets to the login state.
         try { await CoreBootstrap.LogoutAsync(); }
@@ -1036,7 +1035,7 @@ public partial class OverlayShellWindow : Window
         AuthLayer.IsVisible = true;
         _dock?.ForceExpanded();
 
-        await ShowLoginPanelAsync(error: null);
+        await ShowLoginPanelAsync(error);
     }
 
     [HideStrings]
