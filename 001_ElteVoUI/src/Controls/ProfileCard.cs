@@ -48,6 +48,13 @@ public static class ProfileCard
             e.Handled = true;
             ShowUser(host, u.Id, u.Display, u.ColorHex, u.IsOwn);
         };
+        // A Button takes its own pointer release as its Click, so a button host opens on Click.
+        if (host is Button button)
+            button.Click += (_, _) =>
+            {
+                try { var u = user(); if (!string.IsNullOrWhiteSpace(u.Id)) ShowUser(host, u.Id, u.Display, u.ColorHex, u.IsOwn); }
+                catch { }
+            };
     }
 
     /// <summary>Shows the card for <paramref name="id"/> (id or username) next to <paramref name="anchor"/>.</summary>
