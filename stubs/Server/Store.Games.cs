@@ -190,16 +190,4 @@ public sealed partial class Store
             ob.ToUser(partner, "LinkupCancelled", reason);
         }
     }
-
-    /// <summary>Both sides accepted: the host-role side (or the first matched) opens a live session and the other joins it.</summary>
-    public void LinkupStartSessionLocked(LinkupMatch m, Outbox ob)
-    {
-        LinkupMatches.Remove(m.Id);
-        var (hostId, guestId) = m.RoleB == "host" || m.RoleA == "viewer" ? (m.B, m.A) : (m.A, m.B);
-        var host = Users[hostId];
-        var guest = Users[guestId];
-        if (host.SessionId != null) LeaveSessionLocked(host, ob, "removed_from_session");
-        var s = CreateSessionLocked(host, dormant: false);
-        JoinSessionLocked(guest, s, ob);
-    }
 }

@@ -173,4 +173,43 @@ public class StandInServerTests
         Assert.Contains("error=access_denied", location);
         Assert.Contains("error_description=Cheating in Beat Roulette", location);
     }
+
+    private static TaskCompletionSource<string> NewSignal() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    [Fact]
+    public async Task Linkup_match_then_both_accepting_tells_both_and_opens_no_session()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        var (a, aId, _) = await SignInAsync(srv, "gina");
+        var (b, _, _) = await SignInAsync(srv, "hugo");
+        await using var _a = a;
+        await using var _b = b;
+        var matched = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var aAccepted = new[] { NewSignal(), NewSignal() };
+        var bAccepted = NewSignal();
+        var aCount = 0;
+        var joined = 0;
+        b.On<JsonElement>("LinkupMatched", m => matched.TrySetResult(m));
+        a.On<string>("LinkupPartnerAccepted", id => aAccepted[Math.Min(Interlocked.Increment(ref aCount), 2) - 1].TrySetResult(id));
+        b.On<string>("LinkupPartnerAccepted", id => bAccepted.TrySetResult(id));
+        a.On<JsonElement>("CollaborationSessionJoined", _ => Interlocked.Increment(ref joined));
+        b.On<JsonElement>("CollaborationSessionJoined", _ => Interlocked.Increment(ref joined));
+
+        await a.InvokeAsync("JoinLinkupQueue", "Trap", "beat", "DE", "host");
+        await b.InvokeAsync("JoinLinkupQueue", "trap", "beat", "FR", "viewer");
+        var m = await matched.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(aId, m.GetProperty("partnerUserId").GetString());
+        Assert.Equal("gina", m.GetProperty("partnerUsername").GetString());
+        var matchId = m.GetProperty("matchId").GetString()!;
+
+        await b.InvokeAsync("RespondLinkup", matchId, true);
+        Assert.Equal(matchId, await aAccepted[0].Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        await a.InvokeAsync("RespondLinkup", matchId, true);
+        Assert.Equal(matchId, await bAccepted.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        // The second to accept is told as well, so its client also reaches "Both in, connecting…".
+        Assert.Equal(matchId, await aAccepted[1].Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        await Task.Delay(200);
+        Assert.Equal(0, joined);
+        Assert.Null(await a.InvokeAsync<JsonElement?>("RequestSessionRoster"));
+    }
 }

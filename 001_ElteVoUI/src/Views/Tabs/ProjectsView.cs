@@ -16,6 +16,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Input.Platform;
 using ElteVo.Storage;
+using ElteVo.UI.Controls;
 
 namespace ElteVo.UI.Views.Tabs;
 
@@ -281,7 +282,7 @@ public partial class ProjectsView : UserControl
         root.PointerEntered += (_, _) => FadeName(name, Colors.White);
         root.PointerExited  += (_, _) => FadeName(name, TitleFgColor);
 
-        root.ContextMenu = BuildFlpContextMenu(item, root);
+        root.ContextMenu = BuildFlpContextMenu(item);
         return root;
     }
 
@@ -482,15 +483,15 @@ public partial class ProjectsView : UserControl
 
     // ── Context menus ─────────────────────────────────────────────────────
 
-    private ContextMenu BuildFlpContextMenu(FlpItem item, Control anchor)
+    private ContextMenu BuildFlpContextMenu(FlpItem item)
     {
         var menu = new ContextMenu();
         menu.Items.Add(MakeMenuItem("Open in your DAW", () => OpenWithShell(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Reveal in Explorer", () => RevealInExplorer(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Copy path", () => CopyText(item.FullPath)));
         menu.Items.Add(MakeMenuItem("Copy filename", () => CopyText(item.FileName)));
-        menu.Items.Add(MakeMenuItem("Rename…", () => ShowRenamePrompt(item, anchor)));
-        menu.Items.Add(MakeMenuItem("Delete", () => ShowDeletePrompt(item, anchor), danger: true));
+        menu.Items.Add(MakeMenuItem("Rename…", () => ShowRenamePrompt(item)));
+        menu.Items.Add(MakeMenuItem("Delete", () => ShowDeletePrompt(item), danger: true));
         return menu;
     }
 
@@ -505,43 +506,38 @@ public partial class ProjectsView : UserControl
 
     // ── Rename / delete ───────────────────────────────────────────────────
 
-    private void ShowRenamePrompt(FlpItem item, Control anchor)
+    private void ShowRenamePrompt(FlpItem item)
     {
         var box = new TextBox { Text = item.ProjectName, FontSize = 12 };
         var error = PromptError();
-        var cancel = new Button { Content = "Cancel" };
-        var ok = new Button { Content = "Rename", Margin = new Thickness(8, 0, 0, 0) };
-        var flyout = BuildPrompt("Rename project", box, error, cancel, ok);
+        var cancel = SettingsModal.ActionButton("Cancel", primary: false);
+        var ok = SettingsModal.ActionButton("Rename", primary: true);
+        if (OpenPrompt("Rename project", box, error, cancel, ok) is not { } close) return;
         void Commit()
         {
-            try { RenameProject(item.FullPath, box.Text ?? ""); flyout.Hide(); }
+            try { RenameProject(item.FullPath, box.Text ?? ""); close(); }
             catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
         }
         ok.Click += (_, _) => Commit();
-        cancel.Click += (_, _) => flyout.Hide();
+        cancel.Click += (_, _) => close();
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Commit(); } };
-        flyout.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
-        flyout.ShowAt(anchor);
+        Dispatcher.UIThread.Post(() => { box.Focus(); box.SelectAll(); }, DispatcherPriority.Background);
     }
 
-    private void ShowDeletePrompt(FlpItem item, Control anchor)
+    private void ShowDeletePrompt(FlpItem item)
     {
-        var text = new TextBlock
-        {
-            Text = $"{item.FileName} will be removed from disk.",
-            Foreground = B(MutedFgColor), FontSize = 11, TextWrapping = TextWrapping.Wrap
-        };
+        var text = SettingsModal.SubText($"{item.FileName} will be removed from disk.");
         var error = PromptError();
-        var cancel = new Button { Content = "Cancel" };
-        var ok = new Button { Content = "Delete", Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A)), Margin = new Thickness(8, 0, 0, 0) };
-        var flyout = BuildPrompt("Delete project?", text, error, cancel, ok);
+        var cancel = SettingsModal.ActionButton("Cancel", primary: false);
+        var ok = SettingsModal.ActionButton("Delete", primary: false);
+        ok.Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A));
+        if (OpenPrompt("Delete project?", text, error, cancel, ok) is not { } close) return;
         ok.Click += (_, _) =>
         {
-            try { DeleteProject(item.FullPath); flyout.Hide(); }
+            try { DeleteProject(item.FullPath); close(); }
             catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
         };
-        cancel.Click += (_, _) => flyout.Hide();
-        flyout.ShowAt(anchor);
+        cancel.Click += (_, _) => close();
     }
 
     private static TextBlock PromptError() => new()
@@ -550,25 +546,20 @@ public partial class ProjectsView : UserControl
         FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0), IsVisible = false
     };
 
-    private static Flyout BuildPrompt(string title, Control body, TextBlock error, Button cancel, Button ok) => new()
+    /// <summary>Opens the shell's modal with a title, body, error line and Cancel/OK row; returns its close action (null without a window).</summary>
+    private static Action? OpenPrompt(string title, Control body, TextBlock error, Button cancel, Button ok)
     {
-        Placement = PlacementMode.BottomEdgeAlignedLeft,
-        Content = new StackPanel
-        {
-            Width = 260,
-            Children =
-            {
-                new TextBlock { Text = title, Foreground = B(TitleFgColor), FontSize = 13, FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 0, 8) },
-                body,
-                error,
-                new StackPanel
-                {
-                    Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-                    Margin = new Thickness(0, 10, 0, 0), Children = { cancel, ok }
-                }
-            }
-        }
-    };
+        if (SettingsModal.Open(340) is not { } modal) return null;
+        if (body is TextBox) body.Margin = new Thickness(0, 12, 0, 0);
+        modal.Body.Children.Add(SettingsModal.Heading(title));
+        modal.Body.Children.Add(body);
+        modal.Body.Children.Add(error);
+        var row = SettingsModal.ButtonRow();
+        row.Children.Add(cancel);
+        row.Children.Add(ok);
+        modal.Body.Children.Add(row);
+        return modal.Close;
+    }
 
     /// <summary>
     /// Renames the .flp in its own folder to the typed name (".flp" is added when missing) and
