@@ -829,6 +829,9 @@ public partial class OverlayShellWindow : Window
             var pt = e.GetCurrentPoint(this);
             if (!pt.Properties.IsLeftButtonPressed)
                 return;
+            // Presses inside a popup (its own top level) also tunnel through here; they are no edge.
+            if (TopLevel.GetTopLevel(e.Source as Visual) != this)
+                return;
 
             var hit = HitTestResizeEdge(e.GetPosition(this));
             if (hit is { } edge)
