@@ -141,7 +141,7 @@ public sealed partial class Store
         int idx = Math.Clamp((elo - 850) / 150, 0, tiers.Length - 1);
         int within = elo - (850 + idx * 150);
         int div = idx == tiers.Length - 1 ? 1 : 3 - Math.Clamp(within / 50, 0, 2);
-        return ($"{tiers[idx]} {div}", tiers[idx], div);
+        return (tiers[idx], tiers[idx], div);   // the client appends the division
     }
 
     public UserProfileDto Profile(User u)
