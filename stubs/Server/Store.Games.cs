@@ -141,7 +141,7 @@ public sealed partial class Store
         int idx = Math.Clamp((elo - 850) / 150, 0, tiers.Length - 1);
         int within = elo - (850 + idx * 150);
         int div = idx == tiers.Length - 1 ? 1 : 3 - Math.Clamp(within / 50, 0, 2);
-        return ($"{tiers[idx]} {div}", tiers[idx], div);
+        return (tiers[idx], tiers[idx], div);   // the client appends the division
     }
 
     public UserProfileDto Profile(User u)
@@ -189,17 +189,5 @@ public sealed partial class Store
             _linkupDeclined[PairKey(m.A, m.B)] = DateTime.UtcNow.AddMinutes(2);
             ob.ToUser(partner, "LinkupCancelled", reason);
         }
-    }
-
-    /// <summary>Both sides accepted: the host-role side (or the first matched) opens a live session and the other joins it.</summary>
-    public void LinkupStartSessionLocked(LinkupMatch m, Outbox ob)
-    {
-        LinkupMatches.Remove(m.Id);
-        var (hostId, guestId) = m.RoleB == "host" || m.RoleA == "viewer" ? (m.B, m.A) : (m.A, m.B);
-        var host = Users[hostId];
-        var guest = Users[guestId];
-        if (host.SessionId != null) LeaveSessionLocked(host, ob, "removed_from_session");
-        var s = CreateSessionLocked(host, dormant: false);
-        JoinSessionLocked(guest, s, ob);
     }
 }
