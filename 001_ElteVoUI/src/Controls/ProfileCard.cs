@@ -231,8 +231,8 @@ public static class ProfileCard
         try { tint = new SolidColorBrush(Color.Parse(d.ColorHex)); }
         catch { tint = new SolidColorBrush(Color.Parse("#7289DA")); }
 
-        // Rank already names the division ("Silver 3"); RankTier and RankDivision are its parts.
         string rank = string.IsNullOrWhiteSpace(d.Rank) ? "Unranked" : d.Rank;
+        if (!string.IsNullOrWhiteSpace(d.Rank) && d.RankDivision > 0) rank += " " + d.RankDivision;
         var rankLine = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         rankLine.Children.Add(new TextBlock { Text = rank, FontSize = 12.5, FontWeight = FontWeight.SemiBold, Foreground = NameBrush });
         var elo = new TextBlock { Text = $"{d.Elo} elo", FontSize = 11, Foreground = MutedBrush, VerticalAlignment = VerticalAlignment.Center };
