@@ -182,7 +182,7 @@ public static class RestRoutes
         // ───── public (browser) watch link ─────
         app.MapGet("/api/watch/ice", () => Results.Json(Store.IceServers()));
 
-        app.MapGet("/w/{token}", (string token) =>
+        app.MapGet("/watch/{token}", (string token) =>
         {
             lock (store.Gate) if (!store.WatchLinks.ContainsKey(token)) return Results.NotFound();
             return Results.Content(WatchPage(token), "text/html; charset=utf-8");

@@ -1650,6 +1650,12 @@ namespace ElteVo.UI.Services
                 AppLogger.Trace("[Streaming] Error: " + error);
                 try { NotificationManager.Error("Streaming Error", error); } catch { }
             };
+            // A revoked viewer (kicked, no longer authorised) is disconnected: its window closes.
+            svc.StreamStopped += () => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                if (ReferenceEquals(_streamingService, svc)) StopWatching();
+                _ = ElteVo.Program.FriendsManager?.ResyncSessionRosterAsync();
+            });
 
             var win = new ViewerWindow(hostUsername);
             // Size the window from the previous successful stream of this host right
@@ -1846,6 +1852,8 @@ namespace ElteVo.UI.Services
                 _voiceLinkSessionId = sessionId;
                 svc.StatusChanged += s => AppLogger.Info("VoiceLink", s);
                 svc.ErrorOccurred += e => AppLogger.Trace("[VoiceLink] " + e);
+                // Revoked (kicked, session gone): the roster is pulled again so the Session tab follows.
+                svc.StreamStopped += () => { _ = ElteVo.Program.FriendsManager?.ResyncSessionRosterAsync(); };
                 svc.ViewerReady += viewerService =>
                 {
                     // Superseded by another link since this one was handed out.
