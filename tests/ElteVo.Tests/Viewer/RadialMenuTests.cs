@@ -67,7 +67,7 @@ public class RadialMenuTests
                 var chatWindow = Assert.IsType<MinecraftChatWindow>(SessionChat.OpenWindow);
                 chatWindow.KeyTextInput("drop the hats");
                 chatWindow.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-                Assert.Equal(("Host", "drop the hats"), await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.Equal((ElteVo.Program.CurrentUser?.Username ?? "Host", "drop the hats"), await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
                 chatWindow.Close();
 
                 HostRadialMenuController.Uninstall();
