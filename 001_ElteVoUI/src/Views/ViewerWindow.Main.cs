@@ -281,7 +281,8 @@ namespace ElteVo.UI.Views
                     for (int y = 0; y < f.Height; y++)
                         Marshal.Copy(f.Pixels, y * f.Stride, fb.Address + y * fb.RowBytes, rowBytes);
                 }
-                bool first = _videoWidth == 0;
+                // The first frame, or the first after a reconnect, clears the loading overlay.
+                bool first = _videoWidth == 0 || _loadingOverlay?.IsVisible == true;
                 _videoWidth = f.Width;
                 _videoHeight = f.Height;
                 _image.InvalidateVisual();
