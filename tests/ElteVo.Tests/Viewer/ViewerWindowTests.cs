@@ -221,4 +221,36 @@ public class ViewerWindowTests
         Assert.StartsWith("Kick 01_", Path.GetFileName(saved));
         Assert.Equal(wavBytes, File.ReadAllBytes(saved));
     }
+
+    [Fact]
+    public async Task After_a_reconnect_the_first_frame_clears_the_reconnecting_overlay()
+    {
+        using var first = await Link.OpenAsync();
+        using var second = await Link.OpenAsync();
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            var (win, _) = Open(first);
+            using var encoder = VideoEncoderFactory.Create(64, 36, 1_000_000, 30, false, VideoCodec.H264, EncoderPreference.Auto, true);
+            async Task SendFrameAsync(Link l)
+            {
+                var bgra = new byte[64 * 36 * 4];
+                using (var captured = new CapturedFrame(64, 36, 64 * 4, bgra, bgra.Length, 1))
+                    Assert.True(encoder.TryEnqueueFrame(captured));
+                Assert.True(l.Host.SendVideo(await encoder.EncodedFramesChannel.ReadAsync()));
+            }
+            var overlay = () => win.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Reconnecting..." && t.IsEffectivelyVisible);
+            await SendFrameAsync(first);
+            var image = win.GetVisualDescendants().OfType<Image>().First();
+            await Until(() => image.Source is Avalonia.Media.Imaging.WriteableBitmap);
+
+            first.Host.Dispose();                                   // the link drops: "Reconnecting..."
+            await Until(() => overlay());
+            win.AttachViewerService(second.Viewer, second.Viewer.Viewer);   // as the coordinator does on ViewerReady
+            win.NotifyConnectionRestored();
+            await SendFrameAsync(second);
+            await Until(() => !overlay());
+            win.Close();
+            return true;
+        }, CancellationToken.None));
+    }
 }
