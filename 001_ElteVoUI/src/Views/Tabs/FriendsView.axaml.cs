@@ -48,6 +48,7 @@ namespace ElteVo.UI.Views.Tabs
         public FriendsView()
         {
             InitializeComponent();
+            EnsureChat();
 
             AddFriendButton.Click += (_, _) => _ = SendRequestFromBoxAsync();
             AddFriendBox.KeyDown += (_, e) =>
