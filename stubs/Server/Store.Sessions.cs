@@ -147,12 +147,15 @@ public sealed partial class Store
         return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
     }
 
-    /// <summary>STUN entries handed out as configuration strings (ELTEVO_STUN_URLS, comma separated). Never contacted here.</summary>
+    /// <summary>
+    /// STUN entries handed out as configuration strings (ELTEVO_STUN_URLS, comma separated). The
+    /// default names this machine, so the program's connection test never reaches outside it.
+    /// </summary>
     public static List<IceServerDto> IceServers()
     {
         var env = Environment.GetEnvironmentVariable("ELTEVO_STUN_URLS");
         var urls = string.IsNullOrWhiteSpace(env)
-            ? new List<string> { "stun:stun.l.google.com:19302" }
+            ? new List<string> { "stun:127.0.0.1:3478" }
             : env.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         return new List<IceServerDto> { new(urls, "", "") };
     }
