@@ -301,6 +301,13 @@ public sealed class VoiceCaptureService : IDisposable
         }
 
         if (_capture != null) return;
+        // Linux has no capture device path; ELTEVO_MIC_WAV names a WAV file that stands in for the microphone.
+        if (OperatingSystem.IsLinux() && Environment.GetEnvironmentVariable("ELTEVO_MIC_WAV") is { Length: > 0 } wav)
+        {
+            try { var mic = new WavFileMic(wav); mic.DataAvailable += OnWinMmData; mic.StartRecording(); _capture = mic; }
+            catch (Exception ex) { AppLogger.Warn("Voice", $"WAV microphone '{wav}' failed: {ex.Message}"); }
+            return;
+        }
         _captureStartedUtc = DateTime.UtcNow;
         _captureGotData = false;
         _pastFirstCallback = false;
