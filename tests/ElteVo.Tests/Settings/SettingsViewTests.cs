@@ -38,7 +38,8 @@ public class SettingsViewTests
     [Fact]
     public async Task Changed_settings_come_back_in_a_fresh_view_and_the_account_card_shows_free_tier_quota_whose_file_deletes()
     {
-        await _fx.SignInAppAsync("settings-" + Guid.NewGuid().ToString("N")[..8]);
+        var name = "settings-" + Guid.NewGuid().ToString("N")[..8];
+        await _fx.SignInAppAsync(name);
         var path = Path.Combine(Path.GetTempPath(), "settings-test-" + Guid.NewGuid().ToString("N") + ".wav");
         File.WriteAllBytes(path, new byte[2048]);
         var up = await ElteVo.Program.ChatFiles.UploadAsync(path);
@@ -73,6 +74,7 @@ public class SettingsViewTests
                 // Account card: free badge, tier and the uploaded file in the quota.
                 again.AccountTab.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Until(() => again.CloudStorageFileCountLabel.Text == "1 file", "the quota with the upload");
+                Assert.Equal(name, again.UsernameLabel.Text);
                 Assert.Equal("Free user", again.SubscriptionLabel.Text);
                 Assert.Equal("Free", again.CloudQuotaTierLabel.Text);
                 Assert.StartsWith("2 KB / ", again.CloudQuotaUsedLabel.Text);
