@@ -180,4 +180,68 @@ public class ChatViewTests
             return true;
         }, CancellationToken.None);
     }
+    [Fact]
+    public async Task Attachment_with_a_blocked_extension_is_refused_with_a_notice_while_an_audio_file_is_staged()
+    {
+        string dir = Path.Combine(TestEnv.DataHome, "attach-" + Guid.NewGuid().ToString("N")[..6]);
+        Directory.CreateDirectory(dir);
+        string exe = Path.Combine(dir, "setup.EXE"), wav = Path.Combine(dir, "beat.wav");
+        File.WriteAllBytes(exe, new byte[] { 0x4D, 0x5A });
+        File.WriteAllBytes(wav, new byte[] { 1, 2, 3 });
+        await Session.Dispatch(() =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner("friend" + Guid.NewGuid().ToString("N")[..6], "#3B82F6", "Online");
+            // The path every picker, drop and paste takes into the pending row.
+            var add = typeof(ChatView).GetMethod("AddPendingAttachment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            add.Invoke(view, new object[] { exe });
+            add.Invoke(view, new object[] { wav });
+            Dispatcher.UIThread.RunJobs();
+
+            var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains("setup.EXE is an executable or script and can't be sent.", texts);
+            var pending = view.FindControl<StackPanel>("PendingAttachmentsPanel")!;
+            Assert.Single(pending.Children);
+            var chipTexts = pending.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains("beat.wav", chipTexts);
+            Assert.DoesNotContain("setup.EXE", chipTexts);
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Invite_card_past_the_live_window_without_a_live_invite_shows_as_session_ended_a_fresh_one_as_a_join_banner()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        // A card Alice posted long ago (its invite long gone on the server): backdated in the stand-in's store.
+        string oldId = Guid.NewGuid().ToString("N");
+        Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, oldId));
+        var store = pair.Server.Store;
+        lock (store.Gate)
+            store.Chats.Values.SelectMany(c => c).Single(m => m.MessageId == oldId).SentAtUnixMs -=
+                (long)(ChatView.InviteLiveWindow + TimeSpan.FromMinutes(5)).TotalMilliseconds;
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            List<string?> Texts() => view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+
+            await Until(() => Texts().Any(t => t?.StartsWith("Session ended") == true), "the expired card as a session-ended line");
+            Assert.DoesNotContain("Join", Texts());
+
+            // A card just posted shows as a banner even before any live invite is known.
+            Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, Guid.NewGuid().ToString("N")));
+            await Until(() => Texts().Contains("Join"), "the fresh card's Join banner");
+            Assert.Single(Texts(), t => t?.StartsWith("Session ended") == true);
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
 }
