@@ -220,12 +220,13 @@ public class ChatViewTests
         // A card Alice posted long ago (its invite long gone on the server): backdated in the stand-in's store.
         string oldId = Guid.NewGuid().ToString("N");
         Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, oldId));
-        var store = pair.Server.Store;
-        lock (store.Gate)
-            store.Chats.Values.SelectMany(c => c).Single(m => m.MessageId == oldId).SentAtUnixMs -=
-                (long)(ChatView.InviteLiveWindow + TimeSpan.FromMinutes(5)).TotalMilliseconds;
         await Session.Dispatch(async () =>
         {
+            // ChatView's statics (brushes among them) belong to the UI thread, so it is read here.
+            var store = pair.Server.Store;
+            lock (store.Gate)
+                store.Chats.Values.SelectMany(c => c).Single(m => m.MessageId == oldId).SentAtUnixMs -=
+                    (long)(ChatView.InviteLiveWindow + TimeSpan.FromMinutes(5)).TotalMilliseconds;
             var view = new ChatView();
             var window = new Window { Width = 480, Height = 700, Content = view };
             window.Show();
@@ -239,6 +240,73 @@ public class ChatViewTests
             Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, Guid.NewGuid().ToString("N")));
             await Until(() => Texts().Contains("Join"), "the fresh card's Join banner");
             Assert.Single(Texts(), t => t?.StartsWith("Session ended") == true);
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+    /// <summary>Right-clicks the bubble of message <paramref name="id"/> and presses the menu row <paramref name="label"/>.</summary>
+    private static void MenuAction(ChatView view, Window window, string id, string label)
+    {
+        var outer = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + id));
+        var row = outer.Children.OfType<Panel>().Single(c => Equals(c.Tag, "row"));
+        var bubble = row.Children.OfType<Border>().Last();
+        bubble.RaiseEvent(new PointerReleasedEventArgs(bubble, new Pointer(3, PointerType.Mouse, true), window,
+            new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonReleased),
+            KeyModifiers.None, MouseButton.Right));
+        Dispatcher.UIThread.RunJobs();
+        var item = window.GetVisualDescendants().OfType<TextBlock>()
+            .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
+            .Concat(TopLevel.GetTopLevel(bubble)!.GetVisualDescendants().OfType<PopupRoot>().SelectMany(r => r.GetVisualDescendants().OfType<TextBlock>()))
+            .Last(t => t.Text == label);
+        var menuRow = item.GetVisualAncestors().OfType<Panel>().First(p => p.Children.Count > 1);
+        menuRow.RaiseEvent(new PointerPressedEventArgs(menuRow, new Pointer(4, PointerType.Mouse, true), window,
+            new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [Fact]
+    public async Task Reply_heart_and_delete_from_the_bubble_menu_reach_the_friend()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        var reacted = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var deleted = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pair.AliceHub.On<JsonElement>("ChatReactionChanged", d => reacted.TrySetResult(d));
+        pair.AliceHub.On<JsonElement>("ChatMessageDeleted", d => deleted.TrySetResult(d));
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var idea = await pair.AliceSends("first idea");
+            await Until(() => Bubbles(view).Contains("first idea"), "Alice's message");
+
+            // Reply: the composer sends the answer, and Bob's bubble carries the quote of Alice's line.
+            MenuAction(view, window, idea, "Reply");
+            view.FindControl<TextBox>("ComposerBox")!.Text = "love it";
+            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
+                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
+            await Until(() => FromBob() != null, "Bob's reply at Alice");
+            var reply = FromBob()!;
+            Assert.Equal("love it", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
+            var quoted = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + reply.MessageId));
+            var quoteTexts = quoted.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+            Assert.Contains(pair.Alice, quoteTexts);
+            Assert.Contains("first idea", quoteTexts);
+
+            // Heart on Alice's message.
+            MenuAction(view, window, idea, "Add heart");
+            var r = await ChatPair.Within(reacted.Task);
+            Assert.Equal(idea, r.GetProperty("messageId").GetString());
+            Assert.True(r.GetProperty("isAdd").GetBoolean());
+            Assert.Equal(pair.Bob, r.GetProperty("fromUsername").GetString());
+
+            // Delete Bob's own reply: gone on his screen and the delete reaches Alice.
+            MenuAction(view, window, reply.MessageId, "Delete");
+            Assert.Equal(reply.MessageId, (await ChatPair.Within(deleted.Task)).GetProperty("messageId").GetString());
+            Assert.Equal(new[] { "first idea" }, Bubbles(view));
             view.UnsubscribeHub();
             window.Close();
             return true;
