@@ -25,7 +25,8 @@ public sealed partial class Store
     public readonly Dictionary<string, string> WatchLinks = new();                       // token -> host user id
     public readonly Dictionary<string, (TaskCompletionSource<string> Answer, string HostId)> WatchAnswers = new(); // viewerId -> pending answer
 
-    public static readonly TimeSpan InviteTtl = TimeSpan.FromMinutes(5);
+    // As long as the client shows an invite card as joinable (ChatView.InviteLiveWindow).
+    public static readonly TimeSpan InviteTtl = TimeSpan.FromMinutes(20);
     public const int CapabilityTtlSeconds = 300;
 
     public string NewRoomCode()
