@@ -22,3 +22,18 @@ public class HeadlessTestApp : Application
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
+
+/// <summary>Waits on the UI thread for a view to reach a state, running its queued jobs meanwhile.</summary>
+internal static class UiWait
+{
+    public static async Task Until(Func<bool> done, string what)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            await Task.Delay(50);
+        }
+        Xunit.Assert.Fail("Timed out waiting for " + what);
+    }
+}

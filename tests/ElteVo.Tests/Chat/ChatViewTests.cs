@@ -13,6 +13,7 @@ using ElteVo.UI.Views.Tabs;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Chat;
 
@@ -33,17 +34,6 @@ public class ChatViewTests
                 .Select(tb => tb.Inlines is { Count: > 0 } inl ? string.Concat(inl.OfType<Run>().Select(r => r.Text)) : tb.Text)
                 .Where(s => !string.IsNullOrEmpty(s)).Take(1)))
             .ToList();
-
-    private static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-            await Task.Delay(50);
-        }
-        Assert.Fail("Timed out waiting for " + what);
-    }
 
     [Fact]
     public async Task Friend_message_shows_decrypted_my_reply_shows_once_despite_the_echo_hidden_chat_notifies_unless_muted_and_history_restores_all()

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using ElteVo.Tests.Session;
 using ElteVo.UI.Views.Tabs;
 using Xunit;
+using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Linkups;
 
@@ -22,17 +23,6 @@ public class LinkupsViewTests
 
     private static HeadlessUnitTestSession Session =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(LinkupsViewTests).Assembly);
-
-    private static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-            await Task.Delay(50);
-        }
-        Assert.Fail("Timed out waiting for " + what);
-    }
 
     private static IEnumerable<T> Shown<T>(LinkupsView view) where T : Control =>
         view.GetLogicalDescendants().OfType<T>().Where(c => c.IsEffectivelyVisible);

@@ -11,6 +11,7 @@ using ElteVo.UI.Diagnostics;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views.Tabs;
 using Xunit;
+using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Settings;
 
@@ -23,17 +24,6 @@ public class SettingsViewTests
 
     private static HeadlessUnitTestSession Session =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SettingsViewTests).Assembly);
-
-    private static async Task Until(Func<bool> done, string what)
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-            await Task.Delay(50);
-        }
-        Assert.Fail("Timed out waiting for " + what);
-    }
 
     [Fact]
     public async Task Changed_settings_come_back_in_a_fresh_view_and_the_account_card_shows_free_tier_quota_whose_file_deletes()
