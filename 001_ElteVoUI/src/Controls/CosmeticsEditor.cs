@@ -94,26 +94,23 @@ public static partial class CosmeticsEditor
 
         var pickers = new StackPanel { Spacing = 8 };
 
-        pickers.Children.Add(Section("FRAME"));
-        var frames = new WrapPanel();
-        frames.Children.Add(NoneTile(sel.PfpFrame == null, () => Apply(s => s.PfpFrame = null)));
-        foreach (var item in CosmeticsManager.Catalog.Where(c => c.Kind == CosmeticKind.PfpFrame))
-            frames.Children.Add(Tile(item, IsPicked(sel.PfpFrame, item), FrameSwatch(item), () => Apply(s => s.PfpFrame = item.Id)));
-        pickers.Children.Add(frames);
+        // One row of tiles per kind: "none" first, then every catalog item of that kind.
+        void AddPicker(string title, CosmeticKind kind, string? picked, Action<CosmeticsSelection, string?> set,
+            Func<CosmeticItem, bool, Action, Control> tile)
+        {
+            pickers.Children.Add(Section(title));
+            var row = new WrapPanel();
+            row.Children.Add(NoneTile(picked == null, () => Apply(s => set(s, null))));
+            foreach (var item in CosmeticsManager.Catalog.Where(c => c.Kind == kind))
+                row.Children.Add(tile(item, IsPicked(picked, item), () => Apply(s => set(s, item.Id))));
+            pickers.Children.Add(row);
+        }
 
-        pickers.Children.Add(Section("EFFECT"));
-        var effects = new WrapPanel();
-        effects.Children.Add(NoneTile(sel.PfpEffect == null, () => Apply(s => s.PfpEffect = null)));
-        foreach (var item in CosmeticsManager.Catalog.Where(c => c.Kind == CosmeticKind.PfpEffect))
-            effects.Children.Add(Tile(item, IsPicked(sel.PfpEffect, item), EffectSwatch(item), () => Apply(s => s.PfpEffect = item.Id)));
-        pickers.Children.Add(effects);
-
-        pickers.Children.Add(Section("NAME COLOUR"));
-        var names = new WrapPanel();
-        names.Children.Add(NoneTile(sel.NameEffect == null, () => Apply(s => s.NameEffect = null)));
-        foreach (var item in CosmeticsManager.Catalog.Where(c => c.Kind == CosmeticKind.NameEffect))
-            names.Children.Add(NameChip(item, IsPicked(sel.NameEffect, item), () => Apply(s => s.NameEffect = item.Id)));
-        pickers.Children.Add(names);
+        AddPicker("FRAME", CosmeticKind.PfpFrame, sel.PfpFrame, (s, id) => s.PfpFrame = id,
+            (item, on, pick) => Tile(item, on, FrameSwatch(item), pick));
+        AddPicker("EFFECT", CosmeticKind.PfpEffect, sel.PfpEffect, (s, id) => s.PfpEffect = id,
+            (item, on, pick) => Tile(item, on, EffectSwatch(item), pick));
+        AddPicker("NAME COLOUR", CosmeticKind.NameEffect, sel.NameEffect, (s, id) => s.NameEffect = id, NameChip);
 
         if (me?.HasBetaBadge == true)
         {
