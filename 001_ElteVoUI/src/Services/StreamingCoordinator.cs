@@ -126,6 +126,20 @@ namespace ElteVo.UI.Services
             catch { }
         }
 
+        // The host's side of a viewer's file drop: the same toast the viewer gets from the ACK.
+        private static void OnHostAudioFileDropped(string viewerId, int transferId, FileTransferProtocol.AckStatus status, string message)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                try
+                {
+                    if (status == FileTransferProtocol.AckStatus.Success) NotificationManager.Success("File received", message);
+                    else NotificationManager.Warning("File refused", message);
+                }
+                catch { }
+            });
+        }
+
         // Relays host-side multi-cursor state changes (activate/deactivate, with a reason)
         // to subscribers (the settings row), marshaled to the Avalonia UI thread exactly like
         // DawWindowsChanged.
@@ -951,6 +965,8 @@ namespace ElteVo.UI.Services
             try
             {
                 host.AudioFileDrop.Enabled = OverlaySettings.GetBool("AudioFileDropEnabled", true);
+                host.AudioFileDrop.DropCompleted -= OnHostAudioFileDropped;
+                host.AudioFileDrop.DropCompleted += OnHostAudioFileDropped;
             }
             catch { }
             try
