@@ -392,4 +392,222 @@ public class RouletteRoundTests
             await GamesHub.SignOutAppAsync();
         }
     }
+
+    /// <summary>
+    /// Bob hosts (raw hub) with Kick and Snare and no upload timer; <paramref name="playersFirst"/>
+    /// join and <paramref name="watchers"/> watch before Alice joins from her view's list, so
+    /// Alice comes after them in the round's player order. Bob then starts the round.
+    /// </summary>
+    private static async Task<(GamesView View, Window Window, string LobbyId)> JoinBobsRoundAsync(
+        HubConnection bob, HubConnection[] playersFirst, HubConnection[] watchers)
+    {
+        var view = new GamesView();
+        var window = new Window { Width = 560, Height = 900, Content = view };
+        window.Show();
+        var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+        Click(view.FindControl<Button>("StartRouletteButton")!);
+        await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
+        var created = await bob.InvokeAsync<JsonElement>("CreateGameLobby", "roulette", "bob's game", 8, 10, "Kick,Snare", false, false, false, true);
+        var lobbyId = created.GetProperty("lobby").GetProperty("id").GetString()!;
+        foreach (var p in playersFirst)
+            Assert.True((await p.InvokeAsync<JsonElement>("JoinGameLobby", lobbyId)).GetProperty("success").GetBoolean());
+        foreach (var w in watchers)
+            Assert.True((await w.InvokeAsync<JsonElement>("SpectateGameLobby", lobbyId)).GetProperty("success").GetBoolean());
+        await Until(() => ButtonIn(lobbyList, "Join") != null, 5000, "Bob's lobby in the list");
+        Click(ButtonIn(lobbyList, "Join")!);
+        await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text == "alice"), 5000, "the lobby room");
+        Assert.True(await bob.InvokeAsync<bool>("StartGameLobby", lobbyId));
+        await Until(() => view.FindControl<TextBlock>("RoulettePhaseSub")!.Text == "Get ready", 5000, "the intro");
+        return (view, window, lobbyId);
+    }
+
+    [Fact]
+    public async Task When_the_host_leaves_the_first_remaining_player_drives_the_phases()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        var (dave, _, _) = await GamesHub.RawAsync(srv.Url, "dave");
+        var seen = Record(dave);
+        Msg[] FromAlice(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                // Players in order: bob (host), carol, alice; dave watches.
+                var (view, window, lobbyId) = await JoinBobsRoundAsync(bob, new[] { carol }, new[] { dave });
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var countdown = view.FindControl<TextBlock>("RouletteCountdown")!;
+
+                // A follower runs the phase on the leader's clock, not its own default (10 min here).
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":1,\"secs\":2,\"beat\":10}");
+                await Until(() => phaseSub.Text == "Make your beat", 5000, "the produce phase");
+                Assert.Equal("0:02", countdown.Text);
+
+                // The host leaves: carol comes before alice, so alice's clock runs out and she waits.
+                await bob.InvokeAsync("LeaveGameLobby", lobbyId);
+                await Until(() => countdown.Text == "0:00", 5000, "the produce clock at zero");
+                await Task.Delay(5000);      // past the 4 s hold after the alarm
+                Assert.Equal("Make your beat", phaseSub.Text);
+                Assert.Empty(FromAlice("phase"));
+
+                // Carol leaves too: alice is first now and moves the stalled phase on for everyone.
+                await carol.InvokeAsync("LeaveGameLobby", lobbyId);
+                await Until(() => phaseSub.Text == "Bounce & drop your beat", 5000, "the render phase");
+                await Until(() => FromAlice("phase").Length > 0, 5000, "alice's phase message");
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+
+            var phase = FromAlice("phase")[0].Payload;
+            Assert.Equal(2, phase.GetProperty("phase").GetInt32());
+            Assert.Equal(120, phase.GetProperty("secs").GetInt32());
+            Assert.Equal(10, phase.GetProperty("beat").GetInt32());
+        }
+        finally
+        {
+            await bob.DisposeAsync();
+            await carol.DisposeAsync();
+            await dave.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Votes_of_players_and_spectators_tally_into_the_results_ranking()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        var (dave, _, _) = await GamesHub.RawAsync(srv.Url, "dave");
+        var (erin, _, _) = await GamesHub.RawAsync(srv.Url, "erin");
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                // Players in order: bob, carol, dave, alice; erin watches.
+                var (view, window, lobbyId) = await JoinBobsRoundAsync(bob, new[] { carol, dave }, new[] { erin });
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                Task Send(HubConnection who, string kind, string json) => who.InvokeAsync("SendGameLobbyMessage", lobbyId, kind, json);
+
+                await Send(bob, "phase", "{\"phase\":2,\"secs\":120,\"beat\":10}");
+                await Until(() => phaseSub.Text == "Bounce & drop your beat", 5000, "the render phase");
+                // Dave submits first, then carol and bob; alice submits nothing.
+                await Send(dave, "beat", "{}");
+                await Send(carol, "beat", "{}");
+                await Send(bob, "beat", "{}");
+
+                await Send(bob, "beatvote", "{\"author\":\"carol\",\"dir\":1}");
+                await Send(dave, "beatvote", "{\"author\":\"carol\",\"dir\":1}");
+                await Send(carol, "beatvote", "{\"author\":\"bob\",\"dir\":1}");
+                await Send(dave, "beatvote", "{\"author\":\"bob\",\"dir\":1}");
+                await Send(dave, "beatvote", "{\"author\":\"bob\",\"dir\":0}");                      // taken back
+                await Send(bob, "beatvote", "{\"author\":\"dave\",\"dir\":-1}");
+                await Send(bob, "beatvote", "{\"author\":\"dave\",\"dir\":1}");                      // changed: counts once
+                await Send(erin, "beatvote", "{\"author\":\"dave\",\"dir\":1}");                     // a spectator's vote counts
+                await Send(carol, "beatvote", "{\"voter\":\"bob\",\"author\":\"dave\",\"dir\":1}"); // in another's name: dropped
+                await Send(bob, "phase", "{\"phase\":4,\"secs\":0,\"beat\":10}");
+                await Until(() => phaseSub.Text == "Results", 5000, "the results");
+
+                // carol +2 and dave +2 tie: the roster order puts carol first although dave submitted
+                // first; bob +1; alice, without a beat, is not ranked.
+                string[] Rows() => All<TextBlock>(phaseHost).Where(t => t.Text!.EndsWith(" pts")).Select(t =>
+                {
+                    var row = (Grid)t.Parent!;
+                    string Col(int c) => row.Children.OfType<TextBlock>().First(x => Grid.GetColumn(x) == c).Text!;
+                    return Col(1) + " " + Col(3) + " " + t.Text;
+                }).ToArray();
+                var expected = new[] { "1 carol +2 pts", "2 dave +2 pts", "3 bob +1 pts" };
+                await Until(() => Rows().SequenceEqual(expected), 5000, "the ranking " + string.Join(", ", expected));
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            foreach (var h in new[] { bob, carol, dave, erin }) await h.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
+
+    [Fact]
+    public async Task After_a_restart_a_rejoined_player_has_its_own_kit_sounds_again()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var seen = Record(bob);
+        var sounds = Path.Combine(TestEnv.DataHome, "roulette-restart");
+        Directory.CreateDirectory(sounds);
+        try
+        {
+            string lobbyId = "", snareId = "";
+            await Session.Dispatch(async () =>
+            {
+                // Players: bob, alice; the kit deals Kick to bob and Snare to alice.
+                (GamesView view, Window window, lobbyId) = await JoinBobsRoundAsync(bob, Array.Empty<HubConnection>(), Array.Empty<HubConnection>());
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":0,\"secs\":0,\"beat\":10}");
+                await Until(() => All<TextBlock>(phaseHost).Any(t => t.Text == "Snare"), 5000, "alice's Snare card");
+                var snare = Path.Combine(sounds, "snare.wav");
+                File.WriteAllBytes(snare, Wav());
+                Assert.True(view.TryHandleRouletteUploadDrop(new[] { snare }));
+                await Until(() => ButtonIn(phaseHost, "Finish")?.IsEnabled == true, 5000, "the Snare upload");
+                Click(ButtonIn(phaseHost, "Finish")!);
+                await Until(() => seen.Any(m => m.Kind == "sound" && m.From == "alice"), 5000, "alice's sound message");
+                snareId = seen.First(m => m.Kind == "sound" && m.From == "alice").Payload.GetProperty("fileId").GetString()!;
+
+                var kickId = await UploadAsync(srv.Url, bobToken, "kick.wav");
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "sound",
+                    JsonSerializer.Serialize(new { slot = "Kick", owner = bobId, fileId = kickId, name = "kick.wav" }));
+                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":1,\"secs\":600,\"beat\":10}");
+                await Until(() => phaseSub.Text == "Make your beat" && All<TextBlock>(phaseHost).Any(t => t.Text == "Kick")
+                    && !All<TextBlock>(phaseHost).Any(t => t.Text == "receiving…"), 5000, "the full kit");
+
+                // The app stops without leaving: the connection drops and this view is gone.
+                await ElteVo.Services.SignalRService.SignalRService.Instance.DisconnectAsync();
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);   // the leave cannot reach the server now
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+
+            // Started again: signed in, the Games tab lists the running round with Rejoin.
+            await GamesHub.SignInAppAsync(srv.Url, "alice");
+            await Session.Dispatch(async () =>
+            {
+                var view = new GamesView();
+                var window = new Window { Width = 560, Height = 900, Content = view };
+                window.Show();
+                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+                var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
+                Click(view.FindControl<Button>("StartRouletteButton")!);
+                await Until(() => ButtonIn(lobbyList, "Rejoin") != null, 5000, "the Rejoin row");
+                Click(ButtonIn(lobbyList, "Rejoin")!);
+
+                // The journal brings back the produce phase and the whole kit, alice's own Snare too.
+                await Until(() => phaseSub.Text == "Make your beat", 5000, "the resumed produce phase");
+                await Until(() => All<TextBlock>(phaseHost).Any(t => t.Text == "Snare")
+                    && !All<TextBlock>(phaseHost).Any(t => t.Text == "receiving…"), 5000, "the kit without 'receiving…'");
+                Assert.True(File.Exists(Path.Combine(AppPaths.Root, "GameKit", lobbyId, "Snare_" + snareId + ".wav")));
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            await bob.DisposeAsync();
+            await GamesHub.SignOutAppAsync();
+        }
+    }
 }

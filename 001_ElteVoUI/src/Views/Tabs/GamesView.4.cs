@@ -145,9 +145,9 @@ namespace ElteVo.UI.Views.Tabs
                         if (!string.IsNullOrEmpty(fileId) && !string.IsNullOrEmpty(slot))
                             _rrKitRefs[slot] = (owner, fileId, name);
                         string meId = ElteVo.Services.SignalRService.SignalRService.Instance.CurrentUserId ?? "";
-                        // Our own uploads are never downloaded; a sound without a file id only
-                        // updates nothing.
-                        if (string.IsNullOrEmpty(fileId) || string.Equals(owner, meId, StringComparison.Ordinal)) break;
+                        // Our own upload is not downloaded while its local file is in the kit; on a
+                        // resume (the kit starts empty) it is fetched back like any other sound.
+                        if (string.IsNullOrEmpty(fileId) || (string.Equals(owner, meId, StringComparison.Ordinal) && _rrKitFiles.ContainsKey(slot))) break;
                         DownloadKitSound(slot, owner, fileId, name);
                         break;
                     }
@@ -239,9 +239,9 @@ namespace ElteVo.UI.Views.Tabs
                         if (!string.IsNullOrEmpty(who)) _rrSubmittedPlayers.Add(who);
                         if (!string.IsNullOrEmpty(fileId) && !string.IsNullOrEmpty(who)) _rrBeatRefs[who] = (owner, fileId, name);
                         string meId = ElteVo.Services.SignalRService.SignalRService.Instance.CurrentUserId ?? "";
-                        // Our own beat is never downloaded back; a beat without a file or owner
-                        // still marks the player as submitted.
-                        if (!string.IsNullOrEmpty(fileId) && !string.IsNullOrEmpty(owner) && !string.Equals(owner, meId, StringComparison.Ordinal))
+                        // Our own beat is downloaded back only when its local file is not held (a
+                        // resume); a beat without a file or owner still marks the player as submitted.
+                        if (!string.IsNullOrEmpty(fileId) && !string.IsNullOrEmpty(owner) && !(string.Equals(owner, meId, StringComparison.Ordinal) && _rrBeatFiles.ContainsKey(who)))
                             DownloadBeat(who, owner, fileId, name);
                         if (_rrPhase == RrPhase.Render) BuildRoulettePhaseUI();
                         MaybeAdvanceOnAllSubmitted();

@@ -106,14 +106,11 @@ public partial class GamesView
     }
 
     // Applies a full-state sync: who uploaded/submitted, plus the kit and beat file refs,
-    // fetching any sound or beat we don't hold yet (never our own).
+    // fetching any sound or beat we don't hold yet (our own too).
     private void RrApplySyncState(JsonElement root)
     {
         try
         {
-            // An unknown user id becomes "", so the owner comparisons below still run without a
-            // null check.
-            string myId = ElteVo.Services.SignalRService.SignalRService.Instance.CurrentUserId ?? "";
             static string Str(JsonElement el, string prop) =>
                 el.TryGetProperty(prop, out var v) ? v.GetString() ?? "" : "";
 
@@ -158,9 +155,8 @@ public partial class GamesView
                     // An entry with no slot or file id cannot be fetched, so it is dropped.
                     if (string.IsNullOrEmpty(slot) || string.IsNullOrEmpty(fileId)) continue;
                     _rrKitRefs[slot] = (owner, fileId, name);
-                    // Downloads only sounds we don't hold yet. Our own uploads are never
-                    // downloaded back.
-                    if (!_rrKitFiles.ContainsKey(slot) && !string.Equals(owner, myId, StringComparison.Ordinal))
+                    // Downloads only sounds we don't hold yet, our own included.
+                    if (!_rrKitFiles.ContainsKey(slot))
                         DownloadKitSound(slot, owner, fileId, name);
                 }
             }
@@ -178,7 +174,7 @@ public partial class GamesView
                     // A cached path counts only if the file is still on disk. Otherwise the beat
                     // is downloaded again.
                     bool haveIt = _rrBeatFiles.TryGetValue(who, out var path) && !string.IsNullOrEmpty(path) && File.Exists(path);
-                    if (!haveIt && !string.Equals(owner, myId, StringComparison.Ordinal))
+                    if (!haveIt)
                         DownloadBeat(who, owner, fileId, name);
                 }
             }
