@@ -9,10 +9,10 @@ public class MicStandInTests
 {
     /// <summary>
     /// A tone played as the microphone (ELTEVO_MIC_WAV) runs through the capture's frame path and
-    /// VAD, so VoiceManager shows the local user speaking; mic off and deafen each stop it.
+    /// VAD, so VoiceManager shows the local user speaking; mic off and deafen each stop it, undeafen brings it back.
     /// </summary>
     [Fact]
-    public void A_tone_on_the_microphone_shows_the_local_user_speaking_until_mic_off_or_deafen()
+    public void A_tone_on_the_microphone_shows_the_local_user_speaking_until_mic_off_or_deafen_and_after_undeafen()
     {
         var wav = Path.Combine(TestEnv.DataHome, "tone.wav");
         using (var w = new WaveFileWriter(wav, new WaveFormat(48000, 16, 1)))
@@ -32,6 +32,8 @@ public class MicStandInTests
             Assert.True(Next(events));
             vm.Deafened = true;
             Assert.False(Next(events));
+            vm.Deafened = false;
+            Assert.True(Next(events));
         }
         finally
         {

@@ -44,7 +44,8 @@ public class VoiceTests
 
     /// <summary>
     /// The host's relay path to a viewer: voice frames for two speakers arrive over the link and go
-    /// through VoiceManager's Opus decode; the one muted "for me" is not heard or shown speaking.
+    /// through VoiceManager's Opus decode; the one muted "for me" is not heard or shown speaking, and a
+    /// speaker whose packets stop is shown silent.
     /// </summary>
     [Fact]
     public async Task A_user_muted_for_me_is_not_decoded_while_others_are()
@@ -94,6 +95,11 @@ public class VoiceTests
         for (byte seq = 10; seq < 14; seq++)
             host.SendMessage(StreamMessages.BuildSpeakerVoice("bob", enc.EncodeAlloc(Sine(300, 960, seq * 960)), 20, seq));
         await bobSpeaking.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // A speaker who mutes, deafens or leaves just stops sending: shown silent again.
+        var bobQuiet = new TaskCompletionSource();
+        vm.UserSpeakingChanged += (id, on) => { if (id == "bob" && !on) bobQuiet.TrySetResult(); };
+        await bobQuiet.Task.WaitAsync(TimeSpan.FromSeconds(5));
         vm.BindViewerTransport(null);
     }
 }

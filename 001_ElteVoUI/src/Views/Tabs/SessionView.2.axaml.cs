@@ -424,10 +424,14 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
             nameLabel.Text = newP.Name;
             MutedBadge(i).IsVisible = IsParticipantMuted(newP);
 
-            nameLabel.Foreground = ElteVo.UI.Controls.Avatars.ResolveNameBrush(
+            // No name effect: the slotName style's colour applies (a local value read from an
+            // unstyled label would pin the default black).
+            var nameBrush = ElteVo.UI.Controls.Avatars.ResolveNameBrush(
                 newP.IsCurrentUser ? null : newP.Username,
-                nameLabel.Foreground ?? Brushes.White,
+                null,
                 PostRefresh);
+            if (nameBrush != null) nameLabel.Foreground = nameBrush;
+            else nameLabel.ClearValue(TextBlock.ForegroundProperty);
 
             double toX = targetLefts[i];
             // Usernames compare case-insensitively, matching the newcomer check above.

@@ -69,7 +69,8 @@ public sealed class VoiceManager
         {
             if (_deafened == value) return;
             _deafened = value;
-            if (value) RaiseLocalSpeaking(false);
+            // Undeafened while the mic still hears speech: shown speaking again at once.
+            RaiseLocalSpeaking(!value && _capture.IsSpeaking && _settings.MicEnabled && !_selfTest);
             try { DeafenedChanged?.Invoke(value); } catch { }
         }
     }
@@ -181,6 +182,25 @@ public sealed class VoiceManager
     {
         public int LastSeq = -1;
         public int LastFrameMs = 20;
+        public long LastHeardMs;
+    }
+
+    // A speaker who mutes, deafens or leaves just stops sending, so one not heard for this long is
+    // shown as no longer speaking.
+    private const int SpeakingHoldMs = 400;
+    private readonly System.Threading.Timer _speakingExpiry;
+
+    private void ExpireSilentSpeakers()
+    {
+        long now = Environment.TickCount64;
+        foreach (var (id, rx) in _rxState)
+        {
+            if (now - Volatile.Read(ref rx.LastHeardMs) <= SpeakingHoldMs) continue;
+            if (!_speaking.TryGetValue(id, out var on) || !on) continue;
+            if (SlotForUserId(id) is int slot)
+                try { SlotSpeakingChanged?.Invoke(slot, false); } catch { }
+            RaiseUserSpeaking(id, false);
+        }
     }
 
     private volatile StreamViewer? _viewerTransport;
@@ -342,6 +362,7 @@ public sealed class VoiceManager
         // The sender thread starts in the constructor, so it runs for the whole lifetime of the
         // singleton.
         StartSenderThread();
+        _speakingExpiry = new System.Threading.Timer(_ => ExpireSilentSpeakers(), null, 200, 200);
     }
 
     /// <summary>
@@ -586,6 +607,7 @@ public sealed class VoiceManager
         // and the decoder state always move together; different viewers decode in parallel.
         lock (rx)
         {
+            Volatile.Write(ref rx.LastHeardMs, Environment.TickCount64);
             OnViewerVoiceReceivedLocked(speakerId, slot, rx, opus, frameMs, seq, prevOpus);
         }
     }
