@@ -444,7 +444,9 @@ public sealed class VoiceManager
         _capture.SetEnabled(enabled || _selfTest);
         _settings.MicEnabled = enabled;
         _settings.Save();
-        if (!enabled) RaiseLocalSpeaking(false);
+        // A quick off/on can leave the capture running (the worker sees only the last toggle), so
+        // turning the mic back on shows speech it already hears.
+        RaiseLocalSpeaking(enabled && _capture.IsSpeaking && !_deafened && !_selfTest);
         if (changed)
         {
             try { MicEnabledChanged?.Invoke(enabled); } catch { }
