@@ -65,7 +65,9 @@ public sealed partial class BackendHub
         bool wasOnline = _s.IsOnline(me);
         me.Status = status;
         if (wasOnline != _s.IsOnline(me)) _s.PushPresence(me, ob);
-        ob.ToUser(me.Id, "UserStatusChanged", me.Id, me.Username, status);   // own devices only: "appear offline" stays private
+        ob.ToUser(me.Id, "UserStatusChanged", me.Id, me.Username, status);
+        // Friends get Online and Do not disturb too; "appear offline" stays private (they see it as offline).
+        if (status != 1) ob.ToUsers(me.Friends, "UserStatusChanged", me.Id, me.Username, status);
         return true;
     });
 

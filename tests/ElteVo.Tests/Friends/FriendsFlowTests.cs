@@ -51,9 +51,17 @@ public class FriendsFlowTests
         await Until(() => !bobItem().IsOnline);
         Assert.Equal("Offline", bobItem().Status);
 
-        // Do not disturb still counts as online for friends.
+        // Do not disturb still counts as online for friends, and the status itself reaches them.
+        var dnd = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler<ElteVo.Services.SignalRService.UserStatusChangedEventArgs> onStatus = (_, e) =>
+        {
+            if (e.Username == bob) dnd.TrySetResult(e.Status);
+        };
+        SignalRService.Instance.UserStatusChanged += onStatus;
         Assert.True(await bobHub.InvokeAsync<bool>("SetUserStatus", 2));
         await Until(() => bobItem().IsOnline);
+        Assert.Equal(2, await dnd.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        SignalRService.Instance.UserStatusChanged -= onStatus;
 
         // Our own change, as the Settings presence pills send it, reaches the friend.
         var seen = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
