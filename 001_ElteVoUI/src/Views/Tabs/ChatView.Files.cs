@@ -471,6 +471,10 @@ public partial class ChatView : UserControl
         return System.IO.Path.Combine(dir, fileId + "_" + name);
     }
 
+    // One download per cache file: a panel rebuilt while an image loads asks for the same file
+    // again, and a second download into the same .part file would fail.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Lazy<Task<bool>>> _cacheDownloads = new();
+
     private static async Task<string?> EnsureCachedFileAsync(string owner, string fileId, string name)
     {
         try
@@ -478,9 +482,12 @@ public partial class ChatView : UserControl
             var dest = CacheDestPath(fileId, name);
             if (File.Exists(dest) && new FileInfo(dest).Length > 0)
                 return dest;
-            return await ElteVo.Program.ChatFiles.DownloadAsync(owner, fileId, dest, null, CancellationToken.None) && File.Exists(dest)
-                ? dest
-                : null;
+            var download = _cacheDownloads.GetOrAdd(dest, d => new Lazy<Task<bool>>(
+                () => ElteVo.Program.ChatFiles.DownloadAsync(owner, fileId, d, null, CancellationToken.None)));
+            bool ok;
+            try { ok = await download.Value; }
+            finally { _cacheDownloads.TryRemove(new KeyValuePair<string, Lazy<Task<bool>>>(dest, download)); }
+            return ok && File.Exists(dest) ? dest : null;
         }
         catch
         {
