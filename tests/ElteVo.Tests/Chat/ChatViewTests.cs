@@ -302,4 +302,85 @@ public class ChatViewTests
             return true;
         }, CancellationToken.None);
     }
+
+    [Fact]
+    public async Task Typing_shows_the_friends_dots_and_my_keystrokes_reach_the_friend()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        var typing = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pair.AliceHub.On<JsonElement>("ChatTypingChanged", d => { if (d.GetProperty("isTyping").GetBoolean()) typing.TrySetResult(d); });
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var dots = view.FindControl<Border>("TypingIndicatorHost")!;
+            Assert.False(dots.IsVisible);
+
+            await pair.AliceHub.InvokeAsync("SendChatTyping", pair.Bob, true);
+            await Until(() => dots.IsVisible, "Alice's typing dots");
+            await pair.AliceHub.InvokeAsync("SendChatTyping", pair.Bob, false);
+            await Until(() => !dots.IsVisible, "the dots gone when Alice stops");
+
+            view.FindControl<TextBox>("ComposerBox")!.Text = "h";
+            var t = await ChatPair.Within(typing.Task);
+            Assert.Equal(pair.Bob, t.GetProperty("fromUsername").GetString());
+            Assert.Equal(pair.Alice, t.GetProperty("toUsername").GetString());
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Attached_image_uploads_reaches_the_friend_as_an_encrypted_file_link_and_its_tile_opens_the_lightbox()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        string png = Path.Combine(TestEnv.DataHome, "pic-" + Guid.NewGuid().ToString("N")[..6] + ".png");
+        using (var bmp = new SkiaSharp.SKBitmap(64, 48))
+        {
+            bmp.Erase(SkiaSharp.SKColors.OrangeRed);
+            using var data = bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(png, data.ToArray());
+        }
+        await Session.Dispatch(async () =>
+        {
+            var view = new ChatView();
+            var window = new Window { Width = 480, Height = 700, Content = view };
+            window.Show();
+            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            typeof(ChatView).GetMethod("AddPendingAttachment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(view, new object[] { png });
+            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            // Alice gets the link to the uploaded file, sealed for her.
+            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
+                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
+            await Until(() => FromBob() != null, "the file link at Alice");
+            var sent = FromBob()!;
+            Assert.StartsWith("{\"v\":2", sent.Body);
+            var link = (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, sent.Body)).plaintext!;
+            Assert.StartsWith("flc-chatfile://", link);
+            Assert.EndsWith("?name=" + Path.GetFileName(png), link);
+
+            // Bob's bubble is an image tile filled from the download; a click opens the lightbox on it.
+            Image? shown = null;
+            await Until(() => (shown = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>()
+                .Where(p => Equals(p.Tag, "msg:" + sent.MessageId))
+                .SelectMany(p => p.GetVisualDescendants().OfType<Image>())
+                .FirstOrDefault(i => i.Source != null)) != null, "the image tile");
+            shown!.RaiseEvent(new PointerReleasedEventArgs(shown, new Pointer(5, PointerType.Mouse, true), window,
+                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
+                KeyModifiers.None, MouseButton.Left));
+            var open = typeof(ElteVo.UI.Controls.Lightbox).GetField("_open", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+            await Until(() => open.GetValue(null) is Window { IsVisible: true }, "the lightbox");
+            var box = (Window)open.GetValue(null)!;
+            Assert.Same(shown.Source, box.GetVisualDescendants().OfType<Image>().Single().Source);
+            box.Close();
+            view.UnsubscribeHub();
+            window.Close();
+            return true;
+        }, CancellationToken.None);
+    }
 }
