@@ -58,8 +58,11 @@ namespace ElteVo.UI.Controls
         // returns.
         private static Task<UserProfileData> ResolvePeerAsync(string id)
         {
-            // Already cached locally — answer immediately.
-            if (SignalRService.Instance.TryGetCachedProfile(id, out UserProfileData local))
+            // Already cached locally, with cosmetics not due — answer immediately. A peer whose
+            // cosmetics are due still rides the batch, which refreshes them; answering at once would
+            // leave them due and SelectionFor would re-render its caller without end.
+            if (SignalRService.Instance.TryGetCachedProfile(id, out UserProfileData local)
+                && !ElteVo.Services.Cosmetics.CosmeticsManager.ShouldRefreshPeer(id, TimeSpan.FromHours(1)))
                 return Task.FromResult(local);
 
             // RunContinuationsAsynchronously stops TrySetResult in the batch loop from running

@@ -235,20 +235,27 @@ public class ChatViewTests
             return true;
         }, CancellationToken.None);
     }
-    /// <summary>Right-clicks the bubble of message <paramref name="id"/> and presses the menu row <paramref name="label"/>.</summary>
-    private static void MenuAction(ChatView view, Window window, string id, string label)
+    /// <summary>Right-clicks the bubble of message <paramref name="id"/> and presses the menu row <paramref name="label"/>.
+    /// A panel rebuilt as a name or avatar resolves takes the open menu with the old bubble, so it is asked again.</summary>
+    private static async Task MenuAction(ChatView view, Window window, string id, string label)
     {
-        var outer = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + id));
-        var row = outer.Children.OfType<Panel>().Single(c => Equals(c.Tag, "row"));
-        var bubble = row.Children.OfType<Border>().Last();
-        bubble.RaiseEvent(new PointerReleasedEventArgs(bubble, new Pointer(3, PointerType.Mouse, true), window,
-            new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonReleased),
-            KeyModifiers.None, MouseButton.Right));
-        Dispatcher.UIThread.RunJobs();
-        var item = window.GetVisualDescendants().OfType<TextBlock>()
-            .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
-            .Concat(TopLevel.GetTopLevel(bubble)!.GetVisualDescendants().OfType<PopupRoot>().SelectMany(r => r.GetVisualDescendants().OfType<TextBlock>()))
-            .Last(t => t.Text == label);
+        TextBlock? item = null;
+        for (int tries = 0; item == null; tries++)
+        {
+            if (tries == 40) Assert.Fail("no menu row " + label);
+            if (tries > 0) await Task.Delay(50);
+            var outer = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + id));
+            var row = outer.Children.OfType<Panel>().Single(c => Equals(c.Tag, "row"));
+            var bubble = row.Children.OfType<Border>().Last();
+            bubble.RaiseEvent(new PointerReleasedEventArgs(bubble, new Pointer(3, PointerType.Mouse, true), window,
+                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonReleased),
+                KeyModifiers.None, MouseButton.Right));
+            Dispatcher.UIThread.RunJobs();
+            item = window.GetVisualDescendants().OfType<TextBlock>()
+                .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
+                .Concat(window.GetVisualDescendants().OfType<PopupRoot>().SelectMany(r => r.GetVisualDescendants().OfType<TextBlock>()))
+                .LastOrDefault(t => t.Text == label && TopLevel.GetTopLevel(t) != null);
+        }
         var menuRow = item.GetVisualAncestors().OfType<Panel>().First(p => p.Children.Count > 1);
         menuRow.RaiseEvent(new PointerPressedEventArgs(menuRow, new Pointer(4, PointerType.Mouse, true), window,
             new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
@@ -273,7 +280,7 @@ public class ChatViewTests
             await Until(() => Bubbles(view).Contains("first idea"), "Alice's message");
 
             // Reply: the composer sends the answer, and Bob's bubble carries the quote of Alice's line.
-            MenuAction(view, window, idea, "Reply");
+            await MenuAction(view, window, idea, "Reply");
             view.FindControl<TextBox>("ComposerBox")!.Text = "love it";
             view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
@@ -287,14 +294,14 @@ public class ChatViewTests
             Assert.Contains("first idea", quoteTexts);
 
             // Heart on Alice's message.
-            MenuAction(view, window, idea, "Add heart");
+            await MenuAction(view, window, idea, "Add heart");
             var r = await ChatPair.Within(reacted.Task);
             Assert.Equal(idea, r.GetProperty("messageId").GetString());
             Assert.True(r.GetProperty("isAdd").GetBoolean());
             Assert.Equal(pair.Bob, r.GetProperty("fromUsername").GetString());
 
             // Delete Bob's own reply: gone on his screen and the delete reaches Alice.
-            MenuAction(view, window, reply.MessageId, "Delete");
+            await MenuAction(view, window, reply.MessageId, "Delete");
             Assert.Equal(reply.MessageId, (await ChatPair.Within(deleted.Task)).GetProperty("messageId").GetString());
             Assert.Equal(new[] { "first idea" }, Bubbles(view));
             view.UnsubscribeHub();
