@@ -235,6 +235,28 @@ public class ChatViewTests
             return true;
         }, CancellationToken.None);
     }
+    [Fact]
+    public async Task A_friend_whose_profile_is_cached_before_cosmetics_resolve_rebuilds_an_avatar_a_bounded_number_of_times()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        // The profile is in the client's cache first (the friends list or a profile card fetched it).
+        Assert.NotNull(await SignalRService.Instance.GetUserProfileAsync(pair.Alice));
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            // Each resolve rebuilds the avatar, as the chat header does with its panel.
+            int builds = 0;
+            void Build()
+            {
+                if (++builds > 20) return;
+                ElteVo.UI.Controls.Avatars.BuildWithCosmetics(pair.Alice, "#3B82F6", null, pair.Alice, 24, false, Build);
+            }
+            Build();
+            for (int i = 0; i < 30; i++) await Task.Delay(50);
+            Assert.InRange(builds, 1, 3);
+            return true;
+        }, CancellationToken.None));
+    }
+
     /// <summary>Right-clicks the bubble of message <paramref name="id"/> and presses the menu row <paramref name="label"/>.
     /// A panel rebuilt as a name or avatar resolves takes the open menu with the old bubble, so it is asked again.</summary>
     private static async Task MenuAction(ChatView view, Window window, string id, string label)
