@@ -125,17 +125,23 @@ public class RouletteRoundTests
     private static Button? ButtonIn(Control root, string text) =>
         All<Button>(root).FirstOrDefault(b => b.Content as string == text);
 
+    /// <summary>Opens the Games tab in a window and presses Beat Roulette, which shows the lobby browser.</summary>
+    private static (GamesView View, Window Window, StackPanel LobbyList) OpenBrowser()
+    {
+        var view = new GamesView();
+        var window = new Window { Width = 560, Height = 900, Content = view };
+        window.Show();
+        Click(view.FindControl<Button>("StartRouletteButton")!);
+        return (view, window, view.FindControl<StackPanel>("LobbyListHost")!);
+    }
+
     /// <summary>
     /// Alice's view browses, creates a lobby with the form's defaults (untimed upload; 808, Kick,
     /// Hihat, Snare, Keys; 15 min), Bob joins and Alice starts it once two players are in.
     /// </summary>
     private static async Task<(GamesView View, Window Window, string LobbyId)> StartHostedRoundAsync(HubConnection bob)
     {
-        var view = new GamesView();
-        var window = new Window { Width = 560, Height = 900, Content = view };
-        window.Show();
-        var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
-        Click(view.FindControl<Button>("StartRouletteButton")!);
+        var (view, window, lobbyList) = OpenBrowser();
         await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
         Click(view.FindControl<Button>("CreateGameButton")!);
         Click(view.FindControl<Button>("CreateGameConfirmButton")!);
@@ -350,13 +356,9 @@ public class RouletteRoundTests
         {
             await Session.Dispatch(async () =>
             {
-                var view = new GamesView();
-                var window = new Window { Width = 560, Height = 900, Content = view };
-                window.Show();
-                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var (view, window, lobbyList) = OpenBrowser();
                 var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
                 var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
-                Click(view.FindControl<Button>("StartRouletteButton")!);
                 await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
 
                 // Bob's lobby appears in the open list with Join and Watch.
@@ -401,11 +403,7 @@ public class RouletteRoundTests
     private static async Task<(GamesView View, Window Window, string LobbyId)> JoinBobsRoundAsync(
         HubConnection bob, HubConnection[] playersFirst, HubConnection[] watchers)
     {
-        var view = new GamesView();
-        var window = new Window { Width = 560, Height = 900, Content = view };
-        window.Show();
-        var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
-        Click(view.FindControl<Button>("StartRouletteButton")!);
+        var (view, window, lobbyList) = OpenBrowser();
         await Until(() => All<TextBlock>(lobbyList).Any(t => t.Text!.StartsWith("No open lobbies")), 5000, "empty lobby list");
         var created = await bob.InvokeAsync<JsonElement>("CreateGameLobby", "roulette", "bob's game", 8, 10, "Kick,Snare", false, false, false, true);
         var lobbyId = created.GetProperty("lobby").GetProperty("id").GetString()!;
@@ -583,13 +581,9 @@ public class RouletteRoundTests
             await GamesHub.SignInAppAsync(srv.Url, "alice");
             await Session.Dispatch(async () =>
             {
-                var view = new GamesView();
-                var window = new Window { Width = 560, Height = 900, Content = view };
-                window.Show();
-                var lobbyList = view.FindControl<StackPanel>("LobbyListHost")!;
+                var (view, window, lobbyList) = OpenBrowser();
                 var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
                 var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
-                Click(view.FindControl<Button>("StartRouletteButton")!);
                 await Until(() => ButtonIn(lobbyList, "Rejoin") != null, 5000, "the Rejoin row");
                 Click(ButtonIn(lobbyList, "Rejoin")!);
 
