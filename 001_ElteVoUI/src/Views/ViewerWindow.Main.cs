@@ -750,45 +750,37 @@ namespace ElteVo.UI.Views
                 TextWrapping = TextWrapping.Wrap, MaxWidth = 200,
             };
             _colorSwatchPanel = new WrapPanel { MaxWidth = 216 };
-            _mouseColorPopup = new Popup
+            _mouseColorPopup = DarkPopup(8, new StackPanel
             {
-                Placement = PlacementMode.Bottom,
-                IsLightDismissEnabled = true,
-                Child = new Border
+                Children =
                 {
-                    Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
-                    BorderBrush = new SolidColorBrush(Color.FromRgb(0x24, 0x24, 0x24)),
-                    BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(8),
-                    Child = new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock { Text = "Cursor colour", Foreground = new SolidColorBrush(DiagValueFg), FontSize = 12, FontWeight = FontWeight.SemiBold, Margin = new Thickness(5, 2, 5, 2) },
-                            _mouseColorSubtitle,
-                            _colorSwatchPanel,
-                        },
-                    },
+                    new TextBlock { Text = "Cursor colour", Foreground = new SolidColorBrush(DiagValueFg), FontSize = 12, FontWeight = FontWeight.SemiBold, Margin = new Thickness(5, 2, 5, 2) },
+                    _mouseColorSubtitle,
+                    _colorSwatchPanel,
                 },
-            };
+            });
             BuildCursorColorSwatches();
         }
 
         private void BuildDiagnosticsPopup()
         {
             _diagInfoContent = new StackPanel { Width = 280 };
-            _diagPopup = new Popup
-            {
-                Placement = PlacementMode.Bottom,
-                IsLightDismissEnabled = true,
-                Child = new Border
-                {
-                    Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
-                    BorderBrush = new SolidColorBrush(Color.FromRgb(0x24, 0x24, 0x24)),
-                    BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(12),
-                    Child = new ScrollViewer { MaxHeight = 520, Content = _diagInfoContent },
-                },
-            };
+            _diagPopup = DarkPopup(12, new ScrollViewer { MaxHeight = 520, Content = _diagInfoContent });
         }
+
+        // The top bar's popups: a light-dismiss dark card below its button.
+        private static Popup DarkPopup(double padding, Control content) => new Popup
+        {
+            Placement = PlacementMode.Bottom,
+            IsLightDismissEnabled = true,
+            Child = new Border
+            {
+                Background = new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x14)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(0x24, 0x24, 0x24)),
+                BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(padding),
+                Child = content,
+            },
+        };
 
         // ── volume bar ──────────────────────────────────────────────────────
 

@@ -453,18 +453,13 @@ public partial class ChatView : UserControl
         }
     }
 
-    private static string CacheDestPath(string fileId, string name)
-    {
-        var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "flc-chatcache");
-        Directory.CreateDirectory(dir);
-        foreach (var c in System.IO.Path.GetInvalidFileNameChars())
-            name = name.Replace(c, '_');
-        return System.IO.Path.Combine(dir, fileId + "_" + name);
-    }
+    private static string CacheDestPath(string fileId, string name) => TempDestPath("flc-chatcache", fileId, name);
 
-    private static string PreviewDestPath(string fileId, string name)
+    private static string PreviewDestPath(string fileId, string name) => TempDestPath("flc-chatpreview", fileId, name);
+
+    private static string TempDestPath(string folder, string fileId, string name)
     {
-        var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "flc-chatpreview");
+        var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), folder);
         Directory.CreateDirectory(dir);
         foreach (var c in System.IO.Path.GetInvalidFileNameChars())
             name = name.Replace(c, '_');
