@@ -33,6 +33,10 @@ internal sealed class ChatPair : IAsyncDisposable
     public ConcurrentDictionary<string, TaskCompletionSource<ChatMessageData>> BobGot { get; } = new();
     public ConcurrentDictionary<string, TaskCompletionSource<ChatMessageData>> AliceGot { get; } = new();
 
+    /// <summary>The first message from Bob that reached Alice, or null before one has.</summary>
+    public ChatMessageData? FirstFromBob() => AliceGot.Values.Where(t => t.Task.IsCompleted)
+        .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == Bob);
+
     private string? _oldUrl;
     private ECDiffieHellman? _aliceKey;
 

@@ -41,20 +41,15 @@ public class ChatViewTests
         await using var pair = await ChatPair.StartAsync();
         await Session.Dispatch(async () =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
 
             await pair.AliceSends("hello bob");
             await Until(() => Bubbles(view).Contains("hello bob"), "Alice's message in Bob's chat");
 
             view.FindControl<TextBox>("ComposerBox")!.Text = "hi alice";
             view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
-                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
-            await Until(() => FromBob() != null, "Bob's reply at Alice");
-            var reply = FromBob()!;
+            await Until(() => pair.FirstFromBob() != null, "Bob's reply at Alice");
+            var reply = pair.FirstFromBob()!;
             Assert.Equal("hi alice", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
             // The server pushes the reply back to Bob as well; the view drops that echo.
             await ChatPair.Within(ChatPair.Slot(pair.BobGot, reply.MessageId).Task);
@@ -105,10 +100,7 @@ public class ChatViewTests
         {
             await Session.Dispatch(() =>
             {
-                var view = new ChatView();
-                var window = new Window { Width = 480, Height = 700, Content = view };
-                window.Show();
-                view.SetPartner("friend" + Guid.NewGuid().ToString("N")[..6], "#3B82F6", "Online");
+                var (view, window) = OpenChat("friend" + Guid.NewGuid().ToString("N")[..6]);
                 var before = view.Background;
 
                 // Right-click on the chat header opens the appearance menu.
@@ -147,10 +139,7 @@ public class ChatViewTests
         pair.AliceHub.On<JsonElement>("CollaborationInviteAccepted", a => accepted.TrySetResult(a));
         await Session.Dispatch(async () =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
 
             // Alice invites from her chat: the hub invite, then the card body (what PostInviteCardToChat sends).
             Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendCollaborationInvite", pair.Bob, "Collaboration", "Join my session", 1920, 1080));
@@ -180,10 +169,7 @@ public class ChatViewTests
         File.WriteAllBytes(wav, new byte[] { 1, 2, 3 });
         await Session.Dispatch(() =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner("friend" + Guid.NewGuid().ToString("N")[..6], "#3B82F6", "Online");
+            var (view, window) = OpenChat("friend" + Guid.NewGuid().ToString("N")[..6]);
             // The path every picker, drop and paste takes into the pending row.
             var add = typeof(ChatView).GetMethod("AddPendingAttachment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
             add.Invoke(view, new object[] { exe });
@@ -217,10 +203,7 @@ public class ChatViewTests
             lock (store.Gate)
                 store.Chats.Values.SelectMany(c => c).Single(m => m.MessageId == oldId).SentAtUnixMs -=
                     (long)(ChatView.InviteLiveWindow + TimeSpan.FromMinutes(5)).TotalMilliseconds;
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
             List<string?> Texts() => view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
 
             await Until(() => Texts().Any(t => t?.StartsWith("Session ended") == true), "the expired card as a session-ended line");
@@ -255,6 +238,16 @@ public class ChatViewTests
             Assert.InRange(builds, 1, 3);
             return true;
         }, CancellationToken.None));
+    }
+
+    /// <summary>The chat with <paramref name="partner"/> open in a shown window, as the Friends tab opens it.</summary>
+    private static (ChatView View, Window Window) OpenChat(string partner)
+    {
+        var view = new ChatView();
+        var window = new Window { Width = 480, Height = 700, Content = view };
+        window.Show();
+        view.SetPartner(partner, "#3B82F6", "Online");
+        return (view, window);
     }
 
     /// <summary>Right-clicks the bubble of message <paramref name="id"/> and presses the menu row <paramref name="label"/>.
@@ -294,10 +287,7 @@ public class ChatViewTests
         pair.AliceHub.On<JsonElement>("ChatMessageDeleted", d => deleted.TrySetResult(d));
         await Session.Dispatch(async () =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
             var idea = await pair.AliceSends("first idea");
             await Until(() => Bubbles(view).Contains("first idea"), "Alice's message");
 
@@ -305,10 +295,8 @@ public class ChatViewTests
             await MenuAction(view, window, idea, "Reply");
             view.FindControl<TextBox>("ComposerBox")!.Text = "love it";
             view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
-                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
-            await Until(() => FromBob() != null, "Bob's reply at Alice");
-            var reply = FromBob()!;
+            await Until(() => pair.FirstFromBob() != null, "Bob's reply at Alice");
+            var reply = pair.FirstFromBob()!;
             Assert.Equal("love it", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
             var quoted = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + reply.MessageId));
             var quoteTexts = quoted.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
@@ -340,10 +328,7 @@ public class ChatViewTests
         pair.AliceHub.On<JsonElement>("ChatTypingChanged", d => { if (d.GetProperty("isTyping").GetBoolean()) typing.TrySetResult(d); });
         await Session.Dispatch(async () =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
             var dots = view.FindControl<Border>("TypingIndicatorHost")!;
             Assert.False(dots.IsVisible);
 
@@ -375,19 +360,14 @@ public class ChatViewTests
         }
         await Session.Dispatch(async () =>
         {
-            var view = new ChatView();
-            var window = new Window { Width = 480, Height = 700, Content = view };
-            window.Show();
-            view.SetPartner(pair.Alice, "#3B82F6", "Online");
+            var (view, window) = OpenChat(pair.Alice);
             typeof(ChatView).GetMethod("AddPendingAttachment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                 .Invoke(view, new object[] { png });
             view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
             // Alice gets the link to the uploaded file, sealed for her.
-            ChatMessageData? FromBob() => pair.AliceGot.Values.Where(t => t.Task.IsCompleted)
-                .Select(t => t.Task.Result).FirstOrDefault(m => m.FromUsername == pair.Bob);
-            await Until(() => FromBob() != null, "the file link at Alice");
-            var sent = FromBob()!;
+            await Until(() => pair.FirstFromBob() != null, "the file link at Alice");
+            var sent = pair.FirstFromBob()!;
             Assert.StartsWith("{\"v\":2", sent.Body);
             var link = (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, sent.Body)).plaintext!;
             Assert.StartsWith("flc-chatfile://", link);
