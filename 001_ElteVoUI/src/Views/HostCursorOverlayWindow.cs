@@ -10,6 +10,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using ElteVo.UI.Controls;
+using ElteVo.UI.Services;
 using FendeNor.Engine.Input.MultiCursor;
 using FendeNor.Engine.Input.WindowRouting;
 using FendeNor.Engine.Network;
@@ -68,8 +69,20 @@ namespace ElteVo.UI.Views
 
             ApplyRegion();
             _regionTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => ApplyRegion());
-            Opened += (_, _) => _regionTimer.Start();
+            Opened += (_, _) => { _regionTimer.Start(); MakeClickThrough(); };
             Closed += (_, _) => _regionTimer.Stop();
+        }
+
+        [DllImport("user32.dll")] private static extern IntPtr GetWindowLongPtr(IntPtr hwnd, int index);
+        [DllImport("user32.dll")] private static extern IntPtr SetWindowLongPtr(IntPtr hwnd, int index, IntPtr value);
+
+        /// <summary>Hands every host click to the window underneath (the DAW) instead of eating it.</summary>
+        private void MakeClickThrough()
+        {
+            if (OperatingSystem.IsMacOS()) { MacWindowInterop.MakeClickThrough(this); return; }
+            if (!OperatingSystem.IsWindows() || TryGetPlatformHandle()?.Handle is not { } hwnd || hwnd == IntPtr.Zero) return;
+            const int GWL_EXSTYLE = -20, WS_EX_LAYERED = 0x80000, WS_EX_TRANSPARENT = 0x20;
+            SetWindowLongPtr(hwnd, GWL_EXSTYLE, GetWindowLongPtr(hwnd, GWL_EXSTYLE) | WS_EX_LAYERED | WS_EX_TRANSPARENT);
         }
 
         /// <summary>Follows the capture region (screen pixels) so 0..1 positions land on the captured area.</summary>
