@@ -6,6 +6,7 @@ using Avalonia.Media;
 using ElteVo.Managers;
 using ElteVo.Services.SignalRService;
 using ElteVo.Services.Voice;
+using ElteVo.Tests.Voice;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views.Tabs;
 using FendeNor.Engine.Network;
@@ -62,14 +63,8 @@ public class SessionViewTests
         var voice = VoiceManager.Instance;
 
         // The host's voice reaches this guest over a viewer link.
-        using var hostLink = new WebRtcTransport(true, null);
-        using var viewerLink = new WebRtcTransport(false, null);
-        var up = new TaskCompletionSource();
-        viewerLink.Connected += () => up.TrySetResult();
-        await hostLink.InitializeAsync();
-        hostLink.AcceptAnswer(await viewerLink.AcceptOfferAsync(await hostLink.CreateOfferAsync()));
-        await up.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        using var viewer = new StreamViewer(viewerLink);
+        using var link = await Loopback.ConnectAsync();
+        using var viewer = new StreamViewer(link.ViewerLink);
         voice.BindViewerTransport(viewer);
         try
         {
@@ -97,7 +92,7 @@ public class SessionViewTests
                 {
                     var pcm = new float[960];
                     for (int i = 0; i < pcm.Length; i++) pcm[i] = 0.3f * MathF.Sin(2 * MathF.PI * 440 * (seq * 960 + i) / 48000f);
-                    hostLink.SendMessage(StreamMessages.BuildSpeakerVoice(room.HostId, enc.EncodeAlloc(pcm), 20, seq));
+                    link.Host.SendMessage(StreamMessages.BuildSpeakerVoice(room.HostId, enc.EncodeAlloc(pcm), 20, seq));
                 }
                 await Until(() => view.Slot1Ring.GetBaseValue(Visual.OpacityProperty).GetValueOrDefault() == 1, "the host's speaking halo");
 

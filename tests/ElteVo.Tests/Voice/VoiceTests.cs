@@ -50,14 +50,9 @@ public class VoiceTests
     [Fact]
     public async Task A_user_muted_for_me_is_not_decoded_while_others_are()
     {
-        using var host = new WebRtcTransport(true, null);
-        using var viewerLink = new WebRtcTransport(false, null);
-        var up = new TaskCompletionSource();
-        viewerLink.Connected += () => up.TrySetResult();
-        await host.InitializeAsync();
-        host.AcceptAnswer(await viewerLink.AcceptOfferAsync(await host.CreateOfferAsync()));
-        await up.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        using var viewer = new StreamViewer(viewerLink);
+        using var link = await Loopback.ConnectAsync();
+        var host = link.Host;
+        using var viewer = new StreamViewer(link.ViewerLink);
 
         var vm = new VoiceManager { LocalUserId = "me" };
         vm.BindViewerTransport(viewer);
