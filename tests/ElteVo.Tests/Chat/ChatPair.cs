@@ -61,13 +61,13 @@ internal sealed class ChatPair : IAsyncDisposable
         var svc = SignalRService.Instance;
         svc.ChatMessageReceived += p.OnBobMessage;
 
-        var (bobToken, bobId) = await TokenAsync(p.Server.Url, p.Bob);
+        var (bobId, bobToken) = await StandInSignIn.TokenAsync(p.Server.Url, p.Bob);
         ElteVo.Program.CurrentUser = new CurrentUserData { Id = bobId, Username = p.Bob, Token = bobToken };
         Assert.True(await svc.ConnectAsync());
         Assert.True(await svc.AuthenticateUserSecureAsync(bobId, p.Bob, ""));
         Assert.True(await ChatCrypto.PublishIdentityAsync());
 
-        var (aliceToken, aliceId) = await TokenAsync(p.Server.Url, p.Alice);
+        var (aliceId, aliceToken) = await StandInSignIn.TokenAsync(p.Server.Url, p.Alice);
         p.AliceHub = new HubConnectionBuilder()
             .WithUrl(p.Server.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(aliceToken)).Build();
         p.AliceHub.On<ChatMessageData>("ChatMessageReceived", m => Slot(p.AliceGot, m.MessageId).TrySetResult(m));
@@ -99,12 +99,6 @@ internal sealed class ChatPair : IAsyncDisposable
     {
         Assert.Same(t, await Task.WhenAny(t, Task.Delay(TimeSpan.FromSeconds(10))));
         return await t;
-    }
-
-    private static async Task<(string Token, string UserId)> TokenAsync(string baseUrl, string username)
-    {
-        var (id, token) = await StandInSignIn.TokenAsync(baseUrl, username);
-        return (token, id);
     }
 
     public async ValueTask DisposeAsync()

@@ -22,14 +22,10 @@ public sealed class GamesHubCollection
 /// <summary>Sign-in through the stand-in's OAuth pages, for the app's SignalRService or a raw hub connection.</summary>
 internal static class GamesHub
 {
-
-    public static Task<(string Id, string Token)> TokenAsync(string baseUrl, string username)
-        => StandInSignIn.TokenAsync(baseUrl, username);
-
     /// <summary>A second user: a plain hub connection, since SignalRService is one per process.</summary>
     public static async Task<(HubConnection Hub, string Id, string Token)> RawAsync(string baseUrl, string username)
     {
-        var (id, token) = await TokenAsync(baseUrl, username);
+        var (id, token) = await StandInSignIn.TokenAsync(baseUrl, username);
         var hub = new HubConnectionBuilder()
             .WithUrl(baseUrl + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
             .Build();
@@ -48,15 +44,17 @@ internal static class GamesHub
         // The singleton builds its HubConnection on first use with the URL of that moment; a test
         // server has its own port, so the connection is built again for it.
         typeof(SignalRService).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(svc, null);
-        var (id, token) = await TokenAsync(serverUrl, username);
+        var (id, token) = await StandInSignIn.TokenAsync(serverUrl, username);
         ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
         Assert.True(await svc.ConnectAsync());
         Assert.True(await svc.AuthenticateUserSecureAsync(id, username, ""));
         return id;
     }
 
-    public static async Task SignOutAppAsync()
+    /// <summary>Closes the other users' hubs, then signs the app out.</summary>
+    public static async Task SignOutAppAsync(params HubConnection[] others)
     {
+        foreach (var hub in others) await hub.DisposeAsync();
         await SignalRService.Instance.DisconnectAsync();
         ElteVo.Program.CurrentUser = null;
         Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", null);
@@ -128,9 +126,7 @@ public class GameLobbyTests
         {
             svc.GameLobbyStateChanged -= onState;
             svc.GameLobbyStarted -= onStarted;
-            await bob.DisposeAsync();
-            await carol.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob, carol);
         }
     }
 }

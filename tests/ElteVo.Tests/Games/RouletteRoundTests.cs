@@ -254,8 +254,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            await bob.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob);
         }
     }
 
@@ -340,8 +339,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            await bob.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob);
         }
     }
 
@@ -389,9 +387,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            await bob.DisposeAsync();
-            await carol.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob, carol);
         }
     }
 
@@ -467,10 +463,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            await bob.DisposeAsync();
-            await carol.DisposeAsync();
-            await dave.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob, carol, dave);
         }
     }
 
@@ -530,8 +523,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            foreach (var h in new[] { bob, carol, dave, erin }) await h.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob, carol, dave, erin);
         }
     }
 
@@ -600,8 +592,7 @@ public class RouletteRoundTests
         }
         finally
         {
-            await bob.DisposeAsync();
-            await GamesHub.SignOutAppAsync();
+            await GamesHub.SignOutAppAsync(bob);
         }
     }
 }
