@@ -180,71 +180,40 @@ public static partial class CosmeticsEditor
 
     private static Control Tile(CosmeticItem item, bool picked, Control swatch, Action onPick)
     {
-        var tile = new Border
+        var tile = Pickable(item.Id, picked, onPick, new StackPanel
         {
-            Width = SwatchSize + 16,
-            Margin = new Thickness(0, 0, 6, 6),
-            Padding = new Thickness(4, 6, 4, 4),
-            CornerRadius = new CornerRadius(6),
-            Background = TileBg,
-            BorderBrush = picked ? Selected : Unselected,
-            BorderThickness = new Thickness(picked ? 2 : 1),
-            Cursor = new Cursor(StandardCursorType.Hand),
-            Tag = item.Id,
-            Child = new StackPanel
+            Spacing = 4,
+            Children =
             {
-                Spacing = 4,
-                Children =
+                new Border { Width = SwatchSize, Height = SwatchSize, Child = swatch, HorizontalAlignment = HorizontalAlignment.Center },
+                new TextBlock
                 {
-                    new Border { Width = SwatchSize, Height = SwatchSize, Child = swatch, HorizontalAlignment = HorizontalAlignment.Center },
-                    new TextBlock
-                    {
-                        Text = item.DisplayName,
-                        FontSize = 9.5,
-                        Foreground = picked ? Label : Muted,
-                        TextTrimming = TextTrimming.CharacterEllipsis,
-                        HorizontalAlignment = HorizontalAlignment.Center,
-                    },
+                    Text = item.DisplayName,
+                    FontSize = 9.5,
+                    Foreground = picked ? Label : Muted,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    HorizontalAlignment = HorizontalAlignment.Center,
                 },
             },
-        };
+        });
+        tile.Width = SwatchSize + 16;
+        tile.Padding = new Thickness(4, 6, 4, 4);
         ToolTip.SetTip(tile, item.DisplayName);
-        tile.PointerReleased += (_, e) =>
-        {
-            if (e.InitialPressMouseButton != MouseButton.Left || picked) return;
-            onPick();
-        };
         return tile;
     }
 
     private static Control NoneTile(bool picked, Action onPick)
     {
-        var none = new TextBlock
+        var tile = Pickable("none", picked, onPick, new TextBlock
         {
             Text = "None",
             FontSize = 10.5,
             Foreground = picked ? Label : Muted,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-        };
-        var tile = new Border
-        {
-            Width = SwatchSize + 16,
-            Height = SwatchSize + 28,
-            Margin = new Thickness(0, 0, 6, 6),
-            CornerRadius = new CornerRadius(6),
-            Background = TileBg,
-            BorderBrush = picked ? Selected : Unselected,
-            BorderThickness = new Thickness(picked ? 2 : 1),
-            Cursor = new Cursor(StandardCursorType.Hand),
-            Tag = "none",
-            Child = none,
-        };
-        tile.PointerReleased += (_, e) =>
-        {
-            if (e.InitialPressMouseButton != MouseButton.Left || picked) return;
-            onPick();
-        };
+        });
+        tile.Width = SwatchSize + 16;
+        tile.Height = SwatchSize + 28;
         return tile;
     }
 
@@ -253,23 +222,31 @@ public static partial class CosmeticsEditor
         IBrush brush = Label;
         if (item.Meta.TryGetValue("color", out var c)) { try { brush = new SolidColorBrush(Color.Parse(c)); } catch { } }
         else if (item.Meta.TryGetValue("gradient", out var g)) brush = Avatars.GradientByName(g) ?? Label;
-        var chip = new Border
+        var chip = Pickable(item.Id, picked, onPick,
+            new TextBlock { Text = item.DisplayName, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = brush });
+        chip.Padding = new Thickness(10, 6);
+        return chip;
+    }
+
+    /// <summary>The frame every choice sits in: the picked one has the accent edge, and a left click on another picks it.</summary>
+    private static Border Pickable(string tag, bool picked, Action onPick, Control child)
+    {
+        var frame = new Border
         {
             Margin = new Thickness(0, 0, 6, 6),
-            Padding = new Thickness(10, 6),
             CornerRadius = new CornerRadius(6),
             Background = TileBg,
             BorderBrush = picked ? Selected : Unselected,
             BorderThickness = new Thickness(picked ? 2 : 1),
             Cursor = new Cursor(StandardCursorType.Hand),
-            Tag = item.Id,
-            Child = new TextBlock { Text = item.DisplayName, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = brush },
+            Tag = tag,
+            Child = child,
         };
-        chip.PointerReleased += (_, e) =>
+        frame.PointerReleased += (_, e) =>
         {
             if (e.InitialPressMouseButton != MouseButton.Left || picked) return;
             onPick();
         };
-        return chip;
+        return frame;
     }
 }

@@ -238,12 +238,11 @@ namespace ElteVo.UI.Views.Tabs
             }
             var outgoing = _fm.GetOutgoingRequests();
 
-            var inSession = friends.Where(f => f.IsOnline && !string.IsNullOrEmpty(f.CurrentSession))
-                .OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
-            var online = friends.Where(f => f.IsOnline && string.IsNullOrEmpty(f.CurrentSession))
-                .OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
-            var offline = friends.Where(f => !f.IsOnline)
-                .OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
+            List<FriendItem> Sorted(Func<FriendItem, bool> keep) =>
+                friends.Where(keep).OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
+            var inSession = Sorted(f => f.IsOnline && !string.IsNullOrEmpty(f.CurrentSession));
+            var online = Sorted(f => f.IsOnline && string.IsNullOrEmpty(f.CurrentSession));
+            var offline = Sorted(f => !f.IsOnline);
 
             int onlineCount = online.Count + inSession.Count;
             FriendsCountText.Text = friends.Count switch
@@ -254,42 +253,24 @@ namespace ElteVo.UI.Views.Tabs
             };
 
             bool first = true;
-            void Section(string title, int count)
+            void Section<T>(string title, List<T> items, Func<T, Control> build)
             {
+                if (items.Count == 0) return;
                 FriendsListItems.Children.Add(new TextBlock
                 {
-                    Text = $"{title} — {count}",
+                    Text = $"{title} — {items.Count}",
                     Classes = { "sectionHeader" },
                     Margin = new Thickness(5, first ? 4 : 16, 0, 8),
                 });
                 first = false;
+                foreach (var item in items) FriendsListItems.Children.Add(build(item));
             }
 
-            if (incoming.Count > 0)
-            {
-                Section("INCOMING REQUESTS", incoming.Count);
-                foreach (var r in incoming) FriendsListItems.Children.Add(BuildIncomingRow(r));
-            }
-            if (online.Count > 0)
-            {
-                Section("ONLINE", online.Count);
-                foreach (var f in online) FriendsListItems.Children.Add(BuildFriendRow(f));
-            }
-            if (inSession.Count > 0)
-            {
-                Section("IN SESSION", inSession.Count);
-                foreach (var f in inSession) FriendsListItems.Children.Add(BuildFriendRow(f));
-            }
-            if (offline.Count > 0)
-            {
-                Section("OFFLINE", offline.Count);
-                foreach (var f in offline) FriendsListItems.Children.Add(BuildFriendRow(f));
-            }
-            if (outgoing.Count > 0)
-            {
-                Section("SENT REQUESTS", outgoing.Count);
-                foreach (var r in outgoing) FriendsListItems.Children.Add(BuildOutgoingRow(r));
-            }
+            Section("INCOMING REQUESTS", incoming, BuildIncomingRow);
+            Section("ONLINE", online, BuildFriendRow);
+            Section("IN SESSION", inSession, BuildFriendRow);
+            Section("OFFLINE", offline, BuildFriendRow);
+            Section("SENT REQUESTS", outgoing, BuildOutgoingRow);
 
             if (first) RenderEmpty("No friends yet. Add someone by their username above.");
         }
