@@ -2,7 +2,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
 namespace ElteVo.Tests;
 
@@ -31,5 +33,29 @@ internal static class StandInSignIn
         }));
         var body = JsonDocument.Parse(await tok.Content.ReadAsStringAsync()).RootElement;
         return (body.GetProperty("user").GetProperty("id").GetString()!, body.GetProperty("access_token").GetString()!);
+    }
+
+    /// <summary>Signs the app in as <paramref name="username"/> through its own client: Program.CurrentUser, then SignalRService connect and authenticate.</summary>
+    public static async Task<string> SignInAppAsync(string baseUrl, string username)
+    {
+        var (id, token) = await TokenAsync(baseUrl, username);
+        await SignalRService.Instance.DisconnectAsync();
+        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
+        Assert.True(await SignalRService.Instance.ConnectAsync());
+        Assert.True(await SignalRService.Instance.AuthenticateUserSecureAsync(id, username, ""));
+        return id;
+    }
+
+    /// <summary>Another user on a plain hub connection of its own (the app's client is one per process).</summary>
+    public static async Task<(HubConnection Hub, string Id, string Token)> RawHubAsync(string baseUrl, string username)
+    {
+        var (id, token) = await TokenAsync(baseUrl, username);
+        var hub = new HubConnectionBuilder()
+            .WithUrl(baseUrl + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
+            .Build();
+        await hub.StartAsync();
+        var auth = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
+        Assert.True(auth.GetProperty("success").GetBoolean());
+        return (hub, id, token);
     }
 }

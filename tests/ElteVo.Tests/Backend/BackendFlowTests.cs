@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ElteVo.Tests.Backend;
 
-/// <summary>One stand-in for the class: the SignalRService singleton binds its hub URL on first connect.</summary>
+/// <summary>One stand-in for the class, which signs the SignalRService singleton in and out.</summary>
 public sealed class BackendFixture : IAsyncLifetime
 {
     public RunningServer Srv { get; private set; } = null!;

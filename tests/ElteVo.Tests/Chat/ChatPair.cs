@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using ElteVo.Services.SignalRService;
 using ElteVo.StandIn;
@@ -19,8 +17,8 @@ internal sealed class ChatPair : IAsyncDisposable
 {
 
     /// <summary>
-    /// One stand-in for every pair of the run: SignalRService.Instance builds its hub connection,
-    /// and with it the server address, once per process.
+    /// One stand-in for every pair of the run: SignalRService.Instance is one per process, so the
+    /// pairs run one at a time against it.
     /// </summary>
     private static readonly Lazy<Task<RunningServer>> SharedServer = new(() => StandInServer.StartAsync());
 
@@ -61,18 +59,11 @@ internal sealed class ChatPair : IAsyncDisposable
         var svc = SignalRService.Instance;
         svc.ChatMessageReceived += p.OnBobMessage;
 
-        var (bobId, bobToken) = await StandInSignIn.TokenAsync(p.Server.Url, p.Bob);
-        ElteVo.Program.CurrentUser = new CurrentUserData { Id = bobId, Username = p.Bob, Token = bobToken };
-        Assert.True(await svc.ConnectAsync());
-        Assert.True(await svc.AuthenticateUserSecureAsync(bobId, p.Bob, ""));
+        await StandInSignIn.SignInAppAsync(p.Server.Url, p.Bob);
         Assert.True(await ChatCrypto.PublishIdentityAsync());
 
-        var (aliceId, aliceToken) = await StandInSignIn.TokenAsync(p.Server.Url, p.Alice);
-        p.AliceHub = new HubConnectionBuilder()
-            .WithUrl(p.Server.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(aliceToken)).Build();
+        p.AliceHub = (await StandInSignIn.RawHubAsync(p.Server.Url, p.Alice)).Hub;
         p.AliceHub.On<ChatMessageData>("ChatMessageReceived", m => Slot(p.AliceGot, m.MessageId).TrySetResult(m));
-        await p.AliceHub.StartAsync();
-        Assert.True((await p.AliceHub.InvokeAsync<JsonElement>("AuthenticateUserSecure", aliceId, p.Alice, "")).GetProperty("success").GetBoolean());
         p._aliceKey = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         Assert.True(await p.AliceHub.InvokeAsync<bool>("PublishIdentityKey", Convert.ToBase64String(p._aliceKey.ExportSubjectPublicKeyInfo())));
         var hub = p.AliceHub;

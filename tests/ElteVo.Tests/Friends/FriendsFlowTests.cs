@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 using static ElteVo.Tests.Friends.FriendsKit;
+using static ElteVo.Tests.Projects.UiWait;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
 namespace ElteVo.Tests.Friends;
@@ -31,7 +32,7 @@ public class FriendsFlowTests
         Assert.True(await bobHub.InvokeAsync<bool>("AcceptFriendRequest", requestId));
 
         // The accept push reaches the manager through the bridge: friend online, request gone.
-        await Until(() => me.Friends.Friends.Any(f => f.Username == bob && f.IsOnline));
+        await Until(() => me.Friends.Friends.Any(f => f.Username == bob && f.IsOnline), "bob online in the list");
         Assert.Empty(me.Friends.GetOutgoingRequests());
     }
 
@@ -48,7 +49,7 @@ public class FriendsFlowTests
 
         // The friend goes invisible: FriendStatusChanged -> bridge -> manager.
         Assert.True(await bobHub.InvokeAsync<bool>("SetUserStatus", 1));
-        await Until(() => !bobItem().IsOnline);
+        await Until(() => !bobItem().IsOnline, "bob offline");
         Assert.Equal("Offline", bobItem().Status);
 
         // Do not disturb still counts as online for friends, and the status itself reaches them.
@@ -59,7 +60,7 @@ public class FriendsFlowTests
         };
         SignalRService.Instance.UserStatusChanged += onStatus;
         Assert.True(await bobHub.InvokeAsync<bool>("SetUserStatus", 2));
-        await Until(() => bobItem().IsOnline);
+        await Until(() => bobItem().IsOnline, "bob online again");
         Assert.Equal(2, await dnd.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         SignalRService.Instance.UserStatusChanged -= onStatus;
 

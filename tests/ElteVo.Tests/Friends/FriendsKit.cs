@@ -1,19 +1,16 @@
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using ElteVo.Managers;
 using ElteVo.StandIn;
 using Microsoft.AspNetCore.SignalR.Client;
+using ElteVo.Tests.Projects;
 using Xunit;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
 namespace ElteVo.Tests.Friends;
 
 /// <summary>
-/// SignalRService is one per process and builds its hub connection once, with the server address
-/// of its first connect: every test that signs in through it must share this one stand-in server
-/// and run one at a time.
+/// SignalRService is one per process (one signed-in user at a time): every test that signs in
+/// through it shares this one stand-in server and runs one at a time.
 /// </summary>
 [CollectionDefinition("SignalRService")]
 public sealed class SignalRServiceCollection : ICollectionFixture<SharedServer> { }
@@ -42,21 +39,13 @@ internal static class FriendsKit
     /// <summary>A name no earlier test used on the shared server.</summary>
     public static string Name(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N")[..6];
 
-    /// <summary>OAuth stand-in sign-in (PKCE code grant): the user's id and access token.</summary>
-    public static Task<(string Id, string Token)> TokenAsync(RunningServer srv, string username)
-        => StandInSignIn.TokenAsync(srv.Url, username);
-
     /// <summary>
     /// Signs the program in as <paramref name="username"/> the way the bootstrap does: CurrentUser,
     /// connect, authenticate, a FriendsManager with its bridge wired, then the friends snapshot.
     /// </summary>
     public static async Task<Client> SignInClientAsync(RunningServer srv, string username)
     {
-        var (id, token) = await TokenAsync(srv, username);
-        await SignalRService.Instance.DisconnectAsync();
-        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
-        Assert.True(await SignalRService.Instance.ConnectAsync());
-        Assert.True(await SignalRService.Instance.AuthenticateUserSecureAsync(id, username, ""));
+        await StandInSignIn.SignInAppAsync(srv.Url, username);
         var fm = new FriendsManager();
         ElteVo.Program.FriendsManager = fm;
         var bridge = new FriendsRealtimeBridge(fm);
@@ -67,35 +56,16 @@ internal static class FriendsKit
 
     /// <summary>Another user on a raw hub connection (the client is a singleton, so the other side is raw).</summary>
     public static async Task<HubConnection> SignInRawAsync(RunningServer srv, string username)
-    {
-        var (id, token) = await TokenAsync(srv, username);
-        var hub = new HubConnectionBuilder()
-            .WithUrl(srv.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
-            .Build();
-        await hub.StartAsync();
-        var auth = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
-        Assert.True(auth.GetProperty("success").GetBoolean());
-        return hub;
-    }
+        => (await StandInSignIn.RawHubAsync(srv.Url, username)).Hub;
 
     /// <summary>Makes the client's user and a raw user friends (raw sends, client accepts through the manager).</summary>
     public static async Task BefriendAsync(Client me, HubConnection other)
     {
         var sent = await other.InvokeAsync<JsonElement>("SendFriendRequest", me.Username);
         var id = sent.GetProperty("requestId").GetString()!;
-        await Until(() => me.Friends.FriendRequests.Any(r => r.Id == id));
+        await UiWait.Until(() => me.Friends.FriendRequests.Any(r => r.Id == id), "the friend request");
         Assert.True(await me.Friends.AcceptFriendRequestAsync(id));
         await me.Friends.LoadFriendsDataAsync();
-    }
-
-    public static async Task Until(Func<bool> condition, int timeoutMs = 10000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > until) throw new TimeoutException("Condition not met in time.");
-            await Task.Delay(20);
-        }
     }
 
     public sealed class Client : IAsyncDisposable

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using ElteVo.Services.SignalRService;
 using ElteVo.StandIn;
@@ -22,33 +18,11 @@ public sealed class GamesHubCollection
 /// <summary>Sign-in through the stand-in's OAuth pages, for the app's SignalRService or a raw hub connection.</summary>
 internal static class GamesHub
 {
-    /// <summary>A second user: a plain hub connection, since SignalRService is one per process.</summary>
-    public static async Task<(HubConnection Hub, string Id, string Token)> RawAsync(string baseUrl, string username)
-    {
-        var (id, token) = await StandInSignIn.TokenAsync(baseUrl, username);
-        var hub = new HubConnectionBuilder()
-            .WithUrl(baseUrl + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
-            .Build();
-        await hub.StartAsync();
-        var ok = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
-        Assert.True(ok.GetProperty("success").GetBoolean());
-        return (hub, id, token);
-    }
-
-    /// <summary>Signs the app in as <paramref name="username"/>: Program.CurrentUser, then SignalRService connect + bind.</summary>
-    public static async Task<string> SignInAppAsync(string serverUrl, string username, string? hubUrl = null)
+    /// <summary>Points the app at <paramref name="hubUrl"/> (the server when null) and signs it in as <paramref name="username"/>.</summary>
+    public static Task<string> SignInAppAsync(string serverUrl, string username, string? hubUrl = null)
     {
         Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", hubUrl ?? serverUrl);
-        var svc = SignalRService.Instance;
-        await svc.DisconnectAsync();
-        // The singleton builds its HubConnection on first use with the URL of that moment; a test
-        // server has its own port, so the connection is built again for it.
-        typeof(SignalRService).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(svc, null);
-        var (id, token) = await StandInSignIn.TokenAsync(serverUrl, username);
-        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
-        Assert.True(await svc.ConnectAsync());
-        Assert.True(await svc.AuthenticateUserSecureAsync(id, username, ""));
-        return id;
+        return StandInSignIn.SignInAppAsync(serverUrl, username);
     }
 
     /// <summary>Closes the other users' hubs, then signs the app out.</summary>
@@ -76,8 +50,8 @@ public class GameLobbyTests
         await using var srv = await StandInServer.StartAsync();
         var svc = SignalRService.Instance;
         await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
-        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        var (bob, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+        var (carol, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "carol");
         var bobLists = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         bob.On<JsonElement>("GameLobbyListChanged", l => { if (l.GetArrayLength() > 0) bobLists.TrySetResult(l); });
         var twoMembers = new TaskCompletionSource<GameLobbyState>(TaskCreationOptions.RunContinuationsAsynchronously);

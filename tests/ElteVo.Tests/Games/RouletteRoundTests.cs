@@ -162,7 +162,7 @@ public class RouletteRoundTests
         await using var srv = await StandInServer.StartAsync();
         using var relay = new DropRelay(srv.Url);
         var aliceId = await GamesHub.SignInAppAsync(srv.Url, "alice", hubUrl: relay.Url);
-        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (bob, bobId, bobToken) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
         var seen = Record(bob);
         Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
         var sounds = Path.Combine(TestEnv.DataHome, "roulette-sounds");
@@ -263,7 +263,7 @@ public class RouletteRoundTests
     {
         await using var srv = await StandInServer.StartAsync();
         var aliceId = await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (bob, bobId, bobToken) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
         var seen = Record(bob);
         Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
         var progression = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -348,8 +348,8 @@ public class RouletteRoundTests
     {
         await using var srv = await StandInServer.StartAsync();
         await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
-        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
+        var (bob, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+        var (carol, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "carol");
         try
         {
             await Session.Dispatch(async () =>
@@ -420,9 +420,9 @@ public class RouletteRoundTests
     {
         await using var srv = await StandInServer.StartAsync();
         await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
-        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
-        var (dave, _, _) = await GamesHub.RawAsync(srv.Url, "dave");
+        var (bob, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+        var (carol, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "carol");
+        var (dave, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "dave");
         var seen = Record(dave);
         Msg[] FromAlice(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
         try
@@ -472,10 +472,10 @@ public class RouletteRoundTests
     {
         await using var srv = await StandInServer.StartAsync();
         await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, _, _) = await GamesHub.RawAsync(srv.Url, "bob");
-        var (carol, _, _) = await GamesHub.RawAsync(srv.Url, "carol");
-        var (dave, _, _) = await GamesHub.RawAsync(srv.Url, "dave");
-        var (erin, _, _) = await GamesHub.RawAsync(srv.Url, "erin");
+        var (bob, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+        var (carol, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "carol");
+        var (dave, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "dave");
+        var (erin, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "erin");
         try
         {
             await Session.Dispatch(async () =>
@@ -532,7 +532,7 @@ public class RouletteRoundTests
     {
         await using var srv = await StandInServer.StartAsync();
         await GamesHub.SignInAppAsync(srv.Url, "alice");
-        var (bob, bobId, bobToken) = await GamesHub.RawAsync(srv.Url, "bob");
+        var (bob, bobId, bobToken) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
         var seen = Record(bob);
         var sounds = Path.Combine(TestEnv.DataHome, "roulette-restart");
         Directory.CreateDirectory(sounds);

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using ElteVo.Services.SignalRService;
 using ElteVo.StandIn;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -11,8 +7,8 @@ namespace ElteVo.Tests.Session;
 
 /// <summary>
 /// Tests that use the app-wide <see cref="SignalRService.Instance"/> or <c>Program.CurrentUser</c>.
-/// SignalRService keeps one hub connection whose URL is fixed when it is first built, so these
-/// tests share one stand-in server and run one at a time.
+/// SignalRService is one per process (one signed-in user at a time), so these tests share one
+/// stand-in server and run one at a time.
 /// </summary>
 [CollectionDefinition(Name)]
 public sealed class SignedInCollection : ICollectionFixture<SignedInFixture>
@@ -37,31 +33,13 @@ public sealed class SignedInFixture : IAsyncLifetime
         await Server.DisposeAsync();
     }
 
-    /// <summary>OAuth sign-in against the stand-in: (user id, access token).</summary>
-    public Task<(string Id, string Token)> TokenFor(string username)
-        => StandInSignIn.TokenAsync(Server.Url, username);
-
     /// <summary>Signs <paramref name="username"/> in through the app's own client (Program.CurrentUser + SignalRService).</summary>
-    public async Task<string> SignInAppAsync(string username)
-    {
-        var (id, token) = await TokenFor(username);
-        await SignalRService.Instance.DisconnectAsync();
-        ElteVo.Program.CurrentUser = new ElteVo.CurrentUserData { Id = id, Username = username, Token = token };
-        Assert.True(await SignalRService.Instance.ConnectAsync());
-        Assert.True(await SignalRService.Instance.AuthenticateUserSecureAsync(id, username, ""));
-        return id;
-    }
+    public Task<string> SignInAppAsync(string username) => StandInSignIn.SignInAppAsync(Server.Url, username);
 
     /// <summary>Another user on a plain hub connection of its own.</summary>
     public async Task<(HubConnection Hub, string Id)> OtherUserAsync(string username)
     {
-        var (id, token) = await TokenFor(username);
-        var hub = new HubConnectionBuilder()
-            .WithUrl(Server.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult<string?>(token))
-            .Build();
-        await hub.StartAsync();
-        var r = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", id, username, "");
-        Assert.True(r.GetProperty("success").GetBoolean());
+        var (hub, id, _) = await StandInSignIn.RawHubAsync(Server.Url, username);
         return (hub, id);
     }
 }
