@@ -575,18 +575,9 @@ namespace ElteVo.UI.Views.Tabs
             var gap = _lastDividerTime is null
                 || (last.SentAt - _lastDividerTime.Value) >= TimestampGapThreshold;
 
-            if (gap)
-            {
-                MessagesPanel.Children.Add(BuildTimestampDivider(last.SentAt));
-                _lastDividerTime = last.SentAt;
-            }
-            if (!sameSenderRun)
-                MessagesPanel.Children.Add(BuildBubbleHeader(last));
-
             // Joining a run changes the previous bubble's isLast flag and its bottom margin, so it
-            // is rebuilt in place. The panel's final child is assumed to be that previous bubble.
-            // This holds because no header is added when the run continues, but a divider added
-            // just above would break it.
+            // is rebuilt in place. The panel's final child is that previous bubble here, before a
+            // divider for this message goes in (a run under 60 s apart can cross the divider gap).
             if (sameSenderRun && MessagesPanel.Children.Count > 0)
             {
                 var prev = _messages[lastIdx - 1];
@@ -601,6 +592,14 @@ namespace ElteVo.UI.Views.Tabs
                     BuildBubble(prev, false,
                         prevRunStart ? 5 : BubbleSpacingBetweenRun));
             }
+            if (gap)
+            {
+                MessagesPanel.Children.Add(BuildTimestampDivider(last.SentAt));
+                _lastDividerTime = last.SentAt;
+            }
+            if (!sameSenderRun)
+                MessagesPanel.Children.Add(BuildBubbleHeader(last));
+
             // The newest bubble is always marked last. It gets the tight 5 margin only when it
             // continues a run.
             MessagesPanel.Children.Add(BuildBubble(last, true,
