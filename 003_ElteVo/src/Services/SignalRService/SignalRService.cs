@@ -197,7 +197,14 @@ public sealed class SignalRService
             // A connection follows the configured backend: a new address gets a new connection.
             var url = ServerConfig.BaseUrl + "/hub";
             if (_connection != null && _connectionUrl == url) return _connection;
-            if (_connection != null) _ = _connection.DisposeAsync().AsTask();
+            if (_connection != null)
+            {
+                // The old connection's close must not mark the new one signed out.
+                _connection.Reconnecting -= OnReconnecting;
+                _connection.Reconnected -= OnReconnected;
+                _connection.Closed -= OnClosed;
+                _ = _connection.DisposeAsync().AsTask();
+            }
             var hub = new HubConnectionBuilder()
                 .WithUrl(url, o =>
                 {
