@@ -129,15 +129,12 @@ namespace ElteVo.UI.Services
         // The host's side of a viewer's file drop: the same toast the viewer gets from the ACK.
         private static void OnHostAudioFileDropped(string viewerId, int transferId, FileTransferProtocol.AckStatus status, string message)
         {
-            Dispatcher.UIThread.Post(() =>
+            try
             {
-                try
-                {
-                    if (status == FileTransferProtocol.AckStatus.Success) NotificationManager.Success("File received", message);
-                    else NotificationManager.Warning("File refused", message);
-                }
-                catch { }
-            });
+                if (status == FileTransferProtocol.AckStatus.Success) NotificationManager.Success("File received", message);
+                else NotificationManager.Warning("File refused", message);
+            }
+            catch { }
         }
 
         // Relays host-side multi-cursor state changes (activate/deactivate, with a reason)
@@ -1868,8 +1865,13 @@ namespace ElteVo.UI.Services
                 _voiceLinkSessionId = sessionId;
                 svc.StatusChanged += s => AppLogger.Info("VoiceLink", s);
                 svc.ErrorOccurred += e => AppLogger.Trace("[VoiceLink] " + e);
-                // Revoked (kicked, session gone): the roster is pulled again so the Session tab follows.
-                svc.StreamStopped += () => { _ = ElteVo.Program.FriendsManager?.ResyncSessionRosterAsync(); };
+                // Revoked (kicked, session gone): the dead link is let go, so a later start opens a
+                // new one, and the roster is pulled again so the Session tab follows.
+                svc.StreamStopped += () => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    if (ReferenceEquals(_voiceLink, svc)) StopVoiceLink();
+                    _ = ElteVo.Program.FriendsManager?.ResyncSessionRosterAsync();
+                });
                 svc.ViewerReady += viewerService =>
                 {
                     // Superseded by another link since this one was handed out.
