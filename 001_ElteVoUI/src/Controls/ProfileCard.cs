@@ -75,7 +75,8 @@ public static class ProfileCard
             fresh = !stale;
         }
 
-        var host = new ContentControl { Content = Build(data) };
+        string? peer = isOwn ? null : id;
+        var host = new ContentControl { Content = Build(data, peer) };
         var flyout = new Flyout
         {
             Content = host,
@@ -94,7 +95,7 @@ public static class ProfileCard
             Dispatcher.UIThread.Post(() =>
             {
                 Fill(data, p);
-                host.Content = Build(data);
+                host.Content = Build(data, peer);
             });
         });
     }
@@ -135,12 +136,12 @@ public static class ProfileCard
             .ToList();
     }
 
-    private static Control Build(ProfileCardData d)
+    /// <summary>The card; <paramref name="peer"/> keys the cosmetics and name effect (null for one's own).</summary>
+    private static Control Build(ProfileCardData d, string? peer)
     {
         var stack = new StackPanel { Spacing = 10, Width = CardWidth };
 
         // Header: avatar with cosmetics, name in its name effect, badges.
-        string peer = d.IsOwn ? null! : d.Username;
         var avatar = Avatars.BuildWithCosmetics(d.Username, d.ColorHex, d.PfpBase64, peer, AvatarSize);
         if (!string.IsNullOrEmpty(d.PfpBase64))
         {
