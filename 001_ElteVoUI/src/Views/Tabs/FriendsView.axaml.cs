@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ElteVo.Managers;
 using ElteVo.Models;
 using ElteVo.Services.Cosmetics;
@@ -82,7 +83,6 @@ namespace ElteVo.UI.Views.Tabs
             };
 
             WireInvitePrompt();
-            Render();
         }
 
         /// <summary>Hooks the invite prompt to the signed-in session's realtime bridge.</summary>
@@ -162,7 +162,8 @@ namespace ElteVo.UI.Views.Tabs
         private async Task SendRequestFromBoxAsync()
         {
             var name = (AddFriendBox.Text ?? "").Trim();
-            if (name.Length == 0 || _fm == null) return;
+            // Enter while a request is on its way sends nothing more, as the disabled button does.
+            if (name.Length == 0 || _fm == null || !AddFriendButton.IsEnabled) return;
             AddFriendButton.IsEnabled = false;
             bool ok = false;
             try { ok = await _fm.SendFriendRequestAsync(name); }
@@ -201,7 +202,10 @@ namespace ElteVo.UI.Views.Tabs
 
         private void OnPeerCosmeticsUpdated(string _) => ScheduleRender();
 
-        /// <summary>Coalesces change events (from any thread) into one render on the UI thread.</summary>
+        /// <summary>
+        /// Coalesces change events (from any thread) into one render on the UI thread. A tab off
+        /// screen renders nothing: attaching it renders.
+        /// </summary>
         private void ScheduleRender()
         {
             if (_renderQueued) return;
@@ -209,7 +213,7 @@ namespace ElteVo.UI.Views.Tabs
             Dispatcher.UIThread.Post(() =>
             {
                 _renderQueued = false;
-                Render();
+                if (this.IsAttachedToVisualTree()) Render();
             }, DispatcherPriority.Background);
         }
 
