@@ -378,17 +378,14 @@ public partial class ChatView : UserControl
         };
     }
 
-    /// <summary>Writes the cached file's size into the card's size label (blank when not cached).</summary>
+    /// <summary>Writes the file's size into the card's size label, fetching it into the cache to learn it (blank when that fails).</summary>
     private static async Task FillFileSizeAsync(string owner, string fileId, string name, TextBlock sizeTb)
     {
         try
         {
             var path = await EnsureCachedFileAsync(owner, fileId, name);
             if (path == null) return;
-            long len = new FileInfo(path).Length;
-            string s = len >= 1024 * 1024 ? $"{len / (1024.0 * 1024.0):0.##} MB"
-                     : len >= 1024 ? $"{len / 1024.0:0.#} KB"
-                     : $"{len} B";
+            string s = FormatBytes(new FileInfo(path).Length);
             Dispatcher.UIThread.Post(() =>
             {
                 if (string.IsNullOrEmpty(sizeTb.Text)) sizeTb.Text = s;
@@ -466,10 +463,6 @@ public partial class ChatView : UserControl
         return System.IO.Path.Combine(dir, fileId + "_" + name);
     }
 
-    // One download per cache file: a panel rebuilt while an image loads asks for the same file
-    // again, and a second download into the same .part file would fail.
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Lazy<Task<bool>>> _cacheDownloads = new();
-
     private static async Task<string?> EnsureCachedFileAsync(string owner, string fileId, string name)
     {
         try
@@ -477,12 +470,7 @@ public partial class ChatView : UserControl
             var dest = CacheDestPath(fileId, name);
             if (File.Exists(dest) && new FileInfo(dest).Length > 0)
                 return dest;
-            var download = _cacheDownloads.GetOrAdd(dest, d => new Lazy<Task<bool>>(
-                () => ElteVo.Program.ChatFiles.DownloadAsync(owner, fileId, d, null, CancellationToken.None)));
-            bool ok;
-            try { ok = await download.Value; }
-            finally { _cacheDownloads.TryRemove(new KeyValuePair<string, Lazy<Task<bool>>>(dest, download)); }
-            return ok && File.Exists(dest) ? dest : null;
+            return await ElteVo.Program.ChatFiles.DownloadAsync(owner, fileId, dest, null, CancellationToken.None) && File.Exists(dest) ? dest : null;
         }
         catch
         {

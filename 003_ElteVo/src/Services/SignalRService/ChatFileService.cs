@@ -172,11 +172,29 @@ public sealed class ChatFileService
         }
     }
 
+    // Downloads running, by full destination path.
+    private readonly Dictionary<string, Task<bool>> _downloads = new(StringComparer.Ordinal);
+
     /// <summary>
     /// Downloads a stored file to <paramref name="destPath"/>. The bytes land in a ".part" file
-    /// first, so <paramref name="destPath"/> only ever holds a complete file.
+    /// first, so <paramref name="destPath"/> only ever holds a complete file. A second call for a
+    /// destination already downloading waits for that download (two would collide on the ".part"
+    /// file); the first caller's progress and cancellation apply.
     /// </summary>
-    public async Task<bool> DownloadAsync(string ownerId, string fileId, string destPath, Action<double>? progress = null, CancellationToken ct = default)
+    public Task<bool> DownloadAsync(string ownerId, string fileId, string destPath, Action<double>? progress = null, CancellationToken ct = default)
+    {
+        var key = Path.GetFullPath(destPath);
+        lock (_downloads)
+        {
+            if (_downloads.TryGetValue(key, out var running)) return running;
+            var task = DownloadOnceAsync(ownerId, fileId, destPath, progress, ct);
+            _downloads[key] = task;
+            task.ContinueWith(_ => { lock (_downloads) _downloads.Remove(key); }, TaskScheduler.Default);
+            return task;
+        }
+    }
+
+    private async Task<bool> DownloadOnceAsync(string ownerId, string fileId, string destPath, Action<double>? progress, CancellationToken ct)
     {
         var part = destPath + ".part";
         try
