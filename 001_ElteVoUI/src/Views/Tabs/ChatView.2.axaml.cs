@@ -88,12 +88,12 @@ public partial class ChatView : UserControl
         };
         flyout.FlyoutPresenterClasses.Add("chatmenu");
 
-        stack.Children.Add(BuildMenuRow(BuildReplyGlyph(), "Reply", () => { flyout.Hide(); _ = ReplyToMessageAsync(msg); }));
+        stack.Children.Add(BuildMenuRow(BuildReplyGlyph(), "Reply", () => { flyout.Hide(); SetReplyTarget(msg); }));
         stack.Children.Add(BuildMenuRow(BuildCopyGlyph(), "Copy text", () => { flyout.Hide(); CopyToClipboard(msg.Text); }));
         stack.Children.Add(BuildMenuRow(BuildHeartGlyph(), msg.Hearted ? "Remove heart" : "Add heart", () => { flyout.Hide(); _ = ToggleHeartAsync(msg); }));
         if (msg.Mine)
-            stack.Children.Add(BuildMenuRow(BuildTrashGlyph(DeleteRedBrush), "Delete", () => { flyout.Hide(); _ = DeleteMessageAsync(msg); }, DeleteRedBrush));
-        stack.Children.Add(BuildMenuRow(BuildPaletteGlyph(), "Chat appearance", () => { flyout.Hide(); _ = ShowThemePickerAsync(); }));
+            stack.Children.Add(BuildMenuRow(BuildTrashGlyph(DeleteRedBrush), "Delete", () => { flyout.Hide(); DeleteMessage(msg); }, DeleteRedBrush));
+        stack.Children.Add(BuildMenuRow(BuildPaletteGlyph(), "Chat appearance", () => { flyout.Hide(); ShowChatAppearanceMenu(); }));
 
         flyout.ShowAt(anchor, showAtPointer: true);
 

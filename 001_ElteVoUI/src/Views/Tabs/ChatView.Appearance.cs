@@ -178,12 +178,6 @@ public partial class ChatView : UserControl
         return dest;
     }
 
-    private Task ShowThemePickerAsync()
-    {
-        ShowChatAppearanceMenu();
-        return Task.CompletedTask;
-    }
-
     private void ShowChatAppearanceMenu()
     {
         if (_partnerName.Length == 0) return;

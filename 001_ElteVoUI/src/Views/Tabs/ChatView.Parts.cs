@@ -165,11 +165,7 @@ public partial class ChatView : UserControl
     {
         const double size = 22;
         Control face;
-        Bitmap? bmp = null;
-        if (!string.IsNullOrEmpty(pfp))
-        {
-            try { bmp = new Bitmap(new MemoryStream(Convert.FromBase64String(pfp))); } catch { bmp = null; }
-        }
+        Bitmap? bmp = string.IsNullOrEmpty(pfp) ? null : Avatars.DecodePfp(pfp);
         if (bmp != null)
         {
             face = new Ellipse { Width = size, Height = size, Fill = new ImageBrush(bmp) { Stretch = Stretch.UniformToFill } };
@@ -443,12 +439,6 @@ public partial class ChatView : UserControl
         outer.Children.Insert(at, BuildHeartReaction(msg, msg.Mine));
     }
 
-    private Task ReplyToMessageAsync(Msg msg)
-    {
-        SetReplyTarget(msg);
-        return Task.CompletedTask;
-    }
-
     private async void CopyToClipboard(string text)
     {
         try
@@ -457,12 +447,6 @@ public partial class ChatView : UserControl
             if (clipboard != null) await clipboard.SetTextAsync(text ?? "");
         }
         catch (Exception ex) { UiLog.Add("Chat copy failed: " + ex.Message); }
-    }
-
-    private Task DeleteMessageAsync(Msg msg)
-    {
-        DeleteMessage(msg);
-        return Task.CompletedTask;
     }
 
     // ── attachments from drops and paste ──────────────────────────────

@@ -379,7 +379,6 @@ namespace ElteVo.UI.Views.Tabs
                 var page = await SignalRService.Instance.GetChatHistoryAsync(partner, 100);
                 if (page == null || page.Count == 0) return;
 
-                bool firstChunk = true;
                 await ChatHistoryDecryptor.DecryptNewestFirstAsync(
                     partner,
                     Me,
@@ -409,7 +408,7 @@ namespace ElteVo.UI.Views.Tabs
                                     Text = it.Text,
                                     Mine = mine,
                                     SentAt = DateTimeOffset.FromUnixTimeMilliseconds(it.Msg.SentAtUnixMs).UtcDateTime,
-                                    Delivered = it.Msg.DeliveredAtUnixMs != null,
+                                    Delivered = it.Msg.Delivered,
                                     Hearted = it.Msg.Hearts?.Length > 0
                                 };
                                 // Chunks arrive newest first, each in order: the chunk goes in
@@ -422,10 +421,7 @@ namespace ElteVo.UI.Views.Tabs
                                 // Each chunk holds older messages than the one before, so it
                                 // lands above them: the panel is rebuilt from the buffer.
                                 RebuildMessagesPanel();
-                                // For example, a Tag of 20 plus 20 inserted gives 40.
-                                MessagesPanel.Tag = (MessagesPanel.Tag is int old ? old : 0) + inserted.Count;
                                 SmoothScroll.ScrollToEnd(MessagesScroll);
-                                firstChunk = false;
                             }
                         }, DispatcherPriority.Background);
                     },
@@ -496,8 +492,9 @@ namespace ElteVo.UI.Views.Tabs
                     // dock menu is collapsed, unless the peer is muted.
                     // A chat on a tab that is not mounted has no top level and is not on screen,
                     // although a detached control still reports IsEffectivelyVisible.
-                    bool chatOpen = ReferenceEquals(convo, _messages) && IsEffectivelyVisible && TopLevel.GetTopLevel(this) != null;
-                    var owner = TopLevel.GetTopLevel(this) as OverlayShellWindow;
+                    var top = TopLevel.GetTopLevel(this);
+                    bool chatOpen = ReferenceEquals(convo, _messages) && IsEffectivelyVisible && top != null;
+                    var owner = top as OverlayShellWindow;
                     bool collapsed = owner?.DockMenuCollapsed ?? false;
                     if ((!chatOpen || collapsed) && !ChatMute.IsMuted(peer))
                         NotifyIncomingDm(peer, incoming.Text);
