@@ -30,6 +30,19 @@ namespace ElteVo.UI.Controls
         };
 
         /// <summary>
+        /// A cosmetic's brush from its meta: "color" when present (null when it does not parse,
+        /// the gradient is then not tried), otherwise the preset named by "gradient".
+        /// </summary>
+        public static IBrush? MetaBrush(CosmeticItem item)
+        {
+            if (item.Meta.TryGetValue("color", out var color))
+            {
+                try { return new SolidColorBrush(Color.Parse(color)); } catch { return null; }
+            }
+            return item.Meta.TryGetValue("gradient", out var gradient) ? GradientByName(gradient) : null;
+        }
+
+        /// <summary>
         /// Formats with the invariant culture so decimals are written with a dot and the transform
         /// string parses under any locale.
         /// </summary>

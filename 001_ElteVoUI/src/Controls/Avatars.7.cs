@@ -428,17 +428,9 @@ public static partial class Avatars
             double.TryParse(tRaw, CultureInfo.InvariantCulture, out var t))
             thickness = t;
 
-        IBrush? brush = null;
         // "color" takes precedence. When "color" is present but does not parse, "gradient" is not
         // tried and no ring is drawn.
-        if (item.Meta.TryGetValue("color", out var c2))
-        {
-            try { brush = new SolidColorBrush(Color.Parse(c2)); } catch { }
-        }
-        else if (item.Meta.TryGetValue("gradient", out var g))
-        {
-            brush = GradientByName(g);
-        }
+        var brush = MetaBrush(item);
         if (brush == null) return;
 
         var overlay = new Ellipse

@@ -553,17 +553,9 @@ namespace ElteVo.UI.Controls
                         if (frame.Meta.TryGetValue("thickness", out string th) && double.TryParse(th, System.Globalization.CultureInfo.InvariantCulture, out double parsed))
                             thickness = parsed;
 
-                        IBrush ring = null;
                         // If "color" is present it is used even when it fails to parse. "gradient"
                         // is only consulted when there is no "color".
-                        if (frame.Meta.TryGetValue("color", out string col))
-                        {
-                            try { ring = new SolidColorBrush(Avalonia.Media.Color.Parse(col), 1.0); } catch { }
-                        }
-                        else if (frame.Meta.TryGetValue("gradient", out string grad))
-                        {
-                            ring = GradientByName(grad);
-                        }
+                        IBrush ring = MetaBrush(frame);
 
                         if (ring != null)
                         {
@@ -686,17 +678,7 @@ namespace ElteVo.UI.Controls
                 if (item == null) return fallback;
                 // "color" takes precedence over "gradient". A bad color falls back rather than
                 // trying the gradient.
-                if (item.Meta.TryGetValue("color", out string colHex))
-                {
-                    try { return new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(colHex)); }
-                    catch { return fallback; }
-                }
-                if (item.Meta.TryGetValue("gradient", out string gradName))
-                {
-                    var g = GradientByName(gradName);
-                    return g ?? fallback;
-                }
-                return fallback;
+                return MetaBrush(item) ?? fallback;
             }
             catch { return fallback; }
         }

@@ -156,9 +156,7 @@ public static partial class CosmeticsEditor
 
     private static Control FrameSwatch(CosmeticItem item)
     {
-        IBrush? ring = null;
-        if (item.Meta.TryGetValue("color", out var c)) { try { ring = new SolidColorBrush(Color.Parse(c)); } catch { } }
-        else if (item.Meta.TryGetValue("gradient", out var g)) ring = Avatars.GradientByName(g);
+        var ring = Avatars.MetaBrush(item);
         return new Avalonia.Controls.Shapes.Ellipse
         {
             Width = SwatchSize - 10,
@@ -219,9 +217,7 @@ public static partial class CosmeticsEditor
 
     private static Control NameChip(CosmeticItem item, bool picked, Action onPick)
     {
-        IBrush brush = Label;
-        if (item.Meta.TryGetValue("color", out var c)) { try { brush = new SolidColorBrush(Color.Parse(c)); } catch { } }
-        else if (item.Meta.TryGetValue("gradient", out var g)) brush = Avatars.GradientByName(g) ?? Label;
+        var brush = Avatars.MetaBrush(item) ?? Label;
         var chip = Pickable(item.Id, picked, onPick,
             new TextBlock { Text = item.DisplayName, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = brush });
         chip.Padding = new Thickness(10, 6);

@@ -181,15 +181,16 @@ namespace ElteVo.UI.Views.Tabs
             AddFriendStatus.IsVisible = true;
         }
 
-        private async Task RunActionAsync(Button button, Func<Task<bool>> action, string failure)
+        /// <summary>Runs a friends action with its button (if any) disabled; a failure re-enables it and shows <paramref name="failure"/>.</summary>
+        private async Task RunActionAsync(Button? button, Func<Task<bool>> action, string failure)
         {
-            button.IsEnabled = false;
+            if (button != null) button.IsEnabled = false;
             bool ok = false;
             try { ok = await action(); }
             catch (Exception ex) { UiLog.Add(failure + ": " + ex.Message); }
             if (!ok)
             {
-                button.IsEnabled = true;
+                if (button != null) button.IsEnabled = true;
                 NotificationManager.Error("Friends", failure + ".");
             }
         }
@@ -260,12 +261,7 @@ namespace ElteVo.UI.Views.Tabs
             void Section<T>(string title, List<T> items, Func<T, Control> build)
             {
                 if (items.Count == 0) return;
-                FriendsListItems.Children.Add(new TextBlock
-                {
-                    Text = $"{title} — {items.Count}",
-                    Classes = { "sectionHeader" },
-                    Margin = new Thickness(5, first ? 4 : 16, 0, 8),
-                });
+                FriendsListItems.Children.Add(OnlineView.BuildSectionHeader($"{title} — {items.Count}", first));
                 first = false;
                 foreach (var item in items) FriendsListItems.Children.Add(build(item));
             }
@@ -318,13 +314,8 @@ namespace ElteVo.UI.Views.Tabs
             var profile = new MenuItem { Header = "View profile" };
             profile.Click += (_, _) => ProfileCard.ShowUser(wrapper, f.Username, display, colorHex, false);
             var remove = new MenuItem { Header = "Remove friend", Classes = { "danger" } };
-            remove.Click += async (_, _) =>
-            {
-                bool ok = false;
-                try { ok = _fm != null && await _fm.RemoveFriendAsync(f.Username); }
-                catch (Exception ex) { UiLog.Add("Remove friend failed: " + ex.Message); }
-                if (!ok) NotificationManager.Error("Friends", $"Couldn't remove {display}.");
-            };
+            remove.Click += (_, _) => _ = RunActionAsync(null,
+                () => _fm?.RemoveFriendAsync(f.Username) ?? Task.FromResult(false), $"Couldn't remove {display}");
             menu.Items.Add(message);
             menu.Items.Add(profile);
             menu.Items.Add(new Separator());
@@ -456,8 +447,6 @@ namespace ElteVo.UI.Views.Tabs
                 Content = new TintedIcon { Icon = icon, Tint = IconGlyph, Width = 14, Height = 14 },
             };
             ToolTip.SetTip(btn, tip);
-            // The row's own click (open chat) must not fire through a button.
-            btn.AddHandler(PointerReleasedEvent, (_, e) => e.Handled = true, RoutingStrategies.Bubble, handledEventsToo: true);
             return btn;
         }
 

@@ -179,7 +179,7 @@ namespace ElteVo.UI.Views.Tabs
             _ => "FURTHER AWAY",
         };
 
-        private static Control BuildSectionHeader(string text, bool first) => new TextBlock
+        internal static Control BuildSectionHeader(string text, bool first) => new TextBlock
         {
             Text = text,
             Classes = { "sectionHeader" },
