@@ -5,11 +5,11 @@ using Avalonia.Platform.Storage;
 
 namespace ElteVo.UI.Controls;
 
-// The picture change goes through PfpCropEditor (crop, then ProfilePicture upload), which comes
-// into the build with CoreBootstrap.
+// The picture change goes through PfpCropEditor (crop, then ProfilePicture upload).
 public static partial class CosmeticsEditor
 {
-    static partial void ChangePicture(Control anchor)
+    /// <summary>Lets the user pick an image and opens the crop editor on it (uploads on save).</summary>
+    private static void ChangePicture(Control anchor)
     {
         var sp = TopLevel.GetTopLevel(anchor)?.StorageProvider;
         if (sp == null || PfpCropEditor.IsOpen) return;

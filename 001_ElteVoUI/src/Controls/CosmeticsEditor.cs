@@ -52,9 +52,6 @@ public static partial class CosmeticsEditor
         Fill(body, close);
     }
 
-    /// <summary>Lets the user pick an image and opens the crop editor on it (uploads on save).</summary>
-    static partial void ChangePicture(Control anchor);
-
     private static void Fill(StackPanel body, Action close)
     {
         body.Children.Clear();

@@ -43,13 +43,19 @@ namespace ElteVo.UI.Views.Tabs
         private static readonly IBrush ErrorBrush = new SolidColorBrush(Color.Parse("#FF7A7A"));
 
         private readonly FriendsManager? _fm;
+        private readonly ChatView _chat;
         private bool _renderQueued;
         private FriendsRealtimeBridge? _inviteBridge;
 
         public FriendsView()
         {
             InitializeComponent();
-            EnsureChat();
+            // One chat for every friend (it keeps each conversation's messages itself), made with
+            // the tab: it listens for messages (notifications while hidden) and session invites
+            // (the invite card's Join) from sign-in on.
+            _chat = new ChatView();
+            _chat.BackRequested += ShowList;
+            ChatHost.Content = _chat;
 
             AddFriendButton.Click += (_, _) => _ = SendRequestFromBoxAsync();
             AddFriendBox.KeyDown += (_, e) =>
@@ -82,14 +88,9 @@ namespace ElteVo.UI.Views.Tabs
                 CosmeticsManager.PeerCosmeticsUpdated -= OnPeerCosmeticsUpdated;
             };
 
-            WireInvitePrompt();
+            // The invite prompt follows the signed-in session's realtime bridge.
+            AttachInviteBridge(ElteVo.UI.Services.CoreBootstrap.RealtimeBridge);
         }
-
-        /// <summary>Hooks the invite prompt to the signed-in session's realtime bridge.</summary>
-        partial void WireInvitePrompt();
-
-        /// <summary>Shows (creating it once) the chat with <paramref name="username"/> in place of the list.</summary>
-        partial void OpenChatCore(string username, string colorHex, string statusText);
 
         /// <summary>
         /// Raises the accept/decline prompt for every collaboration invite the bridge reports,
@@ -144,8 +145,13 @@ namespace ElteVo.UI.Views.Tabs
         // Chat
         // ----------------------------------------------------------------------------------
 
+        /// <summary>Shows the chat with <paramref name="friend"/> in place of the list.</summary>
         private void OpenChat(FriendItem friend)
-            => OpenChatCore(friend.Username, ColorHex(friend.AvatarColor), StatusText(friend));
+        {
+            _chat.SetPartner(friend.Username, ColorHex(friend.AvatarColor), StatusText(friend));
+            ListPanel.IsVisible = false;
+            ChatHost.IsVisible = true;
+        }
 
         /// <summary>Back from the chat: the list again.</summary>
         private void ShowList()
