@@ -70,7 +70,7 @@ public sealed class VoiceManager
             if (_deafened == value) return;
             _deafened = value;
             // Undeafened while the mic still hears speech: shown speaking again at once.
-            RaiseLocalSpeaking(!value && _capture.IsSpeaking && _settings.MicEnabled && !_selfTest);
+            RefreshLocalSpeaking();
             try { DeafenedChanged?.Invoke(value); } catch { }
         }
     }
@@ -163,6 +163,9 @@ public sealed class VoiceManager
         try { SlotSpeakingChanged?.Invoke(SelfSlotIndex, speaking); } catch { }
         RaiseUserSpeaking(LocalUserId, speaking);
     }
+
+    /// <summary>Shows the local user speaking when the mic is on, hears speech, and is neither deafened nor in self-test.</summary>
+    private void RefreshLocalSpeaking() => RaiseLocalSpeaking(_capture.IsSpeaking && _settings.MicEnabled && !_deafened && !_selfTest);
     /// <summary>Local mic input level for VU meter (0..1 peak).</summary>
     public event Action<float>? LocalLevelChanged;
 
@@ -194,13 +197,15 @@ public sealed class VoiceManager
     {
         long now = Environment.TickCount64;
         foreach (var (id, rx) in _rxState)
-        {
-            if (now - Volatile.Read(ref rx.LastHeardMs) <= SpeakingHoldMs) continue;
-            if (!_speaking.TryGetValue(id, out var on) || !on) continue;
-            if (SlotForUserId(id) is int slot)
-                try { SlotSpeakingChanged?.Invoke(slot, false); } catch { }
-            RaiseUserSpeaking(id, false);
-        }
+            // Under the speaker's lock, so a packet arriving now cannot be undone by a stale "silent".
+            lock (rx)
+            {
+                if (now - rx.LastHeardMs <= SpeakingHoldMs) continue;
+                if (!_speaking.TryGetValue(id, out var on) || !on) continue;
+                if (SlotForUserId(id) is int slot)
+                    try { SlotSpeakingChanged?.Invoke(slot, false); } catch { }
+                RaiseUserSpeaking(id, false);
+            }
     }
 
     private volatile StreamViewer? _viewerTransport;
@@ -446,7 +451,7 @@ public sealed class VoiceManager
         _settings.Save();
         // A quick off/on can leave the capture running (the worker sees only the last toggle), so
         // turning the mic back on shows speech it already hears.
-        RaiseLocalSpeaking(enabled && _capture.IsSpeaking && !_deafened && !_selfTest);
+        RefreshLocalSpeaking();
         if (changed)
         {
             try { MicEnabledChanged?.Invoke(enabled); } catch { }
@@ -609,7 +614,7 @@ public sealed class VoiceManager
         // and the decoder state always move together; different viewers decode in parallel.
         lock (rx)
         {
-            Volatile.Write(ref rx.LastHeardMs, Environment.TickCount64);
+            rx.LastHeardMs = Environment.TickCount64;
             OnViewerVoiceReceivedLocked(speakerId, slot, rx, opus, frameMs, seq, prevOpus);
         }
     }
