@@ -508,18 +508,16 @@ public partial class ProjectsView : UserControl
 
     private void ShowRenamePrompt(FlpItem item)
     {
-        var box = new TextBox { Text = item.ProjectName, FontSize = 12 };
+        var box = new TextBox { Text = item.ProjectName, FontSize = 12, Margin = new Thickness(0, 12, 0, 0) };
         var error = PromptError();
-        var cancel = SettingsModal.ActionButton("Cancel", primary: false);
         var ok = SettingsModal.ActionButton("Rename", primary: true);
-        if (OpenPrompt("Rename project", box, error, cancel, ok) is not { } close) return;
+        if (OpenPrompt("Rename project", box, error, ok) is not { } close) return;
         void Commit()
         {
             try { RenameProject(item.FullPath, box.Text ?? ""); close(); }
             catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
         }
         ok.Click += (_, _) => Commit();
-        cancel.Click += (_, _) => close();
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Commit(); } };
         Dispatcher.UIThread.Post(() => { box.Focus(); box.SelectAll(); }, DispatcherPriority.Background);
     }
@@ -528,16 +526,14 @@ public partial class ProjectsView : UserControl
     {
         var text = SettingsModal.SubText($"{item.FileName} will be removed from disk.");
         var error = PromptError();
-        var cancel = SettingsModal.ActionButton("Cancel", primary: false);
         var ok = SettingsModal.ActionButton("Delete", primary: false);
         ok.Foreground = new SolidColorBrush(Color.FromRgb(0xFF, 0x7A, 0x7A));
-        if (OpenPrompt("Delete project?", text, error, cancel, ok) is not { } close) return;
+        if (OpenPrompt("Delete project?", text, error, ok) is not { } close) return;
         ok.Click += (_, _) =>
         {
             try { DeleteProject(item.FullPath); close(); }
             catch (Exception ex) { error.Text = ex.Message; error.IsVisible = true; }
         };
-        cancel.Click += (_, _) => close();
     }
 
     private static TextBlock PromptError() => new()
@@ -547,10 +543,11 @@ public partial class ProjectsView : UserControl
     };
 
     /// <summary>Opens the shell's modal with a title, body, error line and Cancel/OK row; returns its close action (null without a window).</summary>
-    private static Action? OpenPrompt(string title, Control body, TextBlock error, Button cancel, Button ok)
+    private static Action? OpenPrompt(string title, Control body, TextBlock error, Button ok)
     {
         if (SettingsModal.Open(340) is not { } modal) return null;
-        if (body is TextBox) body.Margin = new Thickness(0, 12, 0, 0);
+        var cancel = SettingsModal.ActionButton("Cancel", primary: false);
+        cancel.Click += (_, _) => modal.Close();
         modal.Body.Children.Add(SettingsModal.Heading(title));
         modal.Body.Children.Add(body);
         modal.Body.Children.Add(error);
