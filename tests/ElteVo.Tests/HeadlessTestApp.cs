@@ -37,3 +37,17 @@ internal static class UiWait
         Xunit.Assert.Fail("Timed out waiting for " + what);
     }
 }
+
+/// <summary>Input the headless tests raise on a control, as a user's click would.</summary>
+internal static class UiInput
+{
+    public static void Click(Avalonia.Controls.Button b) =>
+        b.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    /// <summary>A mouse button released over <paramref name="c"/>: the end of a click on a control that is not a button.</summary>
+    public static void Release(Avalonia.Controls.Control c, Avalonia.Controls.Window window, Avalonia.Input.MouseButton button = Avalonia.Input.MouseButton.Left) =>
+        c.RaiseEvent(new Avalonia.Input.PointerReleasedEventArgs(c, new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), Avalonia.Input.PointerType.Mouse, true), window,
+            new Point(1, 1), 0, new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.None,
+                button == Avalonia.Input.MouseButton.Right ? Avalonia.Input.PointerUpdateKind.RightButtonReleased : Avalonia.Input.PointerUpdateKind.LeftButtonReleased),
+            Avalonia.Input.KeyModifiers.None, button));
+}

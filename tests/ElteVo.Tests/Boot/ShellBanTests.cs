@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using ElteVo.Security;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views;
+using ElteVo.Tests.Projects;
 using Xunit;
 
 namespace ElteVo.Tests.Boot;
@@ -24,11 +25,7 @@ public class ShellBanTests
             {
                 auth.IsVisible = false; // as after a completed sign-in
                 ClientBanDetector.OnBanned("Spamming the lobby");
-                for (int i = 0; i < 100 && !(auth.IsVisible && error.Text == "Spamming the lobby"); i++)
-                {
-                    Dispatcher.UIThread.RunJobs();
-                    await Task.Delay(20);
-                }
+                await UiWait.Until(() => auth.IsVisible && error.Text == "Spamming the lobby", "the ban on the sign-in panel");
                 Assert.True(auth.IsVisible);
                 Assert.Equal("Spamming the lobby", error.Text);
             }

@@ -13,6 +13,7 @@ using ElteVo.UI.Views.Tabs;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Chat;
@@ -47,7 +48,7 @@ public class ChatViewTests
             await Until(() => Bubbles(view).Contains("hello bob"), "Alice's message in Bob's chat");
 
             view.FindControl<TextBox>("ComposerBox")!.Text = "hi alice";
-            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(view.FindControl<Button>("ChatSendButton")!);
             await Until(() => pair.FirstFromBob() != null, "Bob's reply at Alice");
             var reply = pair.FirstFromBob()!;
             Assert.Equal("hi alice", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
@@ -112,9 +113,7 @@ public class ChatViewTests
                     .First(t => t.Text == "Background colour");
                 var rowBorder = (Border)row.Parent!;
                 Assert.True(rowBorder.Opacity < 1);
-                rowBorder.RaiseEvent(new PointerReleasedEventArgs(rowBorder, new Pointer(1, PointerType.Mouse, true), window,
-                    new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
-                    KeyModifiers.None, MouseButton.Left));
+                Release(rowBorder, window);
                 Dispatcher.UIThread.RunJobs();
 
                 Assert.Contains("Pro feature", raised);
@@ -148,9 +147,7 @@ public class ChatViewTests
             await Until(() => (join = view.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Join")) != null, "the invite card");
 
             var button = (Border)join!.Parent!;
-            button.RaiseEvent(new PointerReleasedEventArgs(button, new Pointer(2, PointerType.Mouse, true), window,
-                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
-                KeyModifiers.None, MouseButton.Left));
+            Release(button, window);
             var a = await ChatPair.Within(accepted.Task);
             Assert.Equal(pair.Bob, a.GetProperty("acceptedByUsername").GetString());
             await Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Joined"), "the joined row");
@@ -234,7 +231,7 @@ public class ChatViewTests
                 ElteVo.UI.Controls.Avatars.BuildWithCosmetics(pair.Alice, "#3B82F6", null, pair.Alice, 24, false, Build);
             }
             Build();
-            for (int i = 0; i < 30; i++) await Task.Delay(50);
+            await Task.Delay(1500);
             Assert.InRange(builds, 1, 3);
             return true;
         }, CancellationToken.None));
@@ -262,9 +259,7 @@ public class ChatViewTests
             var outer = view.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<StackPanel>().Single(p => Equals(p.Tag, "msg:" + id));
             var row = outer.Children.OfType<Panel>().Single(c => Equals(c.Tag, "row"));
             var bubble = row.Children.OfType<Border>().Last();
-            bubble.RaiseEvent(new PointerReleasedEventArgs(bubble, new Pointer(3, PointerType.Mouse, true), window,
-                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonReleased),
-                KeyModifiers.None, MouseButton.Right));
+            Release(bubble, window, MouseButton.Right);
             Dispatcher.UIThread.RunJobs();
             item = window.GetVisualDescendants().OfType<TextBlock>()
                 .Concat(OverlayLayer.GetOverlayLayer(window)?.GetVisualDescendants().OfType<TextBlock>() ?? Enumerable.Empty<TextBlock>())
@@ -294,7 +289,7 @@ public class ChatViewTests
             // Reply: the composer sends the answer, and Bob's bubble carries the quote of Alice's line.
             await MenuAction(view, window, idea, "Reply");
             view.FindControl<TextBox>("ComposerBox")!.Text = "love it";
-            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(view.FindControl<Button>("ChatSendButton")!);
             await Until(() => pair.FirstFromBob() != null, "Bob's reply at Alice");
             var reply = pair.FirstFromBob()!;
             Assert.Equal("love it", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
@@ -363,7 +358,7 @@ public class ChatViewTests
             var (view, window) = OpenChat(pair.Alice);
             typeof(ChatView).GetMethod("AddPendingAttachment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                 .Invoke(view, new object[] { png });
-            view.FindControl<Button>("ChatSendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(view.FindControl<Button>("ChatSendButton")!);
 
             // Alice gets the link to the uploaded file, sealed for her.
             await Until(() => pair.FirstFromBob() != null, "the file link at Alice");
@@ -379,9 +374,7 @@ public class ChatViewTests
                 .Where(p => Equals(p.Tag, "msg:" + sent.MessageId))
                 .SelectMany(p => p.GetVisualDescendants().OfType<Image>())
                 .FirstOrDefault(i => i.Source != null)) != null, "the image tile");
-            shown!.RaiseEvent(new PointerReleasedEventArgs(shown, new Pointer(5, PointerType.Mouse, true), window,
-                new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
-                KeyModifiers.None, MouseButton.Left));
+            Release(shown!, window);
             var open = typeof(ElteVo.UI.Controls.Lightbox).GetField("_open", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
             await Until(() => open.GetValue(null) is Window { IsVisible: true }, "the lightbox");
             var box = (Window)open.GetValue(null)!;

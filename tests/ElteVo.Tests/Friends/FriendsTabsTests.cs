@@ -8,6 +8,7 @@ using ElteVo.UI;
 using ElteVo.Utils;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Friends.FriendsKit;
 using static ElteVo.Tests.Projects.UiWait;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
@@ -24,7 +25,6 @@ public class FriendsTabsTests
     private readonly SharedServer _shared;
     public FriendsTabsTests(SharedServer shared) => _shared = shared;
 
-    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Section headers and the rows of the given users, in list order (other rows left out).</summary>
     private static List<string> Lines(Panel list, params string[] names) =>

@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using ElteVo.UI.Views.Tabs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Friends.FriendsKit;
 using static ElteVo.Tests.Projects.UiWait;
 
@@ -65,9 +66,7 @@ public class ProfileCardTests
                 {
                     clicked = row;
                     var avatar = ((Canvas)row.Child!).Children[0];
-                    avatar.RaiseEvent(new PointerReleasedEventArgs(avatar, new Pointer(7, PointerType.Mouse, true), window,
-                        new Point(1, 1), 0, new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased),
-                        KeyModifiers.None, MouseButton.Left));
+                    Release(avatar, window);
                 }
                 return Card().Contains("808s all day");
             }, "the card filled from the server");

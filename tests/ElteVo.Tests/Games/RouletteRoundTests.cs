@@ -13,6 +13,7 @@ using ElteVo.Storage;
 using ElteVo.UI.Views.Tabs;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 
 namespace ElteVo.Tests.Games;
 
@@ -118,7 +119,6 @@ public class RouletteRoundTests
         }
     }
 
-    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static IEnumerable<T> All<T>(Control root) where T : class => root.GetLogicalDescendants().OfType<T>();
 

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using ElteVo.Tests.Session;
 using ElteVo.UI.Views.Tabs;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Linkups;
@@ -37,7 +38,7 @@ public class LinkupsViewTests
     {
         Button? b = null;
         await Until(() => (b = ButtonFor(view, label)) is { IsEnabled: true }, "the " + label + " button");
-        b!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(b!);
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Avalonia.Media;
 using ElteVo.Managers;
 using ElteVo.Services.SignalRService;
 using ElteVo.Services.Voice;
+using ElteVo.Tests.Friends;
 using ElteVo.Tests.Voice;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views.Tabs;
@@ -26,14 +27,13 @@ public class SessionViewTests
     private static HeadlessUnitTestSession Session =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SessionViewTests).Assembly);
 
-    private sealed record Room(HubConnection HostHub, string HostId, string HostName, string Code, FriendsManager Friends, FriendsRealtimeBridge Bridge)
+    private sealed record Room(HubConnection HostHub, string HostId, string HostName, string Code, FriendsKit.Client Guest)
         : IAsyncDisposable
     {
         public async ValueTask DisposeAsync()
         {
-            await Friends.LeaveSessionAsync();
-            Bridge.Dispose();
-            ElteVo.Program.FriendsManager = null;
+            await Guest.Friends.LeaveSessionAsync();
+            await Guest.DisposeAsync();
             await HostHub.DisposeAsync();
         }
     }
@@ -44,15 +44,11 @@ public class SessionViewTests
         var hostName = tag + "host" + Guid.NewGuid().ToString("N")[..6];
         var (hostHub, hostId) = await _f.OtherUserAsync(hostName);
         var code = await hostHub.InvokeAsync<string>("CreateSoloSession");
-        await _f.SignInAppAsync(tag + "guest" + Guid.NewGuid().ToString("N")[..6]);
-        var fm = new FriendsManager();
-        ElteVo.Program.FriendsManager = fm;
-        var bridge = new FriendsRealtimeBridge(fm);
-        bridge.Wire();
-        Assert.True(await fm.JoinSessionRoomAsync(code));
-        for (int i = 0; i < 200 && fm.SessionParticipants.Count < 2; i++) await Task.Delay(25);
-        Assert.Equal(2, fm.SessionParticipants.Count);
-        return new Room(hostHub, hostId, hostName, code, fm, bridge);
+        var guest = await FriendsKit.SignInClientAsync(_f.Server, tag + "guest" + Guid.NewGuid().ToString("N")[..6]);
+        Assert.True(await guest.Friends.JoinSessionRoomAsync(code));
+        await Until(() => guest.Friends.SessionParticipants.Count >= 2, "both members in the room");
+        Assert.Equal(2, guest.Friends.SessionParticipants.Count);
+        return new Room(hostHub, hostId, hostName, code, guest);
     }
 
     [Fact]
@@ -89,11 +85,7 @@ public class SessionViewTests
 
                 var enc = new OpusVoiceEncoder();
                 for (byte seq = 0; seq < 10; seq++)
-                {
-                    var pcm = new float[960];
-                    for (int i = 0; i < pcm.Length; i++) pcm[i] = 0.3f * MathF.Sin(2 * MathF.PI * 440 * (seq * 960 + i) / 48000f);
-                    link.Host.SendMessage(StreamMessages.BuildSpeakerVoice(room.HostId, enc.EncodeAlloc(pcm), 20, seq));
-                }
+                    link.Host.SendMessage(StreamMessages.BuildSpeakerVoice(room.HostId, enc.EncodeAlloc(VoiceTests.Sine(440, 960, seq * 960)), 20, seq));
                 await Until(() => view.Slot1Ring.GetBaseValue(Visual.OpacityProperty).GetValueOrDefault() == 1, "the host's speaking halo");
 
                 // Left click mutes and unmutes; right click deafens; a left click while deafened only undeafens.

@@ -11,6 +11,7 @@ using ElteVo.UI.Diagnostics;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views.Tabs;
 using Xunit;
+using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Projects.UiWait;
 
 namespace ElteVo.Tests.Settings;
@@ -62,7 +63,7 @@ public class SettingsViewTests
                 Assert.True(again.DeveloperModeToggle.IsChecked);
 
                 // Account card: free badge, tier and the uploaded file in the quota.
-                again.AccountTab.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Click(again.AccountTab);
                 await Until(() => again.CloudStorageFileCountLabel.Text == "1 file", "the quota with the upload");
                 Assert.Equal(name, again.UsernameLabel.Text);
                 Assert.Equal("Free user", again.SubscriptionLabel.Text);
@@ -108,7 +109,7 @@ public class SettingsViewTests
                 window.Show();
                 Assert.Equal("INSERT", view.RadialMenuBindButton.Content);
 
-                view.RadialMenuBindButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Click(view.RadialMenuBindButton);
                 Assert.Equal("Press a key…", view.RadialMenuBindButton.Content);
                 window.KeyPress(Key.LeftShift, RawInputModifiers.None, PhysicalKey.ShiftLeft, null);
                 Assert.Equal("LeftShift? (not bindable)", view.RadialMenuBindButton.Content);

@@ -7,7 +7,7 @@ namespace ElteVo.Tests.Voice;
 
 public class VoiceTests
 {
-    private static float[] Sine(double hz, int samples, int offset, float amp = 0.3f)
+    internal static float[] Sine(double hz, int samples, int offset, float amp = 0.3f)
     {
         var f = new float[samples];
         for (int i = 0; i < samples; i++) f[i] = amp * (float)Math.Sin(2 * Math.PI * hz * (offset + i) / 48000.0);
