@@ -19,7 +19,7 @@ public class ChatHistoryTests
 
         // Live: the first message reaches Bob and opens with his key (cached by id, as the view does).
         var one = await pair.AliceSends("one");
-        var live = await ChatPair.Within(ChatPair.Slot(pair.BobGot, one).Task);
+        var live = await ChatPair.Slot(pair.BobGot, one).Task.WaitAsync(TimeSpan.FromSeconds(10));
         var (plain, _) = await ChatCrypto.TryDecryptIncomingDetailed(alice, live.Body);
         Assert.Equal("one", plain);
         SentMessageCache.Remember(one, plain!);
@@ -29,12 +29,12 @@ public class ChatHistoryTests
         var three = Guid.NewGuid().ToString("N");
         SentMessageCache.Remember(three, "three");
         Assert.True(await svc.SendChatMessageAsync(alice, await ChatCrypto.EncryptForUserAsync(alice, "three"), three));
-        Assert.Equal(bob, (await ChatPair.Within(ChatPair.Slot(pair.BobGot, three).Task)).FromUsername);
-        var (aliceReads, _) = await pair.AliceStore.DecryptDetailedAsync(bob, (await ChatPair.Within(ChatPair.Slot(pair.AliceGot, three).Task)).Body);
+        Assert.Equal(bob, (await ChatPair.Slot(pair.BobGot, three).Task.WaitAsync(TimeSpan.FromSeconds(10))).FromUsername);
+        var (aliceReads, _) = await pair.AliceStore.DecryptDetailedAsync(bob, (await ChatPair.Slot(pair.AliceGot, three).Task.WaitAsync(TimeSpan.FromSeconds(10))).Body);
         Assert.Equal("three", aliceReads);
 
         // Alice answers on a new ratchet chain.
-        await ChatPair.Within(ChatPair.Slot(pair.BobGot, await pair.AliceSends("four")).Task);
+        await ChatPair.Slot(pair.BobGot, await pair.AliceSends("four")).Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         var page = await svc.GetChatHistoryAsync(alice, 100);
         Assert.Equal(4, page!.Count);

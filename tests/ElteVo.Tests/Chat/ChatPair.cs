@@ -86,12 +86,6 @@ internal sealed class ChatPair : IAsyncDisposable
         return id;
     }
 
-    public static async Task<T> Within<T>(Task<T> t)
-    {
-        Assert.Same(t, await Task.WhenAny(t, Task.Delay(TimeSpan.FromSeconds(10))));
-        return await t;
-    }
-
     public async ValueTask DisposeAsync()
     {
         var svc = SignalRService.Instance;

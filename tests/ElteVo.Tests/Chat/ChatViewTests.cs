@@ -53,7 +53,7 @@ public class ChatViewTests
             var reply = pair.FirstFromBob()!;
             Assert.Equal("hi alice", (await pair.AliceStore.DecryptDetailedAsync(pair.Bob, reply.Body)).plaintext);
             // The server pushes the reply back to Bob as well; the view drops that echo.
-            await ChatPair.Within(ChatPair.Slot(pair.BobGot, reply.MessageId).Task);
+            await ChatPair.Slot(pair.BobGot, reply.MessageId).Task.WaitAsync(TimeSpan.FromSeconds(10));
             await Task.Delay(200);
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(new[] { "hello bob", "hi alice" }, Bubbles(view));
@@ -70,7 +70,7 @@ public class ChatViewTests
                 Assert.Equal(new[] { "Message from " + pair.Alice + ": still there?" }, toasts);
                 ElteVo.UI.Services.ChatMute.Toggle(pair.Alice);
                 var muted = await pair.AliceSends("muted now");
-                await ChatPair.Within(ChatPair.Slot(pair.BobGot, muted).Task);
+                await ChatPair.Slot(pair.BobGot, muted).Task.WaitAsync(TimeSpan.FromSeconds(10));
                 await Task.Delay(200);
                 Dispatcher.UIThread.RunJobs();
                 Assert.Single(toasts);
@@ -148,7 +148,7 @@ public class ChatViewTests
 
             var button = (Border)join!.Parent!;
             Release(button, window);
-            var a = await ChatPair.Within(accepted.Task);
+            var a = await accepted.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(pair.Bob, a.GetProperty("acceptedByUsername").GetString());
             await Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Joined"), "the joined row");
             view.UnsubscribeHub();
@@ -300,14 +300,14 @@ public class ChatViewTests
 
             // Heart on Alice's message.
             await MenuAction(view, window, idea, "Add heart");
-            var r = await ChatPair.Within(reacted.Task);
+            var r = await reacted.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(idea, r.GetProperty("messageId").GetString());
             Assert.True(r.GetProperty("isAdd").GetBoolean());
             Assert.Equal(pair.Bob, r.GetProperty("fromUsername").GetString());
 
             // Delete Bob's own reply: gone on his screen and the delete reaches Alice.
             await MenuAction(view, window, reply.MessageId, "Delete");
-            Assert.Equal(reply.MessageId, (await ChatPair.Within(deleted.Task)).GetProperty("messageId").GetString());
+            Assert.Equal(reply.MessageId, (await deleted.Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("messageId").GetString());
             Assert.Equal(new[] { "first idea" }, Bubbles(view));
             view.UnsubscribeHub();
             window.Close();
@@ -333,7 +333,7 @@ public class ChatViewTests
             await Until(() => !dots.IsVisible, "the dots gone when Alice stops");
 
             view.FindControl<TextBox>("ComposerBox")!.Text = "h";
-            var t = await ChatPair.Within(typing.Task);
+            var t = await typing.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(pair.Bob, t.GetProperty("fromUsername").GetString());
             Assert.Equal(pair.Alice, t.GetProperty("toUsername").GetString());
             view.UnsubscribeHub();

@@ -33,12 +33,6 @@ internal static class GamesHub
         ElteVo.Program.CurrentUser = null;
         Environment.SetEnvironmentVariable("ELTEVO_SERVER_URL", null);
     }
-
-    public static async Task<T> Within<T>(Task<T> task, int ms = 5000)
-    {
-        if (await Task.WhenAny(task, Task.Delay(ms)) != task) throw new TimeoutException("no answer in " + ms + " ms");
-        return await task;
-    }
 }
 
 [Collection(GamesHubCollection.Name)]
@@ -69,7 +63,7 @@ public class GameLobbyTests
             Assert.True(created?.Success);
             var lobby = created!.Lobby!;
             Assert.Equal("alice", lobby.HostUsername);
-            var listed = (await GamesHub.Within(bobLists.Task))[0];
+            var listed = (await bobLists.Task.WaitAsync(TimeSpan.FromSeconds(5)))[0];
             Assert.Equal(lobby.Id, listed.GetProperty("id").GetString());
             Assert.Equal(4, listed.GetProperty("maxPlayers").GetInt32());
 
@@ -78,7 +72,7 @@ public class GameLobbyTests
 
             var join = await bob.InvokeAsync<JsonElement>("JoinGameLobby", lobby.Id);
             Assert.True(join.GetProperty("success").GetBoolean());
-            var state = await GamesHub.Within(twoMembers.Task);
+            var state = await twoMembers.Task.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "alice", "bob" }, state.Members.Select(m => m.Username));
 
             // Carol watches; a player cannot also spectate.
@@ -88,7 +82,7 @@ public class GameLobbyTests
             Assert.Equal("already_playing", (await svc.SpectateGameLobbyAsync(lobby.Id))?.Reason);
 
             Assert.True(await svc.StartGameLobbyAsync(lobby.Id));
-            var info = await GamesHub.Within(started.Task);
+            var info = await started.Task.WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "alice", "bob" }, info.Players);
             Assert.Equal(new[] { "carol" }, info.Spectators);
             Assert.Equal(new[] { "808", "Kick", "Snare" }, info.Sounds);

@@ -333,7 +333,7 @@ public class RouletteRoundTests
             Assert.Equal(1, vote.GetProperty("dir").GetInt32());
 
             // The host's results come back as progression for both players, Bob first.
-            var results = (await GamesHub.Within(progression.Task)).GetProperty("results").EnumerateArray().ToList();
+            var results = (await progression.Task.WaitAsync(TimeSpan.FromSeconds(5))).GetProperty("results").EnumerateArray().ToList();
             Assert.Equal(new[] { "bob", "alice" }, results.Select(r => r.GetProperty("username").GetString()));
             Assert.All(results, r => Assert.True(r.GetProperty("xpGained").GetInt32() > 0));
         }

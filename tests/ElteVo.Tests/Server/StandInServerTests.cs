@@ -45,24 +45,6 @@ public class StandInServerTests
     };
 
     /// <summary>Signs in, connects the hub and binds the connection like the client does.</summary>
-    private static async Task<(HubConnection Hub, string UserId, string Token)> SignInAsync(RunningServer srv, string username)
-    {
-        using var http = Http();
-        var verifier = "v-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
-        var code = await AuthorizeAsync(http, srv.Url, username, verifier);
-        var (status, body) = await TokenAsync(http, srv.Url, CodeGrant(code, verifier));
-        Assert.Equal(HttpStatusCode.OK, status);
-        var token = body.GetProperty("access_token").GetString();
-        var userId = body.GetProperty("user").GetProperty("id").GetString()!;
-        var hub = new HubConnectionBuilder()
-            .WithUrl(srv.Url + "/hub", o => o.AccessTokenProvider = () => Task.FromResult(token))
-            .Build();
-        await hub.StartAsync();
-        var auth = await hub.InvokeAsync<JsonElement>("AuthenticateUserSecure", userId, username, "");
-        Assert.True(auth.GetProperty("success").GetBoolean());
-        return (hub, userId, token!);
-    }
-
     [Fact]
     public async Task Sign_in_checks_pkce_and_rotates_refresh_tokens()
     {
@@ -93,7 +75,7 @@ public class StandInServerTests
     public async Task Licence_activation_is_always_refused()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, _, _) = await SignInAsync(srv, "bob");
+        var (hub, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
         await using var _h = hub;
 
         var r = await hub.InvokeAsync<JsonElement>("ActivateLicense", "AAAA-BBBB-CCCC-DDDD");
@@ -108,7 +90,7 @@ public class StandInServerTests
     public async Task Stream_capability_is_clamped_for_free_and_passes_through_for_pro()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, _, _) = await SignInAsync(srv, "carol");
+        var (hub, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "carol");
         await using var _h = hub;
         var sid = await hub.InvokeAsync<string>("CreateSoloSession");
 
@@ -129,8 +111,8 @@ public class StandInServerTests
     public async Task Stream_capability_is_refused_outside_the_session()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (host, _, _) = await SignInAsync(srv, "dave");
-        var (other, _, _) = await SignInAsync(srv, "erin");
+        var (host, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "dave");
+        var (other, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "erin");
         await using var _h = host;
         await using var _o = other;
         var sid = await host.InvokeAsync<string>("CreateSoloSession");
@@ -145,7 +127,7 @@ public class StandInServerTests
     public async Task Ban_pushes_to_the_client_and_refuses_authentication_with_the_reason()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (hub, userId, token) = await SignInAsync(srv, "frank");
+        var (hub, userId, token) = await StandInSignIn.RawHubAsync(srv.Url, "frank");
         await using var _h = hub;
         var banned = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         hub.On<string>("AccountBanned", reason => banned.TrySetResult(reason));
@@ -180,8 +162,8 @@ public class StandInServerTests
     public async Task Linkup_match_then_both_accepting_tells_both_and_opens_no_session()
     {
         await using var srv = await StandInServer.StartAsync();
-        var (a, aId, _) = await SignInAsync(srv, "gina");
-        var (b, _, _) = await SignInAsync(srv, "hugo");
+        var (a, aId, _) = await StandInSignIn.RawHubAsync(srv.Url, "gina");
+        var (b, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "hugo");
         await using var _a = a;
         await using var _b = b;
         var matched = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
