@@ -23,14 +23,14 @@ public class HeadlessTestApp : Application
         AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
-/// <summary>Waits for a state; on the UI thread it runs the queued jobs meanwhile.</summary>
+/// <summary>Waits on the UI thread for a view to reach a state, running its queued jobs meanwhile.</summary>
 internal static class UiWait
 {
     public static async Task Until(Func<bool> done, string what)
     {
         for (int i = 0; i < 200; i++)
         {
-            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             if (done()) return;
             await Task.Delay(50);
         }

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using ElteVo.Services.Cosmetics;
 using ElteVo.UI.Controls;
-using ElteVo.Tests.Projects;
 using Xunit;
 
 namespace ElteVo.Tests.Friends;
@@ -33,7 +32,7 @@ public class AvatarEffectsTests
             }
             // Wait (bounded) for the effect timers to tick; other headless tests share this thread.
             bool Ticked(string id) => grids[id].Children[0].RenderTransform is Avalonia.Media.Transformation.TransformOperations;
-            await UiWait.Until(() => Ticked("fx-pulse") && Ticked("fx-sweat"), "both effect timers");
+            for (var i = 0; i < 100 && !(Ticked("fx-pulse") && Ticked("fx-sweat")); i++) await Task.Delay(50);
             // Pulse runs its key frames with no easing; sweat adds them after AnimFor returns.
             // Either way a tick replaces the layer's transform with the sampled scale/translate.
             var pulseTransform = grids["fx-pulse"].Children[0].RenderTransform;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 using static ElteVo.Tests.Friends.FriendsKit;
-using static ElteVo.Tests.Projects.UiWait;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
 namespace ElteVo.Tests.Friends;
@@ -32,7 +31,7 @@ public class FriendsFlowTests
         Assert.True(await bobHub.InvokeAsync<bool>("AcceptFriendRequest", requestId));
 
         // The accept push reaches the manager through the bridge: friend online, request gone.
-        await Until(() => me.Friends.Friends.Any(f => f.Username == bob && f.IsOnline), "bob online in the list");
+        await Until(() => me.Friends.Friends.Any(f => f.Username == bob && f.IsOnline));
         Assert.Empty(me.Friends.GetOutgoingRequests());
     }
 
@@ -49,7 +48,7 @@ public class FriendsFlowTests
 
         // The friend goes invisible: FriendStatusChanged -> bridge -> manager.
         Assert.True(await bobHub.InvokeAsync<bool>("SetUserStatus", 1));
-        await Until(() => !bobItem().IsOnline, "bob offline");
+        await Until(() => !bobItem().IsOnline);
         Assert.Equal("Offline", bobItem().Status);
 
         // Do not disturb still counts as online for friends, and the status itself reaches them.
@@ -60,7 +59,7 @@ public class FriendsFlowTests
         };
         SignalRService.Instance.UserStatusChanged += onStatus;
         Assert.True(await bobHub.InvokeAsync<bool>("SetUserStatus", 2));
-        await Until(() => bobItem().IsOnline, "bob online again");
+        await Until(() => bobItem().IsOnline);
         Assert.Equal(2, await dnd.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         SignalRService.Instance.UserStatusChanged -= onStatus;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using ElteVo.Managers;
 using ElteVo.StandIn;
 using Microsoft.AspNetCore.SignalR.Client;
-using ElteVo.Tests.Projects;
 using Xunit;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
@@ -63,9 +62,23 @@ internal static class FriendsKit
     {
         var sent = await other.InvokeAsync<JsonElement>("SendFriendRequest", me.Username);
         var id = sent.GetProperty("requestId").GetString()!;
-        await UiWait.Until(() => me.Friends.FriendRequests.Any(r => r.Id == id), "the friend request");
+        await Until(() => me.Friends.FriendRequests.Any(r => r.Id == id));
         Assert.True(await me.Friends.AcceptFriendRequestAsync(id));
         await me.Friends.LoadFriendsDataAsync();
+    }
+
+    /// <summary>
+    /// Polls without running UI jobs: for waits off the UI thread, and in the friends views, where a
+    /// view left by an earlier test may still have jobs queued for a dispatcher thread that is gone.
+    /// </summary>
+    public static async Task Until(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("Condition not met in time.");
+            await Task.Delay(20);
+        }
     }
 
     public sealed class Client : IAsyncDisposable

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 using static ElteVo.Tests.Projects.UiInput;
 using static ElteVo.Tests.Friends.FriendsKit;
-using static ElteVo.Tests.Projects.UiWait;
 using SignalRService = ElteVo.Services.SignalRService.SignalRService;
 
 namespace ElteVo.Tests.Friends;
@@ -24,7 +23,6 @@ public class FriendsTabsTests
 
     private readonly SharedServer _shared;
     public FriendsTabsTests(SharedServer shared) => _shared = shared;
-
 
     /// <summary>Section headers and the rows of the given users, in list order (other rows left out).</summary>
     private static List<string> Lines(Panel list, params string[] names) =>
@@ -65,20 +63,20 @@ public class FriendsTabsTests
                 var requestId = sent.GetProperty("requestId").GetString()!;
                 Button? accept = null;
                 await Until(() => (accept = view.FriendsListItems.GetLogicalDescendants().OfType<Button>()
-                    .FirstOrDefault(b => (string?)b.Tag == "accept:" + requestId)) != null, "the Accept button");
+                    .FirstOrDefault(b => (string?)b.Tag == "accept:" + requestId)) != null);
                 Assert.Equal(new[] { "INCOMING REQUESTS — 1", bob }, Lines(view.FriendsListItems, bob));
 
                 Click(accept!);
                 var push = await accepted.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal(alice, push.GetProperty("friendUsername").GetString());
                 // The list reloads and bob moves under ONLINE; the request section is gone.
-                await Until(() => view.FriendsListItems.Children.OfType<Border>().Any(b => (string?)b.Tag == "friend:" + bob), "bob's friend row");
+                await Until(() => view.FriendsListItems.Children.OfType<Border>().Any(b => (string?)b.Tag == "friend:" + bob));
                 var result = Lines(view.FriendsListItems, bob);
 
                 // A collaboration invite from bob raises the accept/decline prompt; Accept joins him.
                 view.AttachInviteBridge(me.Bridge);
                 Assert.True(await bobHub.InvokeAsync<bool>("SendCollaborationInvite", alice, "Collaboration", "Join my session", 0, 0));
-                await Until(() => prompt != null, "the invite prompt");
+                await Until(() => prompt != null);
                 prompt!.RaiseButtonClicked("Accept");
                 var joined = await inviteAccepted.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal(alice, joined.GetProperty("acceptedByUsername").GetString());
@@ -118,16 +116,16 @@ public class FriendsTabsTests
             var view = new OnlineView();
             var window = new Window { Width = 480, Height = 720, Content = view };
             window.Show();
-            await Until(() => Lines(view.OnlineListItems, near, far).Count == 4, "both online rows");
+            await Until(() => Lines(view.OnlineListItems, near, far).Count == 4);
             Assert.Equal(new[] { "IN YOUR COUNTRY", near, "FURTHER AWAY", far }, Lines(view.OnlineListItems, near, far));
             Assert.True(view.HiddenNotice.IsVisible);
 
             // Back on the tab within the server's throttle window: the answer is "throttled" and the
             // list stays as it was instead of emptying.
             window.Content = new TextBlock { Text = "another tab" };
-            await Until(() => TopLevel.GetTopLevel(view) == null, "the tab detached");
+            await Until(() => TopLevel.GetTopLevel(view) == null);
             window.Content = view;
-            await Until(() => TopLevel.GetTopLevel(view) != null, "the tab attached");
+            await Until(() => TopLevel.GetTopLevel(view) != null);
             await Task.Delay(500);
             Assert.Equal(new[] { "IN YOUR COUNTRY", near, "FURTHER AWAY", far }, Lines(view.OnlineListItems, near, far));
             Assert.True((await SignalRService.Instance.GetOnlineUsersAsync(60)).Throttled);
@@ -140,7 +138,7 @@ public class FriendsTabsTests
             Click(add);
             var req = await farGot.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(mine, req.GetProperty("fromUsername").GetString());
-            await Until(() => farRow.GetLogicalDescendants().OfType<Button>().All(b => !b.IsEnabled && ToolTip.GetTip(b) as string == "Request sent"), "Request sent");
+            await Until(() => farRow.GetLogicalDescendants().OfType<Button>().All(b => !b.IsEnabled && ToolTip.GetTip(b) as string == "Request sent"));
             window.Close();
             return true; // a value makes Dispatch await the whole body (a void lambda would run as async void)
         }, CancellationToken.None);

@@ -119,7 +119,6 @@ public class RouletteRoundTests
         }
     }
 
-
     private static IEnumerable<T> All<T>(Control root) where T : class => root.GetLogicalDescendants().OfType<T>();
 
     private static Button? ButtonIn(Control root, string text) =>

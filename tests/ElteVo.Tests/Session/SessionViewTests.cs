@@ -46,7 +46,7 @@ public class SessionViewTests
         var code = await hostHub.InvokeAsync<string>("CreateSoloSession");
         var guest = await FriendsKit.SignInClientAsync(_f.Server, tag + "guest" + Guid.NewGuid().ToString("N")[..6]);
         Assert.True(await guest.Friends.JoinSessionRoomAsync(code));
-        await Until(() => guest.Friends.SessionParticipants.Count >= 2, "both members in the room");
+        await FriendsKit.Until(() => guest.Friends.SessionParticipants.Count >= 2);
         Assert.Equal(2, guest.Friends.SessionParticipants.Count);
         return new Room(hostHub, hostId, hostName, code, guest);
     }
