@@ -396,28 +396,8 @@ namespace ElteVo.UI.Views.Tabs
                 canvas.Children.Add(presence);
             }
 
-            var name = new TextBlock
-            {
-                Text = display,
-                Foreground = Avatars.ResolveNameBrush(username, UsernameBrush, ScheduleRender),
-                FontSize = 13,
-                Height = 18,
-                TextTrimming = TextTrimming.CharacterEllipsis,
-                MaxWidth = 200,
-            };
-            var badges = new StackPanel
-            {
-                Orientation = Avalonia.Layout.Orientation.Horizontal,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Margin = new Thickness(6, 0, 0, 0),
-            };
-            Avatars.LoadBadgesInto(badges, username, 14);
-            var nameLine = new StackPanel
-            {
-                Orientation = Avalonia.Layout.Orientation.Horizontal,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Children = { name, badges },
-            };
+            var nameLine = OnlineView.BuildNameLine(username, display,
+                Avatars.ResolveNameBrush(username, UsernameBrush, ScheduleRender), 200);
             Canvas.SetLeft(nameLine, 65);
             Canvas.SetTop(nameLine, 8);
             canvas.Children.Add(nameLine);

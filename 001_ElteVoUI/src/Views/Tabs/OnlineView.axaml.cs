@@ -179,6 +179,36 @@ namespace ElteVo.UI.Views.Tabs
             _ => "FURTHER AWAY",
         };
 
+        /// <summary>A row's name line: the name (trimmed to <paramref name="maxWidth"/>) with the user's badges beside it.</summary>
+        internal static StackPanel BuildNameLine(string username, string text, IBrush nameBrush, double maxWidth)
+        {
+            var name = new TextBlock
+            {
+                Text = text,
+                Foreground = nameBrush,
+                FontSize = 13,
+                Height = 18,
+                TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
+                MaxWidth = maxWidth,
+            };
+
+            // Badges belong beside the name.
+            var namePanel = new StackPanel
+            {
+                Orientation = Avalonia.Layout.Orientation.Horizontal,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Margin = new Thickness(6, 0, 0, 0),
+            };
+            Avatars.LoadBadgesInto(namePanel, username, 14);
+
+            return new StackPanel
+            {
+                Orientation = Avalonia.Layout.Orientation.Horizontal,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Children = { name, namePanel },
+            };
+        }
+
         internal static Control BuildSectionHeader(string text, bool first) => new TextBlock
         {
             Text = text,
@@ -276,31 +306,8 @@ namespace ElteVo.UI.Views.Tabs
             Canvas.SetTop(dot, 35);
             canvas.Children.Add(dot);
 
-            var name = new TextBlock
-            {
-                Text = entry.Username,
-                Foreground = Avatars.ResolveNameBrush(entry.Username, Brush(UsernameColor), ScheduleRefreshRender),
-                FontSize = 13,
-                Height = 18,
-                TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
-                MaxWidth = 175,
-            };
-
-            // Badges belong beside the name.
-            var namePanel = new StackPanel
-            {
-                Orientation = Avalonia.Layout.Orientation.Horizontal,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Margin = new Thickness(6, 0, 0, 0),
-            };
-            Avatars.LoadBadgesInto(namePanel, entry.Username, 14);
-
-            var nameLine = new StackPanel
-            {
-                Orientation = Avalonia.Layout.Orientation.Horizontal,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Children = { name, namePanel },
-            };
+            var nameLine = BuildNameLine(entry.Username, entry.Username,
+                Avatars.ResolveNameBrush(entry.Username, Brush(UsernameColor), ScheduleRefreshRender), 175);
             Canvas.SetLeft(nameLine, 65);
             Canvas.SetTop(nameLine, 8);
             canvas.Children.Add(nameLine);
