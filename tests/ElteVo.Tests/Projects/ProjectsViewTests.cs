@@ -39,7 +39,7 @@ public class ProjectsViewTests
             .ToList();
 
     [Fact]
-    public async Task Lists_projects_filters_by_search_and_expands_to_samples_with_size_or_missing()
+    public async Task Lists_projects_filters_by_search_and_expands_to_samples_with_size_or_missing_also_after_a_search()
     {
         var dir = FreshProjectsFolder();
         var kick = Path.Combine(dir, "kick.wav");
@@ -74,6 +74,12 @@ public class ProjectsViewTests
             var samplesHost = (StackPanel)project.Children[1];
             for (var i = 0; i < 200 && samplesHost.Children.Count == 0; i++) await Task.Delay(10);
 
+
+            // A search that still matches the expanded project shows it with its samples.
+            view.SearchBox.Text = "alpha";
+            Dispatcher.UIThread.RunJobs();
+            samplesHost = (StackPanel)((StackPanel)view.FlpListHost.Children.Single()).Children[1];
+            Assert.True(samplesHost.Height > 0);
             var rows = samplesHost.Children.Cast<Border>()
                 .Select(b => string.Join(" | ", ((Canvas)b.Child!).Children.OfType<TextBlock>().Select(t => t.Text)))
                 .ToList();

@@ -156,8 +156,9 @@ public partial class ProjectsView : UserControl
             filtered = _allItems.Where(i => i.ProjectName.Contains(q, StringComparison.OrdinalIgnoreCase));
         _visible.AddRange(filtered);
         FlpListHost.Children.Clear();
+        // Each item keeps its row, so a project expanded before a search keeps its loaded samples.
         foreach (var item in _visible)
-            FlpListHost.Children.Add(BuildProjectContainer(item));
+            FlpListHost.Children.Add(item.Row ??= BuildProjectContainer(item));
         UpdateEmptyState(null);
     }
 
@@ -696,6 +697,7 @@ public partial class ProjectsView : UserControl
         public List<SampleItem> Samples { get; } = new();
         public bool         IsExpanded  { get; set; }
         public bool         IsLoaded    { get; set; }
+        public Control?     Row         { get; set; }
 
         public FlpItem(string fullPath)
         {
