@@ -212,7 +212,7 @@ public static class RestRoutes
 
     private static string WatchPage(string token) => $$"""
 <!doctype html><html><head><meta charset="utf-8"><title>Watch</title>
-<style>body{margin:0;background:#000;color:#ccc;font-family:sans-serif}video{width:100vw;height:100vh;object-fit:contain}#s{position:fixed;top:8px;left:8px}</style></head>
+<style>body{margin:0;background:#000;color:#ccc;font-family:sans-serif}video,img{width:100vw;height:100vh;object-fit:contain}#s{position:fixed;top:8px;left:8px}</style></head>
 <body><div id="s">Connecting…</div><video id="v" autoplay playsinline controls muted></video>
 <script>
 (async () => {
@@ -229,6 +229,8 @@ public static class RestRoutes
       body: JSON.stringify({ name: 'Browser viewer', sdp: pc.localDescription.sdp }) });
     if (!res.ok) { s.textContent = 'The stream is not available.'; return; }
     const { answer } = await res.json();
+    // The host has no WebRTC stack here: its answer is the address of its frame stream.
+    if (/^https?:/.test(answer)) { const i = new Image(); i.src = answer; v.replaceWith(i); s.textContent = ''; pc.close(); return; }
     await pc.setRemoteDescription({ type: 'answer', sdp: answer });
   } catch (e) { s.textContent = 'Could not connect: ' + e; }
 })();

@@ -24,9 +24,10 @@ public sealed class PublicWatchStartResult
 /// Browser watch link of a host. A small HTTP server on this machine serves the watch page at
 /// /watch/{token} and the host's screen as a PNG motion stream (multipart/x-mixed-replace, up to
 /// 10 frames a second) at /watch/{token}/stream; each open stream is a watcher. The public link
-/// points at the backend's /watch/{token} page (ELTEVO_SERVER_URL). Browser WebRTC offers relayed
-/// by the backend are declined (no WebRTC stack in this build), and no port is mapped on the router,
-/// so the link is reachable on the local network only.
+/// points at the backend's /watch/{token} page (ELTEVO_SERVER_URL). There is no WebRTC stack in this
+/// build: a browser offer relayed by the backend is answered with this server's stream address, which
+/// the backend stand-in's page shows. No port is mapped on the router, so the link is reachable on the
+/// local network only.
 /// </summary>
 public sealed class PublicWatchServer : IDisposable
 {
@@ -103,12 +104,10 @@ public sealed class PublicWatchServer : IDisposable
         return Task.CompletedTask;
     }
 
-    /// <summary>Browser WebRTC offer relayed by the backend: declined ("") — there is no WebRTC stack here.</summary>
-    public Task<string> HandleOfferAsync(string viewerId, string viewerName, string sdpOffer)
-    {
-        AppLogger.Info("PublicWatch", $"Declined browser WebRTC offer from {viewerName} ({viewerId}): no WebRTC sender in this build; the LAN link serves the stream.");
-        return Task.FromResult("");
-    }
+    /// <summary>Browser WebRTC offer relayed by the backend: with no WebRTC stack here, the answer is
+    /// this server's stream address for the viewer's name (the backend stand-in's page plays it).</summary>
+    public Task<string> HandleOfferAsync(string viewerId, string viewerName, string sdpOffer) =>
+        Task.FromResult($"{LanLink}/stream?name={Uri.EscapeDataString(viewerName)}");
 
     /// <summary>Feeds the server from a host's screen capture (null detaches).</summary>
     internal void AttachSource(ScreenCaptureService? capture)

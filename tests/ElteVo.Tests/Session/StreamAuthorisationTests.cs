@@ -1,6 +1,12 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
 using ElteVo.Services;
 using ElteVo.Services.SignalRService;
+using ElteVo.UI.Services;
 using FendeNor.Engine.Models;
+using FendeNor.Engine.Network;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
@@ -87,5 +93,31 @@ public class StreamAuthorisationTests
         Assert.False(hostAuth.IsAuthorized(guestId));
         Assert.True(hostAuth.IsAuthorized(stayerId));
         Assert.False(stayerRevoked);
+    }
+
+    [Fact]
+    public async Task A_browser_offer_relayed_by_the_stand_in_is_answered_with_the_hosts_stream_and_the_viewer_is_listed()
+    {
+        await _f.SignInAppAsync("watchhost");
+        using var server = new PublicWatchServer();
+        Assert.True((await server.StartAsync(CancellationToken.None)).Ok);
+        Assert.True(await SignalRService.Instance.RegisterWatchLinkAsync(server.Token));
+        // The coordinator's own offer handler with this server as its running link
+        // (StartPublicWatchAsync itself needs a capturing host).
+        var current = typeof(StreamingCoordinator).GetField("_publicWatch", BindingFlags.Static | BindingFlags.NonPublic)!;
+        current.SetValue(null, server);
+        try
+        {
+            typeof(StreamingCoordinator).GetMethod("EnsureWatchSignalingHooked", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null);
+            using var http = new HttpClient();
+            var offer = await http.PostAsJsonAsync($"{_f.Server.Url}/api/watch/{server.Token}/offer", new { name = "Browser viewer", sdp = "v=0" });
+            Assert.Equal(HttpStatusCode.OK, offer.StatusCode);
+            var answer = JsonDocument.Parse(await offer.Content.ReadAsStringAsync()).RootElement.GetProperty("answer").GetString()!;
+
+            using var stream = await http.GetAsync(answer, HttpCompletionOption.ResponseHeadersRead);
+            Assert.Equal("multipart/x-mixed-replace", stream.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(new[] { "Browser viewer" }, server.WatcherNames);
+        }
+        finally { current.SetValue(null, null); }
     }
 }
