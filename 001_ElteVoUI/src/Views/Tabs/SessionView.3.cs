@@ -124,8 +124,8 @@ public partial class SessionView
         if (_levelHandler == null)
         {
             // The handler reads _levelMeter at call time, so it always drives the meter from the
-            // most recent build.
-            _levelHandler = level => ApplyMeterLevel(level);
+            // most recent build. The level comes from the capture thread, so it is posted to the UI thread.
+            _levelHandler = level => Dispatcher.UIThread.Post(() => ApplyMeterLevel(level));
             voice.LocalLevelChanged += _levelHandler;
         }
     }
