@@ -287,6 +287,8 @@ namespace ElteVo.UI.Views.Tabs
             VoiceEnabledToggle.IsChecked = vm.Settings.MicEnabled;
             VoiceEnabledToggle.IsCheckedChanged += (_, __) =>
                 vm.SetMicEnabled(VoiceEnabledToggle.IsChecked == true);
+            // The Session tab's mic button turns the same mic on and off; the toggle follows it.
+            vm.MicEnabledChanged += on => Dispatcher.UIThread.Post(() => VoiceEnabledToggle.IsChecked = on);
             VoicePushToTalkToggle.IsChecked = vm.Settings.PushToTalk;
             VoicePushToTalkToggle.IsCheckedChanged += (_, __) =>
                 vm.SetPushToTalk(VoicePushToTalkToggle.IsChecked == true);
