@@ -41,6 +41,7 @@ public partial class App : Application
             CoreBootstrap.EnsureHardwareId();
             NotificationHost.Install();
             SmoothScroll.Hook();
+            HostRadialMenuController.HookPushToTalk();
             ClientBanDetector.Start();
             if (OperatingSystem.IsWindows())
             {

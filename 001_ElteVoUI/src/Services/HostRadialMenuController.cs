@@ -88,6 +88,25 @@ internal static partial class HostRadialMenuController
         return (false, 0x2D);
     }
 
+    /// <summary>
+    /// Push-to-talk ("You transmit only while your key is held"): the saved binding held down in any
+    /// of the program's windows opens the mic. Called once at startup.
+    /// </summary>
+    internal static void HookPushToTalk()
+    {
+        InputElement.KeyDownEvent.AddClassHandler<TopLevel>((_, e) => PushToTalk((false, ViewerWindow.KeyToVk(e.Key) ?? -1), true), RoutingStrategies.Tunnel, true);
+        InputElement.KeyUpEvent.AddClassHandler<TopLevel>((_, e) => PushToTalk((false, ViewerWindow.KeyToVk(e.Key) ?? -1), false), RoutingStrategies.Tunnel, true);
+        InputElement.PointerPressedEvent.AddClassHandler<TopLevel>((t, e) => PushToTalk((true, e.GetCurrentPoint(t).Properties.PointerUpdateKind switch
+            { PointerUpdateKind.XButton1Pressed => 1, PointerUpdateKind.XButton2Pressed => 2, _ => 0 }), true), RoutingStrategies.Tunnel, true);
+        InputElement.PointerReleasedEvent.AddClassHandler<TopLevel>((_, e) => PushToTalk((true, e.InitialPressMouseButton switch
+            { MouseButton.XButton1 => 1, MouseButton.XButton2 => 2, _ => 0 }), false), RoutingStrategies.Tunnel, true);
+    }
+
+    private static void PushToTalk((bool Mouse, int Code) input, bool held)
+    {
+        if (input == ReadBinding()) ElteVo.Services.Voice.VoiceManager.Instance.Capture.SetPushToTalkHeld(held);
+    }
+
     private static void OnAnyKeyDown(TopLevel top, KeyEventArgs e)
     {
         if (_host is null || e.Handled) return;
