@@ -445,10 +445,10 @@ namespace ElteVo.UI.Views.Tabs
                 // The host's current stream size goes with the invite so the partner's session can
                 // match it.
                 var (w, h) = ElteVo.UI.Services.StreamingCoordinator.GetHostStreamSize();
-                await s.SendCollaborationInviteAsync(_partnerName, "Collaboration", null, w, h);
-                // The invite card is posted only after the send completes; if the send throws, no
-                // card appears and only the log entry is written.
-                PostInviteCardToChat(_partnerName);
+                // The invite card is posted only when the invite was sent; a failed send has already
+                // shown its notice, and a throwing send only writes the log entry.
+                if (await s.SendCollaborationInviteAsync(_partnerName, "Collaboration", null, w, h))
+                    PostInviteCardToChat(_partnerName);
             }
             catch (System.Exception ex)
             {
