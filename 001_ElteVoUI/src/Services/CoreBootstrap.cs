@@ -163,7 +163,7 @@ internal static class CoreBootstrap
         try { CosmeticsManager.ResetAll(); } catch { }
         // Drop the cached session key so a stale key never survives across accounts.
         try { ChatCrypto.ResetSessionCache(); } catch { }
-        // Drop the in-memory echo cache so the next account doesn't see ghost entries.
+        // Drop the message cache and its file so the next account doesn't see ghost entries.
         try { SentMessageCache.Clear(); } catch { }
         try { ElteVo.UI.Controls.Avatars.Reset(); } catch { }
         // Subscriber exceptions are swallowed so a faulty handler cannot make logout throw.
@@ -200,6 +200,9 @@ internal static class CoreBootstrap
             Email = result.Email,
             Token = result.AccessToken,
         };
+
+        // The user's saved message texts, before any chat push can arrive.
+        SentMessageCache.Load(result.Username);
 
         try { CoreGuard.Activate(HostAuthorization.Sign); }
         catch (Exception ex) { AppLogger.Trace("[Bootstrap] Host authorization failed: " + ex.Message); }

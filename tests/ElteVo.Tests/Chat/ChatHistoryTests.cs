@@ -51,6 +51,33 @@ public class ChatHistoryTests
     }
 
     [Fact]
+    public async Task After_a_restart_history_reads_received_and_own_messages_from_the_saved_cache()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        string alice = pair.Alice, bob = pair.Bob;
+        SentMessageCache.Load(bob);   // as CoreBootstrap does at sign-in
+        await ChatPair.Slot(pair.BobGot, await pair.AliceSends("hi bob")).Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var mine = Guid.NewGuid().ToString("N");
+        SentMessageCache.Remember(mine, "hi alice");
+        Assert.True(await SignalRService.Instance.SendChatMessageAsync(alice, await ChatCrypto.EncryptForUserAsync(alice, "hi alice"), mine));
+
+        async Task<List<string>> History()
+        {
+            var texts = new List<string>();
+            await ChatHistoryDecryptor.DecryptNewestFirstAsync(alice, bob, (await SignalRService.Instance.GetChatHistoryAsync(alice, 100))!,
+                items => { texts.AddRange(items.Select(i => i.Text)); return Task.CompletedTask; }, 100);
+            return texts;
+        }
+        Assert.Equal(new[] { "hi bob", "hi alice" }, await History());
+
+        // A restart: ratchet sessions and the cache are read again from disk; the key of "hi bob" is spent.
+        RatchetSessionManager.ResetCache();
+        SentMessageCache.Load(bob);
+        Assert.Equal(new[] { "hi bob", "hi alice" }, await History());
+        SentMessageCache.Clear();
+    }
+
+    [Fact]
     public async Task History_hands_the_newest_chunk_first_each_in_chronological_order_and_markers_pass_in_the_clear()
     {
         var page = new[] { "a", "b", "flgif|https://x/y.gif", "d", "e" }

@@ -212,7 +212,7 @@ internal sealed class RatchetSessionStore
     private string PathFor(string key) => Path.Combine(_folder, HashName(key) + ".bin");
 
     // File-system-safe stand-in for a (normalized) username.
-    private static string HashName(string name) =>
+    internal static string HashName(string name) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name)), 0, 16).ToLowerInvariant();
 
     private SavedSession? Load(string key)
