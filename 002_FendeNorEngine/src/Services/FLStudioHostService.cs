@@ -30,7 +30,7 @@ public sealed class FLStudioHostService : IDisposable
     private bool _started;
     private bool _disposed;
 
-    private bool _audioEnabled = true, _audioCompression = true, _aiBlur;
+    private bool _audioEnabled = true, _audioCompression = true;
     private int _audioBitrateKbps = 128;
     private StreamingTier _audioTier;
     private bool _remoteMidiEnabled;
@@ -261,7 +261,7 @@ public sealed class FLStudioHostService : IDisposable
     public void SetAudioEnabled(bool enabled) { _audioEnabled = enabled; ApplyAudioDiagnostics(); }
     public void SetAudioCompression(bool enabled) { _audioCompression = enabled; ApplyAudioDiagnostics(); }
     public void SetAudioBitrate(int kbps) { _audioBitrateKbps = Math.Clamp(kbps, 96, 510); ApplyAudioDiagnostics(); }
-    public void SetAIBlurEnabled(bool enabled) => _aiBlur = enabled;
+    public void SetAIBlurEnabled(bool enabled) => _capture.PrivacyGuard = enabled;
 
     /// <summary>
     /// Publishes the audio codec the settings ask for (Basic always compresses, at 128 kbps). Host

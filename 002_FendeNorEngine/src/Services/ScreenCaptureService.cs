@@ -2,7 +2,10 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using FendeNor.Engine.Diagnostics;
 using FendeNor.Engine.Encoding;
+using FendeNor.Engine.Input;
+using FendeNor.Engine.Input.WindowRouting;
 using FendeNor.Engine.Interop;
+using FendeNor.Engine.Models;
 
 namespace FendeNor.Engine.Services;
 
@@ -18,6 +21,7 @@ public sealed class ScreenCaptureUnavailableException : InvalidOperationExceptio
 /// Linux: grabs the X display (the DISPLAY variable) with XGetImage from libX11. Other systems
 /// have no capture backend in this engine and the constructor throws
 /// <see cref="ScreenCaptureUnavailableException"/>, as it does when no X display can be opened.
+/// While <see cref="PrivacyGuard"/> is on, every window that is not the DAW's is covered in the frame.
 /// </summary>
 public sealed class ScreenCaptureService : IDisposable
 {
@@ -28,6 +32,7 @@ public sealed class ScreenCaptureService : IDisposable
     private readonly object _gate = new();
     private IntPtr _display;
     private ulong _root;
+    private X11Desktop? _desktop;
     private (int X, int Y, int W, int H) _region;
     private Thread? _thread;
     private CancellationTokenSource? _cts;
@@ -36,7 +41,7 @@ public sealed class ScreenCaptureService : IDisposable
     /// <summary>Raised on the capture thread for every frame; the frame is released after the handlers return.</summary>
     public event Action<CapturedFrame>? FrameCaptured;
 
-    /// <summary>Stores the privacy cover-art bitmaps (coverage bytes, width, height) drawn over masked regions.</summary>
+    /// <summary>Stores the privacy cover-art bitmaps (coverage bytes, width, height) drawn over guarded windows.</summary>
     public static void SetPrivacyCoverArt(List<(byte[] Coverage, int Width, int Height)> art)
     {
         lock (CoverArtGate) _privacyCoverArt = art ?? new();
@@ -73,6 +78,7 @@ public sealed class ScreenCaptureService : IDisposable
         int screen = monitorIndex >= 0 && monitorIndex < screens ? monitorIndex : X11.XDefaultScreen(_display);
         _root = X11.XRootWindow(_display, screen);
         _region = (0, 0, X11.XDisplayWidth(_display, screen), X11.XDisplayHeight(_display, screen));
+        _desktop = X11Desktop.TryOpen(out _);
         AppLogger.Info("ScreenCapture",
             $"X11 capture: screen {screen} {_region.W}x{_region.H} → {_outWidth}x{_outHeight}@{_fps}fps.");
     }
@@ -89,6 +95,9 @@ public sealed class ScreenCaptureService : IDisposable
     public int OutputWidth { get { lock (_gate) return _outWidth; } }
     public int OutputHeight { get { lock (_gate) return _outHeight; } }
     public int Fps { get { lock (_gate) return _fps; } }
+
+    /// <summary>The privacy guard: covers the windows that are not the DAW's (title without the DAW profile's) with the cover art.</summary>
+    public bool PrivacyGuard { get; set; }
 
     /// <summary>Time the latest grab took, in ms (-1 before the first frame).</summary>
     public int LastGrabMs { get; private set; } = -1;
@@ -205,11 +214,47 @@ public sealed class ScreenCaptureService : IDisposable
                     bgra[o + 3] = 255;
                 }
             }
+            if (PrivacyGuard && _desktop != null)
+                DrawPrivacyCover(bgra, outW, outH, (rx, ry, rw, rh), _desktop.ListWindows(""),
+                    (DawTargetSettings.ActiveProfile ?? DawProfiles.FlStudio).TitleContains);
             return new CapturedFrame(outW, outH, stride, bgra, bgra.Length, Stopwatch.GetTimestamp());
         }
         finally
         {
             X11.XDestroyImage(img);
+        }
+    }
+
+    /// <summary>
+    /// Paints the windows (bottom of the stack first) in the frame: a window whose title lacks
+    /// <paramref name="dawTitle"/> gets the cover background with the largest cover art that fits centred
+    /// on it (plain grey without art); a DAW window gets its captured pixels back, so only what is on top shows.
+    /// </summary>
+    internal static void DrawPrivacyCover(byte[] bgra, int outW, int outH, (int X, int Y, int W, int H) region,
+        IReadOnlyList<DawWindow> windows, string dawTitle)
+    {
+        var clean = (byte[])bgra.Clone();
+        var art = PrivacyCoverArt;
+        byte bg = art.Count > 0 ? art[0].Coverage[0] : (byte)0x80;
+        // First frame pixel whose sample (as Grab takes it) lies at or after screen offset v.
+        static int At(long v, int from, int to) => (int)Math.Clamp((v * to + from - 1) / from, 0, to);
+        foreach (var w in windows)
+        {
+            int x0 = At(w.Left - region.X, region.W, outW), x1 = At(w.Left + w.Width - region.X, region.W, outW);
+            int y0 = At(w.Top - region.Y, region.H, outH), y1 = At(w.Top + w.Height - region.Y, region.H, outH);
+            bool guarded = w.Title.IndexOf(dawTitle, StringComparison.OrdinalIgnoreCase) < 0;
+            var (cover, cw, ch) = art.FirstOrDefault(a => a.Width <= x1 - x0 && a.Height <= y1 - y0);
+            int cx = (x0 + x1 - cw) / 2, cy = (y0 + y1 - ch) / 2;
+            for (int y = y0; y < y1; y++)
+            {
+                int o = (y * outW + x0) * 4;
+                if (!guarded) { Array.Copy(clean, o, bgra, o, (x1 - x0) * 4); continue; }
+                for (int x = x0; x < x1; x++, o += 4)
+                {
+                    bool onArt = cover != null && x >= cx && x < cx + cw && y >= cy && y < cy + ch;
+                    bgra[o] = bgra[o + 1] = bgra[o + 2] = onArt ? cover![(y - cy) * cw + x - cx] : bg;
+                }
+            }
         }
     }
 
@@ -231,6 +276,7 @@ public sealed class ScreenCaptureService : IDisposable
             try { X11.XCloseDisplay(_display); } catch { }
             _display = IntPtr.Zero;
         }
+        _desktop?.Dispose();
         FrameCaptured = null;
     }
 

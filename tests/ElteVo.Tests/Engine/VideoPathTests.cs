@@ -1,4 +1,7 @@
+using ElteVo.UI.Services;
 using FendeNor.Engine.Encoding;
+using FendeNor.Engine.Input.WindowRouting;
+using FendeNor.Engine.Services;
 using Xunit;
 
 namespace ElteVo.Tests.Engine;
@@ -47,5 +50,25 @@ public class VideoPathTests
         Assert.Contains("IsAvailable=false", result.ErrorMessage);
         Assert.False(EncoderSettings.IsHardwareEncodeSupported());
         Assert.Equal(new[] { VideoCodec.H264 }, EncoderSettings.ResolveDecodableCodecs());
+    }
+
+    [Fact]
+    public void Privacy_guard_draws_the_cover_over_a_window_that_is_not_the_DAWs()
+    {
+        PrivacyCoverArt.EnsureRegistered();
+        var bgra = Enumerable.Repeat((byte)200, 1000 * 500 * 4).ToArray();   // a 2000x1000 screen in a 1000x500 frame
+        var windows = new List<DawWindow>
+        {
+            new() { Title = "Messages - private", Left = 0, Top = 0, Width = 1600, Height = 800 },
+            new() { Title = "FL Studio 21", Left = 1000, Top = 0, Width = 1000, Height = 1000 },   // above it
+        };
+        ScreenCaptureService.DrawPrivacyCover(bgra, 1000, 500, (0, 0, 2000, 1000), windows, "FL Studio");
+
+        var (cover, cw, ch) = ScreenCaptureService.PrivacyCoverArt[0];   // the wide banner fits 800x400, centred at 20,112
+        byte Px(int x, int y) => bgra[(y * 1000 + x) * 4 + 1];
+        Assert.Equal(cover[0], Px(5, 5));
+        Assert.True(Enumerable.Range(20, 480).All(x => Enumerable.Range(112, ch).All(y => Px(x, y) == cover[(y - 112) * cw + x - 20])));
+        Assert.Equal(200, Px(600, 200));   // the DAW window on top stays clear
+        Assert.Equal(200, Px(5, 450));     // no window there
     }
 }
