@@ -370,7 +370,7 @@ namespace ElteVo.UI.Views
                 IndicatorRadius,
                 -90.0 - HoverIndicatorSweep / 2,
                 -90.0 + HoverIndicatorSweep / 2);
-            HoverIndicator.RenderTransformOrigin = RelativePoint.TopLeft;
+            HoverIndicator.RenderTransformOrigin = new RelativePoint(MenuCenter, RelativeUnit.Absolute);
             HoverIndicator.RenderTransform = _indicatorRotate;
 
             for (int i = 0; i < _segments.Count; i++)
