@@ -479,10 +479,10 @@ namespace ElteVo.UI.Services
                         : PublicWatchFail("Could not publish the link. Check your connection and try again.");
                 }
 
-                server.WatchersChanged += names =>
+                server.WatchersChanged += _ =>
                     Dispatcher.UIThread.Post(() =>
                     {
-                        try { PublicWatchWatchersChanged?.Invoke(names); } catch { }
+                        try { PublicWatchWatchersChanged?.Invoke(server.WatcherNames); } catch { }
                     });
 
                 // The field is set only after the link is registered, so offer and reconnect
