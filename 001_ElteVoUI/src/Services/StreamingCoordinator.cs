@@ -888,8 +888,8 @@ namespace ElteVo.UI.Services
         }
 
         /// <summary>
-        /// Push every host-side input setting (block input, mouse priority, cooldown trigger,
-        /// touch mode, multi-cursor, window routing, audio file drop, blur) from OverlaySettings
+        /// Push every host-side input setting (block input, mouse priority, cooldown trigger and
+        /// durations, touch mode, multi-cursor, window routing, audio file drop, blur) from OverlaySettings
         /// onto the running service.
         /// </summary>
         private static void PushHostInputSettingsToHost(FLStudioHostService? host)
@@ -918,6 +918,7 @@ namespace ElteVo.UI.Services
                         OverlaySettings.GetInt("HostCooldownTrigger", 0), 0, 2));
             }
             catch { }
+            try { host.InputService?.SetHostCooldown(OverlaySettings.GetInt("ViewerCooldownHoldMs", 700), OverlaySettings.GetInt("ViewerCooldownCountdownMs", 1500)); } catch { }
             try { host.InputService?.SetTouchModeEnabled(OverlaySettings.GetBool("TouchV2Enabled", false)); } catch { }
             try
             {

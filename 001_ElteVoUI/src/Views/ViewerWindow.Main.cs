@@ -552,12 +552,13 @@ namespace ElteVo.UI.Views
         private void OnHostDawOpenChanged(bool open)
             => Dispatcher.UIThread.Post(() => { if (_dawUnavailableOverlay != null) _dawUnavailableOverlay.IsVisible = !open; });
 
-        private void OnHostCooldown(int ms)
+        /// <summary>The bar stays full for the hold, then runs down over the countdown.</summary>
+        private void OnHostCooldown(int holdMs, int countdownMs)
         {
             Dispatcher.UIThread.Post(() =>
             {
-                _cooldownTotalMs = Math.Max(1, ms);
-                _cooldownUntilTicks = Environment.TickCount64 + ms;
+                _cooldownTotalMs = Math.Max(1, countdownMs);
+                _cooldownUntilTicks = Environment.TickCount64 + holdMs + countdownMs;
                 foreach (var c in new Control?[] { _cooldownBar, _noInputPip })
                 {
                     if (c == null) continue;
@@ -604,7 +605,7 @@ namespace ElteVo.UI.Views
                         c.RenderTransform = Avalonia.Media.Transformation.TransformOperations.Parse("scale(0.5)");
                     }
                 }
-                else _cooldownProgress.Width = 40.0 * left / _cooldownTotalMs;
+                else _cooldownProgress.Width = 40.0 * Math.Min(left, _cooldownTotalMs) / _cooldownTotalMs;
             }
 
             long now = DateTime.UtcNow.Ticks;

@@ -24,7 +24,7 @@ internal static class StreamMessages
     public const byte CursorColorRoster = 31; // u16 mask of taken colours
     public const byte CursorColorAssigned = 32; // colour index given to this viewer
     public const byte DawState = 33;          // 1 = a DAW window is open on the host
-    public const byte HostCooldown = 34;      // u16 ms viewer input stays paused (host is using the mouse)
+    public const byte HostCooldown = 34;      // u16 hold ms, u16 countdown ms: viewer input stays paused for both (host is using the mouse)
     public const byte SpeakerVoice = 35;      // u8 id length, utf8 speaker id, frameMs, seq, u16 len, opus
     public const byte Chat = 36;              // u8 name length, utf8 sender name, utf8 text (session quick chat)
 
@@ -38,6 +38,15 @@ internal static class StreamMessages
     }
 
     public static string ReadText(byte[] m) => System.Text.Encoding.UTF8.GetString(m, 1, m.Length - 1);
+
+    public static byte[] BuildHostCooldown(TimeSpan hold, TimeSpan countdown)
+    {
+        var m = new byte[5];
+        m[0] = HostCooldown;
+        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(1), (ushort)Math.Min(ushort.MaxValue, hold.TotalMilliseconds));
+        BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(3), (ushort)Math.Min(ushort.MaxValue, countdown.TotalMilliseconds));
+        return m;
+    }
 
     public static byte[] BuildVoice(byte[] opus, int frameMs, byte seq, byte[]? previous)
     {

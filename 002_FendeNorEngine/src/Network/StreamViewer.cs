@@ -55,8 +55,8 @@ public sealed class StreamViewer : IDisposable
     public event Action<int, FileTransferProtocol.AckStatus, string>? AudioFileAckReceived;
     /// <summary>Whether a DAW window is open on the host (false: show "the host's DAW is not open").</summary>
     public event Action<bool>? HostDawOpenChanged;
-    /// <summary>The host took the mouse back: viewer input is paused for this many ms.</summary>
-    public event Action<int>? HostCooldownStarted;
+    /// <summary>The host took the mouse back: viewer input is paused for the hold ms, then the countdown ms.</summary>
+    public event Action<int, int>? HostCooldownStarted;
     /// <summary>Voice from the host or another viewer: speaker id, Opus packet, frame ms, sequence.</summary>
     public event Action<string, byte[], int, byte>? VoiceReceived;
     /// <summary>Another viewer's annotation stroke, relayed by the host.</summary>
@@ -201,8 +201,8 @@ public sealed class StreamViewer : IDisposable
                 case StreamMessages.DawState when m.Length >= 2:
                     HostDawOpenChanged?.Invoke(m[1] != 0);
                     break;
-                case StreamMessages.HostCooldown when m.Length >= 3:
-                    HostCooldownStarted?.Invoke(BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)));
+                case StreamMessages.HostCooldown when m.Length >= 5:
+                    HostCooldownStarted?.Invoke(BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)), BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(3)));
                     break;
                 case StreamMessages.CursorColorAssigned when m.Length >= 2:
                     CursorColorAssigned?.Invoke(m[1]);

@@ -60,13 +60,7 @@ public sealed class FLStudioHostService : IDisposable
             }
             DawWindowsChanged?.Invoke(w);
         };
-        InputService.HostCooldownStarted += d =>
-        {
-            var m = new byte[3];
-            m[0] = StreamMessages.HostCooldown;
-            System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(m.AsSpan(1), (ushort)Math.Min(ushort.MaxValue, d.TotalMilliseconds));
-            Broadcaster.Broadcast(m);
-        };
+        InputService.HostCooldownStarted += (hold, countdown) => Broadcaster.Broadcast(StreamMessages.BuildHostCooldown(hold, countdown));
         InputService.ColorForViewer = id => _cursorColors.TryGetValue(id, out var c) ? c : (byte)0;
         InputService.NameForViewer = id => _usernames.TryGetValue(id, out var n) ? n : id;
     }

@@ -70,7 +70,6 @@ public readonly struct RemoteInputEvent
 /// </summary>
 public sealed class RemoteInputService : IDisposable
 {
-    public static readonly TimeSpan HostCooldown = TimeSpan.FromMilliseconds(1500);
     private static readonly TimeSpan WindowPoll = TimeSpan.FromSeconds(2);
 
     private readonly Func<(int X, int Y, int W, int H)> _captureRegion;
@@ -103,8 +102,8 @@ public sealed class RemoteInputService : IDisposable
     public event Action<string>? MultiCursorDeactivated;
     public event Action<string, int, FlMultiCursorService.CursorShape?>? ViewerCursorShapeChanged;
     internal event Action<List<DawWindow>>? DawWindowsChanged;
-    /// <summary>The host's own input started a cooldown (raised on the input thread).</summary>
-    internal event Action<TimeSpan>? HostCooldownStarted;
+    /// <summary>The host's own input started a cooldown: hold, then countdown (raised on the input thread).</summary>
+    internal event Action<TimeSpan, TimeSpan>? HostCooldownStarted;
     /// <summary>Raised for each viewer event that passed every check and was performed.</summary>
     internal event Action<string, RemoteInputEvent, RoutedInput>? InputInjected;
 
@@ -119,6 +118,8 @@ public sealed class RemoteInputService : IDisposable
     public bool InputBlocked { get; private set; }
     public bool HostMousePriorityEnabled { get; private set; }
     public HostCooldownTrigger CooldownTrigger { get; private set; }
+    /// <summary>After the host's last input viewers wait the hold, then the countdown, before their input counts again.</summary>
+    public (TimeSpan Hold, TimeSpan Countdown) HostCooldown { get; private set; } = (TimeSpan.FromMilliseconds(700), TimeSpan.FromMilliseconds(1500));
     public bool TouchModeEnabled { get; private set; }
     /// <summary>True while viewer input is paused because the host just used their own input.</summary>
     public bool HostCooldownActive => Environment.TickCount64 < Interlocked.Read(ref _cooldownUntilTicks);
@@ -136,6 +137,7 @@ public sealed class RemoteInputService : IDisposable
     public void SetInputBlocked(bool blocked) => InputBlocked = blocked;
     public void SetHostMousePriorityEnabled(bool enabled) => HostMousePriorityEnabled = enabled;
     public void SetHostCooldownTrigger(HostCooldownTrigger trigger) => CooldownTrigger = trigger;
+    public void SetHostCooldown(int holdMs, int countdownMs) => HostCooldown = (TimeSpan.FromMilliseconds(holdMs), TimeSpan.FromMilliseconds(countdownMs));
 
     private volatile HashSet<string> _controlAllowlist = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Usernames allowed to control the mouse and keys; empty = every viewer may.</summary>
@@ -232,12 +234,7 @@ public sealed class RemoteInputService : IDisposable
                 if (desktop != null && HostMousePriorityEnabled)
                 {
                     var p = desktop.QueryPointer();
-                    if (lastHost is { } prev && IsHostActivity(prev, p, injectedAt, desktop, heldKeys))
-                    {
-                        bool wasActive = HostCooldownActive;
-                        Interlocked.Exchange(ref _cooldownUntilTicks, Environment.TickCount64 + (long)HostCooldown.TotalMilliseconds);
-                        if (!wasActive) HostCooldownStarted?.Invoke(HostCooldown);
-                    }
+                    if (lastHost is { } prev && IsHostActivity(prev, p, injectedAt, desktop, heldKeys)) StartHostCooldown();
                     lastHost = p;
                 }
 
@@ -266,6 +263,15 @@ public sealed class RemoteInputService : IDisposable
         // Never leave a key stuck down on the host.
         if (desktop != null)
             foreach (var code in heldKeys) try { desktop.KeyByCode(code, false); } catch { }
+    }
+
+    /// <summary>The host used their own input: viewer input pauses for the hold plus the countdown from now.</summary>
+    internal void StartHostCooldown()
+    {
+        bool wasActive = HostCooldownActive;
+        var (hold, countdown) = HostCooldown;
+        Interlocked.Exchange(ref _cooldownUntilTicks, Environment.TickCount64 + (long)(hold + countdown).TotalMilliseconds);
+        if (!wasActive) HostCooldownStarted?.Invoke(hold, countdown);
     }
 
     private bool IsHostActivity((int X, int Y, uint Mask) prev, (int X, int Y, uint Mask) now, (int X, int Y) injectedAt,

@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using ElteVo.Tests.Voice;
 using ElteVo.UI.Services;
 using ElteVo.UI.Views;
 using FendeNor.Engine.Encoding;
@@ -99,5 +100,20 @@ public class RadialMenuTests
         Assert.Null(input.Decide("u2", move, (0, 0)));
         input.SetMouseControlAllowlist(Array.Empty<string>());
         Assert.NotNull(input.Decide("u2", move, (0, 0)));
+    }
+
+    [Fact]
+    public async Task Host_cooldown_hold_and_countdown_reach_the_viewer()
+    {
+        using var link = await Loopback.ConnectAsync();
+        using var viewer = new StreamViewer(link.ViewerLink);
+        var got = new TaskCompletionSource<(int, int)>();
+        viewer.HostCooldownStarted += (hold, countdown) => got.TrySetResult((hold, countdown));
+        using var input = new RemoteInputService(() => (0, 0, 1920, 1080));
+        // Host side as FLStudioHostService joins it.
+        input.HostCooldownStarted += (hold, countdown) => link.Host.SendMessage(StreamMessages.BuildHostCooldown(hold, countdown));
+        input.SetHostCooldown(300, 2500);
+        input.StartHostCooldown();
+        Assert.Equal((300, 2500), await got.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

@@ -98,6 +98,8 @@ public partial class SettingsView : UserControl
                 _saveDebounce.Stop();
                 foreach (var (k, v) in _pendingSaves) OverlaySettings.SetInt(k, v);
                 _pendingSaves.Clear();
+                // The cooldown sliders are the only debounced keys; a running stream takes them now.
+                StreamingCoordinator.ApplyHostInputSettingsLive();
             };
         }
         // Restarting the timer pushes the write back until 400 ms after the last change, then
