@@ -17,10 +17,11 @@ namespace ElteVo.UI.Services;
 
 /// <summary>
 /// The host's radial menu while hosting: its trigger is the binding saved in Settings
-/// ("RadialMenuBinding": "key:VK" or "mouse:1|2", default Insert). A global OS hook is the OS's
-/// part and this program has none, so the binding opens the menu when pressed in one of the
-/// program's own windows. The slices act on the live host: input block, host audio, host mouse
-/// priority, privacy guard, the mouse-control allow-list, kick all, end session and quick chat.
+/// ("RadialMenuBinding": "key:VK" or "mouse:1|2", default Insert), and Right Shift while
+/// "RightShiftMenuToggleEnabled" is on. A global OS hook is the OS's part and this program has
+/// none, so the binding opens the menu when pressed in one of the program's own windows. The
+/// slices act on the live host: input block, host audio, host mouse priority, privacy guard, the
+/// mouse-control allow-list, kick all, end session and quick chat.
 /// </summary>
 internal static partial class HostRadialMenuController
 {
@@ -92,7 +93,8 @@ internal static partial class HostRadialMenuController
     {
         if (_host is null || e.Handled) return;
         var (mouse, code) = ReadBinding();
-        if (mouse || ViewerWindow.KeyToVk(e.Key) != code) return;
+        bool rightShift = e.Key == Key.RightShift && OverlaySettings.GetBool("RightShiftMenuToggleEnabled", true);
+        if (!rightShift && (mouse || ViewerWindow.KeyToVk(e.Key) != code)) return;
         // Typing in a text box never opens the menu (letters can be bound).
         if (top.FocusManager?.GetFocusedElement() is TextBox && top is not HostRadialMenuWindow) return;
         e.Handled = true;
