@@ -977,13 +977,15 @@ namespace ElteVo.UI.Services
         }
 
         /// <summary>
-        /// Re-apply the persisted host input settings on the running host FLStudioHostService.
+        /// Re-apply the persisted host input settings on the running host FLStudioHostService
+        /// (and the invisible-cursors setting on its cursor overlay).
         /// Called by the Settings panel Save path so an edit made while hosting takes effect.
         /// </summary>
         public static void ApplyHostInputSettingsLive()
         {
             try { PushHostInputSettingsToHost(_hostSvc?.HostService); }
             catch { }
+            _cursorOverlay?.ApplyCaptureVisibility();
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace ElteVo.UI.Views
 
             ApplyRegion();
             _regionTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => ApplyRegion());
-            Opened += (_, _) => { _regionTimer.Start(); MakeClickThrough(); };
+            Opened += (_, _) => { _regionTimer.Start(); MakeClickThrough(); ApplyCaptureVisibility(); };
             Closed += (_, _) => _regionTimer.Stop();
         }
 
@@ -83,6 +83,17 @@ namespace ElteVo.UI.Views
             if (!OperatingSystem.IsWindows() || TryGetPlatformHandle()?.Handle is not { } hwnd || hwnd == IntPtr.Zero) return;
             const int GWL_EXSTYLE = -20, WS_EX_LAYERED = 0x80000, WS_EX_TRANSPARENT = 0x20;
             SetWindowLongPtr(hwnd, GWL_EXSTYLE, GetWindowLongPtr(hwnd, GWL_EXSTYLE) | WS_EX_LAYERED | WS_EX_TRANSPARENT);
+        }
+
+        [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(IntPtr hwnd, uint affinity);
+
+        /// <summary>"Invisible cursors" (Windows): while on, screen captures (OBS, screenshots) leave this window out.</summary>
+        public void ApplyCaptureVisibility()
+        {
+            if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(ApplyCaptureVisibility); return; }
+            if (!OperatingSystem.IsWindows() || TryGetPlatformHandle()?.Handle is not { } hwnd || hwnd == IntPtr.Zero) return;
+            const uint WDA_NONE = 0, WDA_EXCLUDEFROMCAPTURE = 0x11;
+            SetWindowDisplayAffinity(hwnd, OverlaySettings.GetBool("InvisibleCursorInStreams", true) ? WDA_EXCLUDEFROMCAPTURE : WDA_NONE);
         }
 
         /// <summary>Follows the capture region (screen pixels) so 0..1 positions land on the captured area.</summary>

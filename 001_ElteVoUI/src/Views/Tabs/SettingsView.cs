@@ -166,6 +166,7 @@ namespace ElteVo.UI.Views.Tabs
             HostMousePriorityToggle.IsCheckedChanged += (_, __) => StreamingCoordinator.ApplyHostInputSettingsLive();
             AudioFileDropToggle.IsCheckedChanged += (_, __) => StreamingCoordinator.ApplyHostInputSettingsLive();
             BindToggle(InvisibleCursorToggle, "InvisibleCursorInStreams", true);
+            InvisibleCursorToggle.IsCheckedChanged += (_, __) => StreamingCoordinator.ApplyHostInputSettingsLive();
             WireOnlineListVisibility();
             BindToggle(ShowProjectsFolderToggle, "ShowProjectsFolder", true);
             BindToggle(DeveloperModeToggle, "DeveloperMode", false);
