@@ -69,6 +69,10 @@ public static class RestRoutes
             return n is { } news ? Results.Json(new { title = news.Title, body = news.Body, imageUrl = news.ImageUrl }) : Results.NoContent();
         });
 
+        // A 2x2 picture for news whose imageUrl is the backend-relative "/news/banner.png".
+        app.MapGet("/news/banner.png", () => Results.Bytes(Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAFklEQVR42mP4X6FhE3WHQWNLxbMTNgArjQZQxvsVSAAAAABJRU5ErkJggg=="), "image/png"));
+
         // ───── chat files ─────
         app.MapPost("/api/chatfiles", async (HttpRequest r, ClaimsPrincipal p) =>
         {

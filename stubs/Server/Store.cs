@@ -98,8 +98,10 @@ public sealed partial class Store
     public readonly Dictionary<string, List<ChatMsg>> Chats = new();
     public readonly List<(string UserId, string Text, string Log, DateTime At)> BugReports = new();
 
-    /// <summary>News shown by GET /api/news/latest; null answers 204.</summary>
-    public (string Title, string Body, string? ImageUrl)? News { get; set; }
+    /// <summary>News shown by GET /api/news/latest; null answers 204. ELTEVO_NEWS sets a title, with the
+    /// stand-in's own /news/banner.png as its (backend-relative) picture.</summary>
+    public (string Title, string Body, string? ImageUrl)? News { get; set; } =
+        Environment.GetEnvironmentVariable("ELTEVO_NEWS") is { Length: > 0 } n ? (n, "", "/news/banner.png") : null;
 
     public static readonly TimeSpan SessionGrace = TimeSpan.FromSeconds(30);
     public static readonly TimeSpan LobbyGrace = TimeSpan.FromSeconds(120);

@@ -40,14 +40,15 @@ namespace ElteVo.Services
 
         /// <summary>
         /// Local path of the item's image, downloading it on first use; null when the item has no
-        /// image or it cannot be fetched. A relative image URL is taken relative to the backend.
+        /// image or it cannot be fetched. A relative image URL is taken relative to the backend (a
+        /// rooted one too: on Unix it parses as an absolute file URI).
         /// </summary>
         public static async Task<string?> GetImagePathAsync(NewsItem item)
         {
             if (string.IsNullOrWhiteSpace(item.ImageUrl)) return null;
             try
             {
-                var uri = Uri.TryCreate(item.ImageUrl, UriKind.Absolute, out var absolute)
+                var uri = Uri.TryCreate(item.ImageUrl, UriKind.Absolute, out var absolute) && !absolute.IsFile
                     ? absolute
                     : new Uri(new Uri(ServerConfig.BaseUrl + "/"), item.ImageUrl.TrimStart('/'));
                 var ext = Path.GetExtension(uri.AbsolutePath);
