@@ -101,7 +101,7 @@ public sealed partial class BackendHub
     {
         var online = _s.Users.Values.Where(u => u.Id != me.Id && _s.IsOnline(u)).ToList();
         var faces = online.Where(u => u.Listed).Take(8).Select(u => new FaceDto(u.Username, u.AvatarColor, u.ProfilePic)).ToList();
-        return new DiscoveryStatsDto(online.Count + (_s.IsOnline(me) ? 1 : 0), online.Count(u => Proximity(me, u) == 0),
+        return new DiscoveryStatsDto(online.Count, online.Count(u => Proximity(me, u) == 0),
             online.Count(u => me.Friends.Contains(u.Id)), me.Listed, faces);
     });
 
