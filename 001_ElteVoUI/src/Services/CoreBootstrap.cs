@@ -165,6 +165,7 @@ internal static class CoreBootstrap
         try { ChatCrypto.ResetSessionCache(); } catch { }
         // Drop the in-memory echo cache so the next account doesn't see ghost entries.
         try { SentMessageCache.Clear(); } catch { }
+        try { GifFavorites.Clear(); } catch { }
         try { ElteVo.UI.Controls.Avatars.Reset(); } catch { }
         // Subscriber exceptions are swallowed so a faulty handler cannot make logout throw.
         try { LoggedOut?.Invoke(); } catch { }

@@ -49,6 +49,17 @@ public static class GifFavorites
         }
     }
 
+    /// <summary>Forgets the list on log-out, so the next account loads its own.</summary>
+    public static void Clear()
+    {
+        lock (_gate)
+        {
+            _urls.Clear();
+            LoadedOnce = false;
+        }
+        Changed?.Invoke();
+    }
+
     /// <summary>Adds or removes the URL and saves the list; returns true when it is now a favourite.</summary>
     public static async Task<bool> ToggleAsync(string url)
     {

@@ -130,4 +130,18 @@ public class SettingsViewTests
             OverlaySettings.SetString("RadialMenuBinding", "key:45");
         }
     }
+
+    /// <summary>Log-out, then a sign-in as another user in the same program.</summary>
+    [Fact]
+    public async Task After_log_out_the_next_user_does_not_get_the_previous_users_gif_favourites()
+    {
+        await _fx.SignInAppAsync("gif-a-" + Guid.NewGuid().ToString("N")[..8]);
+        const string url = "https://media.example/fav.gif";
+        Assert.True(await GifFavorites.ToggleAsync(url));
+
+        await CoreBootstrap.LogoutAsync();
+        await _fx.SignInAppAsync("gif-b-" + Guid.NewGuid().ToString("N")[..8]);
+        await GifFavorites.EnsureLoadedAsync(false);
+        Assert.False(GifFavorites.IsFavorite(url));
+    }
 }
