@@ -97,14 +97,13 @@ public sealed partial class Store
         PushLobbyList(l.GameType, ob);
     }
 
-    /// <summary>Last connection gone: a spectator leaves; a player keeps the seat for the grace period.</summary>
+    /// <summary>Last connection gone: a spectator leaves; a player keeps the seat for the grace period ("memberleft" only when it runs out).</summary>
     public void LobbyDisconnectLocked(User u, Outbox ob)
     {
         var l = LobbyOf(u.Id);
         if (l == null) return;
         if (l.Spectators.Contains(u.Id)) { LobbyLeaveLocked(u, l, ob); return; }
         l.Absent[u.Id] = DateTime.UtcNow;
-        if (l.Started) LobbyNotice(l, "memberleft", u, ob);
         var lobbyId = l.Id;
         _ = Task.Run(async () =>
         {

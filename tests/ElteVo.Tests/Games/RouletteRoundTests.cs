@@ -155,6 +155,22 @@ public class RouletteRoundTests
         return (view, window, lobbyId);
     }
 
+    /// <summary>A round as <see cref="StartHostedRoundAsync"/> starts it; Bob's phase message moves it straight to the bounce, where Alice's view drops and submits a beat.</summary>
+    private static async Task<(GamesView View, Window Window, string LobbyId)> SubmitInRenderAsync(HubConnection bob)
+    {
+        var (view, window, lobbyId) = await StartHostedRoundAsync(bob);
+        var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+        await Until(() => phaseSub.Text == "Get ready", 5000, "the intro");
+        await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":2,\"secs\":120,\"beat\":15}");
+        await Until(() => phaseSub.Text == "Bounce & drop your beat", 5000, "the render phase");
+        var mine = Path.Combine(TestEnv.DataHome, "roulette-beats", "alice-beat.wav");
+        Directory.CreateDirectory(Path.GetDirectoryName(mine)!);
+        File.WriteAllBytes(mine, Wav());
+        Assert.True(view.TryHandleRouletteUploadDrop(new[] { mine }));
+        Click(ButtonIn(view.FindControl<StackPanel>("RoulettePhaseHost")!, "Submit")!);
+        return (view, window, lobbyId);
+    }
+
     [Fact]
     public async Task Host_runs_intro_and_upload_shares_the_kit_and_resumes_after_a_drop()
     {
@@ -267,25 +283,14 @@ public class RouletteRoundTests
         Msg[] From(string kind) => seen.Where(m => m.Kind == kind && m.From == "alice").ToArray();
         var progression = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         bob.On<JsonElement>("RoundProgression", p => progression.TrySetResult(p));
-        var beats = Path.Combine(TestEnv.DataHome, "roulette-beats");
-        Directory.CreateDirectory(beats);
 
         try
         {
             await Session.Dispatch(async () =>
             {
-                var (view, window, lobbyId) = await StartHostedRoundAsync(bob);
+                var (view, window, lobbyId) = await SubmitInRenderAsync(bob);
                 var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
                 var phaseHost = view.FindControl<StackPanel>("RoulettePhaseHost")!;
-                await Until(() => phaseSub.Text == "Get ready", 5000, "the intro");
-
-                // A phase message moves everyone on; here straight to the bounce.
-                await bob.InvokeAsync("SendGameLobbyMessage", lobbyId, "phase", "{\"phase\":2,\"secs\":120,\"beat\":15}");
-                await Until(() => phaseSub.Text == "Bounce & drop your beat", 5000, "the render phase");
-                var mine = Path.Combine(beats, "alice-beat.wav");
-                File.WriteAllBytes(mine, Wav());
-                Assert.True(view.TryHandleRouletteUploadDrop(new[] { mine }));
-                Click(ButtonIn(phaseHost, "Submit")!);
                 await Until(() => From("beat").Length > 0, 5000, "Alice's beat message");
 
                 // Bob's beat arrives: it is fetched, and with every beat in the host moves to the vote.
@@ -339,6 +344,43 @@ public class RouletteRoundTests
         finally
         {
             await GamesHub.SignOutAppAsync(bob);
+        }
+    }
+
+    [Fact]
+    public async Task A_player_who_drops_during_render_keeps_the_seat_and_the_round_waits_for_him()
+    {
+        await using var srv = await StandInServer.StartAsync();
+        await GamesHub.SignInAppAsync(srv.Url, "alice");
+        var (bob, bobId, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+        HubConnection? bobAgain = null;
+        try
+        {
+            await Session.Dispatch(async () =>
+            {
+                var (view, window, lobbyId) = await SubmitInRenderAsync(bob);
+                var phaseSub = view.FindControl<TextBlock>("RoulettePhaseSub")!;
+
+                // Bob's program closes and starts again within the grace time, then asks the leader for the state.
+                await bob.DisposeAsync();
+                await Until(() => { lock (srv.Store.Gate) return !srv.Store.IsConnected(bobId); }, 5000, "bob gone");
+                (bobAgain, _, _) = await StandInSignIn.RawHubAsync(srv.Url, "bob");
+                var seen = Record(bobAgain);
+                await bobAgain.InvokeAsync("SendGameLobbyMessage", lobbyId, "resync", "{\"spec\":false}");
+                await Until(() => seen.Any(m => m.Kind == "syncto" && m.From == "alice"), 5000, "catch-up");
+
+                // Alice's beat alone did not end the render: the round still waits for Bob's.
+                Assert.Equal(2, seen.First(m => m.Kind == "syncto").Payload.GetProperty("phase").GetInt32());
+                Assert.Equal("Bounce & drop your beat", phaseSub.Text);
+
+                Click(view.FindControl<Button>("RouletteLeaveButton")!);
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            await GamesHub.SignOutAppAsync(bobAgain ?? bob);
         }
     }
 

@@ -287,10 +287,10 @@ public partial class GamesView
     private void BuildRoulettePhaseUI()
     {
         ((Panel)RoulettePhaseHost).Children.Clear();
-        // Spectators get a status screen for the phases they cannot act in. Render and Vote still
-        // show the real screen.
-        if (_rrIsSpectator && (_rrPhase == RrPhase.Intro || _rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Produce))
-        { BuildSpectatorWait(); return; }        // Render shows their screen so they still witness
+        // Spectators get a status screen for the phases they cannot act in. Vote still shows the
+        // real screen.
+        if (_rrIsSpectator && (_rrPhase == RrPhase.Intro || _rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Produce || _rrPhase == RrPhase.Render))
+        { BuildSpectatorWait(); return; }
         switch (_rrPhase)
         {
             case RrPhase.Intro: BuildIntroCountdown(); break;
