@@ -26,7 +26,7 @@ public sealed partial class BackendHub
         if (!accept) { _s.LinkupRemoveLocked(me.Id, "declined", ob); return; }
         if (m.A == me.Id) m.AcceptA = true; else m.AcceptB = true;
         ob.ToUser(partner, "LinkupPartnerAccepted", m.Id);
-        // Both in: the second one is told too (its client then shows "Both in, connecting…"); nothing more follows.
-        if (m.AcceptA && m.AcceptB) { _s.LinkupMatches.Remove(m.Id); ob.ToUser(me.Id, "LinkupPartnerAccepted", m.Id); }
+        // Both in: the second one is told too (its client then shows "Both in, connecting…"), and the pair meets in one session.
+        if (m.AcceptA && m.AcceptB) { ob.ToUser(me.Id, "LinkupPartnerAccepted", m.Id); _s.LinkupStartSessionLocked(m, partner, ob); }
     });
 }

@@ -189,4 +189,21 @@ public sealed partial class Store
             ob.ToUser(partner, "LinkupCancelled", reason);
         }
     }
+
+    /// <summary>
+    /// Both accepted: the side that chose "host" (or whose partner chose "viewer"; when neither chose, the first to accept)
+    /// hosts, and the other joins its session as an accepted invite does, which pushes the roster to both.
+    /// </summary>
+    public void LinkupStartSessionLocked(LinkupMatch m, string firstAccepter, Outbox ob)
+    {
+        LinkupMatches.Remove(m.Id);
+        var hostId = m.RoleA == "host" || m.RoleB == "viewer" ? m.A : m.RoleB == "host" || m.RoleA == "viewer" ? m.B : firstAccepter;
+        var host = Users[hostId];
+        if (host.SessionId == null || !Sessions.TryGetValue(host.SessionId, out var s) || s.HostId != host.Id)
+        {
+            LeaveSessionLocked(host, ob, "removed_from_session");
+            s = CreateSessionLocked(host, dormant: true);
+        }
+        JoinSessionLocked(Users[hostId == m.A ? m.B : m.A], s, ob);
+    }
 }

@@ -159,7 +159,7 @@ public class StandInServerTests
     private static TaskCompletionSource<string> NewSignal() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     [Fact]
-    public async Task Linkup_match_then_both_accepting_tells_both_and_opens_no_session()
+    public async Task Linkup_match_then_both_accepting_tells_both_and_brings_them_into_the_host_sides_session()
     {
         await using var srv = await StandInServer.StartAsync();
         var (a, aId, _) = await StandInSignIn.RawHubAsync(srv.Url, "gina");
@@ -170,12 +170,13 @@ public class StandInServerTests
         var aAccepted = new[] { NewSignal(), NewSignal() };
         var bAccepted = NewSignal();
         var aCount = 0;
-        var joined = 0;
         b.On<JsonElement>("LinkupMatched", m => matched.TrySetResult(m));
         a.On<string>("LinkupPartnerAccepted", id => aAccepted[Math.Min(Interlocked.Increment(ref aCount), 2) - 1].TrySetResult(id));
         b.On<string>("LinkupPartnerAccepted", id => bAccepted.TrySetResult(id));
-        a.On<JsonElement>("CollaborationSessionJoined", _ => Interlocked.Increment(ref joined));
-        b.On<JsonElement>("CollaborationSessionJoined", _ => Interlocked.Increment(ref joined));
+        var aJoined = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var bJoined = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        a.On<JsonElement>("CollaborationSessionJoined", r => aJoined.TrySetResult(r));
+        b.On<JsonElement>("CollaborationSessionJoined", r => bJoined.TrySetResult(r));
 
         await a.InvokeAsync("JoinLinkupQueue", "Trap", "beat", "DE", "host");
         await b.InvokeAsync("JoinLinkupQueue", "trap", "beat", "FR", "viewer");
@@ -190,8 +191,11 @@ public class StandInServerTests
         Assert.Equal(matchId, await bAccepted.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         // The second to accept is told as well, so its client also reaches "Both in, connecting…".
         Assert.Equal(matchId, await aAccepted[1].Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        await Task.Delay(200);
-        Assert.Equal(0, joined);
-        Assert.Null(await a.InvokeAsync<JsonElement?>("RequestSessionRoster"));
+        // Gina chose host, so she hosts although Hugo accepted first; both get the roster of her session.
+        foreach (var roster in await Task.WhenAll(aJoined.Task, bJoined.Task).WaitAsync(TimeSpan.FromSeconds(5)))
+        {
+            Assert.Equal("gina", roster.GetProperty("hostUsername").GetString());
+            Assert.Equal(new[] { "gina", "hugo" }, roster.GetProperty("participants").EnumerateArray().Select(p => p.GetProperty("username").GetString()));
+        }
     }
 }
