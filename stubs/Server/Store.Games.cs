@@ -97,14 +97,13 @@ public sealed partial class Store
         PushLobbyList(l.GameType, ob);
     }
 
-    /// <summary>Last connection gone: a spectator leaves; a player keeps the seat for the grace period.</summary>
+    /// <summary>Last connection gone: a spectator leaves; a player keeps the seat for the grace period ("memberleft" only when it runs out).</summary>
     public void LobbyDisconnectLocked(User u, Outbox ob)
     {
         var l = LobbyOf(u.Id);
         if (l == null) return;
         if (l.Spectators.Contains(u.Id)) { LobbyLeaveLocked(u, l, ob); return; }
         l.Absent[u.Id] = DateTime.UtcNow;
-        if (l.Started) LobbyNotice(l, "memberleft", u, ob);
         var lobbyId = l.Id;
         _ = Task.Run(async () =>
         {
@@ -189,5 +188,22 @@ public sealed partial class Store
             _linkupDeclined[PairKey(m.A, m.B)] = DateTime.UtcNow.AddMinutes(2);
             ob.ToUser(partner, "LinkupCancelled", reason);
         }
+    }
+
+    /// <summary>
+    /// Both accepted: the side that chose "host" (or whose partner chose "viewer"; when neither chose, the first to accept)
+    /// hosts, and the other joins its session as an accepted invite does, which pushes the roster to both.
+    /// </summary>
+    public void LinkupStartSessionLocked(LinkupMatch m, string firstAccepter, Outbox ob)
+    {
+        LinkupMatches.Remove(m.Id);
+        var hostId = m.RoleA == "host" || m.RoleB == "viewer" ? m.A : m.RoleB == "host" || m.RoleA == "viewer" ? m.B : firstAccepter;
+        var host = Users[hostId];
+        if (host.SessionId == null || !Sessions.TryGetValue(host.SessionId, out var s) || s.HostId != host.Id)
+        {
+            LeaveSessionLocked(host, ob, "removed_from_session");
+            s = CreateSessionLocked(host, dormant: true);
+        }
+        JoinSessionLocked(Users[hostId == m.A ? m.B : m.A], s, ob);
     }
 }
