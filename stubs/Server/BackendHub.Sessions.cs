@@ -94,11 +94,11 @@ public sealed partial class BackendHub
             : new QualityDto(0, 0, false);
     });
 
-    /// <summary>Members only; Free is clamped to quality 0 / fps 0. An empty token means refused.</summary>
+    /// <summary>Members only, while grants last; Free is clamped to quality 0 / fps 0. An empty token means refused.</summary>
     public Task<CapabilityDto> IssueStreamCapability(string sessionId, int qualityIndex, int fpsIndex) =>
         Run(new CapabilityDto("", 0, 0, 0, false), (me, _) =>
         {
-            if (MemberSession(me, sessionId) == null) return new CapabilityDto("", 0, 0, 0, false);
+            if (MemberSession(me, sessionId) == null || _s.CapabilityGrants-- <= 0) return new CapabilityDto("", 0, 0, 0, false);
             bool pro = _s.IsPro(me);
             int q = pro ? Math.Clamp(qualityIndex, 0, 2) : 0, fps = pro ? Math.Clamp(fpsIndex, 0, 3) : 0;
             long exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + Store.CapabilityTtlSeconds;

@@ -28,6 +28,9 @@ public sealed partial class Store
     // As long as the client shows an invite card as joinable (ChatView.InviteLiveWindow).
     public static readonly TimeSpan InviteTtl = TimeSpan.FromMinutes(20);
     public const int CapabilityTtlSeconds = 300;
+    /// <summary>Capability tokens still issued before every request is refused: unlimited unless a test
+    /// sets it, or a try sets ELTEVO_CAPABILITY_GRANTS (0 refuses going live, 1 the first refresh).</summary>
+    public int CapabilityGrants = int.TryParse(Environment.GetEnvironmentVariable("ELTEVO_CAPABILITY_GRANTS"), out var n) ? n : int.MaxValue;
 
     public string NewRoomCode()
     {

@@ -1150,11 +1150,21 @@ namespace ElteVo.UI.Services
                         try { host.ConfigureRemoteMidi(OverlaySettings.GetBool("RemoteMidiEnabled", true), OverlaySettings.GetString("RemoteMidiOutputDeviceName")); }
                         catch { }
                     };
+                    // A stream the server stopped (a refused capability refresh, a revoked
+                    // authorisation) ends the session as the host's End session does, so the
+                    // guests are told.
+                    svc.StreamStopped += () => Dispatcher.UIThread.Post(() =>
+                    {
+                        if (ReferenceEquals(_hostSvc, svc)) _ = HostRadialMenuController.EndSessionAsync();
+                    });
                     try { PrivacyCoverArt.EnsureRegistered(); } catch { }
 
                     try
                     {
                         await svc.InitializeAsHostAsync().ConfigureAwait(false);
+                        // A refused capability token or stream auth leaves no host service (the
+                        // service has told the user): nothing goes live.
+                        if (svc.HostService is null) { StopHosting(); return; }
                         // Pushed right after init as well, so the settings apply even when
                         // StreamStarted fired before its handler could see a HostService.
                         PushHostInputSettingsToHost(svc.HostService);

@@ -1920,7 +1920,8 @@ public sealed class StreamingIntegrationService : IDisposable
                         _sessionId,
                         QualityToIndex(_streamQuality),
                         FpsToIndex(_streamFps)).ConfigureAwait(false);
-                    // A declined refresh stops the host service and ends the loop. A throw from
+                    // A declined refresh stops the host service, raises StreamStopped (the
+                    // coordinator ends the session) and ends the loop. A throw from
                     // the call ends it as well, through the outer catch.
                     if (string.IsNullOrWhiteSpace(token))
                     {
@@ -1929,6 +1930,7 @@ public sealed class StreamingIntegrationService : IDisposable
                         try { _hostService?.Dispose(); } catch { }
 
                         _hostService = null;
+                        try { StreamStopped?.Invoke(); } catch { }
                         break;
                     }
 

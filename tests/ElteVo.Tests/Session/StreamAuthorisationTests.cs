@@ -1,5 +1,7 @@
 using ElteVo.Services;
 using ElteVo.Services.SignalRService;
+using ElteVo.Tests.Friends;
+using ElteVo.UI.Services;
 using FendeNor.Engine.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
@@ -51,6 +53,37 @@ public class StreamAuthorisationTests
         Assert.Null(sis.HostService);
         Assert.False(started);
         sis.Dispose();
+    }
+
+    [Fact]
+    public async Task A_host_whose_capability_is_refused_does_not_go_live()
+    {
+        await _f.SignInAppAsync("refusedhost");
+        var refused = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<ElteVo.UI.NotificationToastForm> onToast = t =>
+        {
+            if (t.Description == "Could not authorize stream with the server.") refused.TrySetResult();
+        };
+        ElteVo.Utils.NotificationManager.NotificationRaised += onToast;
+        _f.Server.Store.CapabilityGrants = 0;
+        try
+        {
+            StreamingCoordinator.EnsureInitialized();
+            var sid = await SignalRService.Instance.CreateSoloSessionAsync();
+
+            string? Streamer() { lock (_f.Server.Store.Gate) return _f.Server.Store.Sessions[sid!].StreamerId; }
+
+            // The refusal is told; then the host either lets the service go or goes live anyway.
+            await refused.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await FriendsKit.Until(() => !StreamingCoordinator.IsHosting || Streamer() != null);
+            Assert.Null(Streamer());
+        }
+        finally
+        {
+            ElteVo.Utils.NotificationManager.NotificationRaised -= onToast;
+            _f.Server.Store.CapabilityGrants = int.MaxValue;
+            await SignalRService.Instance.LeaveCollaborationSessionAsync();
+        }
     }
 
     [Fact]
