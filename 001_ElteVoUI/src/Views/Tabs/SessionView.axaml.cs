@@ -384,11 +384,13 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
 		{
 			if (_suppressToggleEvents) return;
 			OverlaySettings.SetBool("ShareAudioEnabled", ShareAudioToggle.IsChecked ?? false);
+			StreamingCoordinator.CurrentHostService?.SetAudioEnabled(ShareAudioToggle.IsChecked ?? false);
 		};
 		BlockInputToggle.IsCheckedChanged += (_, _) =>
 		{
 			if (_suppressToggleEvents) return;
 			OverlaySettings.SetBool("BlockInputEnabled", BlockInputToggle.IsChecked ?? false);
+			StreamingCoordinator.ApplyHostInputSettingsLive();
 		};
 	}
 
