@@ -241,8 +241,9 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
         if (open)
         {
             // Controls are synced before the popup shows, so a free user never sees compression
-            // switched off.
+            // switched off, and the window list follows whether this user is hosting now.
             SyncAudioCompressionUi();
+            RefreshWindowRouting();
             StreamSettingsBackdrop.Transitions = new Transitions
             {
                 new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(200.0), Easing = new CubicEaseOut() }
