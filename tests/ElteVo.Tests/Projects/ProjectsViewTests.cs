@@ -74,7 +74,6 @@ public class ProjectsViewTests
             var samplesHost = (StackPanel)project.Children[1];
             for (var i = 0; i < 200 && samplesHost.Children.Count == 0; i++) await Task.Delay(10);
 
-
             // A search that still matches the expanded project shows it with its samples.
             view.SearchBox.Text = "alpha";
             Dispatcher.UIThread.RunJobs();
