@@ -47,6 +47,7 @@ public partial class App : Application
             {
                 try { ShortcutMaintainer.EnsureShortcuts(); }
                 catch (Exception ex) { AppLogger.Trace("[Bootstrap] shortcut upkeep failed: " + ex.Message); }
+                Views.Tabs.ProjectsView.ApplyFolderVisibility();
             }
 
             desktop.MainWindow = new OverlayShellWindow();

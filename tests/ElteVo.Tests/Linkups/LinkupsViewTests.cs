@@ -42,7 +42,7 @@ public class LinkupsViewTests
     }
 
     [Fact]
-    public async Task Search_matches_a_compatible_producer_a_pass_requeues_and_both_accepting_connects()
+    public async Task Search_matches_a_compatible_producer_a_pass_requeues_and_both_accepting_ends_the_match_step()
     {
         var (bob, _) = await _f.OtherUserAsync("lkbob");
         var (carol, _) = await _f.OtherUserAsync("lkcarol");
@@ -91,8 +91,9 @@ public class LinkupsViewTests
             await Press(view, "Collab");
             await Until(() => Showing(view, "Waiting for them to accept…"), "Alice's waiting text");
             await bob.InvokeAsync("RespondLinkup", await bobMatch.Task, true);
-            await Until(() => Showing(view, "Both in, connecting…"), "both in");
-            Assert.False(ButtonFor(view, "Skip")!.IsEnabled);
+            // The pair lands in one session, which ends the match step: the wizard offers a new search.
+            await Until(() => ButtonFor(view, "Find a collab") is { IsEnabled: true }, "the landing after the session join");
+            Assert.False(Showing(view, "Both in, connecting…"));
 
             window.Close();
             return true;

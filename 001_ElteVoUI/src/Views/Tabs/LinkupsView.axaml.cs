@@ -105,6 +105,7 @@ namespace ElteVo.UI.Views.Tabs
             SignalRService.Instance.LinkupMatched += OnLinkupMatched;
             SignalRService.Instance.LinkupPartnerAccepted += OnLinkupPartnerAccepted;
             SignalRService.Instance.LinkupCancelled += OnLinkupCancelled;
+            SignalRService.Instance.CollaborationSessionJoined += OnCollaborationSessionJoined;
             // Unsubscribe the app-lifetime events on logout so the static SignalRService doesn't keep
             // this view alive across account switches.
             CoreBootstrap.LoggedOut += OnLoggedOut;
@@ -115,6 +116,7 @@ namespace ElteVo.UI.Views.Tabs
             SignalRService.Instance.LinkupMatched -= OnLinkupMatched;
             SignalRService.Instance.LinkupPartnerAccepted -= OnLinkupPartnerAccepted;
             SignalRService.Instance.LinkupCancelled -= OnLinkupCancelled;
+            SignalRService.Instance.CollaborationSessionJoined -= OnCollaborationSessionJoined;
             // Also unsubscribes itself, so a later logout does not run this again for a discarded
             // view.
             CoreBootstrap.LoggedOut -= OnLoggedOut;
@@ -142,6 +144,19 @@ namespace ElteVo.UI.Views.Tabs
                     // Falls back to name-less text when the payload has no usable partner name.
                     _linkupMatchStatus.Text = string.IsNullOrWhiteSpace(name) ? "wants to collab!" : $"{name} wants to collab!";
                 }
+            });
+        }
+
+        private void OnCollaborationSessionJoined(object? sender, CollaborationSessionJoinedEventArgs e)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                // The accepted linkup has brought the pair into one session: the match step is done,
+                // and the wizard is ready for a new search.
+                if (_linkupState != 2 || !_linkupAccepted) return;
+                _linkupMatch = null;
+                ResetLinkupMatchView();
+                ShowLinkupStep(0);
             });
         }
 

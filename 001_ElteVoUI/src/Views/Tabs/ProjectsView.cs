@@ -62,6 +62,24 @@ public partial class ProjectsView : UserControl
     /// </summary>
     private string _root = DefaultRoot;
 
+    /// <summary>
+    /// Windows only: the projects folder carries the hidden attribute while "ShowProjectsFolder"
+    /// is off. The files inside are not touched. Run at start and when the Settings toggle changes.
+    /// </summary>
+    internal static void ApplyFolderVisibility()
+    {
+        if (!OperatingSystem.IsWindows()) return;
+        try
+        {
+            var dir = Directory.CreateDirectory(DefaultRoot);
+            dir.Attributes = ElteVo.UI.Services.OverlaySettings.GetBool("ShowProjectsFolder", true)
+                ? dir.Attributes & ~FileAttributes.Hidden
+                : dir.Attributes | FileAttributes.Hidden;
+        }
+        // Failure leaves the folder as it was.
+        catch { }
+    }
+
     private void StartWatcher()
     {
         // Stops any existing watcher first, so attaching again never leaves two watchers firing.

@@ -169,6 +169,7 @@ namespace ElteVo.UI.Views.Tabs
             InvisibleCursorToggle.IsCheckedChanged += (_, __) => StreamingCoordinator.ApplyHostInputSettingsLive();
             WireOnlineListVisibility();
             BindToggle(ShowProjectsFolderToggle, "ShowProjectsFolder", true);
+            ShowProjectsFolderToggle.IsCheckedChanged += (_, __) => ProjectsView.ApplyFolderVisibility();
             BindToggle(DeveloperModeToggle, "DeveloperMode", false);
             BindToggle(AutoSelectRegionToggle, "AutoSelectP2PRegion", true);
 
