@@ -152,11 +152,9 @@ namespace ElteVo.UI.Views.Tabs
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 // The accepted linkup has brought the pair into one session: the match step is done,
-                // and the wizard is ready for a new search.
-                if (_linkupState != 2 || !_linkupAccepted) return;
-                _linkupMatch = null;
-                ResetLinkupMatchView();
-                ShowLinkupStep(0);
+                // and the wizard is ready for a new search. As with Cancel, the card is left as it is:
+                // the next match resets it.
+                if (_linkupState == 2 && _linkupAccepted) ShowLinkupStep(0);
             });
         }
 
