@@ -193,6 +193,8 @@ public class ChatViewTests
         // A card Alice posted long ago (its invite long gone on the server): backdated in the stand-in's store.
         string oldId = Guid.NewGuid().ToString("N");
         Assert.True(await pair.AliceHub.InvokeAsync<bool>("SendChatMessage", pair.Bob, "flinvite||" + pair.Alice, oldId));
+        // Its live push (stamped now) reaches Bob before the chat opens, so only the backdated history copy can show.
+        await ChatPair.Slot(pair.BobGot, oldId).Task.WaitAsync(TimeSpan.FromSeconds(10));
         await Session.Dispatch(async () =>
         {
             // ChatView's statics (brushes among them) belong to the UI thread, so it is read here.

@@ -73,6 +73,8 @@ public class SettingsViewTests
                 // The row's trash button deletes the file on the backend and the list refreshes.
                 var trash = again.CloudStorageFilesList.GetLogicalDescendants().OfType<Border>()
                     .Single(b => ToolTip.GetTip(b) as string == "Delete file");
+                // The tab slides in over real time, so the button is aimed at once it stands still.
+                await Until(() => again.AccountContainer.Transitions == null && again.AccountContainer.RenderTransform?.Value.M31 == 0, "the tab's swipe-in to end");
                 trash.BringIntoView();
                 Dispatcher.UIThread.RunJobs();
                 var at = trash.TranslatePoint(new Point(14, 14), window)!.Value;

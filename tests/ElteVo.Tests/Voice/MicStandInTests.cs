@@ -76,11 +76,13 @@ public class MicStandInTests
         vm.Capture.LevelChanged += level;
         vm.Capture.FrameCaptured += frame;
         vm.SetPushToTalk(true);
-        vm.SetMicEnabled(true);
         try
         {
+            // The mic runs only inside the dispatch: its level events reach Dispatcher.UIThread through the meter of
+            // every SettingsView built so far, and one that comes while a test's app is set up takes the dispatcher.
             Assert.True(await Session.Dispatch(async () =>
             {
+                vm.SetMicEnabled(true);
                 HostRadialMenuController.HookPushToTalk();
                 var window = new Window();
                 window.Show();
@@ -93,6 +95,8 @@ public class MicStandInTests
                 await Task.Delay(300);
                 Assert.InRange(frames, sent, sent + 1);
                 window.Close();
+                vm.SetMicEnabled(false);
+                await UiWait.Until(() => !vm.Capture.IsRunning, "the mic stopped");
                 return true;
             }, CancellationToken.None));
         }
