@@ -91,15 +91,17 @@ namespace ElteVo.UI.Controls
                          || direction == Avalonia.Animation.PlaybackDirection.AlternateReverse;
             double delayMs = delay.TotalMilliseconds;
             var sw = new System.Diagnostics.Stopwatch();
+            bool delayDone = false;
             // Ticks about every 33 ms, roughly 30 frames a second.
             var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
             timer.Tick += (_, _) =>
             {
-                // The stopwatch is only stopped while the anchor is off the visual tree, and
-                // attaching restarts it, so in practice this delay branch is rarely reached.
-                if (!sw.IsRunning)
+                // Until the delay has passed nothing is animated; the stopwatch is then restarted
+                // so the cycle begins at zero.
+                if (!delayDone)
                 {
                     if (sw.Elapsed.TotalMilliseconds < delayMs) return;
+                    delayDone = true;
                     sw.Restart();
                 }
                 // Elapsed is measured from the end of the delay; e.g. with dur 2000 ms and t 4500
@@ -130,7 +132,7 @@ namespace ElteVo.UI.Controls
 
             // The timer runs only while the anchor is on screen; detaching stops it and the
             // stopwatch, and re-attaching restarts the cycle from zero.
-            attachAnchor.AttachedToVisualTree += (_, _) => { timer.Start(); sw.Restart(); };
+            attachAnchor.AttachedToVisualTree += (_, _) => { delayDone = false; timer.Start(); sw.Restart(); };
             attachAnchor.DetachedFromVisualTree += (_, _) => { timer.Stop(); sw.Stop(); };
             // A control that is already on the tree does not raise AttachedToVisualTree again, so
             // it is started here.
