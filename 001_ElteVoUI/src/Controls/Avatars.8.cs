@@ -295,7 +295,7 @@ public static partial class Avatars
         // control and any transitions set earlier are dropped.
         c.Transitions = new Transitions
         {
-            new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(ms), Easing = ease }
+            new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(ms), Easing = ease ?? new LinearEasing() }
         };
         // Setting Opacity after the transition is attached is what starts the animation; setting
         // it first would jump straight to the target.
