@@ -250,9 +250,12 @@ namespace ElteVo.UI.Controls
                 for (int i = 0; i < targets.Count; i++)
                 {
                     // Only peers that came back empty are released. Resolved peers keep their
-                    // marker so they are not fetched again.
+                    // marker so they are not fetched again; one answered from the service cache,
+                    // which no batch put in the peer cache, is put there here.
                     if (i >= results.Length || results[i] == null)
                         _peerFetchInFlight.TryRemove(targets[i], out _);
+                    else if (!_peerCache.ContainsKey(targets[i]))
+                        ApplyProfileToPeerCache(targets[i], results[i]);
                 }
             });
         }
