@@ -253,9 +253,9 @@ public static class SmoothScroll
     {
         if (_hooked) return;
         _hooked = true;
-        // Bubble routing runs this after inner handlers, and any that set Handled are respected in
-        // OnWheel.
-        ScrollViewer.PointerWheelChangedEvent.AddClassHandler<ScrollViewer>(OnWheel, RoutingStrategies.Bubble);
+        // Tunnel routing runs this before inner handlers such as the content presenter, and any
+        // earlier handler that set Handled is respected in OnWheel.
+        ScrollViewer.PointerWheelChangedEvent.AddClassHandler<ScrollViewer>(OnWheel, RoutingStrategies.Tunnel);
     }
 
     static bool _hooked;
