@@ -682,6 +682,7 @@ public static class EmojiPicker
         // both are never true together.
         bool gifTabActive = false;
         bool favTabActive = false;
+        int gifFetchGen = 0;
         // These are assigned after the local functions are declared. UpdateTabStyles and the
         // switches must not run before those assignments; the switches run only from tab clicks.
         Border emojiTabBg = null!;
@@ -1185,6 +1186,7 @@ public static class EmojiPicker
 
         async Task FetchAndPopulateGifsAsync(string? q)
         {
+            int gen = ++gifFetchGen;
             gifGrid.Children.Clear();
             // One column while the status text is shown, so it spans the full width.
             gifGrid.Columns = 1;
@@ -1199,6 +1201,7 @@ public static class EmojiPicker
             // This await has no ConfigureAwait(false), so the grid updates below run back on the
             // UI thread.
             var results = await FetchGifsAsync(q);
+            if (gen != gifFetchGen || !gifTabActive) return;
             gifGrid.Children.Clear();
             if (results.Count == 0)
             {
@@ -1252,7 +1255,7 @@ public static class EmojiPicker
             int before = GifFavorites.Count;
             bool hadLoaded = GifFavorites.LoadedOnce;
             await GifFavorites.EnsureLoadedAsync(force: true);
-            if (GifFavorites.Count != before || !hadLoaded) ShowFavoritesImmediate();
+            if (favTabActive && (GifFavorites.Count != before || !hadLoaded)) ShowFavoritesImmediate();
         }
 
         // The recents button comes first in the rail, followed by one button per category in
@@ -1284,7 +1287,7 @@ public static class EmojiPicker
             if (gifTabActive)
             {
                 // Debounce GIF search: snapshot the query, wait 280 ms, then fetch only if the
-                // text hasn't changed meanwhile.
+                // text hasn't changed and the GIF tab is still open.
                 var snapshot = searchBox.Text ?? "";
                 // Each keystroke posts its own delayed check. For example, typing "cat" quickly
                 // posts three checks; the "c" and "ca" ones find the text changed and drop out, so
@@ -1292,7 +1295,7 @@ public static class EmojiPicker
                 Dispatcher.UIThread.Post(async () =>
                 {
                     await System.Threading.Tasks.Task.Delay(280);
-                    if ((searchBox.Text ?? "") != snapshot) return;
+                    if ((searchBox.Text ?? "") != snapshot || !gifTabActive) return;
                     await FetchAndPopulateGifsAsync(snapshot);
                 }, DispatcherPriority.Background);
             }
