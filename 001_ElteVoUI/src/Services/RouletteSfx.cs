@@ -575,19 +575,25 @@ internal static class RouletteSfx
                 }
                 catch { }
                 var started = DateTime.UtcNow;
+                var macGen = Volatile.Read(ref _gen);
                 _endWatch = new Timer(_ =>
                 {
                     try
                     {
-                        if (_mac == IntPtr.Zero) return;
-                        // First ~250ms the native engine may not have flipped its playing flag yet.
-                        if ((DateTime.UtcNow - started).TotalMilliseconds < 250) return;
-                        if (!flc_sfx_is_playing(_mac))
+                        var ended = false;
+                        lock (_state)
                         {
-                            Stop();
-                            // On macOS, Ended is raised on a timer thread.
-                            Ended?.Invoke();
+                            if (macGen != Volatile.Read(ref _gen) || _mac != h) return;
+                            // First ~250ms the native engine may not have flipped its playing flag yet.
+                            if ((DateTime.UtcNow - started).TotalMilliseconds < 250) return;
+                            if (!flc_sfx_is_playing(h))
+                            {
+                                Stop();
+                                ended = true;
+                            }
                         }
+                        // On macOS, Ended is raised on a timer thread.
+                        if (ended) Ended?.Invoke();
                     }
                     catch { }
                 }, null, 300, 300);
@@ -605,7 +611,7 @@ internal static class RouletteSfx
             lock (_state) { _playing = false; _posMs = 0; }
             if (OperatingSystem.IsMacOS())
             {
-                if (_mac != IntPtr.Zero) { MacDestroy(_mac); _mac = IntPtr.Zero; }
+                lock (_state) { if (_mac != IntPtr.Zero) { MacDestroy(_mac); _mac = IntPtr.Zero; } }
                 _path = null;
                 return;
             }
