@@ -8,6 +8,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -55,7 +56,10 @@ partial class Theme : Styles
         track.Bind(Track.ValueProperty, new TemplateBinding(RangeBase.ValueProperty) { Mode = BindingMode.TwoWay });
         track.Bind(Track.ViewportSizeProperty, new TemplateBinding(ScrollBar.ViewportSizeProperty));
         track.Bind(Track.OrientationProperty, new TemplateBinding(ScrollBar.OrientationProperty));
-        track.IsDirectionReversed = true;
+        track.Bind(Track.IsDirectionReversedProperty, new TemplateBinding(ScrollBar.OrientationProperty)
+        {
+            Converter = new FuncValueConverter<Orientation, bool>(o => o == Orientation.Vertical)
+        });
 
         // At zero opacity the page buttons are hidden but still hit-tested, so clicking the empty
         // track still pages.
