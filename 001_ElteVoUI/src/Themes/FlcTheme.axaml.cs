@@ -666,7 +666,7 @@ namespace ElteVo.UI.Themes
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Absolute)),
+                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Relative)),
                     new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(1)")),
                     new Setter(Animatable.TransitionsProperty, new Transitions
                     {
@@ -706,7 +706,7 @@ namespace ElteVo.UI.Themes
             {
                 Setters =
                 {
-                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Absolute)),
+                    new Setter(Visual.RenderTransformOriginProperty, new RelativePoint(0.5, 0.5, RelativeUnit.Relative)),
                     new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("rotate(0deg)")),
                     new Setter(Animatable.TransitionsProperty, new Transitions
                     {
