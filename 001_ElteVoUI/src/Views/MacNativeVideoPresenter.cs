@@ -78,8 +78,11 @@ namespace ElteVo.UI.Views
                             // DestroyNativeControlCore.
                             return new PlatformHandle(view, "NSView");
                         }
-                        // If there is no view, the presenter is kept, and the host falls through
+                        // If there is no view, the presenter is released, and the host falls through
                         // to the default native view below.
+                        var unused = _presenter;
+                        _presenter = IntPtr.Zero;
+                        flc_present_destroy(unused);
                         Fail("the display layer produced no view");
                     }
                 }
@@ -134,15 +137,15 @@ namespace ElteVo.UI.Views
             nint presenter;
             lock (_gate)
             {
-                // Enqueue copies the handle under the lock and calls native code outside it, so
-                // frame producers do not block the UI thread.
+                // Enqueue copies the handle and calls native code under the lock, so the
+                // presenter cannot be destroyed while a frame is being handed to it.
                 presenter = _presenter;
+                if (presenter == IntPtr.Zero) return RcArg;
+                // A native exception is reported as RcFail instead of propagating to the frame
+                // producer.
+                try { return flc_present_enqueue(presenter, pixelBuffer, ptsNs); }
+                catch { return RcFail; }
             }
-            if (presenter == IntPtr.Zero) return RcArg;
-            // A native exception is reported as RcFail instead of propagating to the frame
-            // producer.
-            try { return flc_present_enqueue(presenter, pixelBuffer, ptsNs); }
-            catch { return RcFail; }
         }
 
         public void Clear()
@@ -151,9 +154,9 @@ namespace ElteVo.UI.Views
             lock (_gate)
             {
                 presenter = _presenter;
+                if (presenter == IntPtr.Zero) return;
+                try { flc_present_clear(presenter); } catch { }
             }
-            if (presenter == IntPtr.Zero) return;
-            try { flc_present_clear(presenter); } catch { }
         }
     }
 }
