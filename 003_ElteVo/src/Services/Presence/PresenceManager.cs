@@ -90,7 +90,7 @@ public static class PresenceManager
         {
             // Any failure from the getter, including a network error, leaves the local status
             // untouched.
-            var n = await serverGet().ConfigureAwait(false);
+            var n = await serverGet();
             // Out-of-range server values are ignored in the same way LoadFromDisk ignores them.
             if (n < 0 || n > 2) return;
             var s = (UserStatus)n;
