@@ -639,7 +639,10 @@ public sealed class StreamingIntegrationService : IDisposable
                     && udpOnlyCarrier.NegotiatedVideoCodec is not null
                     && await TryStartUdpOnlyViewerAsync(udpOnlyCarrier).ConfigureAwait(false);
                 if (udpStarted)
+                {
+                    if (!_disposed) await StartViewerAuthAsync().ConfigureAwait(false);
                     return;
+                }
 
                 try { udpOnlyCarrier?.MarkSilentDispose(); } catch { /* ignore */ }
                 try { udpOnlyCarrier?.Dispose(); } catch { /* ignore */ }
@@ -690,17 +693,7 @@ public sealed class StreamingIntegrationService : IDisposable
 
             StatusChanged?.Invoke("Connected to host via WebRTC!");
 
-            // Load the auth handler so revocations disconnect the viewer. Non-fatal.
-            try
-            {
-                _streamAuth = new StreamAuthHandler(_hubConnection, _sessionId, _userId, false);
-                _streamAuth.Revoked += OnViewerAuthRevoked;
-                await _streamAuth.InitializeAsync().ConfigureAwait(false);
-            }
-            catch (Exception authEx)
-            {
-                AppLogger.Warn("StreamingIntegration", $"Viewer StreamAuthHandler init failed (non-fatal): {authEx.Message}");
-            }
+            await StartViewerAuthAsync().ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -715,6 +708,21 @@ public sealed class StreamingIntegrationService : IDisposable
             var detail = BuildErrorDetail(ex);
             AppLogger.Trace($"[StreamingIntegration] Viewer init error: {detail}");
             ErrorOccurred?.Invoke($"Failed to initialize viewer ({ex.GetType().Name}): {ex.Message}");
+        }
+    }
+
+    /// <summary>Loads the viewer's auth handler so revocations disconnect the viewer. Non-fatal.</summary>
+    private async Task StartViewerAuthAsync()
+    {
+        try
+        {
+            _streamAuth = new StreamAuthHandler(_hubConnection, _sessionId, _userId, false);
+            _streamAuth.Revoked += OnViewerAuthRevoked;
+            await _streamAuth.InitializeAsync().ConfigureAwait(false);
+        }
+        catch (Exception authEx)
+        {
+            AppLogger.Warn("StreamingIntegration", $"Viewer StreamAuthHandler init failed (non-fatal): {authEx.Message}");
         }
     }
 
@@ -1128,6 +1136,8 @@ public sealed class StreamingIntegrationService : IDisposable
                         break;
                     }
 
+                    try { raceCarrier.MarkSilentDispose(); } catch { /* ignore */ }
+                    try { raceCarrier.Dispose(); } catch { /* already disposed */ }
                     StatusChanged?.Invoke("Direct UDP failed. Will retry…");
                     // continue goes back through Interlocked.Increment, so each failed UDP attempt
                     // also lengthens the next delay.
