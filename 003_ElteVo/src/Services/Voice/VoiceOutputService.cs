@@ -124,7 +124,8 @@ public sealed class VoiceOutputService : IDisposable
 
         int dstRate = fmt.SampleRate;
         int dstChannels = fmt.Channels;
-        bool isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat;
+        bool isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat
+            || (fmt is WaveFormatExtensible ext && ext.ToStandardWaveFormat().Encoding == WaveFormatEncoding.IeeeFloat);
         // Input samples consumed per output sample. Example: 48000 / 44100 ≈ 1.088, so a
         // 960-sample frame gives about 882 output samples.
         double ratio = (double)SourceSampleRate / dstRate; // input samples per output sample
