@@ -654,8 +654,9 @@ REM patterns, not a path).
 set ""EXCLUDE_FILE=%TEMP%\ElteVo-Updater.exclude.txt""
 > ""%EXCLUDE_FILE%"" echo \backup\
 >> ""%EXCLUDE_FILE%"" echo backup\
+for %%I in (""%EXCLUDE_FILE%"") do set ""EXCLUDE_SHORT=%%~sI""
 
-xcopy ""{targetPath}\*"" ""{targetPath}\backup\"" /E /I /Y /Q /EXCLUDE:""%EXCLUDE_FILE%"" >> ""%LOG%"" 2>&1
+xcopy ""{targetPath}\*"" ""{targetPath}\backup\"" /E /I /Y /Q /EXCLUDE:%EXCLUDE_SHORT% >> ""%LOG%"" 2>&1
 set BK_ERR=%errorlevel%
 if !BK_ERR! gtr 1 (
     call :warn ""create-backup"" ""!BK_ERR!""
