@@ -133,6 +133,24 @@ public class SettingsViewTests
         }
     }
 
+    [Fact]
+    public async Task A_wheel_notch_over_the_settings_page_glides_it_one_notch_down()
+    {
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            // The program hooks the glide into every scroll viewer at start.
+            ElteVo.UI.Controls.SmoothScroll.Hook();
+            var view = new SettingsView();
+            var window = new Window { Width = 480, Height = 500, Content = view };
+            window.Show();
+            window.MouseWheel(new Point(240, 300), new Vector(0, -1));
+            // The glide moves 120 px a notch; the plain scroll under it moves 50.
+            await Until(() => { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); return view.GeneralContainer.Offset.Y == 120; }, "the glide's end");
+            window.Close();
+            return true;
+        }, CancellationToken.None));
+    }
+
     /// <summary>Log-out, then a sign-in as another user in the same program.</summary>
     [Fact]
     public async Task After_log_out_the_next_user_does_not_get_the_previous_users_gif_favourites()
