@@ -239,6 +239,24 @@ public class ChatViewTests
         }, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task A_peer_whose_profile_and_cosmetics_are_cached_shows_the_profile_picture_once_prefetched()
+    {
+        await using var pair = await ChatPair.StartAsync();
+        const string picture = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+        Assert.True((await pair.AliceHub.InvokeAsync<JsonElement>("UploadProfilePicture", picture)).GetProperty("success").GetBoolean());
+        // A profile card left Alice's profile and cosmetics in the client's caches.
+        Assert.NotNull(await SignalRService.Instance.GetUserProfileAsync(pair.Alice));
+        await ElteVo.Services.Cosmetics.CosmeticsManager.PullPeerAsync(pair.Alice, u => SignalRService.Instance.GetCosmeticsForAsync(u));
+        Assert.True(await Session.Dispatch(async () =>
+        {
+            // The Online tab prefetches whoever it lists, then draws each row.
+            ElteVo.UI.Controls.Avatars.PrefetchProfiles(new[] { pair.Alice });
+            await Until(() => ElteVo.UI.Controls.Avatars.Resolve(pair.Alice).Pfp == picture, "the profile picture");
+            return true;
+        }, CancellationToken.None));
+    }
+
     /// <summary>The chat with <paramref name="partner"/> open in a shown window, as the Friends tab opens it.</summary>
     private static (ChatView View, Window Window) OpenChat(string partner)
     {
