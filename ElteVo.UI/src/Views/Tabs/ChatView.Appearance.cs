@@ -19,7 +19,7 @@ using ElteVo.UI.Services;
 namespace ElteVo.UI.Views.Tabs;
 
 // Chat appearance (Pro): per-peer bubble colours, background colour or image, bubble patterns and
-// their opacity. The menu rows (PeerColorMenu in ChatView.4.axaml.cs) let only Pro users act; the
+// their opacity. The menu rows (PeerColorMenu in ChatView.PeerColorMenu.cs) let only Pro users act; the
 // choices are kept per peer in the overlay settings.
 public partial class ChatView : UserControl
 {

@@ -22,9 +22,9 @@ using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ElteVo.UI.Views.Tabs;
 
-// Attachment cards of ChatView built from the state classes in ChatView.5.cs (AudioPlayerState,
+// Attachment cards of ChatView built from the state classes in ChatView.CardStates.cs (AudioPlayerState,
 // DownloadButtonState, FileDragSource, FileNameLink), and the helpers they share.
-// ChatView.2.cs and ChatView.3.cs hold the older lambda versions of these cards and stay out of
+// ChatView.OlderFileCard.cs and ChatView.OlderAudioCard.cs hold the older lambda versions of these cards and stay out of
 // the build; the members below marked "carried over" are their pieces that the rest still calls.
 public partial class ChatView : UserControl
 {
@@ -285,7 +285,7 @@ public partial class ChatView : UserControl
         return root;
     }
 
-    // ── carried over from ChatView.2.cs ───────────────────────────────
+    // ── carried over from ChatView.OlderFileCard.cs ───────────────────────────────
 
     /// <summary>
     /// Quick pop animation on the heart when it ticks red: scale 1.0 → 1.35
@@ -394,7 +394,7 @@ public partial class ChatView : UserControl
         catch { }
     }
 
-    // ── carried over from ChatView.3.cs ───────────────────────────────
+    // ── carried over from ChatView.OlderAudioCard.cs ───────────────────────────────
 
     /// <summary>Five-bar waveform glyph of audio chips.</summary>
     internal static Control BuildAppleWaveform(Color color, double barSize = 22, double spacing = 2.2, double barW = 2.4)

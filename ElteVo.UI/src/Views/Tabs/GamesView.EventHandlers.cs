@@ -205,7 +205,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
     }
 
 #if GAMESVIEW_V1_LOBBY_HANDLERS
-    // Earlier version of the two lobby-browser handlers, kept out of the build: GamesView.2.cs
+    // Earlier version of the two lobby-browser handlers, kept out of the build: GamesView.LobbyRoom.cs
     // holds the copies the lobby browser fits (Back leaves the room or closes the browser; Play
     // opens the browser). This Back only tears down a round, which RouletteLeaveButton already
     // does, and this Play asks to start a lobby before any lobby is open.

@@ -4,7 +4,7 @@ using Avalonia.Threading;
 namespace ElteVo.UI.Views.Tabs
 {
     /// <summary>
-    /// The members the built pieces use that only SettingsView.3.axaml.cs held (that piece stays out
+    /// The members the built pieces use that only SettingsView.OlderHandlers.cs held (that piece stays out
     /// of the build: it carries a pasted copy of the generated InitializeComponent and handlers that
     /// repeat the constructor's wiring), plus the row hiding of AdaptForPlatform.
     /// </summary>
