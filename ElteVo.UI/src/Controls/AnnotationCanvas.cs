@@ -10,11 +10,10 @@ namespace ElteVo.UI.Controls;
 
 /// <summary>
 /// Transparent, non-interactive overlay that paints viewer annotations onto the
-/// presenter's preview, in the same normalized space as the video (Z.2.F,
-/// <c>PRD-annotation.md</c>). For each viewer Avalonia only <i>draws</i> — no OpenGL,
+/// presenter's preview, in the same normalized space as the video. For each viewer Avalonia only <i>draws</i> — no OpenGL,
 /// no capture, no encode — so a crowd of annotators is pure CPU.
 ///
-/// Coordinate mapping (PRD §1.7) — the whole correctness story of this overlay. Points
+/// Coordinate mapping — the whole correctness story of this overlay. Points
 /// arrive normalized over the visible <i>content</i> (1280×720 sharing / the 1080p
 /// camera), not over our element bounds: when aspect-preserving letterboxes, target a
 /// single rect. <see cref="ContentRect"/> supplies it (in canvas pixels) and every
@@ -28,7 +27,7 @@ namespace ElteVo.UI.Controls;
 /// and the canvas goes back to being free. Pen remains cheap too: O(its own small point
 /// list) drawn as a Pen, not loops of ellipses.
 ///
-/// Lifetime: PRD §1.10 wants the client's marks cleared at teardown and the server tidy.
+/// Lifetime: the client's marks are cleared at teardown and the server is kept tidy.
 /// <see cref="Clear"/> drops everything; <see cref="ClearOwner"/> drops one viewer's.
 /// </summary>
 [ArmDot.Client.HideStrings]
@@ -42,7 +41,7 @@ internal sealed class AnnotationCanvas : Control
 
     // Hard memory cap as a backstop to the per-presenter 256 KB cap the server enforces
     // (and tears down on), so a misbehaving client or a missed clear can't grow a
-    // canvas without bound. Oldest drops. (PRD §1.10.)
+    // canvas without bound. Oldest drops.
     private const int MaxStrokes = 400;
 
     // Mirrors the viewer's 9-colour palette order (0..255-tinted in their UI); here the
@@ -118,7 +117,7 @@ internal sealed class AnnotationCanvas : Control
 
     /// <summary>
     /// Applies one incoming stroke packet; the repaint is posted to the UI thread.
-    /// Apply+invalidate only — never a capture-side restart (PRD §1.8).
+    /// Apply+invalidate only — never a capture-side restart.
     /// </summary>
     public void Apply(AnnotationProtocol.Stroke? incoming)
     {
@@ -269,7 +268,7 @@ internal sealed class AnnotationCanvas : Control
             return;
         }
 
-        // The radius is a stated pixel distance (PRD pixel convention), measured in
+        // The radius is a stated pixel distance, measured in
         // content pixels so it matches what each viewer saw — normalized to w/h.
         var r = ResolveContentRect();
         // The pixel radius is turned into normalized units for each axis separately, so the erase
@@ -295,7 +294,7 @@ internal sealed class AnnotationCanvas : Control
                     // distance of 1 or less means a hit.
                     var dx = (sp.X - ep.X) / rx;
                     var dy = (sp.Y - ep.Y) / ry;
-                    if (dx * (double)dx + dy * dy <= 1d)
+                    if (dx * dx + dy * dy <= 1d)
                     {
                         return true;
                     }
@@ -545,7 +544,7 @@ internal sealed class AnnotationCanvas : Control
         }
 
         // Dark outline underlay then the colour on top — readable over both light and
-        // dark slides (PRD §1.7 pen contrast), one Pen pass each, no ellipse loops.
+        // dark slides, one Pen pass each, no ellipse loops.
         var geo = BuildPath(pts, r);
         ctx.DrawGeometry(null, GlowPen(6.5, 90, Colors.Black, 1), geo);
         ctx.DrawGeometry(null, GlowPen(3.5, 255, color, 1), geo);

@@ -219,7 +219,7 @@ namespace ElteVo.UI.Themes
                 Setters = { new Setter(ContentPresenter.BackgroundProperty, Resource("IconBg")) }
             });
             // The hover foreground is set on the Button itself rather than the presenter. The
-            // ParentButton binding at 94 then passes this TitleFg down to the content.
+            // presenter's hover binding to the Button's Foreground then passes this TitleFg down to the content.
             Add(new Style(x => x.OfType<Button>().Class("close").Class(":pointerover"))
             {
                 Setters = { new Setter(TemplatedControl.ForegroundProperty, Resource("TitleFg")) }
@@ -462,7 +462,7 @@ namespace ElteVo.UI.Themes
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
                 }
             });
-            // The brighter text is set on the Button. The binding at 94 carries it into the
+            // The brighter text is set on the Button. The presenter's hover binding carries it into the
             // presenter while the pointer is over the tab.
             Add(new Style(x => x.OfType<Button>().Class("paneltab").Class(":pointerover"))
             {
@@ -490,7 +490,7 @@ namespace ElteVo.UI.Themes
             {
                 Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) }
             });
-            // Overrides the CardBg set for pressed and hover paneltab at 90 and 374, which would
+            // Overrides the CardBg set for pressed and hover paneltab above, which would
             // otherwise paint a flat tab's background during interaction.
             Add(new Style(x => x.OfType<Button>().Class("paneltab").Class("flat").Class(":pointerover").Template().OfType<ContentPresenter>())
             {
@@ -571,8 +571,8 @@ namespace ElteVo.UI.Themes
             {
                 Setters = { new Setter(ContentPresenter.BackgroundProperty, new ImmutableSolidColorBrush(0xFF181818)) }
             });
-            // The disabled foreground is set on the Button. The binding at 94 and the TextBlock
-            // rule at 47 then carry it to the label.
+            // The disabled foreground is set on the Button. The rule binding a button's TextBlocks to
+            // its Foreground then carries it to the label.
             Add(new Style(x => x.OfType<Button>().Class("secondary").Class(":disabled"))
             {
                 Setters = { new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFF5A5A55)) }
@@ -700,7 +700,7 @@ namespace ElteVo.UI.Themes
             });
 
             // The rotation is applied to the TintedIcon inside the button, not to the button, so
-            // only the glyph turns. As at 527, the rest value of rotate(0deg) gives the transition
+            // only the glyph turns. As with the transparentIcon button's scale(1), the rest value of rotate(0deg) gives the transition
             // a start point.
             Add(new Style(x => x.OfType<Button>().Class("gear").Descendant().OfType<TintedIcon>())
             {
