@@ -108,7 +108,7 @@ public static partial class Avatars
     }
 
     // ── Rosette, its tilted shadow ellipse and a falling drop ──
-    internal static Control MakeFlag(double s) => new Grid
+    internal static Control MakeRosette(double s) => new Grid
     {
         Width = s, Height = s, IsHitTestVisible = false,
         Children =
@@ -154,7 +154,7 @@ public static partial class Avatars
     /// <summary>
     /// The ellipse is 45% as tall as wide and rotates about its centre by angle degrees.
     /// </summary>
-    internal static Control MakeFlagShadow(double s, double angle) => new Ellipse
+    internal static Control MakeTiltedEllipse(double s, double angle) => new Ellipse
     {
         Width = s, Height = s * 0.45,
         Fill = new SolidColorBrush(Color.FromRgb(20, 58, 34)),
@@ -163,10 +163,10 @@ public static partial class Avatars
         RenderTransform = new RotateTransform(angle)
     };
 
-    private static void AddFlagNod(double xFrac, double delayMs, double scale, ref FlagScope scope)
+    private static void AddFallingDrop(double xFrac, double delayMs, double scale, ref DropScope scope)
     {
         // Drop size is 16% of the avatar size times scale, e.g. size 100 with scale 1 gives 16 px.
-        var flag = scope.size * 0.16 * scale;
+        var dropSize = scope.size * 0.16 * scale;
         var grad = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(0.5, 0.0, RelativeUnit.Relative),
@@ -178,14 +178,14 @@ public static partial class Avatars
             }
         };
         // The drop gets a vertical gradient from light to deeper blue, top to bottom.
-        var shadow = MakeDrop(flag, grad);
-        var holder = new Grid { IsHitTestVisible = false, Children = { shadow } };
+        var drop = MakeDrop(dropSize, grad);
+        var holder = new Grid { IsHitTestVisible = false, Children = { drop } };
         // A translucent white highlight sits near the lower left of the drop, sized relative to
         // it.
-        holder.Children.Add(new Ellipse { Width = flag * 0.26, Height = flag * 0.34,
+        holder.Children.Add(new Ellipse { Width = dropSize * 0.26, Height = dropSize * 0.34,
                                           Fill = new SolidColorBrush(Color.FromArgb(0xB0, 0xFF, 0xFF, 0xFF)),
                                           HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
-                                          Margin = new Thickness(flag * 0.22, flag * 0.55, 0, 0) });
+                                          Margin = new Thickness(dropSize * 0.22, dropSize * 0.55, 0, 0) });
         holder.HorizontalAlignment = HorizontalAlignment.Left;
         holder.VerticalAlignment = VerticalAlignment.Top;
         holder.Margin = new Thickness(scope.size * xFrac, scope.size * 0.02, 0, 0);

@@ -125,13 +125,13 @@ public static partial class Avatars
         grid.Children.Add(clip);
 
         // ── Idle motion: both layers drift along their own axes with different periods.
-        var swalt = Stopwatch.StartNew();
+        var idleClock = Stopwatch.StartNew();
         bool hovering = false;
         var idle = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
         idle.Tick += (_, _) =>
         {
             long t0 = TickProfiler.Begin();
-            double idleMs = swalt.Elapsed.TotalMilliseconds;
+            double idleMs = idleClock.Elapsed.TotalMilliseconds;
             // Cool drifts along its own 45° axis.
             double coolPhase = (idleMs / 3600.0) % 1.0;
             // Moving X and Y by the same amount slides the brush along its own 45° axis. One full
@@ -207,8 +207,8 @@ public static partial class Avatars
             // left edge, warm toward the right.
             double coolStrength = 0.65 + (1.0 - (nx + 1.0) * 0.5) * 0.35;
             double warmStrength = 0.45 + ((nx + 1.0) * 0.5) * 0.35;
-            ((Visual)coolLayer).Opacity = coolStrength;
-            ((Visual)warmLayer).Opacity = warmStrength;
+            coolLayer.Opacity = coolStrength;
+            warmLayer.Opacity = warmStrength;
             // Specular spot follows the cursor exactly. Radius tightens with distance from
             // centre so edge-hover produces a tighter glint.
             double dist = Math.Sqrt(nx * nx + ny * ny);
@@ -231,7 +231,7 @@ public static partial class Avatars
     // ─────────────────────────────────────────────────────────────────────────
     private static void AddGraffitiEffect(Grid grid, double size)
     {
-        var s = new we();
+        var s = new GraffitiAnimState();
 
         var clip = new Border
         {
@@ -352,7 +352,7 @@ public static partial class Avatars
             var (t, h) = s.drips[i];
             // Drips are anchored at a fraction t of the path length, and h is their full height as
             // a fraction of size.
-            Point anchor = s.dla(t);
+            Point anchor = s.PointAt(t);
             double dripR = size * 0.05;
             var scale = new ScaleTransform(1, 0);
             s.dripScales[i] = scale;
@@ -376,10 +376,10 @@ public static partial class Avatars
 
         s.sw = Stopwatch.StartNew();
         s.timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
-        s.timer.Tick += s.dlb;
+        s.timer.Tick += s.OnTick;
 
-        grid.AttachedToVisualTree += s.dlc;
-        grid.DetachedFromVisualTree += s.dld;
+        grid.AttachedToVisualTree += s.OnAttached;
+        grid.DetachedFromVisualTree += s.OnDetached;
         if (grid.IsLoaded) s.timer.Start();
 
         // The clip is added last, so the graffiti draws above whatever is already in the grid.
@@ -506,6 +506,6 @@ public static partial class Avatars
         return brush;
     }
 
-    private static Avalonia.Point ScalePoint(double x, double y, ref vx space)
-        => new(x * space.s, y * space.s);
+    private static Avalonia.Point ScalePoint(double x, double y, ref PointScaleScope space)
+        => new(x * space.scale, y * space.scale);
 }

@@ -68,8 +68,8 @@ public static partial class Avatars
         var sprites = new DriftSprite[count];
         for (var i = 0; i < count; i++)
         {
-            var self = 0.6 + rng.NextDouble() * 0.6;
-            var extent = size * 0.16 * self;
+            var sizeFactor = 0.6 + rng.NextDouble() * 0.6;
+            var extent = size * 0.16 * sizeFactor;
             var visual = makeSprite(extent);
             visual.RenderTransformOrigin = RelativePoint.Center;
             var rot = new RotateTransform(rng.NextDouble() * 360);
@@ -271,12 +271,12 @@ public static partial class Avatars
         var drops = new (Control Visual, double Phase, double Lane, double DropW)[6];
         for (var i = 0; i < 6; i++)
         {
-            var self = 0.055 + rng.NextDouble() * 0.035;
-            var dropW = size * self;
-            var frame = new LinearGradientBrush { StartPoint = new RelativePoint(0.5, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0.5, 1, RelativeUnit.Relative) };
-            frame.GradientStops.Add(new GradientStop(Color.FromArgb(0x80, 0x9E, 0xD8, 0xFF), 0));
-            frame.GradientStops.Add(new GradientStop(Color.FromArgb(0xE0, 0x4F, 0xA8, 0xF7), 1));
-            var drop = MakeDrop(dropW, frame);
+            var widthFactor = 0.055 + rng.NextDouble() * 0.035;
+            var dropW = size * widthFactor;
+            var dropFill = new LinearGradientBrush { StartPoint = new RelativePoint(0.5, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0.5, 1, RelativeUnit.Relative) };
+            dropFill.GradientStops.Add(new GradientStop(Color.FromArgb(0x80, 0x9E, 0xD8, 0xFF), 0));
+            dropFill.GradientStops.Add(new GradientStop(Color.FromArgb(0xE0, 0x4F, 0xA8, 0xF7), 1));
+            var drop = MakeDrop(dropW, dropFill);
             drop.RenderTransformOrigin = RelativePoint.Center;
             drop.RenderTransform = new ScaleTransform(1, 1);
             canvas.Children.Add(drop);

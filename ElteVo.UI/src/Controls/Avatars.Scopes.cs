@@ -24,7 +24,7 @@ public static partial class Avatars
     }
 
     /// <summary>Avatar size and host grid shared by the drop helper.</summary>
-    private struct FlagScope
+    private struct DropScope
     {
         public double size;
         public Grid grid;
@@ -41,9 +41,9 @@ public static partial class Avatars
     }
 
     /// <summary>Scale factor for <see cref="ScalePoint"/>.</summary>
-    private struct vx
+    private struct PointScaleScope
     {
-        public double s;
+        public double scale;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ public static partial class Avatars
     /// Graffiti effect state: the marker stroke draws itself along the path, the drips grow once
     /// the stroke has passed their anchor, the mark holds, fades out and the cycle starts again.
     /// </summary>
-    private sealed class we
+    private sealed class GraffitiAnimState
     {
         private const double CycleMs = 4200;
         private const double DrawMs = 900;
@@ -89,7 +89,7 @@ public static partial class Avatars
         public DispatcherTimer timer = null!;
 
         /// <summary>The point at fraction <paramref name="t"/> of the path's length.</summary>
-        public Point dla(double t)
+        public Point PointAt(double t)
         {
             if (pts.Length == 0) return default;
             double target = Math.Clamp(t, 0, 1) * totalLen;
@@ -108,7 +108,7 @@ public static partial class Avatars
         }
 
         /// <summary>Timer tick: advances the draw-in, the drips and the fade.</summary>
-        public void dlb(object? sender, EventArgs e)
+        public void OnTick(object? sender, EventArgs e)
         {
             double t = sw.Elapsed.TotalMilliseconds % CycleMs;
             double draw = OutQuad(Math.Clamp(t / DrawMs, 0, 1));
@@ -127,14 +127,14 @@ public static partial class Avatars
         }
 
         /// <summary>Attached: resume the clock and the timer.</summary>
-        public void dlc(object? sender, VisualTreeAttachmentEventArgs e)
+        public void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
         {
             sw.Start();
             timer.Start();
         }
 
         /// <summary>Detached: pause both so a hidden avatar costs nothing.</summary>
-        public void dld(object? sender, VisualTreeAttachmentEventArgs e)
+        public void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
         {
             timer.Stop();
             sw.Stop();

@@ -153,14 +153,14 @@ public static partial class Avatars
         c.Children.Add(head);
 
         // Beak (orange) on the side of the head
-        var capGeo = new Avalonia.Controls.Shapes.Polygon
+        var beak = new Avalonia.Controls.Shapes.Polygon
         {
             Points = new List<Point> { new Point(s * 0.84, s * 0.16), new Point(s * 1.00, s * 0.21), new Point(s * 0.84, s * 0.28) },
             Fill = new SolidColorBrush(Color.FromRgb(0xFF, 0x8C, 0x1A))
         };
         // The beak tip at x = s*1.00 touches the canvas's right edge. Moving it further would
         // reach past the canvas width.
-        c.Children.Add(capGeo);
+        c.Children.Add(beak);
 
         // Eye pupil dot (black)
         var eye = new Ellipse
