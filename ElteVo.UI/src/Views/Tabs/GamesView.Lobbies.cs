@@ -260,7 +260,7 @@ public partial class GamesView
     }
 
     /// <summary>Deterministic 0..1 value per (seed, index): the bar heights of a beat's waveform strip.</summary>
-    private static double Rr01(int seed, int i)
+    private static double RrSeededFraction(int seed, int i)
         => (((seed * 73856093) ^ ((i + 1) * 19349663)) & 0x7fffffff) % 1000 / 1000.0;
 
     /// <summary>

@@ -172,14 +172,14 @@ public partial class GamesView
         Border pedestal;
         if (!cell.Empty)
         {
-            var (display, hex, initials) = Avatars.Resolve(name!, null);
+            var (display, hex, pfp) = Avatars.Resolve(name!, null);
             var bigSize = rank == 1 ? 58 : 46;
             var avatarHost = new Grid
             {
                 Width = bigSize, Height = bigSize + 24, ClipToBounds = false,
                 HorizontalAlignment = HorizontalAlignment.Center
             };
-            var avatar = Avatars.BuildWithCosmetics(display, hex, initials, IsMe(name) ? null : name, bigSize);
+            var avatar = Avatars.BuildWithCosmetics(display, hex, pfp, IsMe(name) ? null : name, bigSize);
             avatar.HorizontalAlignment = HorizontalAlignment.Center;
             avatar.VerticalAlignment = VerticalAlignment.Bottom;
             avatarHost.Children.Add(avatar);

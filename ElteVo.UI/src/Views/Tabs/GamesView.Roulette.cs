@@ -191,9 +191,9 @@ public partial class GamesView
     private void ShowRejoinSyncingPlaceholder()
     {
         RoulettePhaseSub.Text = "Reconnecting…";
-        ((Panel)RoulettePhaseHost).Children.Clear();
-        ((Panel)RoulettePhaseHost).Children.Add(RrHeader("Catching you back up"));
-        ((Panel)RoulettePhaseHost).Children.Add(RrMuted("You're back in the round - syncing to the current phase…"));
+        RoulettePhaseHost.Children.Clear();
+        RoulettePhaseHost.Children.Add(RrHeader("Catching you back up"));
+        RoulettePhaseHost.Children.Add(RrMuted("You're back in the round - syncing to the current phase…"));
         UpdateRoundChrome();
     }
 
@@ -286,7 +286,7 @@ public partial class GamesView
     #region Phase UI
     private void BuildRoulettePhaseUI()
     {
-        ((Panel)RoulettePhaseHost).Children.Clear();
+        RoulettePhaseHost.Children.Clear();
         // Spectators get a status screen for the phases they cannot act in. Vote still shows the
         // real screen.
         if (_rrIsSpectator && (_rrPhase == RrPhase.Intro || _rrPhase == RrPhase.Upload || _rrPhase == RrPhase.Produce || _rrPhase == RrPhase.Render))
@@ -296,7 +296,7 @@ public partial class GamesView
             case RrPhase.Intro: BuildIntroCountdown(); break;
             case RrPhase.Upload: BuildUploadFlow(); break;
             case RrPhase.Produce:
-                ((Panel)RoulettePhaseHost).Children.Add(RrHeader("The kit dropped"));
+                RoulettePhaseHost.Children.Add(RrHeader("The kit dropped"));
                 BuildKitDragList();
                 break;
             case RrPhase.Render: BuildRenderUpload(); break;
@@ -324,9 +324,9 @@ public partial class GamesView
             default:
                 // Counts only names still on the roster, so a player who left does not inflate the
                 // submitted count.
-                int sub2 = _rrPlayers.Count(p => _rrSubmittedPlayers.Contains(p));
+                int submitted = _rrPlayers.Count(p => _rrSubmittedPlayers.Contains(p));
                 head = "Beats are bouncing in";
-                sub = $"{sub2}/{players} beats submitted - voting starts once they're all in.";
+                sub = $"{submitted}/{players} beats submitted - voting starts once they're all in.";
                 break;
         }
         var wrap = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center,
@@ -355,7 +355,7 @@ public partial class GamesView
                                           TextAlignment = TextAlignment.Center, MaxWidth = 330,
                                           HorizontalAlignment = HorizontalAlignment.Center,
                                           Margin = new Thickness(0, 8, 0, 0) });
-        ((Panel)RoulettePhaseHost).Children.Add(wrap);
+        RoulettePhaseHost.Children.Add(wrap);
     }
 
     private void BuildIntroCountdown()
@@ -370,7 +370,7 @@ public partial class GamesView
                                           Foreground = RrBrush(0x85, 0x85, 0x7B), FontSize = 12.5,
                                           HorizontalAlignment = HorizontalAlignment.Center,
                                           Margin = new Thickness(0, 9, 0, 0) });
-        ((Panel)RoulettePhaseHost).Children.Add(wrap);
+        RoulettePhaseHost.Children.Add(wrap);
     }
 
     // One beat at a time: title, waveform card, then the vote buttons (or why you can't vote).
@@ -379,7 +379,7 @@ public partial class GamesView
         int count = _rrVoteOrder.Count;
         if (count == 0)
         {
-            ((Panel)RoulettePhaseHost).Children.Add(RrMuted("No beats were submitted to vote on."));
+            RoulettePhaseHost.Children.Add(RrMuted("No beats were submitted to vote on."));
             return;
         }
         // Clamps the index so a stale _rrVoteIndex cannot run past the list.
@@ -420,7 +420,7 @@ public partial class GamesView
             wrap.Children.Add(BuildVotedConfirmation(MyBeatVote(author) > 0));
         else
             wrap.Children.Add(BuildVoteButtons(author));
-        ((Panel)RoulettePhaseHost).Children.Add(wrap);
+        RoulettePhaseHost.Children.Add(wrap);
     }
 
     #endregion

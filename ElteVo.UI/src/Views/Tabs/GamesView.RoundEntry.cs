@@ -29,16 +29,16 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         var cur = _activeLobby;
         // Players come from the server's list when it has any, else from the current lobby's
         // members, else an empty list.
-        var players2 = (info.Players is { Count: > 0 }) ? info.Players.ToList() : cur?.Members.Select(m => m.Username).ToList() ?? new List<string>();
-        var host2 = string.IsNullOrEmpty(info.HostUsername) ? cur?.HostUsername ?? "" : info.HostUsername;
+        var players = (info.Players is { Count: > 0 }) ? info.Players.ToList() : cur?.Members.Select(m => m.Username).ToList() ?? new List<string>();
+        var hostUsername = string.IsNullOrEmpty(info.HostUsername) ? cur?.HostUsername ?? "" : info.HostUsername;
         // Host and spectator checks ignore case, so the same username in different casing still
         // matches.
-        var isHost = string.Equals(host2, MeName, StringComparison.OrdinalIgnoreCase);
-        var name2 = string.IsNullOrEmpty(info.Name) ? cur?.Name ?? "" : info.Name;
+        var isHost = string.Equals(hostUsername, MeName, StringComparison.OrdinalIgnoreCase);
+        var lobbyName = string.IsNullOrEmpty(info.Name) ? cur?.Name ?? "" : info.Name;
         var spectating = info.Spectators?.Any(s => string.Equals(s, MeName, StringComparison.OrdinalIgnoreCase)) ?? false;
         // The round length is clamped to at least 1 minute, so a zero or negative RoundMinutes
         // from the server still gives a usable round.
-        BeginRouletteRound(players2, isHost, Math.Max(1, info.RoundMinutes), info.Id, host2, name2, info.Sounds, info.UploadTimer, info.AnonVoting, info.Resume, info.Spectators, spectating, info.Journal, info.PhaseAgeMs, info.Absent);
+        BeginRouletteRound(players, isHost, Math.Max(1, info.RoundMinutes), info.Id, hostUsername, lobbyName, info.Sounds, info.UploadTimer, info.AnonVoting, info.Resume, info.Spectators, spectating, info.Journal, info.PhaseAgeMs, info.Absent);
         // Lobby events are detached only after the round is set up, so lobby updates stop reaching
         // this view once play begins.
         DetachLobbyEvents();

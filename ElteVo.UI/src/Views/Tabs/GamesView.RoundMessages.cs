@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ElteVo.UI.Controls;
@@ -167,7 +166,7 @@ namespace ElteVo.UI.Views.Tabs
                         // seconds. The sender already starts it inline.
                         if (!_rrReplaying && IsMe(fromUsername)) return;
                         // If no secs are sent the grace window defaults to 15 seconds.
-                        int secs = root.TryGetProperty("secs", out var gs) ? gs.GetInt32() : 15;
+                        int secs = root.TryGetProperty("secs", out var gs) ? gs.GetInt32() : RrUploadGraceSeconds;
                         StartUploadGrace(secs, false);
                         break;
                     }
@@ -216,7 +215,7 @@ namespace ElteVo.UI.Views.Tabs
                         // Every client receives the broadcast; only the named target applies it,
                         // so other clients keep their own state.
                         if (!IsMe(target)) return;
-                        int ph = root.TryGetProperty("phase", out var pp2) ? pp2.GetInt32() : 0;
+                        int ph = root.TryGetProperty("phase", out var phaseProp) ? phaseProp.GetInt32() : 0;
                         int secs = root.TryGetProperty("secs", out var sp) ? sp.GetInt32() : 0;
                         if (root.TryGetProperty("beat", out var bm)) _rrBeatMinutes = Math.Max(1, bm.GetInt32());
                         if (ph < 0 || ph > 5) ph = 0;
@@ -385,7 +384,7 @@ namespace ElteVo.UI.Views.Tabs
                         // differ from ours by more than 3s. Results has no
                         // timer, and Upload is timerless until grace is open,
                         // so neither is corrected.
-                        bool rrAckOnly = (int)_rrPhase == (int)RrPhase.Upload && !_rrUploadTimer && !_rrUploadGraceStarted;
+                        bool rrAckOnly = _rrPhase == RrPhase.Upload && !_rrUploadTimer && !_rrUploadGraceStarted;
                         // A tolerance of 3 seconds absorbs normal network delay; for example
                         // leader 42 against local 40 is left alone, while 42 against 38 is reset
                         // to 42.
@@ -455,8 +454,7 @@ namespace ElteVo.UI.Views.Tabs
 
         private int MyBeatVote(string author)
         {
-            string me = MeName;
-            return _rrBeatVotes.TryGetValue(me, out var m) && m.TryGetValue(author, out int d) ? d : 0;
+            return _rrBeatVotes.TryGetValue(MeName, out var m) && m.TryGetValue(author, out int d) ? d : 0;
         }
 
         private void AdvancePhase()
@@ -481,7 +479,7 @@ namespace ElteVo.UI.Views.Tabs
             // countdown there.
             bool show = _rrPhase != RrPhase.Results && !uploadTimerLess;
             // The last 15 s turn the countdown red.
-            bool lastStretch = show && _rrSecondsLeft <= 15;
+            bool lastStretch = show && _rrSecondsLeft <= RrRedSeconds;
             string timer = RrFmt(_rrSecondsLeft);
             RouletteCountdown.IsVisible = show;
             if (show)
@@ -507,11 +505,11 @@ namespace ElteVo.UI.Views.Tabs
             bool hideChrome = _rrPhase == RrPhase.Results;
             // Player strip, host hint and primary action are not shown here;
             // only the divider chrome stays.
-            ((Visual)RoulettePlayersStrip).IsVisible = false;
-            ((Visual)RouletteHeaderDivider2).IsVisible = false;
-            ((Visual)RouletteHeaderDivider1).IsVisible = !hideChrome;
-            ((Visual)RoulettePrimaryActionButton).IsVisible = false;
-            ((Visual)RouletteSkipButton).IsVisible = false;
+            RoulettePlayersStrip.IsVisible = false;
+            RouletteHeaderDivider2.IsVisible = false;
+            RouletteHeaderDivider1.IsVisible = !hideChrome;
+            RoulettePrimaryActionButton.IsVisible = false;
+            RouletteSkipButton.IsVisible = false;
             RouletteHostHint.Text = "";
             UpdateReadyButton();
         }
@@ -522,16 +520,16 @@ namespace ElteVo.UI.Views.Tabs
             // The skip toggle only appears for participants while producing with at least two
             // players, so a solo round never shows it.
             bool show = _rrActive && !_rrIsSpectator && _rrPhase == RrPhase.Produce && _rrPlayers.Count > 1;
-            ((Visual)RouletteReadyButton).IsVisible = show;
+            RouletteReadyButton.IsVisible = show;
             if (!show)
             {
-                ((Visual)RouletteSkipVotersHost).IsVisible = false;
+                RouletteSkipVotersHost.IsVisible = false;
                 return;
             }
             bool ready = _rrReadyPlayers.Contains(MeName);
             var skipBrush = ready ? RrBrush(68, 183, 127) : RrBrush(154, 154, 146);
             RouletteSkipText.Foreground = skipBrush;
-            ((Shape)RouletteSkipArrow).Stroke = skipBrush;
+            RouletteSkipArrow.Stroke = skipBrush;
             ToolTip.SetTip(RouletteReadyButton, ready
                 ? $"Skip vote cast ({_rrReadyPlayers.Count}/{_rrPlayers.Count}) - tap to take it back"
                 : $"Vote to skip ahead once everyone's done ({_rrReadyPlayers.Count}/{_rrPlayers.Count})");
@@ -600,8 +598,8 @@ namespace ElteVo.UI.Views.Tabs
                     else
                     {
                         // Resolve each voter's avatar.
-                        var (steamKey, tex, frame) = Avatars.Resolve(voter);
-                        var av = Avatars.BuildWithCosmetics(steamKey, tex, frame, IsMe(voter) ? null : voter, 16);
+                        var (display, color, pfp) = Avatars.Resolve(voter);
+                        var av = Avatars.BuildWithCosmetics(display, color, pfp, IsMe(voter) ? null : voter, 16);
                         holder.Child = new Viewbox
                         {
                             Width = 16,

@@ -376,7 +376,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         if (_rrSecondsLeft > 0) { _rrSecondsLeft--; UpdateCountdownText(); }
 
         // Last 15s: ticking loop on every phase timer (produce, render, upload — and the upload grace).
-        if (_rrPhase != RrPhase.Results && _rrPhase != RrPhase.Vote && _rrPhase != RrPhase.Intro && !_rrTickStarted && _rrSecondsLeft <= 15 && _rrSecondsLeft > 0)
+        if (_rrPhase != RrPhase.Results && _rrPhase != RrPhase.Vote && _rrPhase != RrPhase.Intro && !_rrTickStarted && _rrSecondsLeft <= RrTickSeconds && _rrSecondsLeft > 0)
         { _rrTickStarted = true; global::ElteVo.UI.Services.RouletteSfx.StartLoop("ClockTicking.wav", 0.60); }
 
         MaybeStartRiser();
@@ -420,7 +420,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         if (!RrIsLeader()) return;
         // The 4-second hold lets the alarm play before the phase changes. If the round ends during
         // the hold, _rrActive blocks the advance.
-        var hold = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+        var hold = new DispatcherTimer { Interval = TimeSpan.FromSeconds(RrEndHoldSeconds) };
         hold.Tick += (_, _) => { hold.Stop(); _rrAudioTimers.Remove(hold); if (_rrActive) AdvancePhase(); };
         _rrAudioTimers.Add(hold);
         hold.Start();
@@ -485,7 +485,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
         if (_rrUploadTimer || _rrPhase != RrPhase.Upload || _rrUploadGraceStarted) return;
         if (!RrIsLeader()) return;
         if (!AllPlayersUploaded()) return;
-        StartUploadGrace(15, broadcast: true);
+        StartUploadGrace(RrUploadGraceSeconds, broadcast: true);
     }
 
     private void StartUploadGrace(int secs, bool broadcast)
@@ -513,7 +513,7 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
     {
         if (_rrSyncBeat == null)
         {
-            _rrSyncBeat = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+            _rrSyncBeat = new DispatcherTimer { Interval = TimeSpan.FromSeconds(RrSyncBeatSeconds) };
             _rrSyncBeat.Tick += (_, _) => RrSendSyncHeartbeat();
         }
         if (!_rrSyncBeat.IsEnabled) _rrSyncBeat.Start();

@@ -26,7 +26,7 @@ namespace ElteVo.UI.Views.Tabs
             {
                 bool isMe = IsMe(p);
                 bool isHost = string.Equals(p, _rrHostUsername, StringComparison.OrdinalIgnoreCase);
-                var (nick, finalCoverUrl, bannerName) = Avatars.Resolve(p, null);
+                var (display, color, pfp) = Avatars.Resolve(p, null);
 
                 // Row: avatar ⇒ nametag ⇒ ✓
                 var row = new Border
@@ -40,7 +40,7 @@ namespace ElteVo.UI.Views.Tabs
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
                 var avatarSlot = new Grid { Width = 32, Height = 32, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, ClipToBounds = false };
-                avatarSlot.Children.Add(Avatars.BuildWithCosmetics(nick, finalCoverUrl, bannerName, isMe ? null : p, 32, true));
+                avatarSlot.Children.Add(Avatars.BuildWithCosmetics(display, color, pfp, isMe ? null : p, 32, true));
                 if (isHost)
                 {
                     avatarSlot.Children.Add(BuildHostCrown(32));
@@ -51,7 +51,7 @@ namespace ElteVo.UI.Views.Tabs
 
                 var nameTag = new TextBlock
                 {
-                    Text = nick,
+                    Text = display,
                     Foreground = Avatars.ResolveNameBrush(isMe ? null : p, RrBrush(0xDC, 0xDC, 0xD2)),
                     FontWeight = FontWeight.Bold,
                     FontSize = 12.5,

@@ -47,7 +47,7 @@ namespace ElteVo.UI.Views.Tabs
                     // Heights come from a seed derived from the author and the slot index, so the
                     // same author gets the same shape on every rebuild and width; heights range
                     // from 2 to maxH.
-                    var bar = new Border { Width = 2, Height = 2 + (Rr01(seed, i) * (maxH - 2)), Background = RrBrush(58,58,58), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(1, 0, 1, 0) };
+                    var bar = new Border { Width = 2, Height = 2 + (RrSeededFraction(seed, i) * (maxH - 2)), Background = RrBrush(58,58,58), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(1, 0, 1, 0) };
                     bars.Add(bar);
                     sp.Children.Add(bar);
                 }
@@ -106,7 +106,7 @@ namespace ElteVo.UI.Views.Tabs
             // With 260 bars and progress 0.25, the first 65 bars are filled.
             int filled = (int)Math.Round(progress * bars.Count);
             var filledBrush = RrBrush(255, 231, 101); var emptyBrush = RrBrush(58, 58, 58);
-            for (int i = 0; i < bars.Count; i++) bars[i].Background = i < filled ? (IBrush)filledBrush : emptyBrush;
+            for (int i = 0; i < bars.Count; i++) bars[i].Background = i < filled ? filledBrush : emptyBrush;
         }
 
         private void StartWaveProgress()
@@ -279,7 +279,7 @@ namespace ElteVo.UI.Views.Tabs
             // control is drawn greyed and without a click handler.
             bool playable = _rrBeatFiles.TryGetValue(author, out var beatPath) && !string.IsNullOrEmpty(beatPath) && File.Exists(beatPath);
             bool playing = _rrBeatPlaying && string.Equals(_rrPlayingAuthor, author, StringComparison.OrdinalIgnoreCase);
-            var (display, hex, fmt) = Controls.Avatars.Resolve(author);
+            var (display, hex, pfp) = Controls.Avatars.Resolve(author);
             var rowBg = new Border { Background = Brushes.Transparent, Margin = new Thickness(0, 0, 0, 2), Padding = new Thickness(4, 6, 8, 6) };
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto,*,Auto") };
 
@@ -293,7 +293,7 @@ namespace ElteVo.UI.Views.Tabs
             var av = new Grid { Width = 26, Height = 26, Margin = new Thickness(0, 0, 9, 0), VerticalAlignment = VerticalAlignment.Center, ClipToBounds = false };
             // The local player is passed as null so their own avatar and name are not looked up as
             // another user.
-            av.Children.Add(Controls.Avatars.BuildWithCosmetics(display, hex, fmt, IsMe(author) ? null : author, 26));
+            av.Children.Add(Controls.Avatars.BuildWithCosmetics(display, hex, pfp, IsMe(author) ? null : author, 26));
             if (!IsMe(author)) Controls.ProfileCard.AttachUser(av, () => (author, display, hex, false));
             Grid.SetColumn(av, 2); grid.Children.Add(av);
 

@@ -239,8 +239,8 @@ public partial class GamesView : UserControl, ITabOverlayPrewarm
                 Easing = new CubicEaseOut(),
             },
         };
-        RouletteReadyButton.PointerEntered += (_, _) => ((Visual)RouletteReadyButton).RenderTransform = TransformOperations.Parse("translateX(2px) scale(1.05)");
-        RouletteReadyButton.PointerExited += (_, _) => ((Visual)RouletteReadyButton).RenderTransform = TransformOperations.Parse("translateX(0px) scale(1)");
+        RouletteReadyButton.PointerEntered += (_, _) => RouletteReadyButton.RenderTransform = TransformOperations.Parse("translateX(2px) scale(1.05)");
+        RouletteReadyButton.PointerExited += (_, _) => RouletteReadyButton.RenderTransform = TransformOperations.Parse("translateX(0px) scale(1)");
 
         SignalRService.Instance.GameLobbyMessage += OnGameLobbyMessage;
         SignalRService.Instance.RoundProgression += OnRoundProgression;
