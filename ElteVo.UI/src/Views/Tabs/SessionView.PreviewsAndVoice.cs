@@ -178,9 +178,9 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
                 return;
             foreach (var raw in names)
             {
-                var (display, startHex, endHex) = Avatars.Resolve(raw, null);
+                var (display, colorHex, pfp) = Avatars.Resolve(raw, null);
                 var disc = new Ellipse { Width = 18, Height = 18 };
-                Avatars.FillEllipse(disc, startHex, endHex);
+                Avatars.FillEllipse(disc, colorHex, pfp);
                 var pill = new Border
                 {
                     Background = new SolidColorBrush(Color.Parse("#1C1C1C")),
@@ -406,7 +406,7 @@ public partial class SessionView : UserControl, ITabOverlayPrewarm
         voice.UserSpeakingChanged += OnUserSpeakingChanged;
         VoiceSlash.Transitions = new Transitions
         {
-            new DoubleTransition { Property = Shape.StrokeDashOffsetProperty, Duration = TimeSpan.FromMilliseconds(140.0), Easing = new CubicEaseOut() }
+            new DoubleTransition { Property = Shape.StrokeDashOffsetProperty, Duration = TimeSpan.FromMilliseconds(SlashMs), Easing = new CubicEaseOut() }
         };
         ApplyVoiceButtonState();
         BuildStreamPopupTabs();

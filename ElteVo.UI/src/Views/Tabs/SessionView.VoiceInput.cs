@@ -261,8 +261,8 @@ public partial class SessionView
 
             control.Transitions = new Transitions
             {
-                new DoubleTransition { Property = OpacityProperty,        Duration = TimeSpan.FromMilliseconds(160), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
-                new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(160), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
+                new DoubleTransition { Property = OpacityProperty,        Duration = TimeSpan.FromMilliseconds(GlyphSwapMs), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
+                new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(GlyphSwapMs), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
             };
             return;
         }
@@ -331,8 +331,8 @@ public partial class SessionView
         {
             ring.Transitions = new Transitions
             {
-                new DoubleTransition { Property = OpacityProperty,        Duration = TimeSpan.FromMilliseconds(120), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
-                new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(120), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
+                new DoubleTransition { Property = OpacityProperty,        Duration = TimeSpan.FromMilliseconds(RingMs), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
+                new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(RingMs), Easing = new Avalonia.Animation.Easings.CubicEaseOut() },
             };
         }
         ring.RenderTransformOrigin = RelativePoint.Center;
