@@ -448,7 +448,6 @@ internal static class PfpCropEditor
             FontSize = 12
         };
         save.Child = saveLabel;
-        var saveBtn = save;
 
         var cancel = new Border
         {
@@ -470,7 +469,7 @@ internal static class PfpCropEditor
             e.Handled = true;
             if (saving) return;
             saving = true;
-            saveBtn.Opacity = 0.6;
+            save.Opacity = 0.6;
             saveLabel.Text = "Saving…";
 
             // k converts working-copy pixels to original pixels. For example, with an original
@@ -517,7 +516,7 @@ internal static class PfpCropEditor
             if (bytes == null)
             {
                 saving = false;
-                saveBtn.Opacity = 1.0;
+                save.Opacity = 1.0;
                 saveLabel.Text = "Save";
                 ElteVo.Utils.NotificationManager.Error("Couldn’t process", "The picture couldn't be processed. Please try another file.");
                 return;
@@ -525,7 +524,7 @@ internal static class PfpCropEditor
 
             var ok = await ProfilePicture.UploadBytesAsync(bytes);
             saving = false;
-            saveBtn.Opacity = 1.0;
+            save.Opacity = 1.0;
             saveLabel.Text = "Save";
 
             // The dialog closes only after a successful upload; on failure the edits stay in

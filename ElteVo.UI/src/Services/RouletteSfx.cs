@@ -296,12 +296,12 @@ internal static class RouletteSfx
                 }
                 pool.Add(h);
             }
-            // from2 only decides whether to seek. Offsets under 1 ms count as zero, and the exact
+            // startMs only decides whether to seek. Offsets under 1 ms count as zero, and the exact
             // seconds are passed on.
-            var from2 = (int)Math.Max(0, startOffset.TotalMilliseconds);
+            var startMs = (int)Math.Max(0, startOffset.TotalMilliseconds);
             try
             {
-                if (from2 > 0) flc_sfx_play_from(h, startOffset.TotalSeconds, volume);
+                if (startMs > 0) flc_sfx_play_from(h, startOffset.TotalSeconds, volume);
                 else flc_sfx_play(h, volume, 0);
             }
             catch { }

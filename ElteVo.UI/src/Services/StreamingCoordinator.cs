@@ -1802,12 +1802,12 @@ namespace ElteVo.UI.Services
                 {
                     // Reads the current window when the post runs; if watching ended meanwhile,
                     // the service is not attached.
-                    var ref_win = _viewerWindow;
-                    if (ref_win is null) return;
+                    var window = _viewerWindow;
+                    if (window is null) return;
                     try
                     {
-                        ref_win.AttachViewerService(viewerService, viewerService.Viewer);
-                        ref_win.NotifyConnectionRestored();
+                        window.AttachViewerService(viewerService, viewerService.Viewer);
+                        window.NotifyConnectionRestored();
                     }
                     catch (Exception ex)
                     {

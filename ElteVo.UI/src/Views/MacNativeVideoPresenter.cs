@@ -80,9 +80,9 @@ namespace ElteVo.UI.Views
                         }
                         // If there is no view, the presenter is released, and the host falls through
                         // to the default native view below.
-                        var unused = _presenter;
+                        var failedPresenter = _presenter;
                         _presenter = IntPtr.Zero;
-                        flc_present_destroy(unused);
+                        flc_present_destroy(failedPresenter);
                         Fail("the display layer produced no view");
                     }
                 }

@@ -407,7 +407,7 @@ public partial class ChatView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        var very = new SolidColorBrush(color, 1);
+        var barBrush = new SolidColorBrush(color, 1);
         foreach (var h in heights)
         {
             canvas.Children.Add(new Border
@@ -415,7 +415,7 @@ public partial class ChatView : UserControl
                 Width = barW,
                 Height = Math.Max(barW, Math.Round(h * barSize)),
                 CornerRadius = new CornerRadius(barW / 2.0),
-                Background = very,
+                Background = barBrush,
                 VerticalAlignment = VerticalAlignment.Center,
             });
         }

@@ -120,13 +120,13 @@ namespace ElteVo.UI.Views.Tabs
             var me = msg.Mine;
             // For the local user, the name falls back to "You" when no user is signed in.
             string who = me ? (ElteVo.Program.CurrentUser?.Username ?? "You") : _partnerName;
-            var (ign, rank, color) = ElteVo.UI.Controls.Avatars.Resolve(who, OnHeaderIdentityResolved);
-            var avatar = ElteVo.UI.Controls.Avatars.BuildWithCosmetics(ign, rank, color,
+            var (display, color, pfp) = ElteVo.UI.Controls.Avatars.Resolve(who, OnHeaderIdentityResolved);
+            var avatar = ElteVo.UI.Controls.Avatars.BuildWithCosmetics(display, color, pfp,
                 me ? null : who, 24, true,
                 OnHeaderIdentityResolved);
             var nameLabel = new TextBlock
             {
-                Text = ign,
+                Text = display,
                 // The peer's name color cosmetic; falls back to MenuLabelBrush until it resolves.
                 Foreground = ElteVo.UI.Controls.Avatars.ResolveNameBrush(me ? null : who, MenuLabelBrush, OnHeaderIdentityResolved),
                 FontSize = 12,
@@ -637,7 +637,7 @@ namespace ElteVo.UI.Views.Tabs
             if (c is >= '⬀' and <= '⯿') return true;
             return false;
         }
-        private static (string path, string dir, string display) ParseFileRef(string reference)
+        private static (string owner, string fileName, string display) ParseFileRef(string reference)
         {
             try
             {

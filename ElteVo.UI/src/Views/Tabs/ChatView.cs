@@ -688,7 +688,7 @@ namespace ElteVo.UI.Views.Tabs
         }
 
         /// <summary>Colored type badge (accent, label) per file family.</summary>
-        private static (Color Accent, string Icon) PendingFileTypeBadge(string fileName)
+        private static (Color Accent, string Label) PendingFileTypeBadge(string fileName)
         {
             string ext = System.IO.Path.GetExtension(fileName).TrimStart('.').ToUpperInvariant();
             switch (ext)

@@ -389,9 +389,9 @@ namespace ElteVo.UI.Views.Tabs
             // check mark.
             if (entry.IsFriend)
             {
-                var as_is = BuildIconButton("check-line", enabled: false);
-                ToolTip.SetTip(as_is, "Already friends");
-                return as_is;
+                var alreadyFriends = BuildIconButton("check-line", enabled: false);
+                ToolTip.SetTip(alreadyFriends, "Already friends");
+                return alreadyFriends;
             }
 
             if (entry.RequestPending)
