@@ -17,7 +17,7 @@ public static partial class Program
     /// <summary>Says whether the overlay runs as a free-floating app instead of docking beside the DAW.</summary>
     public static Func<bool>? IsIndependentAppProvider;
 
-    public static class ChatSizeFormatter
+    public static class DurationFormatter
     {
         /// <summary>Milliseconds as "m:ss".</summary>
         public static string FormatMsAsMinSec(long ms)

@@ -20,7 +20,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using static ElteVo.Program.ChatSizeFormatter;
+using static ElteVo.Program.DurationFormatter;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ElteVo.UI.Views.Tabs;

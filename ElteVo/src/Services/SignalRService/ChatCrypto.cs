@@ -87,7 +87,7 @@ namespace ElteVo.Services.SignalRService
             catch { return "??"; }
         }
 
-        // #L-006 diagnostics: fingerprint of an arbitrary (possibly different) identity, so the two sides
+        // Diagnostics: fingerprint of an arbitrary (possibly different) identity, so the two sides
         // of a failed Decrypt can be compared by log line alone ("O has U's key B" vs "U is using key A").
         private static string FingerprintOf(ECDiffieHellman? ecdh)
         {
@@ -100,7 +100,7 @@ namespace ElteVo.Services.SignalRService
             catch { return "??"; }
         }
 
-        // The PKCS#8 private key of OUR identity (for the cross-device AccountKey backup — SEC-005). Null on any failure.
+        // The PKCS#8 private key of OUR identity (for the cross-device AccountKey backup). Null on any failure.
         // SENSITIVE: this is the raw long-term secret — callers must encrypt it before it leaves the device.
         internal static byte[]? GetLocalPrivateKeyPkcs8()
         {
@@ -112,13 +112,13 @@ namespace ElteVo.Services.SignalRService
         }
 
         /// <summary>
-        /// SEC-005 restore path: install an identity keypair that was recovered out-of-band (the cross-device
+        /// Restore path: install an identity keypair that was recovered out-of-band (the cross-device
         /// backup, protected by the account password) so this fresh install inherits the account's identity —
         /// otherwise its first EnsureIdentity() would mint a NEW keypair, peers' pinned keys would mismatch, and
-        /// every conversation would hit the F-12 "opposite MAC key" hard-stop. Called BEFORE enrollment, whose
+        /// every conversation would hit the "opposite MAC key" hard-stop. Called BEFORE enrollment, whose
         /// PublishIdentityAsync then publishes the RECOVERED public key (it reads GetLocalPublicKeyB64()). Only
         /// same-user devices hold the wrapping key, so this is same-account, not interception; user "verify new
-        /// key" (F-16) remains the hardening on top.
+        /// key" remains the hardening on top.
         /// </summary>
         public static void InstallRestoredIdentity(byte[] pkcs8PrivateKey)
         {
@@ -308,7 +308,7 @@ namespace ElteVo.Services.SignalRService
                         var ecdh = ECDiffieHellman.Create();
                         ecdh.ImportPkcs8PrivateKey(pkcs8, out _);
                         _identity = ecdh;
-                        // #L-006 diagnostics: log identity state (never key material), so it is visible
+                        // Diagnostics: log identity state (never key material), so it is visible
                         // whether the identity is stable across launches (Loaded) or regenerated (Generated).
                         FendeNor.Engine.Diagnostics.AppLogger.Trace($"[E2E-DIAG] Identity LOADED from disk (localId={FingerprintOf(_identity)}). Good — the key is stable across launches.");
                         return;
@@ -391,8 +391,8 @@ namespace ElteVo.Services.SignalRService
             var pairKey = string.CompareOrdinal(me.ToLowerInvariant(), peerUsername.ToLowerInvariant()) < 0
                 ? me.ToLowerInvariant() + "|" + peerUsername.ToLowerInvariant()
                 : peerUsername.ToLowerInvariant() + "|" + me.ToLowerInvariant();
-            var saltInput = Encoding.UTF8.GetBytes("eltevo-chat-v1|" + pairKey);
-            var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, raw, 32, salt: AppSalt, info: saltInput);
+            var contextInfo = Encoding.UTF8.GetBytes("eltevo-chat-v1|" + pairKey);
+            var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, raw, 32, salt: AppSalt, info: contextInfo);
             Array.Clear(raw, 0, raw.Length);
             _sessionKeys[peerUsername] = key;
             return key;

@@ -599,15 +599,15 @@ public sealed class VoiceCaptureService : IDisposable
 
         // Output positions are in source time starting from the carried phase, so the output grid
         // keeps going across callback boundaries without gaps or repeats.
-        double notInput = _resPhase;
-        while (notInput < srcFrames)
+        double srcPos = _resPhase;
+        while (srcPos < srcFrames)
         {
             // SampleAt returns the input sample at integer index `idx` with
             // bounds clamping - negative indices read the trailing samples of
             // the previous callback (_resPrev0.._resPrev2); indices past the end
             // are padded with the last input of this callback.
-            int n = (int)Math.Floor(notInput);
-            float frac = (float)(notInput - n);
+            int n = (int)Math.Floor(srcPos);
+            float frac = (float)(srcPos - n);
 
             // Catmull-Rom 4-tap weighting (t = frac):
             //   a = 0.5 * (x[n+1] - x[n-1])
@@ -641,11 +641,11 @@ public sealed class VoiceCaptureService : IDisposable
                 _accumulatorFill = 0;
                 EmitFrame(frame, frameSamples);
             }
-            notInput += srcStep;
+            srcPos += srcStep;
         }
 
         // Carry the source-time offset relative to the next callback's origin.
-        _resPhase = notInput - srcFrames;
+        _resPhase = srcPos - srcFrames;
 
         // Preserve the trailing 3 mono samples so the next callback's
         // SampleAt(-1/-2/-3) negative-index lookups return data that actually
@@ -741,8 +741,8 @@ public sealed class VoiceCaptureService : IDisposable
                 // Above 0.8 the excess is mapped by x/(1+x), so the magnitude approaches 1.0 and
                 // never reaches it, e.g. an input of 1.0 gives 0.9.
                 float x = (mag - 0.8f) / (1f - 0.8f);
-                float tanh = x / (1f + x);          // cheap sigmoid soft cap, in (0,1)
-                mag = 0.8f + tanh * (1f - 0.8f);
+                float softCap = x / (1f + x);          // cheap sigmoid soft cap, in (0,1)
+                mag = 0.8f + softCap * (1f - 0.8f);
                 s = sign * mag;
             }
             pcm[i] = s;

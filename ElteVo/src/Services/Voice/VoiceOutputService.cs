@@ -153,8 +153,8 @@ public sealed class VoiceOutputService : IDisposable
         int estimatedOut = (int)(((sampleCount - _srcCursor) / ratio)) + 8;
         if (estimatedOut <= 0) estimatedOut = 1;
         var floatBuf = new float[estimatedOut];
-        int outCount2 = 0;
-        while (_srcCursor < sampleCount && outCount2 < estimatedOut)
+        int emitted = 0;
+        while (_srcCursor < sampleCount && emitted < estimatedOut)
         {
             int i = (int)Math.Floor(_srcCursor);
             float frac = (float)(_srcCursor - i);
@@ -162,7 +162,7 @@ public sealed class VoiceOutputService : IDisposable
             float x0 = SampleAt(i);
             float x1 = SampleAt(i + 1);
             float x2 = SampleAt(i + 2);
-            floatBuf[outCount2++] = Hermite(xm1, x0, x1, x2, frac);
+            floatBuf[emitted++] = Hermite(xm1, x0, x1, x2, frac);
             _srcCursor += ratio;
         }
         // The leftover fraction moves into the next frame's coordinates so the output stays
@@ -186,7 +186,6 @@ public sealed class VoiceOutputService : IDisposable
             }
         }
 
-        int emitted = outCount2;
         int destSampleBytes = fmt.BitsPerSample / 8;
         int totalSamples = emitted * dstChannels;
         int totalBytes = totalSamples * destSampleBytes;
