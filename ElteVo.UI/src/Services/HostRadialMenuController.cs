@@ -30,7 +30,7 @@ internal static partial class HostRadialMenuController
     private static Func<FLStudioHostService?>? _host;
     private static IDisposable? _keyHook, _pointerHook;
     private static HostRadialMenuWindow? _window;
-    /// <summary>The privacy guard (AI blur) is switched on at every stream start.</summary>
+    /// <summary>The privacy guard is switched on at every stream start.</summary>
     private static bool _privacy = true;
 
     internal static bool IsInstalled => _host != null;
@@ -184,7 +184,7 @@ internal static partial class HostRadialMenuController
         w.OnPrivacyModeChanged = on =>
         {
             _privacy = on;
-            host()?.SetAIBlurEnabled(on);
+            host()?.SetPrivacyGuardEnabled(on);
         };
         w.OnMouseControlAllowlistChanged = list =>
         {

@@ -969,7 +969,7 @@ namespace ElteVo.UI.Services
             catch { }
             try
             {
-                host.SetAIBlurEnabled(true);
+                host.SetPrivacyGuardEnabled(true);
             }
             catch { }
             AppLogger.Info(nameof(StreamingCoordinator), $"Host input settings pushed: mousePriority={mousePriority}, aiBlur=True, " +

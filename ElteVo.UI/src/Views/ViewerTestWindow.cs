@@ -250,7 +250,7 @@ internal sealed class ViewerTestWindow : Window
             _gpuHandler = OnGpuFrame;
             amf.GpuNv12FrameDecoded += _gpuHandler;
         }
-        else if (d is NvencDirectDecoder nv)
+        else if (d is NvdecDirectDecoder nv)
         {
             _getLuid = () => nv.SharedAdapterLuid;
             _setPrefer = v => nv.PreferGpuDirectOutput = v;
@@ -397,7 +397,7 @@ internal sealed class ViewerTestWindow : Window
         if (_gpuHandler is not null)
         {
             if (_decoder is AmfDecoder amf) amf.GpuNv12FrameDecoded -= _gpuHandler;
-            else if (_decoder is NvencDirectDecoder nv) nv.GpuNv12FrameDecoded -= _gpuHandler;
+            else if (_decoder is NvdecDirectDecoder nv) nv.GpuNv12FrameDecoded -= _gpuHandler;
             _gpuHandler = null;
         }
         try { _capture?.Dispose(); } catch { }

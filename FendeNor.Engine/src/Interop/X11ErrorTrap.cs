@@ -38,8 +38,7 @@ internal static unsafe class X11ErrorTrap
             Owned.Add(display);
             if (_handler != null) return;
             _handler = OnError;
-            var prev = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_handler));
-            _previous = prev;
+            _previous = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_handler));
         }
     }
 

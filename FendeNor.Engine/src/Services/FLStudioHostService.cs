@@ -255,7 +255,7 @@ public sealed class FLStudioHostService : IDisposable
     public void SetAudioEnabled(bool enabled) { _audioEnabled = enabled; ApplyAudioDiagnostics(); }
     public void SetAudioCompression(bool enabled) { _audioCompression = enabled; ApplyAudioDiagnostics(); }
     public void SetAudioBitrate(int kbps) { _audioBitrateKbps = Math.Clamp(kbps, 96, 510); ApplyAudioDiagnostics(); }
-    public void SetAIBlurEnabled(bool enabled) => _capture.PrivacyGuard = enabled;
+    public void SetPrivacyGuardEnabled(bool enabled) => _capture.PrivacyGuard = enabled;
 
     /// <summary>
     /// Publishes the audio codec the settings ask for (Basic always compresses, at 128 kbps). Host

@@ -43,11 +43,11 @@ public readonly struct RemoteInputEvent
         switch (m[0])
         {
             case StreamMessages.PointerMove when m.Length >= 9:
-                return new RemoteInputEvent { Kind = InputKind.Move, NormX = F(m, 1), NormY = F(m, 5) };
+                return new RemoteInputEvent { Kind = InputKind.Move, NormX = ReadUnitFloat(m, 1), NormY = ReadUnitFloat(m, 5) };
             case StreamMessages.PointerButton when m.Length >= 11:
-                return new RemoteInputEvent { Kind = InputKind.Button, Button = m[1], Down = m[2] != 0, NormX = F(m, 3), NormY = F(m, 7) };
+                return new RemoteInputEvent { Kind = InputKind.Button, Button = m[1], Down = m[2] != 0, NormX = ReadUnitFloat(m, 3), NormY = ReadUnitFloat(m, 7) };
             case StreamMessages.PointerWheel when m.Length >= 11:
-                return new RemoteInputEvent { Kind = InputKind.Wheel, WheelDelta = BinaryPrimitives.ReadInt16LittleEndian(m.AsSpan(1)), NormX = F(m, 3), NormY = F(m, 7) };
+                return new RemoteInputEvent { Kind = InputKind.Wheel, WheelDelta = BinaryPrimitives.ReadInt16LittleEndian(m.AsSpan(1)), NormX = ReadUnitFloat(m, 3), NormY = ReadUnitFloat(m, 7) };
             case StreamMessages.Key when m.Length >= 4:
                 return new RemoteInputEvent { Kind = InputKind.Key, KeyCode = BinaryPrimitives.ReadUInt16LittleEndian(m.AsSpan(1)), Down = m[3] != 0 };
             default:
@@ -55,7 +55,7 @@ public readonly struct RemoteInputEvent
         }
     }
 
-    private static float F(byte[] m, int at)
+    private static float ReadUnitFloat(byte[] m, int at)
     {
         float v = BinaryPrimitives.ReadSingleLittleEndian(m.AsSpan(at));
         return float.IsFinite(v) ? Math.Clamp(v, 0f, 1f) : 0f;

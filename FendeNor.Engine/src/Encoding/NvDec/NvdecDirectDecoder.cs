@@ -6,7 +6,7 @@ namespace FendeNor.Engine.Encoding.NvDec;
 /// that fails and the decoder reports itself unavailable with the reason. This build carries no
 /// NVDEC parser binding, so it stays unavailable even with a GPU.
 /// </summary>
-public sealed class NvencDirectDecoder(VideoCodec codec) : HardwareDecoderUnavailable(codec, "NVDEC (NVIDIA)",
+public sealed class NvdecDirectDecoder(VideoCodec codec) : HardwareDecoderUnavailable(codec, "NVDEC (NVIDIA)",
     NvdecInitConfig.TryInitCudaContext(out _, out _, out var device, out var error)
         ? $"No NVDEC parser binding in this build (GPU {device})."
         : "NVDEC unavailable: " + error);

@@ -132,8 +132,7 @@ internal static class NvencInitConfig
                 {
                     // The first call that does not throw wins; no further pair is checked after
                     // it.
-                    var cfg = encoder.GetEncodePresetConfigEx(codecGuid, pguid, tuning);
-                    presetCfg = cfg;
+                    presetCfg = encoder.GetEncodePresetConfigEx(codecGuid, pguid, tuning);
                     presetGuid = pguid;
                     tuningInfo = tuning;
                     AppLogger.Info("NvencDirect",
